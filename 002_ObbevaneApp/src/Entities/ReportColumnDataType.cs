@@ -1,0 +1,25 @@
+using System;
+
+namespace Obbevan.eApp.Entities
+{
+    /// <summary>
+    /// Possible values for data type column of a report
+    /// </summary>
+    public enum ReportColumnDataType
+    {
+        /// <summary>
+        /// Date time column in a report
+        /// </summary>
+        DateTime = 0,
+
+        /// <summary>
+        /// Numeric column in a report. Could be Numeric field or Currency field.
+        /// </summary>
+        Numeric = 1,
+
+        /// <summary>
+        /// Text based column in a report 
+        /// </summary>
+        String = 2
+    }
+}

@@ -1,0 +1,23 @@
+namespace Obbevan.eApp.Entities
+{
+    /// <summary>
+    /// Possible types of conditions which when evaluated to true, shows a question of a survey.
+    /// </summary>
+    public enum SurveyModuleFieldsShowCondition
+    {
+        /// <summary>
+        /// No conditions.
+        /// </summary>
+        None = 0,
+
+        /// <summary>
+        /// Field value should be equal to the value specified.
+        /// </summary>
+        Equal = 1,
+
+        /// <summary>
+        /// Field value should not be equal to the value specified.
+        /// </summary>
+        NotEqual = 2
+    }
+}

@@ -1,0 +1,19 @@
+using SQLite;
+
+namespace Obbevan.eApp.Models {
+    /// <summary>
+    /// Raw XML stored per quick action id.
+    /// </summary>
+    public class QuickActions {
+        /// <summary>Gets or sets the Id.</summary>
+        /// <value>The Id.</value>
+        [PrimaryKey]
+        public int
+        Id { get; set; }
+
+        /// <summary>Gets or sets the XML.</summary>
+        /// <value>The XML.</value>
+        public string
+        XML { get; set; }
+    }
+}

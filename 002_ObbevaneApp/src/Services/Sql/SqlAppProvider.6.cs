@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Obbevan.eApp.Entities;
+using Obbevan.eApp.Models;
+using Obbevan.eApp.DTO;
+
+namespace Obbevan.eApp.Services.Sql
+{
+    public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
+    {
+        public async Task<bool> CheckOfflineSkinExist(int skinId, int appId)
+        {
+            using (var localConnection = await Database.Connect())
+            {
+                return localConnection.Table<Skins>().Any(p => p.Id == skinId && p.AppId == appId);
+                
+            }
+        }
+
+        public async Task<ReportSet> GetOfflineReportsData(int reportId, int skinId)
+        { 
+            using (var localConnection = await Database.Connect())
+            {
+                ReportSet rs = new ReportSet();
+
+                // If several stored rows share the report id, only the last one parsed is kept;
+                // with none, an empty ReportSet is returned.
+                foreach (var item in localConnection.Table<ReportsXML>().Where(p => p.Id == reportId))
+                    rs = Rest.ReportHelper.ParseReportSet(item.XML);
+
+                // A skinId of 0 skips the pending-item lookup entirely.
+                if (skinId != 0)
+                {
+                    List<string> pendingItems = new List<string>();
+                    // Pending entries are stored as "Id·SkinId" text and split back on '·' below;
+                    // a row whose fields fail to format is skipped rather than aborting the load.
+                    foreach (var item in localConnection.Query<UnSyncedDTO>(SelectUnsyncedRecords))
+                    {
+                        try
+                        {
+                            pendingItems.Add(string.Format("{0}·{1}", item.Id.ToString(), item.SkinId.ToString()));
+                        }
+                        catch { }
+                    }
+
+                    // PendingItems stays untouched unless at least one unsynced record exists, so
+                    // callers see the parsed value, not a fresh empty list, when nothing is
+                    // pending.
+                    if (pendingItems.Count > 0)
+                    {
+                        rs.PendingItems = new List<string>();
+
+                        foreach (Dictionary<string, string> item in rs.Values)
+                        {
+                            try
+                            {
+                                // A row whose report-id column is missing or not an integer throws
+                                // here and is skipped by the catch, leaving it out of
+                                // PendingItems.
+                                int reportIdColumn = Int32.Parse(item[ReportIdColumnId].ToString());
+
+                                foreach (string items in pendingItems)
+                                {
+                                    int reportIdFromList = Int32.Parse(items.Split(Char.Parse("·"))[0]);
+                                    int skinIdFromList = Int32.Parse(items.Split(Char.Parse("·"))[1]);
+
+                                    // Only pending entries for the requested skin count; the same
+                                    // report id under another skin is ignored. A row matched by
+                                    // two entries is added twice.
+                                    if (reportIdFromList == reportIdColumn && skinIdFromList == skinId)
+                                    {
+                                        rs.PendingItems.Add(reportIdColumn.ToString());
+                                    }
+                                }
+                            }
+                            catch { }
+                        }
+                    }
+                }
+
+                return rs;
+            }
+
+        }
+
+        public async Task UpdateOfflineSkinSatus(string status)
+        {
+            using (var localConnection = await Database.Connect())
+            {
+                // Writes share one lock so that two transactions on the settings-style tables
+                // never interleave.
+                object someLock = Database.WriteLock;
+                lock (someLock)
+                {
+                    localConnection.BeginTransaction();
+                    try
+                    {
+                        
+                        // Id is fixed at 1 so the table holds a single status row that each call
+                        // overwrites.
+                        localConnection.InsertOrReplace(new OfflineTable()
+                        {
+                            Id = 1,
+                            Status = status
+                        });
+                    }
+                    finally
+                    {
+                        // Commit runs in finally, so even if the insert throws the transaction is
+                        // closed instead of left open on the connection.
+                        localConnection.Commit();
+                    }
+                }
+            }
+        }
+
+        public async Task SaveUsers(IEnumerable<UserData> usersData)
+        {
+            using (var localConnection = await Database.Connect())
+            {
+                foreach (var data in usersData)
+                {
+                    localConnection.InsertOrReplace(new UserData()
+                    {
+                        UserId = data.UserId,
+                        UserName = data.UserName,
+                        FirstName = data.FirstName,
+                        LastName = data.LastName,
+                        ReportsTo = data.ReportsTo,
+                        RoleId = data.RoleId,
+                        LocationId = data.LocationId            
+
+                    });
+                }
+            }
+        }
+
+        public async Task SaveAppConfig(string settings)
+        {
+            using (var localConnection = await Database.Connect())
+            {
+                object someLock = Database.WriteLock;
+                lock (someLock)
+                {
+                    localConnection.BeginTransaction();
+                    try
+                    {
+                        // Settings arrive as '·'-separated fields and only the first is stored;
+                        // e.g. "500·x" saves size "500". An empty string yields one empty field.
+                        string[] data = settings.Split(Char.Parse("·"));
+                     
+                        string serverSize = data[0];
+                        localConnection.InsertOrReplace(new SettingsTable()
+                        {
+                            Id = 1,
+                            size = serverSize,
+                        });
+                    }
+                    finally
+                    {
+                        localConnection.Commit();
+                    }
+                }
+            }
+        }
+
+        public async Task<bool> CheckIfClientPaginationIsEnabled(App app)
+        {
+            // Pagination is treated as enabled only when app info exists and ShowAllReportFilters
+            // is exactly 1.
+            AppInfo appInfo;
+            appInfo = await this.GetAppInfo(app.Id, default(CancellationToken));
+            if (appInfo != null)
+            {
+                return appInfo.ShowAllReportFilters == 1;
+            }
+            return false;
+        }
+
+        public async Task<ReportSet> ApplyReportFilterXMLAsync(ReportSet original, Report report, string filter1, string filter2, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            ReportSet rs;
+            IList<ReportFilter> filters = report.Filters;
+            // Exactly two filter slots are checked, matched by index to report.Filters, so the
+            // report needs at least two filters once a slot is non-null.
+            string[] filters_values = new string[] { filter1, filter2 };
+            rs = await GetReportSetXMLAsync(report.Id, report.SkinId, cancellationToken);
+            List<Dictionary<string, string>> _values = new List<Dictionary<string, string>> { };
+
+            foreach (var value in rs.Values)
+            {
+                int total_filters = 0;
+                for (int filterIndex = 0; filterIndex < filters_values.Length; filterIndex++)
+                {
+                    if (filters_values[filterIndex] != null)
+                    {
+                        if (value.Keys.Contains(report.Filters[filterIndex].Name) == true)
+                        {
+                            string filterRecordValue = value[report.Filters[filterIndex].Name];
+                            switch (filters[filterIndex].Type)
+
+                            {
+                                case ReportColumnDataType.DateTime:
+                                    string[] filterDates;
+                                    // A date range arrives as "start-end" with '·' in place of
+                                    // '/', e.g. "1·5·2020-1·6·2020" becomes 1/5/2020 to 1/6/2020.
+                                    // An empty side becomes null, and a comparison with null is
+                                    // false, so an open-ended range matches nothing.
+                                    filterDates = filters_values[filterIndex].Replace('·', '/').Split(Char.Parse("-"));
+                                    DateTime? _start_date = !string.IsNullOrEmpty(filterDates[0]) ? DateTime.Parse(filterDates[0]) : (System.DateTime?)null;
+                                    DateTime? _end_date = !string.IsNullOrEmpty(filterDates[1]) ? DateTime.Parse(filterDates[1]) : (System.DateTime?)null;
+                                    DateTime filterRecordValueDateTime = DateTime.Parse(filterRecordValue);
+                                    if (_start_date <= filterRecordValueDateTime && filterRecordValueDateTime <= _end_date)
+                                        total_filters++;
+
+                                    break;
+
+                                case ReportColumnDataType.Int32:
+                                case ReportColumnDataType.String:
+
+                                    // Int32 and String filters compare as exact, case-sensitive
+                                    // text.
+                                    if (filters_values[filterIndex] == filterRecordValue)
+                                        total_filters++;
+
+                                    break;
+                            }
+                        }
+                    }
+                    else
+                        total_filters++;
+                }
+
+                if (total_filters == 2)
+                    _values.Add(value);
+            }
+
+            rs.Values = _values;
+            rs.TotalItemCount = rs.Values.Count;
+
+            return rs;
+        }
+
+        public async Task<ReportSet> GetPaginatedReportSetAsync(int reportId, int startIndex, CancellationToken cancellationToken)
+        {
+            // Pages are ten rows with an inclusive end index; startIndex 20 asks for rows 20 to
+            // 29.
+            string command = string.Format(SelectReportDataPaginationCommand, startIndex, startIndex + 10 - 1);
+            return await GetReportSetAsync(reportId, command, cancellationToken);
+        }
+
+    }
+}

@@ -1,0 +1,395 @@
+namespace Obbevan.eApp.Sync
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    using Obbevan.eApp.Api;
+    using Obbevan.eApp.Api.Interface;
+    using Obbevan.eApp.Data.Repository.Interface;
+    using Obbevan.eApp.Entities;
+    using Obbevan.eApp.Platform;
+    using Obbevan.eApp.Resources;
+    using Obbevan.eApp.Synq;
+
+    public partial class SyncManager
+    {
+        #region private methods
+
+        private sealed partial class AppSyncUpSession
+        {
+            /// <summary>
+            /// Uploads one mobapp record and then each of its locally stored image and signature
+            /// values. The record upload holds recordSemaphore and each media upload holds
+            /// mediaSemaphore, so the two limits are independent and a record's media do not count
+            /// against the record limit.
+            /// </summary>
+            internal async Task ExecuteSyncUp(Tuple<Skin, MobappRecord> tuple)
+            {
+                // Waiting here throws if the token is cancelled, before try is entered, so Release
+                // in finally only runs after a successful wait.
+                await this.recordSemaphore.WaitAsync(this.cancellationToken);
+
+                // -1 means the record upload did not complete; the media and status steps below
+                // run only when it changes.
+                var status = -1;
+                var mobappResponse = "0,0";
+                var logInfo = this.logInfo;
+                try
+                {
+                    // The ping value is filled into a local copy, so the shared logInfo template
+                    // keeps its empty tag for other records. A failed ping leaves the tag empty
+                    // and the upload still goes ahead.
+                    if (logInfo.Contains("<Ping></Ping>"))
+                    {
+                        try
+                        {
+                            int wifiSignal = await this.syncManager._appService.GetPing(cancellationToken: default(CancellationToken));
+                            logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + wifiSignal + "</Ping>");
+                        }
+                        catch
+                        {
+
+                        }
+                    }
+
+                    try
+                    {
+                        var response =
+                            await
+                            this.syncManager._mobappService.SaveMobappRecordAsync(
+                                tuple.Item2,
+                                tuple.Item1,
+                                logInfo,
+                                cancellationToken: this.cancellationToken);
+                        // Item1 of the response is passed as the first argument of every
+                        // SaveMediaAsync call for this record, and Item3 is used both for
+                        // SaveMediaAsync and to resolve the log entry.
+                        status = response.Item1;
+                        tuple.Item2.Id = response.Item2;
+                        mobappResponse = response.Item3;
+                        // The per-app counters and the dictionaries in the event args are shared
+                        // by all concurrent uploads. Handlers receive these live dictionaries, not
+                        // snapshots.
+                        this.completedRecordCountPerApp[this.appId]++;
+
+                        var progArgs = new AllAppsSyncProgressEventArgs()
+                            {
+                                CompletedMediaPerApp = this.completedMediaCountPerApp,
+                                CompletedRecordsPerApp = this.completedRecordCountPerApp,
+                                TotalMediaPerApp = this.mediaCountPerApp,
+                                TotalRecordsPerApp = this.taskCountPerApp
+                            };
+                        this.progress.Report(progArgs);
+                        this.syncManager.RaiseSyncProgressEvent(progArgs);
+                        
+                    }
+                    catch (TaskCanceledException)
+                    {
+
+                    }
+                    catch (Exception ex)
+                    {
+                    }
+                }
+                finally
+                {
+                    // Released before the local update and media work, so another record can start
+                    // uploading while this one sends its photos.
+                    this.recordSemaphore.Release();
+                }
+
+                if (status != -1)
+                {
+                    // The record is first stored with false. It is stored again after its media
+                    // with the real outcome, so an interruption in between leaves it marked as not
+                    // fully uploaded.
+                    await
+                        this.syncManager._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, false)
+                            .ConfigureAwait(true);
+                
+                    var photoSuccessful = true;
+
+                    // Only Image and Signature fields carry media. A field with several matching
+                    // values yields one upload per value.
+                    var photoFields = tuple.Item1.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature);
+
+                    foreach (var imageData in photoFields.SelectMany(f => tuple.Item2.Values.Where(v => v.Key == f.Id)))
+                    {
+                        // Empty values and values that are not local paths are skipped. Such
+                        // values do not count toward mediaCountPerApp either, so totals and
+                        // completed counts stay aligned.
+                        if (string.IsNullOrWhiteSpace(imageData.Value) || !IsLocalPath(imageData.Value))
+                        {
+                            continue;
+                        }
+
+                        await this.mediaSemaphore.WaitAsync(this.cancellationToken);
+                        string fileName = null;
+                        // A fresh id per upload lets ValidateImage ask the server about this exact
+                        // upload.
+                        var idString = Guid.NewGuid().ToString();
+                        try
+                        {
+                            var imageBytes = await this.syncManager._imageLoader.GetImageBytesAsync(imageData.Value);
+                            if (imageBytes == null || imageBytes.Length == 0)
+                            {
+                                // Inside try, continue still runs finally, so the semaphore is
+                                // released. An empty image is skipped without marking the record
+                                // as failed.
+                                continue;
+                            }
+
+                            // Going offline is turned into the cancellation path, so it marks only
+                            // this photo as failed and does not abort the other photos of the
+                            // record.
+                            if (!this.syncManager._appProvider.GetAppOnline())
+                            {
+                                throw new TaskCanceledException("Sevice Not Available");                                
+                            }
+
+                            fileName =
+                            await
+                            this.syncManager._mobappService.SaveMediaAsync(
+                                status,
+                                -1,
+                                -1,
+                                imageData.Key,
+                                idString,
+                                mobappResponse,
+                                imageBytes,
+                                this.cancellationToken);
+                            this.completedMediaCountPerApp[this.appId]++;
+
+                            var progArgs = new AllAppsSyncProgressEventArgs()
+                                {
+                                    CompletedMediaPerApp = this.completedMediaCountPerApp,
+                                    CompletedRecordsPerApp = this.completedRecordCountPerApp,
+                                    TotalMediaPerApp = this.mediaCountPerApp,
+                                    TotalRecordsPerApp = this.taskCountPerApp
+                                };
+                            this.progress.Report(progArgs);
+                            this.syncManager.RaiseSyncProgressEvent(progArgs);
+                        }
+                        catch(TaskCanceledException)
+                        {
+                            photoSuccessful = false;
+                        }
+                        catch (Exception ex)
+                        {
+                            photoSuccessful = false;
+                        }
+                        finally
+                        {
+                            this.mediaSemaphore.Release();
+                        }
+
+                        // Runs even when the upload threw. In that case fileName stays null, so
+                        // the else branch sets failure. The local media path is only rewritten
+                        // when the server confirms the id and a file name was returned.
+                        var imageExistsOnTheServer =
+                            await this.syncManager._appService.ValidateImage(idString, default(CancellationToken));
+                        if (imageExistsOnTheServer && fileName != null)
+                        {
+                            await
+                                this.syncManager._mobappProvider.UpdateMediaPath(
+                                    fileName,
+                                    imageData.Key,
+                                    tuple.Item2,
+                                    tuple.Item1.Id);
+                        }
+                        else
+                        {
+                            photoSuccessful = false;
+                        } 
+                    }
+
+                    // The final status records whether every media item succeeded. A record with
+                    // no local media counts as successful.
+                    await this.syncManager._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, photoSuccessful)
+                        .ConfigureAwait(false);
+
+                    // The server log entry is only cleared when all media succeeded. Otherwise the
+                    // entry remains for the retry pass.
+                    if (photoSuccessful)
+                    {
+                        try
+                        {
+                            await this.syncManager._appService.ResolveLog(mobappResponse, cancellationToken: default(CancellationToken));            
+                        }
+                        catch 
+                        {
+                            
+                        }
+                    }
+                }
+            }
+        }
+
+        #endregion
+
+
+
+        #region save and load
+
+        private async Task SaveAppListAsync()
+        {
+            await _databaseProvider.Flush();
+        }
+
+        #endregion
+
+        #region upload all records
+
+
+        /// <summary>
+        /// Uploads all pending survey and mobapp records. Records are passed again while any survey
+        /// still has status 2, with a delay between passes.
+        /// </summary>
+        private async Task<IDictionary<int, int>> SyncUp(CancellationToken cancellationToken = default(CancellationToken))
+        {
+            IList<Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>> surveyRecords = null;
+            IList<Tuple<int, Skin, MobappRecord>> mobappRecords = null;
+
+
+            surveyRecords = await this._surveyProvider.GetSurveysAsync(cancellationToken);
+            mobappRecords = await this._mobappProvider.GetMobappsAsync(cancellationToken);
+            
+
+
+            // When both first loads succeed, they are loaded again without the token.
+            if (surveyRecords != null && mobappRecords != null)
+            {
+                surveyRecords = await this._surveyProvider.GetSurveysAsync();
+                mobappRecords = await this._mobappProvider.GetMobappsAsync();
+            }
+
+            var retValue = new ConcurrentDictionary<int, int>();
+
+            while (true)
+            {
+                if (surveyRecords == null || mobappRecords == null)
+                {
+                    Debugger.Break();
+                    return retValue;
+                }
+
+                // Counters are rebuilt on every pass, so progress totals reflect only the records
+                // loaded for that pass.
+                this.taskCountPerApp.Clear();
+                this.completedRecordCountPerApp.Clear();
+                this.completedMediaCountPerApp.Clear();
+                this.mediaCountPerApp.Clear();
+                foreach (var group in surveyRecords.GroupBy(t => t.Item1))
+                {
+                    this.completedRecordCountPerApp.Add(@group.Key, 0);
+                    this.completedMediaCountPerApp.Add(@group.Key, 0);
+
+                    this.taskCountPerApp.Add(@group.Key, @group.Count());
+                    this.mediaCountPerApp.Add(
+                        @group.Key,
+                        @group.ToList()
+                            .SelectMany(t => t.Item3.GetSimpleFields().Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => t.Item5.Values.Where(v => v.Key == f.Id)))
+                            .Count(v => !string.IsNullOrWhiteSpace(v.Value) && IsLocalPath(v.Value)));
+                }
+                // Surveys and mobapps may share an app id. Counts for the same key are added
+                // together, not overwritten. For example, 3 surveys plus 2 mobapps in app 7 give
+                // taskCountPerApp[7] = 5.
+                foreach (var group in mobappRecords.GroupBy(t => t.Item1))
+                {
+                    if (!this.completedRecordCountPerApp.ContainsKey(@group.Key))
+                    {
+                        this.completedRecordCountPerApp.Add(@group.Key, 0);
+                    }
+                    if (!this.completedMediaCountPerApp.ContainsKey(@group.Key))
+                    {
+                        this.completedMediaCountPerApp.Add(@group.Key, 0);
+                    }
+
+                    if (!this.taskCountPerApp.ContainsKey(@group.Key))
+                    {
+                        this.taskCountPerApp.Add(@group.Key, @group.Count());
+                    }
+                    else
+                    {
+                        this.taskCountPerApp[@group.Key] += @group.Count();
+                    }
+                    if (!this.mediaCountPerApp.ContainsKey(@group.Key))
+                    {
+                        this.mediaCountPerApp.Add(
+                            @group.Key,
+                            @group.ToList()
+                                .SelectMany(
+                                    t =>
+                                    t.Item2.Fields.Where(
+                                        f => f.Type == FieldType.Image || f.Type == FieldType.Signature)
+                                        .SelectMany(f => t.Item3.Values.Where(v => v.Key == f.Id)))
+                                .Count(
+                                    v => !string.IsNullOrWhiteSpace(v.Value) && IsLocalPath(v.Value)));
+                    }
+                    else
+                    {
+                        this.mediaCountPerApp[@group.Key] += @group.ToList()
+                            .SelectMany(
+                                t =>
+                                t.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature)
+                                    .SelectMany(f => t.Item3.Values.Where(v => v.Key == f.Id)))
+                            .Count(v => !string.IsNullOrWhiteSpace(v.Value) && IsLocalPath(v.Value));
+                    }
+                }
+
+
+                var progArgs = new AllAppsSyncProgressEventArgs(){CompletedMediaPerApp = this.completedMediaCountPerApp, CompletedRecordsPerApp = this.completedRecordCountPerApp, TotalMediaPerApp = this.mediaCountPerApp, TotalRecordsPerApp = this.taskCountPerApp };
+                this.progress.Report(progArgs);
+                this.RaiseSyncProgressEvent(progArgs);
+                // Both record sets start at once. The per-record semaphores, not these tasks,
+                // bound how many uploads run concurrently.
+                var surveyTask = Task.Run(() => Task.WhenAll(surveyRecords.Select(async t => await this.ExecuteSyncUp(t))));
+                var mobappTask = Task.Run(() => Task.WhenAll(mobappRecords.Select(async t => await this.ExecuteSyncUp(t))));
+
+                try
+                {
+                    await Task.WhenAll(surveyTask, mobappTask);
+                }
+                catch (TaskCanceledException)
+                {
+                    return retValue;
+                }
+
+                // Reloading picks up the statuses written during the pass, which decide whether
+                // another pass is needed.
+                surveyRecords = await this._surveyProvider.GetSurveysAsync();
+                mobappRecords = await this._mobappProvider.GetMobappsAsync();
+
+                // Only a survey with status 2 triggers another pass. Mobapp records alone do not
+                // keep the loop running.
+                if (surveyRecords == null || !surveyRecords.Any(r => r.Item5.Status == 2))
+                {
+                    return retValue;
+                }
+
+                try
+                {
+                    // Cancellation during the wait ends the sync with the results collected so
+                    // far.
+                    await Task.Delay(this.options.TaskWaitBetweenFailedRecords, this.cancellationToken);
+                }
+                catch (TaskCanceledException ex)
+                {
+                    return retValue;
+                }
+
+                if (this.cancellationToken.IsCancellationRequested)
+                {
+                    return retValue;
+                }
+            }
+        
+        }
+        #endregion
+    }
+}

@@ -2,10 +2,6 @@ using System;
 using System.Xml.XPath;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Services;
-using Obbevan.eApp.Utility.Log;
-using Obbevan.eApp.Utility.Exceptions;
-using Obbevan.eApp.Entities.Tables;
-using Obbevan.eApp.Utility;
 
 namespace Obbevan.eApp.DTO
 {

@@ -20,6 +20,26 @@ namespace Obbevan.eApp.Entities
         /// <summary>
         /// Text based column in a report 
         /// </summary>
-        String = 2
+        String = 2,
+
+        /// <summary>
+        /// Same as DateTime.
+        /// </summary>
+        Date = DateTime,
+
+        /// <summary>
+        /// Same as Numeric.
+        /// </summary>
+        Number = Numeric,
+
+        /// <summary>
+        /// Same as String.
+        /// </summary>
+        Text = String,
+
+        /// <summary>
+        /// Same as Numeric.
+        /// </summary>
+        Int32 = Numeric
     }
 }

@@ -18,6 +18,26 @@ namespace Obbevan.eApp.Entities
         /// <summary>
         /// Update an existing record.
         /// </summary>
-        Update = 2
+        Update = 2,
+
+        /// <summary>
+        /// Same as Read.
+        /// </summary>
+        View = Read,
+
+        /// <summary>
+        /// Same as Create.
+        /// </summary>
+        Add = Create,
+
+        /// <summary>
+        /// Same as Create.
+        /// </summary>
+        Insert = Create,
+
+        /// <summary>
+        /// Same as Update.
+        /// </summary>
+        EditAdd = Update
     }
 }

@@ -28,6 +28,41 @@ namespace Obbevan.eApp.Entities
         /// <summary>
         /// A Mass close skin
         /// </summary>
-        MassClose = 4
+        MassClose = 4,
+
+        /// <summary>
+        /// Same as BasicSurvey.
+        /// </summary>
+        Survey = BasicSurvey,
+
+        /// <summary>
+        /// A drill skin
+        /// </summary>
+        Drill = 5,
+
+        /// <summary>
+        /// A catalog skin
+        /// </summary>
+        Catalog = 6,
+
+        /// <summary>
+        /// A walkthrough skin
+        /// </summary>
+        Walkthrough = 7,
+
+        /// <summary>
+        /// An interactive survey skin
+        /// </summary>
+        Interactive = 8,
+
+        /// <summary>
+        /// A nursing skin
+        /// </summary>
+        Nursing = 9,
+
+        /// <summary>
+        /// A therapy skin
+        /// </summary>
+        Therapy = 10
     }
 }

@@ -18,6 +18,16 @@ namespace Obbevan.eApp.Entities
         /// <summary>
         /// Field value should not be equal to the value specified.
         /// </summary>
-        NotEqual = 2
+        NotEqual = 2,
+
+        /// <summary>
+        /// Same as Equal.
+        /// </summary>
+        EqualTo = Equal,
+
+        /// <summary>
+        /// Same as NotEqual.
+        /// </summary>
+        NotEqualTo = NotEqual
     }
 }

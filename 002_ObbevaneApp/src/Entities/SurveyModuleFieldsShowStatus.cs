@@ -18,6 +18,11 @@ namespace Obbevan.eApp.Entities
         /// <summary>
         /// This question should be shown when evaluating SurveyModuleFieldsShowCondition of a question is true.
         /// </summary>
-        Conditional = 2
+        Conditional = 2,
+
+        /// <summary>
+        /// Same as Conditional.
+        /// </summary>
+        Condition = Conditional
     }
 }

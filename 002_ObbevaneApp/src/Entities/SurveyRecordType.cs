@@ -1,5 +1,4 @@
 using System;
-using Obbevan.eApp.Utility.Resources;
 
 namespace Obbevan.eApp.Entities
 {
@@ -26,6 +25,11 @@ namespace Obbevan.eApp.Entities
         /// <summary>
         /// Group by a list.
         /// </summary>
-        List = 3
+        List = 3,
+
+        /// <summary>
+        /// Same as Date.
+        /// </summary>
+        date = Date
     }
 }

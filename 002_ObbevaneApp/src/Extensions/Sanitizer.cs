@@ -34,14 +34,14 @@ namespace Obbevan.eApp.Extensions
             {"'", "&apos;"}
             });
 
-        public static string SanitizeMixedEncoding(string mixedEncodedSource)
+        public static string SanitizeMixedEncoding(this string mixedEncodedSource)
         {
             // The pairs are applied one after another, so the output of one replacement can be
             // matched by a later pair.
             return mixedEncodedSource.ReplaceAll(CodeValuePairs);
         }
 
-        public static string EscapeXmlCharacters(string mixedEncodedSource)
+        public static string EscapeXmlCharacters(this string mixedEncodedSource)
         {
             // The "&" pair has to run before any pair that adds an ampersand, or the new entity
             // would be escaped twice; that order rests on dictionary enumeration order.

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Models;
-using Obbevan.eApp.Settings;
 
 namespace Obbevan.eApp.Services
 {

@@ -5,8 +5,6 @@ using SQLite;
 using System.Threading.Tasks;
 using Obbevan.eApp.DTO;
 using Obbevan.eApp.Entities;
-using Obbevan.eApp.Providers;
-using Obbevan.eApp.Utilities;
 using Newtonsoft.Json;
 using System.Threading;
 

@@ -3,10 +3,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 
 using SQLite;
-using Obbevan.eApp.Services.Http.Serialization;
 using Obbevan.eApp.Models;
-using Obbevan.eApp.Models.Skins;
-using Obbevan.eApp.Models.Skins.Settings;
 
 namespace Obbevan.eApp.Services.Sql
 {
@@ -661,7 +658,7 @@ namespace Obbevan.eApp.Services.Sql
         /// </summary>
         private static SQLiteConnection Connect(string connectionString)
         {
-            var connection = new SQLiteConnection(connectionString,true,(object)null);
+            var connection = new SQLiteConnection(new SQLiteConnectionString(connectionString, true, key: null));
             connection.Execute("PRAGMA read_uncommitted = ON;");
             return connection;
         }

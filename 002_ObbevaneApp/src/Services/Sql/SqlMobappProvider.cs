@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Obbevan.MSB.Common;
 using Obbevan.eApp.Entities;
 using SQLite;
 using Newtonsoft.Json;
 using Obbevan.eApp.DTO;
 using Obbevan.eApp.Models;
 using System.Threading;
-using Obbevan.eApp.Utilities;
 
 namespace Obbevan.eApp.Services.Sql
 {

@@ -60,12 +60,12 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Get the Ping value from the server which is determines if the app is online
         /// </summary>
-        Task<int> GetPing(CancellationToken cancellationToken);
+        Task<int> GetPing(CancellationToken cancellationToken = default(CancellationToken));
 
         /// <summary>
         /// Resolve logged activities that were done offline
         /// </summary>
-        Task<int> ResolveLog(string sids, CancellationToken cancellationToken);
+        Task<int> ResolveLog(string sids, CancellationToken cancellationToken = default(CancellationToken));
 
         /// <summary>
         /// Download userdata from the server
@@ -75,7 +75,7 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Asks the server whether the image with this guid is valid.
         /// </summary>
-        Task<bool> ValidateImage(string guid, CancellationToken cancellationToken);
+        Task<bool> ValidateImage(string guid, CancellationToken cancellationToken = default(CancellationToken));
 
 
         /// <summary>

@@ -8,26 +8,21 @@ namespace Obbevan.eApp.Sync
     using System.Net.Http;
     using System.Threading.Tasks;
     using Entities;
-    using Infrastructure;
-    using ModelContainers;
-    using ModelContracts;
     using Newtonsoft.Json;
-    using OfflineServices;
     using Services;
-    using Survey;
     using Newtonsoft.Json.Converters;
     using System.Runtime.InteropServices;
 
     public partial class SyncManager
     {
-        private async Task SaveRecord(Tuple<int, Survey, AppInfo, SurveyRecord, ModuleReturnContainer> tuple)
+        private async Task HandleMedia(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> tuple)
         {
             // If it's a new record then need to upload information
             bool pneedToUpdateAnswerId = tuple.Item4.Id == 0;
             string relativePath = "";
 
-            // Limits how many records are uploaded at the same time.
-            await this.recordSemaphore.WaitAsync(this.cancellationToken);
+            // The caller holds a recordSemaphore slot for the whole call, which limits how many
+            // records are uploaded at the same time.
 
             int Id = -1;
             // The state string from the server is sent with every image and later used to resolve
@@ -179,13 +174,13 @@ namespace Obbevan.eApp.Sync
             // save fields of record
             if (tuple.Item2.ModuleFields != null && tuple.Item5.ModuleFieldValues != null)
             {
-                // Only picklist fields are scanned, and only values that point to a local file are
-                // uploaded. A value that is already a server path is skipped, so running the sync
-                // again does not upload it twice.
-                foreach (var field in tuple.Item2.ModuleFields.Where(f => f.IsPicklist))
+                // Only image and signature fields are scanned, and only values that point to a local
+                // file are uploaded. A value that is already a server path is skipped, so running
+                // the sync again does not upload it twice.
+                foreach (var field in tuple.Item2.ModuleFields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
                 {
                     foreach (var fieldData in
-                        tuple.Item5.ModuleFieldValues.Where(fd => fd.Key == field.Name))
+                        tuple.Item5.ModuleFieldValues.Where(fd => fd.Key == field.Id))
                     {
                         if (string.IsNullOrWhiteSpace(fieldData.Value) || !SyncManager.IsLocalPath(fieldData.Value))
                         {
@@ -284,12 +279,12 @@ namespace Obbevan.eApp.Sync
             }
 
             // save answers for the record
-            foreach (var field in tuple.Item2.Fields.Where(f => f.IsPicklist))
+            foreach (var field in tuple.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
             {
                 foreach (var answer in tuple.Item5.Answers)
                 {
                     foreach (var fieldData in
-                        answer.FieldData.Where(fd => fd.Key == field.Name))
+                        answer.FieldData.Where(fd => fd.Key == field.Id))
                     {
                         if (string.IsNullOrWhiteSpace(fieldData.Value) || !SyncManager.IsLocalPath(fieldData.Value))
                         {
@@ -376,10 +371,10 @@ namespace Obbevan.eApp.Sync
             // save fields of answers
             if (tuple.Item2.SecondaryFields != null)
             {
-                foreach (var field in tuple.Item2.SecondaryFields.Where(f => f.IsPicklist))
+                foreach (var field in tuple.Item2.SecondaryFields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
                 {
-                    // Only answers flagged HasMVO have repeated value sets to scan.
-                    foreach (var answer in tuple.Item5.Answers.Where(a => a.HasMVO))
+                    // Only answers with secondary value sets have repeated rows to scan.
+                    foreach (var answer in tuple.Item5.Answers.Where(a => a.SecondaryFieldData != null))
                     {
                         // The set index sent with each image is the position of its value set in
                         // SecondaryFieldData. It goes up for every set, even sets with no image,
@@ -389,7 +384,7 @@ namespace Obbevan.eApp.Sync
                         foreach (var valueSet in answer.SecondaryFieldData)
                         {
                             foreach (var fieldData in
-                                valueSet.ValueDictionary.Where(fd => fd.Key == field.Name))
+                                valueSet.ValueDictionary.Where(fd => fd.Key == field.Id))
                             {
                                 if (string.IsNullOrWhiteSpace(fieldData.Value) || !SyncManager.IsLocalPath(fieldData.Value))
                                 {

@@ -2,7 +2,6 @@ using Obbevan.eApp.Entities;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Obbevan.eApp.Interfaces;
 using System.Resources;
 
 
@@ -43,9 +42,9 @@ namespace Obbevan.eApp.Sync
 				{
 					// Item1 is the server log id, Item2 the server record id and Item3 the log
 					// string that later media uploads and ResolveLog must carry.
-					Tuple<int, int, string, string> tuple2 = await mv._surveyService.SaveSurveyRecordAsync(tuple.Item4, tuple.Item3, loginfo, cancellationToken);
+					Tuple<int, int, string, string> tuple2 = await mv._surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, loginfo, cancellationToken);
 					logId = tuple2.Item1;
-					tuple.Item4.Id = tuple2.Item2;
+					tuple.Item3.Id = tuple2.Item2;
 					log = tuple2.Item3;
 
 					// Counters are keyed by the survey's id. The progress args hold these same
@@ -90,13 +89,13 @@ namespace Obbevan.eApp.Sync
 
 				// Stores the server id with the synced flag off before any media upload, so an
 				// interruption leaves the record pending.
-				await mv._surveyProvider.UpdateSurveyRecordAsync(tuple.Item4, tuple.Item2.Id, false).ConfigureAwait(true);
+				await mv._surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, null, null, false).ConfigureAwait(true);
 
 				bool imagesSaved = true;
 
-				// Pairs each image or signature field with the record values whose key is that
-				// field's id.
-				foreach (var a1 in tuple.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item4.Values.Where(v => v.Key == f.Id)))
+				// Pairs each image or signature module field with the record's module field values
+				// whose key is that field's id.
+				foreach (var a1 in tuple.Item1.ModuleFields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item4.ModuleFieldValues.Where(v => v.Key == f.Id)))
 				{
 					// Only values that are local paths are uploaded. Remote values are left
 					// unchanged.
@@ -157,9 +156,9 @@ namespace Obbevan.eApp.Sync
 
 						// If the image was empty or the upload failed, url is null. The record
 						// then stays unsynced even if validation passes.
-						if (await mv._surveyService.ValidateImage(name) && url != null)
+						if (await mv._appService.ValidateImage(name) && url != null)
 						{
-							await mv._surveyProvider.UpdateMediaPath(url, a1.Key, tuple.Item4, tuple.Item2.Id);
+							await mv._surveyProvider.UpdateMediaPath(url, a1.Key, null, null, tuple.Item3, tuple.Item1.Id);
 						}
 						else
 						{
@@ -170,13 +169,13 @@ namespace Obbevan.eApp.Sync
 				}
 
 				// The synced flag is true only if every media file got through.
-				await mv._surveyProvider.UpdateSurveyRecordAsync(tuple.Item4, tuple.Item2.Id, imagesSaved).ConfigureAwait(false);;
+				await mv._surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, null, null, imagesSaved).ConfigureAwait(false);;
 
 				if (imagesSaved)
 				{
 					// The server log is resolved only after all media are confirmed, so a partly
 					// synced record keeps its log open.
-					await mv._surveyService.ResolveLog(log).ConfigureAwait(true);
+					await mv._appService.ResolveLog(log).ConfigureAwait(true);
 				}
 				break;
 			}

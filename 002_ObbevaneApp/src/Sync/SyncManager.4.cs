@@ -1,6 +1,4 @@
 using Obbevan.eApp.Entities;
-using Obbevan.eApp.Entities.Main;
-using Obbevan.eApp.IO;
 using Obbevan.eApp.Services;
 using System;
 using System.Collections.Generic;
@@ -17,7 +15,7 @@ namespace Obbevan.eApp.Sync
         /// images; Item2.Name is sent as the module name. The record is saved locally twice: once
         /// before the images with synced=false, once after with the overall result.
         /// </summary>
-        private async Task SyncTask(Tuple<Survey, BaseMvModule, SurveyRecord, SurveyRecordInformation, long> tuple)
+        private async Task SyncTask(Tuple<Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord, long> tuple)
         {
             // A zero Id means the server has never seen this record, so the returned option ids
             // are mapped back to local answers only in that case.
@@ -135,9 +133,9 @@ namespace Obbevan.eApp.Sync
 
             if (tuple.Item1.ModuleFields != null && tuple.Item4.ModuleFieldValues != null)
             {
-                // Type 19 marks image fields. Module field images are uploaded with answer id -1
-                // and secondary index -1.
-                foreach (var field in tuple.Item1.ModuleFields.Where(x => x.Type == 19))
+                // Image and signature fields carry media. Module field images are uploaded with
+                // answer id -1 and secondary index -1.
+                foreach (var field in tuple.Item1.ModuleFields.Where(x => x.Type == FieldType.Image || x.Type == FieldType.Signature))
                 {
                     foreach (var val in tuple.Item4.ModuleFieldValues.Where(x => x.Key == field.Id.ToString()))
                     {
@@ -195,7 +193,7 @@ namespace Obbevan.eApp.Sync
                 }
             }
 
-            foreach (var field in tuple.Item1.Fields.Where(x => x.Type == 19))
+            foreach (var field in tuple.Item1.Fields.Where(x => x.Type == FieldType.Image || x.Type == FieldType.Signature))
             {
                 foreach (var a in tuple.Item4.Answers)
                 {
@@ -249,7 +247,7 @@ namespace Obbevan.eApp.Sync
 
             if (tuple.Item1.SecondaryFields != null)
             {
-                foreach (var field in tuple.Item1.SecondaryFields.Where(x => x.Type == 19))
+                foreach (var field in tuple.Item1.SecondaryFields.Where(x => x.Type == FieldType.Image || x.Type == FieldType.Signature))
                 {
                     foreach (var a in tuple.Item4.Answers.Where(y => y.SecondaryFieldData != null))
                     {

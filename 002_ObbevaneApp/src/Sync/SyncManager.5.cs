@@ -8,20 +8,12 @@ namespace Obbevan.eApp.Sync
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Obbevan.eApp.Api;
-    using Obbevan.eApp.Api.Interface;
-    using Obbevan.eApp.Data.Repository.Interface;
     using Obbevan.eApp.Entities;
-    using Obbevan.eApp.Platform;
-    using Obbevan.eApp.Resources;
-    using Obbevan.eApp.Synq;
 
     public partial class SyncManager
     {
         #region private methods
 
-        private sealed partial class AppSyncUpSession
-        {
             /// <summary>
             /// Uploads one mobapp record and then each of its locally stored image and signature
             /// values. The record upload holds recordSemaphore and each media upload holds
@@ -228,7 +220,6 @@ namespace Obbevan.eApp.Sync
                     }
                 }
             }
-        }
 
         #endregion
 
@@ -243,153 +234,5 @@ namespace Obbevan.eApp.Sync
 
         #endregion
 
-        #region upload all records
-
-
-        /// <summary>
-        /// Uploads all pending survey and mobapp records. Records are passed again while any survey
-        /// still has status 2, with a delay between passes.
-        /// </summary>
-        private async Task<IDictionary<int, int>> SyncUp(CancellationToken cancellationToken = default(CancellationToken))
-        {
-            IList<Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>> surveyRecords = null;
-            IList<Tuple<int, Skin, MobappRecord>> mobappRecords = null;
-
-
-            surveyRecords = await this._surveyProvider.GetSurveysAsync(cancellationToken);
-            mobappRecords = await this._mobappProvider.GetMobappsAsync(cancellationToken);
-            
-
-
-            // When both first loads succeed, they are loaded again without the token.
-            if (surveyRecords != null && mobappRecords != null)
-            {
-                surveyRecords = await this._surveyProvider.GetSurveysAsync();
-                mobappRecords = await this._mobappProvider.GetMobappsAsync();
-            }
-
-            var retValue = new ConcurrentDictionary<int, int>();
-
-            while (true)
-            {
-                if (surveyRecords == null || mobappRecords == null)
-                {
-                    Debugger.Break();
-                    return retValue;
-                }
-
-                // Counters are rebuilt on every pass, so progress totals reflect only the records
-                // loaded for that pass.
-                this.taskCountPerApp.Clear();
-                this.completedRecordCountPerApp.Clear();
-                this.completedMediaCountPerApp.Clear();
-                this.mediaCountPerApp.Clear();
-                foreach (var group in surveyRecords.GroupBy(t => t.Item1))
-                {
-                    this.completedRecordCountPerApp.Add(@group.Key, 0);
-                    this.completedMediaCountPerApp.Add(@group.Key, 0);
-
-                    this.taskCountPerApp.Add(@group.Key, @group.Count());
-                    this.mediaCountPerApp.Add(
-                        @group.Key,
-                        @group.ToList()
-                            .SelectMany(t => t.Item3.GetSimpleFields().Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => t.Item5.Values.Where(v => v.Key == f.Id)))
-                            .Count(v => !string.IsNullOrWhiteSpace(v.Value) && IsLocalPath(v.Value)));
-                }
-                // Surveys and mobapps may share an app id. Counts for the same key are added
-                // together, not overwritten. For example, 3 surveys plus 2 mobapps in app 7 give
-                // taskCountPerApp[7] = 5.
-                foreach (var group in mobappRecords.GroupBy(t => t.Item1))
-                {
-                    if (!this.completedRecordCountPerApp.ContainsKey(@group.Key))
-                    {
-                        this.completedRecordCountPerApp.Add(@group.Key, 0);
-                    }
-                    if (!this.completedMediaCountPerApp.ContainsKey(@group.Key))
-                    {
-                        this.completedMediaCountPerApp.Add(@group.Key, 0);
-                    }
-
-                    if (!this.taskCountPerApp.ContainsKey(@group.Key))
-                    {
-                        this.taskCountPerApp.Add(@group.Key, @group.Count());
-                    }
-                    else
-                    {
-                        this.taskCountPerApp[@group.Key] += @group.Count();
-                    }
-                    if (!this.mediaCountPerApp.ContainsKey(@group.Key))
-                    {
-                        this.mediaCountPerApp.Add(
-                            @group.Key,
-                            @group.ToList()
-                                .SelectMany(
-                                    t =>
-                                    t.Item2.Fields.Where(
-                                        f => f.Type == FieldType.Image || f.Type == FieldType.Signature)
-                                        .SelectMany(f => t.Item3.Values.Where(v => v.Key == f.Id)))
-                                .Count(
-                                    v => !string.IsNullOrWhiteSpace(v.Value) && IsLocalPath(v.Value)));
-                    }
-                    else
-                    {
-                        this.mediaCountPerApp[@group.Key] += @group.ToList()
-                            .SelectMany(
-                                t =>
-                                t.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature)
-                                    .SelectMany(f => t.Item3.Values.Where(v => v.Key == f.Id)))
-                            .Count(v => !string.IsNullOrWhiteSpace(v.Value) && IsLocalPath(v.Value));
-                    }
-                }
-
-
-                var progArgs = new AllAppsSyncProgressEventArgs(){CompletedMediaPerApp = this.completedMediaCountPerApp, CompletedRecordsPerApp = this.completedRecordCountPerApp, TotalMediaPerApp = this.mediaCountPerApp, TotalRecordsPerApp = this.taskCountPerApp };
-                this.progress.Report(progArgs);
-                this.RaiseSyncProgressEvent(progArgs);
-                // Both record sets start at once. The per-record semaphores, not these tasks,
-                // bound how many uploads run concurrently.
-                var surveyTask = Task.Run(() => Task.WhenAll(surveyRecords.Select(async t => await this.ExecuteSyncUp(t))));
-                var mobappTask = Task.Run(() => Task.WhenAll(mobappRecords.Select(async t => await this.ExecuteSyncUp(t))));
-
-                try
-                {
-                    await Task.WhenAll(surveyTask, mobappTask);
-                }
-                catch (TaskCanceledException)
-                {
-                    return retValue;
-                }
-
-                // Reloading picks up the statuses written during the pass, which decide whether
-                // another pass is needed.
-                surveyRecords = await this._surveyProvider.GetSurveysAsync();
-                mobappRecords = await this._mobappProvider.GetMobappsAsync();
-
-                // Only a survey with status 2 triggers another pass. Mobapp records alone do not
-                // keep the loop running.
-                if (surveyRecords == null || !surveyRecords.Any(r => r.Item5.Status == 2))
-                {
-                    return retValue;
-                }
-
-                try
-                {
-                    // Cancellation during the wait ends the sync with the results collected so
-                    // far.
-                    await Task.Delay(this.options.TaskWaitBetweenFailedRecords, this.cancellationToken);
-                }
-                catch (TaskCanceledException ex)
-                {
-                    return retValue;
-                }
-
-                if (this.cancellationToken.IsCancellationRequested)
-                {
-                    return retValue;
-                }
-            }
-        
-        }
-        #endregion
     }
 }

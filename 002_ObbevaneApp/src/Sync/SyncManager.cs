@@ -25,6 +25,22 @@ namespace Obbevan.eApp.Sync
 
         private Task _syncTask;
 
+        // State of the running sync, read by the per-record uploaders in the other pieces, which
+        // name the SyncManager mv, nm or syncManager.
+        private SemaphoreSlim recordSemaphore;
+        private SemaphoreSlim mediaSemaphore;
+        private CancellationToken cancellationToken;
+        private string logInfo;
+        private IProgress<AllAppsSyncProgressEventArgs> progress;
+        private Dictionary<int, short> completedRecordCountPerApp;
+        private Dictionary<int, short> completedMediaCountPerApp;
+        private Dictionary<int, short> mediaCountPerApp;
+        private Dictionary<int, short> taskCountPerApp;
+        private int appId;
+        private SyncManager mv => this;
+        private SyncManager nm => this;
+        private SyncManager syncManager => this;
+
         public SyncManager(
             IImageLoader imageLoader,
             IDatabaseProvider databaseProvider,
@@ -63,8 +79,8 @@ namespace Obbevan.eApp.Sync
 
         /// <summary>
         /// Waits for the most recent sync started by SyncAllApps or SyncApp, including its failure
-        /// handling. If no sync has been started, it returns at once. Each new sync overwrites
-        /// _syncTask, so only the latest one is awaited.
+        /// handling, then flushes the local database. If no sync has been started, it flushes at
+        /// once. Each new sync overwrites _syncTask, so only the latest one is awaited.
         /// </summary>
         public async Task Flush()
         {
@@ -72,38 +88,19 @@ namespace Obbevan.eApp.Sync
             {
                 await _syncTask;
             }
+
+            await SaveAppListAsync();
         }
 
         /// <summary>
-        /// Returns, per app id, how many image or signature values in stored survey records still
-        /// point to a local path. Apps with no such values have no entry, so no stored records
-        /// gives an empty dictionary.
+        /// Returns, per app id, how many image or signature values in unsynced survey records
+        /// still point to a local path. Apps with no such values have no entry, so no unsynced
+        /// records gives an empty dictionary.
         /// </summary>
-        public async Task<IDictionary<int, int>> GetUnsyncedImages(CancellationToken cancellationToken)
+        public async Task<IDictionary<int, int>> GetUnsyncedImages(CancellationToken cancellationToken = default(CancellationToken))
         {
-            var surveyRecords = await _surveyProvider.GetSurveyRecords(cancellationToken);
-
-            var surveys = await _surveyProvider.GetSurveys(cancellationToken);
-            var deserializedSurveyRecords = new List<SurveyRecord>();
-            foreach (var surveyRecord in surveyRecords)
-            {
-                deserializedSurveyRecords.Add((SurveyRecord) surveyRecord);
-            }
-
-            var surveyParents = new List<SurveyParent>();
-            foreach (var survey in surveys)
-            {
-                surveyParents.Add(await _surveyProvider.GetParentOfSurvey(survey, cancellationToken));
-            }
-
-            // These are inner joins, so a record whose survey is missing, or a survey whose parent
-            // is missing, is dropped and not counted. Item1 of each tuple is the parent's AppId,
-            // which is the key for every per-app count below.
-            var combinedRecords =
-                (from s in deserializedSurveyRecords
-                    join sur in surveys on s.SurveyId equals sur.Id
-                    join p in surveyParents on sur.ParentId equals p.Id
-                    select new Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>(p.AppId, sur, p, s.GetPrimitives(), s)).ToList();
+            // Item1 of each tuple is the app id, which is the key for every per-app count below.
+            var combinedRecords = await _surveyProvider.GetUnsyncedSurveyAnswersAsync(cancellationToken);
 
             // Counts are kept as short, and the result widens them to int.
             var mediaCountPerApp = new Dictionary<int, short>();
@@ -120,11 +117,17 @@ namespace Obbevan.eApp.Sync
 
         /// <summary>
         /// Adds one to the record's app for each module field value that is an image or signature
-        /// with a non-blank local path. If several values share the field id, each one counts.
+        /// with a non-blank local path. If several values share the field id, each one counts. A
+        /// survey without module fields or a record without module values adds nothing.
         /// </summary>
         private void ModuleFieldsHaveMedia(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> surveyTuple,
             ref Dictionary<int, short> mediaCountPerApp)
         {
+            if (surveyTuple.Item2.ModuleFields == null || surveyTuple.Item5.ModuleFieldValues == null)
+            {
+                return;
+            }
+
             foreach (var field in surveyTuple.Item2.ModuleFields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
             {
                 foreach (var value in
@@ -178,18 +181,22 @@ namespace Obbevan.eApp.Sync
         }
 
         /// <summary>
-        /// Runs one full sync under SemaphoreHelper's lock for this type. The steps are: pick a
-        /// resolution, sync every app, count unsent task media, then process survey records one by
-        /// one. Failures inside the run are logged and end with a "Sync Complete" event, so callers
-        /// see no exception from them.
+        /// Runs one full sync under SemaphoreHelper's lock for this type. The steps are: count
+        /// unsent records and media, then send survey and mobapp records. Failures inside the run
+        /// are logged and end with a last progress event, so callers see no exception from them.
         /// </summary>
         public async Task SyncAllApps(string logInfo, CancellationToken cancellationToken, IProgress<AllAppsSyncProgressEventArgs> progress)
         {
             await SemaphoreHelper.Wait<SyncManager>(async () => {
-                // These completed counters are created fresh on each call, so progress starts at
-                // zero every run.
-                var completedRecordCountPerApp = new Dictionary<int, short>();
-                var completedMediaCountPerApp = new Dictionary<int, short>();
+                // These counters are created fresh on each call, so progress starts at zero every
+                // run.
+                completedRecordCountPerApp = new Dictionary<int, short>();
+                completedMediaCountPerApp = new Dictionary<int, short>();
+                mediaCountPerApp = new Dictionary<int, short>();
+                taskCountPerApp = new Dictionary<int, short>();
+                this.logInfo = logInfo;
+                this.cancellationToken = cancellationToken;
+                this.progress = progress;
 
                 _syncTask = Task.Run(async () => {
                     try
@@ -202,156 +209,69 @@ namespace Obbevan.eApp.Sync
                             return;
                         }
 
-                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs("Starting sync", 0, 100));
                         RaiseStatusChangedEvent(false);
 
-                        MobileDevice mobileDevice = await DeviceInfoHelper.GetMobileDevice().ConfigureAwait(false);
-                        // This log text is only attached to the descriptions of failed app syncs
-                        // below.
-                        logInfo += "Device: " + JsonConvert.SerializeObject(mobileDevice) + "\n";
-
-                        // Get all of the screen resolutions
-                        var screenResolutions = await _mobappProvider.GetAllResolutions(cancellationToken);
-
-                        // Find the appropriate screen resolution to use
-                        MobappSupportedResolution preferredResolution = null;
-                        // This method picks the supported resolution with the smallest Manhattan
-                        // distance to the device. For example, a 1080x1920 device against
-                        // 1080x1800 gives 0 + 120 = 120, and against 720x1280 gives 360 + 640 =
-                        // 1000, so 1080x1800 wins. On a tie the first one listed stays, because
-                        // the comparison is strict.
-                        short currentDistance = 0;
-                        foreach (var screenResolution in screenResolutions)
-                        {
-                            short distance = (short) (Math.Abs(screenResolution.Width - mobileDevice.ResolutionWidth) +
-                                                      Math.Abs(screenResolution.Height - mobileDevice.ResolutionHeight));
-                            if ((preferredResolution == null) || (distance < currentDistance))
-                            {
-                                preferredResolution = screenResolution;
-                                currentDistance = distance;
-                            }
-                        }
-                        logInfo += "Preferred Resolution: " + JsonConvert.SerializeObject(preferredResolution) + "\n";
-
-                        try
-                        {
-                            // The device record is saved only when it differs from the chosen
-                            // resolution, so later runs compare against the snapped size. A failed
-                            // save is logged and the sync goes on.
-                            if (mobileDevice.ResolutionWidth != preferredResolution.Width
-                               ||
-                                mobileDevice.ResolutionHeight != preferredResolution.Height)
-                            {
-                                mobileDevice.ResolutionHeight = preferredResolution.Height;
-                                mobileDevice.ResolutionWidth = preferredResolution.Width;
-
-                                await DeviceInfoHelper.SaveMobileDevice(mobileDevice);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            await AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.DeviceRegistration, "ERROR: UpsertInDatabase failure", ex.ToString());
-                        }
-
-                        // Get all of our apps
-                        var apps = await _appProvider.GetApps(cancellationToken);
-
-                        // Find which ones are out of date and sync it
-                        foreach (var app in apps)
-                        {
-                            // Every app is synced against the same preferred resolution id. A
-                            // failed result is logged only when it carries an AppError.
-                            var syncResult = await _appService.SyncApp(app.Id, app.VersionId, preferredResolution.Id, cancellationToken);
-                            if (!syncResult.SyncedSuccessfully && syncResult.AppError != null)
-                            {
-                                // The device and resolution log is appended here so the logged
-                                // failure shows which screen it was synced for.
-                                await AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.AppSync, syncResult.AppError.Title, syncResult.AppError.Description + "\n\nLog Info\n\n" + logInfo);
-                            }
-                        }
-                        
-                        var mobapps = await _mobappProvider.GetMobapps(cancellationToken);
-                        // These counts are keyed by the mobapp's AppId, not its Id.
-                        // mediaCountPerApp becomes the total reported in progress. taskCountPerApp
-                        // counts unsent records per app.
-                        var mediaCountPerApp = new Dictionary<int, short>();
-                        var taskCountPerApp = new Dictionary<int, short>();
-
+                        var mobapps = await _mobappProvider.GetUnsyncedMobappsAsync(cancellationToken);
+                        // These counts are keyed by the app id in Item1. mediaCountPerApp becomes
+                        // the media total reported in progress. taskCountPerApp counts unsent
+                        // records per app.
                         foreach (var mobapp in mobapps)
                         {
-                            var mobappSyncResults = await _mobappService.GetUnsyncedMobappRecords(mobapp.Id, cancellationToken);
-                            // The unsent records are still walked after a logged failure.
-                            if (!mobappSyncResults.SyncedSuccessfully && mobappSyncResults.AppError != null)
+                            foreach (var field in mobapp.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
                             {
-                                await AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.AppSync, mobappSyncResults.AppError.Title, mobappSyncResults.AppError.Description);
-                            }
-
-                            foreach (var mobappRecord in mobappSyncResults.UnsentMobappRecords)
-                            {
-                                foreach (var field in mobappRecord.Skin.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
+                                foreach (var value in mobapp.Item3.Values.Where(v => field.Id == v.Key))
                                 {
-                                    foreach (var value in mobappRecord.Values.Where(v => field.Id == v.Key))
+                                    // Blank values and non-local paths are skipped, so only
+                                    // media still to be uploaded is counted.
+                                    if (!String.IsNullOrWhiteSpace(value.Value) &&
+                                        IsLocalPath(value.Value))
                                     {
-                                        // Blank values and non-local paths are skipped, so only
-                                        // media still to be uploaded is counted.
-                                        if (!String.IsNullOrWhiteSpace(value.Value) &&
-                                            IsLocalPath(value.Value))
+                                        if (mediaCountPerApp.ContainsKey(mobapp.Item1))
                                         {
-                                            if (mediaCountPerApp.ContainsKey(mobapp.AppId))
-                                            {
-                                                mediaCountPerApp[mobapp.AppId]++;
-                                            }
-                                            else
-                                            {
-                                                mediaCountPerApp[mobapp.AppId] = 1;
-                                            }
+                                            mediaCountPerApp[mobapp.Item1]++;
+                                        }
+                                        else
+                                        {
+                                            mediaCountPerApp[mobapp.Item1] = 1;
                                         }
                                     }
                                 }
+                            }
 
-                                // Each unsent record counts once, whether or not it has media.
-                                if (taskCountPerApp.ContainsKey(mobapp.AppId))
-                                {
-                                    taskCountPerApp[mobapp.AppId]++;
-                                }
-                                else
-                                {
-                                    taskCountPerApp[mobapp.AppId] = 1;
-                                }
+                            // Each unsent record counts once, whether or not it has media.
+                            if (taskCountPerApp.ContainsKey(mobapp.Item1))
+                            {
+                                taskCountPerApp[mobapp.Item1]++;
+                            }
+                            else
+                            {
+                                taskCountPerApp[mobapp.Item1] = 1;
                             }
                         }
 
                         // THIS managed the syncing of SURVEYS!
 
-                        var surveyRecords = await _surveyProvider.GetSurveyRecords(cancellationToken);
-                        
-                        var surveys = await _surveyProvider.GetSurveys(cancellationToken);
-                        var deserializedSurveyRecords = new List<SurveyRecord>();
-                        foreach (var surveyRecord in surveyRecords)
+                        var combinedRecords = await _surveyProvider.GetUnsyncedSurveyAnswersAsync(cancellationToken);
+                        // Survey records and their media are counted the same way, with the
+                        // counts GetUnsyncedImages uses.
+                        foreach (var tuple in combinedRecords)
                         {
-                            deserializedSurveyRecords.Add((SurveyRecord) surveyRecord);
+                            ModuleFieldsHaveMedia(tuple, ref mediaCountPerApp);
+                            SkinFieldsHaveMedia(tuple, ref mediaCountPerApp);
+                            taskCountPerApp[tuple.Item1] = (short) (taskCountPerApp.ContainsKey(tuple.Item1) ? taskCountPerApp[tuple.Item1] + 1 : 1);
                         }
 
-                        var surveyParents = new List<SurveyParent>();
-                        foreach (var survey in surveys)
-                        {
-                            surveyParents.Add(await _surveyProvider.GetParentOfSurvey(survey, cancellationToken));
-                        }
+                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
 
-                        // This uses the same inner joins as GetUnsyncedImages, so both count the
-                        // same set of survey records.
-                        var combinedRecords =
-                            (from s in deserializedSurveyRecords
-                                join sur in surveys on s.SurveyId equals sur.Id
-                                join p in surveyParents on sur.ParentId equals p.Id
-                                select new Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>(p.AppId, sur, p, s.GetPrimitives(), s)).ToList();
+                        // With a count of 1, the survey records are handled strictly one at a
+                        // time. This keeps HandleMedia calls from overlapping, and keeps the plain
+                        // Dictionary counters they update from being changed concurrently. A
+                        // mobapp record holds the same slot only while the record itself is sent.
+                        recordSemaphore = new SemaphoreSlim(1);
+                        mediaSemaphore = new SemaphoreSlim(2);
 
-                        // With a count of 1, the records are handled strictly one at a time. This
-                        // keeps HandleMedia calls from overlapping, and keeps the plain Dictionary
-                        // counters below from being changed concurrently.
-                        var recordSemaphore = new SemaphoreSlim(1);
-                        var mediaSemaphore = new SemaphoreSlim(2);
-
+                        // A record that fails stays unsynced; the others still run, and the
+                        // failure is rethrown once all of them have ended.
                         await Task.WhenAll(
                             combinedRecords.Select(
                             async tuple =>
@@ -363,43 +283,19 @@ namespace Obbevan.eApp.Sync
 
                                 try
                                 {
+                                    // The record and each of its media count as done, and are
+                                    // reported, inside HandleMedia.
                                     await HandleMedia(tuple);
-                                    // The completed-media counter goes up by one per record, not
-                                    // per file.
-                                    if (!completedMediaCountPerApp.ContainsKey(tuple.Item1))
-                                    {
-                                        completedMediaCountPerApp[tuple.Item1] = 1;
-                                    }
-                                    else
-                                    {
-                                        completedMediaCountPerApp[tuple.Item1]++;
-                                    }
-
-                                    if (!completedRecordCountPerApp.ContainsKey(tuple.Item1))
-                                    {
-                                        completedRecordCountPerApp[tuple.Item1] = 1;
-                                    }
-                                    else
-                                    {
-                                        completedRecordCountPerApp[tuple.Item1]++;
-                                    }
-
-                                    if (progress != null)
-                                    {
-                                        // Each report gives the records completed so far against
-                                        // the total unsent task media counted above.
-                                        progress.Report(new AllAppsSyncProgressEventArgs("Processing records", completedRecordCountPerApp.Sum(t => t.Value), mediaCountPerApp.Sum(t => t.Value)));
-                                    }
                                 }
                                 finally
                                 {
                                     recordSemaphore.Release();
                                 }
-                            }));
+                            }).Concat(mobapps.Select(ProcessMobappRecord)));
 
                         // Both exit paths raise the same finishing progress event and make sync
                         // available again.
-                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs("Sync Complete", 100, 100));
+                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
                         RaiseStatusChangedEvent(true);
                     }
                     catch (Exception ex)
@@ -408,10 +304,7 @@ namespace Obbevan.eApp.Sync
                         // single app-level failure rather than passed to the caller.
                         Debug.WriteLine(ex);
 
-                        await
-                            AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.AppSync, "App-level sync failure",
-                                ex.ToString());
-                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs("Sync Complete", 100, 100));
+                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
                         RaiseStatusChangedEvent(true);
                     }
                 }, cancellationToken);
@@ -421,15 +314,20 @@ namespace Obbevan.eApp.Sync
         }
 
         /// <summary>
-        /// Same steps as SyncAllApps, but apps are filtered by Id, mobapps by Id, and surveys by
-        /// ParentId, each against appId. Status events carry appId.
+        /// Same steps as SyncAllApps, but only the survey and mobapp records of appId are sent.
+        /// The closing status event carries appId.
         /// </summary>
         public async Task SyncApp(string logInfo, int appId, CancellationToken cancellationToken, IProgress<AllAppsSyncProgressEventArgs> progress)
         {
             await SemaphoreHelper.Wait<SyncManager>(async () =>
             {
-                var completedRecordCountPerApp = new Dictionary<int, short>();
-                var completedMediaCountPerApp = new Dictionary<int, short>();
+                completedRecordCountPerApp = new Dictionary<int, short>();
+                completedMediaCountPerApp = new Dictionary<int, short>();
+                mediaCountPerApp = new Dictionary<int, short>();
+                taskCountPerApp = new Dictionary<int, short>();
+                this.logInfo = logInfo;
+                this.cancellationToken = cancellationToken;
+                this.progress = progress;
 
                 _syncTask = Task.Run(async () =>
                 {
@@ -440,134 +338,56 @@ namespace Obbevan.eApp.Sync
                             return;
                         }
 
-                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs("Starting sync", 0, 100));
                         RaiseStatusChangedEvent(false);
 
-                        // Unlike SyncAllApps, this await does not use ConfigureAwait(false).
-                        MobileDevice mobileDevice = await DeviceInfoHelper.GetMobileDevice();
-                        logInfo += "Device: " + JsonConvert.SerializeObject(mobileDevice) + "\n";
-
-                        // Get all of the screen resolutions
-                        var screenResolutions = await _mobappProvider.GetAllResolutions(cancellationToken);
-
-                        // Find the appropriate screen resolution to use
-                        MobappSupportedResolution preferredResolution = null;
-                        short currentDistance = 0;
-                        foreach (var screenResolution in screenResolutions)
-                        {
-                            short distance = (short)(Math.Abs(screenResolution.Width - mobileDevice.ResolutionWidth) +
-                                                      Math.Abs(screenResolution.Height - mobileDevice.ResolutionHeight));
-                            if ((preferredResolution == null) || (distance < currentDistance))
-                            {
-                                preferredResolution = screenResolution;
-                                currentDistance = distance;
-                            }
-                        }
-                        logInfo += "Preferred Resolution: " + JsonConvert.SerializeObject(preferredResolution) + "\n";
-
-                        try
-                        {
-                            if (mobileDevice.ResolutionWidth != preferredResolution.Width
-                               ||
-                                mobileDevice.ResolutionHeight != preferredResolution.Height)
-                            {
-                                mobileDevice.ResolutionHeight = preferredResolution.Height;
-                                mobileDevice.ResolutionWidth = preferredResolution.Width;
-
-                                await DeviceInfoHelper.SaveMobileDevice(mobileDevice);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            await AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.DeviceRegistration, "ERROR: UpsertInDatabase failure", ex.ToString());
-                        }
-
-                        // Get all of our apps
-                        var apps = await _appProvider.GetApps(cancellationToken);
-
-                        // Find which ones are out of date and sync it
-                        foreach (var app in apps.Where(a => a.Id == appId))
-                        {
-                            var syncResult = await _appService.SyncApp(app.Id, app.VersionId, preferredResolution.Id, cancellationToken);
-                            if (!syncResult.SyncedSuccessfully && syncResult.AppError != null)
-                            {
-                                await AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.AppSync, syncResult.AppError.Title, syncResult.AppError.Description + "\n\nLog Info\n\n" + logInfo);
-                            }
-                        }
-
-                        // This filter is on the mobapp's Id, while the counts are keyed by its
-                        // AppId.
-                        var mobapps = (await _mobappProvider.GetMobapps(cancellationToken)).Where(m => m.Id == appId).ToList();
-                        var mediaCountPerApp = new Dictionary<int, short>();
-                        var taskCountPerApp = new Dictionary<int, short>();
+                        var mobapps = (await _mobappProvider.GetUnsyncedMobappsAsync(cancellationToken)).Where(m => m.Item1 == appId).ToList();
 
                         foreach (var mobapp in mobapps)
                         {
-                            var mobappSyncResults = await _mobappService.GetUnsyncedMobappRecords(mobapp.Id, cancellationToken);
-                            if (!mobappSyncResults.SyncedSuccessfully && mobappSyncResults.AppError != null)
+                            foreach (var field in mobapp.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
                             {
-                                await AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.AppSync, mobappSyncResults.AppError.Title, mobappSyncResults.AppError.Description);
-                            }
-
-                            foreach (var mobappRecord in mobappSyncResults.UnsentMobappRecords)
-                            {
-                                foreach (var field in mobappRecord.Skin.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature))
+                                foreach (var value in mobapp.Item3.Values.Where(v => field.Id == v.Key))
                                 {
-                                    foreach (var value in mobappRecord.Values.Where(v => field.Id == v.Key))
+                                    if (!String.IsNullOrWhiteSpace(value.Value) &&
+                                        IsLocalPath(value.Value))
                                     {
-                                        if (!String.IsNullOrWhiteSpace(value.Value) &&
-                                            IsLocalPath(value.Value))
+                                        if (mediaCountPerApp.ContainsKey(mobapp.Item1))
                                         {
-                                            if (mediaCountPerApp.ContainsKey(mobapp.AppId))
-                                            {
-                                                mediaCountPerApp[mobapp.AppId]++;
-                                            }
-                                            else
-                                            {
-                                                mediaCountPerApp[mobapp.AppId] = 1;
-                                            }
+                                            mediaCountPerApp[mobapp.Item1]++;
+                                        }
+                                        else
+                                        {
+                                            mediaCountPerApp[mobapp.Item1] = 1;
                                         }
                                     }
                                 }
+                            }
 
-                                if (taskCountPerApp.ContainsKey(mobapp.AppId))
-                                {
-                                    taskCountPerApp[mobapp.AppId]++;
-                                }
-                                else
-                                {
-                                    taskCountPerApp[mobapp.AppId] = 1;
-                                }
+                            if (taskCountPerApp.ContainsKey(mobapp.Item1))
+                            {
+                                taskCountPerApp[mobapp.Item1]++;
+                            }
+                            else
+                            {
+                                taskCountPerApp[mobapp.Item1] = 1;
                             }
                         }
 
                         // THIS managed the syncing of SURVEYS!
 
-                        var surveyRecords = await _surveyProvider.GetSurveyRecords(cancellationToken);
-
-                        // Only surveys whose ParentId equals appId reach the join, so records of
-                        // other surveys drop out of it.
-                        var surveys = (await _surveyProvider.GetSurveys(cancellationToken)).Where(s=>s.ParentId == appId).ToList();
-                        var deserializedSurveyRecords = new List<SurveyRecord>();
-                        foreach (var surveyRecord in surveyRecords)
+                        // Only the records of appId are sent.
+                        var combinedRecords = (await _surveyProvider.GetUnsyncedSurveyAnswersAsync(cancellationToken)).Where(s => s.Item1 == appId).ToList();
+                        foreach (var tuple in combinedRecords)
                         {
-                            deserializedSurveyRecords.Add((SurveyRecord)surveyRecord);
+                            ModuleFieldsHaveMedia(tuple, ref mediaCountPerApp);
+                            SkinFieldsHaveMedia(tuple, ref mediaCountPerApp);
+                            taskCountPerApp[tuple.Item1] = (short) (taskCountPerApp.ContainsKey(tuple.Item1) ? taskCountPerApp[tuple.Item1] + 1 : 1);
                         }
 
-                        var surveyParents = new List<SurveyParent>();
-                        foreach (var survey in surveys)
-                        {
-                            surveyParents.Add(await _surveyProvider.GetParentOfSurvey(survey, cancellationToken));
-                        }
+                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
 
-                        var combinedRecords =
-                            (from s in deserializedSurveyRecords
-                                join sur in surveys on s.SurveyId equals sur.Id
-                                join p in surveyParents on sur.ParentId equals p.Id
-                                select new Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>(p.AppId, sur, p, s.GetPrimitives(), s)).ToList();
-
-                        var recordSemaphore = new SemaphoreSlim(1);
-                        var mediaSemaphore = new SemaphoreSlim(2);
+                        recordSemaphore = new SemaphoreSlim(1);
+                        mediaSemaphore = new SemaphoreSlim(2);
 
                         await Task.WhenAll(
                             combinedRecords.Select(
@@ -580,45 +400,20 @@ namespace Obbevan.eApp.Sync
                                 try
                                 {
                                     await HandleMedia(tuple);
-                                    if (!completedMediaCountPerApp.ContainsKey(tuple.Item1))
-                                    {
-                                        completedMediaCountPerApp[tuple.Item1] = 1;
-                                    }
-                                    else
-                                    {
-                                        completedMediaCountPerApp[tuple.Item1]++;
-                                    }
-
-                                    if (!completedRecordCountPerApp.ContainsKey(tuple.Item1))
-                                    {
-                                        completedRecordCountPerApp[tuple.Item1] = 1;
-                                    }
-                                    else
-                                    {
-                                        completedRecordCountPerApp[tuple.Item1]++;
-                                    }
-
-                                    if (progress != null)
-                                    {
-                                        progress.Report(new AllAppsSyncProgressEventArgs("Processing records", completedRecordCountPerApp.Sum(t => t.Value), mediaCountPerApp.Sum(t => t.Value)));
-                                    }
                                 }
                                 finally {
                                     recordSemaphore.Release();
                                 }
-                            }));
+                            }).Concat(mobapps.Select(ProcessMobappRecord)));
                         
-                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs("Sync Complete", 100, 100));
+                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
                         RaiseStatusChangedEvent(appId, true);
                     }
                     catch (Exception ex)
                     {
                         Debug.WriteLine(ex);
 
-                        await
-                            AppLogManager.SaveAppLog(AppLogSeverity.Error, AppLogScope.AppSync, "App-level sync failure",
-                                ex.ToString());
-                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs("Sync Complete", 100, 100));
+                        RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
                         RaiseStatusChangedEvent(appId, true);
                     }
                 }, cancellationToken);

@@ -34,6 +34,11 @@ namespace Obbevan.eApp.Services.Rest
         /// </summary>
         public static string HOST = BaseService.HEAD + BaseService.BASE + BaseService.DIR;
 
+        /// <summary>
+        /// Scheme and host of the media upload and of the content URLs it returns.
+        /// </summary>
+        public static string MEDIA = "https://files.example";
+
         #endregion
 
         #region Fields

@@ -160,7 +160,7 @@ namespace Obbevan.eApp.Services.Rest
 				if (!string.IsNullOrWhiteSpace(mediaType))
 					dataContent.Headers.ContentType = new MediaTypeHeaderValue(mediaType);
 
-				using (var response = await Client.PostAsync("https://files.example/FCPO/filecatcherii.aspx", content, cancellationToken))
+				using (var response = await Client.PostAsync(BaseService.MEDIA + "/FCPO/filecatcherii.aspx", content, cancellationToken))
 				{
 					// Non-success status codes throw here before the body is read.
 					response.EnsureSuccessStatusCode();
@@ -176,7 +176,7 @@ namespace Obbevan.eApp.Services.Rest
 					// parenthesised and optionally followed by a file extension. Anything else is
 					// an error text from the endpoint.
 					if (MediaNameRegex.IsMatch(mediaName2))
-						return "https://files.example/docshare/content/" + mediaName2;
+						return BaseService.MEDIA + "/docshare/content/" + mediaName2;
 
 					throw new RestServiceException(
 						$"Failed to complete uploading of the resource at the field '{fieldName}'. Queue: {queueId}",

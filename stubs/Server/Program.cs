@@ -101,7 +101,7 @@ namespace Obbevan.eApp.Server
             app.MapGet("/api/offline/{id:int}", (int id) => s.OfflineJob(id));
             app.MapGet("/api/offline/{id:int}/zip", (int id) => s.OfflineZip(id));
             app.MapPost("/api/offline/{id:int}/kill", (int id) => s.KillOffline(id));
-            app.MapPost("/FCPO/filecatcherii.aspx", async (HttpRequest request) => s.KeepMedia(await request.ReadFormAsync()));
+            app.MapPost("/FCPO/filecatcherii.aspx", async (HttpRequest request) => s.KeepMedia(request, await request.ReadFormAsync()));
             app.MapGet("/docshare/content/{name}", (string name) => s.Media(name));
             return app;
         }

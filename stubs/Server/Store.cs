@@ -29,7 +29,7 @@ namespace Obbevan.eApp.Server
 
         private readonly XElement account, apps, lists, records, surveys;
         private readonly Dictionary<int, JsonNode> queue = new Dictionary<int, JsonNode>();
-        private readonly Dictionary<string, (byte[] Data, string Type, int Account)> media = new Dictionary<string, (byte[], string, int)>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (byte[] Data, string Type, int Account, int Queue, string Field, string Url)> media = new Dictionary<string, (byte[], string, int, int, string, string)>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, bool> logs = new Dictionary<string, bool>();
         private readonly Dictionary<int, JsonNode> allData = new Dictionary<int, JsonNode>();
         private readonly Dictionary<int, (JsonObject Job, byte[] Zip)> offline = new Dictionary<int, (JsonObject, byte[])>();
@@ -531,11 +531,14 @@ namespace Obbevan.eApp.Server
                         new XElement("addeddate", Att(a, "added")), new XElement("addeduser", Att(a, "addedBy")),
                         new XElement("updateddate", Att(a, "updated")), new XElement("updateduser", Att(a, "updatedBy")),
                         new XElement((string)skin.Element("Question"), q.Value), new XElement((string)skin.Element("Category"), Att(q, "category")),
-                        new XElement((string)skin.Element("Order"), Att(q, "order")), new XElement("DetailData", a.Elements()),
+                        new XElement((string)skin.Element("Order"), Att(q, "order")), new XElement((string)skin.Element("Type") ?? "type", Att(q, "type")),
+                        new XElement("DetailData", a.Elements()),
                         new XElement("Related", new XElement("root", ""), new XElement("fields")));
                 }),
                 new XElement("PrimaryModuleEditData", new XElement("Record", record.Element("Module").Elements())),
-                new XElement("DocumentRelated"));
+                new XElement("DocumentRelated", media.Values.Where(m => queue.TryGetValue(m.Queue, out var q) && ((int?)q["FinalRecId"] ?? 0) == Int(record, "id"))
+                    .GroupBy(m => m.Field).Select(g => new XElement("Module", new XElement("name", g.Key), new XElement("docs", g.Select(m =>
+                        new XElement("Doc", new XElement("system_filename", m.Url), new XElement("user_filename", Uri.EscapeDataString(m.Url)))))))));
         }
 
         public object SurveyAnswers(int skin, int record)
@@ -681,9 +684,10 @@ namespace Obbevan.eApp.Server
 
         /// <summary>
         /// Keeps the uploaded file under its name plus the extension of its type and answers with
-        /// that name on the first line.
+        /// that name on the first line. The file counts as a related document of the record its
+        /// queue entry stored.
         /// </summary>
-        public IResult KeepMedia(IFormCollection form)
+        public IResult KeepMedia(HttpRequest request, IFormCollection form)
         {
             var file = form.Files["file"];
             if (file == null)
@@ -695,7 +699,8 @@ namespace Obbevan.eApp.Server
             {
                 file.CopyTo(stream);
                 lock (this)
-                    media[name] = (stream.ToArray(), file.ContentType ?? "application/octet-stream", int.Parse(form["aid"]));
+                    media[name] = (stream.ToArray(), file.ContentType ?? "application/octet-stream", int.Parse(form["aid"]), int.Parse(form["estrecid"]),
+                        form["fieldname"], request.Scheme + "://" + request.Host + "/docshare/content/" + name);
             }
             return Results.Text(name + "\r\n");
         }

@@ -132,9 +132,10 @@ namespace Obbevan.eApp.Tests
 
             var url = await new RestSkinService(principal).SaveMediaAsync(1, -1, -1, "Photo", guid, "1,1001", jpeg, CancellationToken.None);
             var app = new RestAppService(principal);
+            using var client = new HttpClient();
 
             Assert.Equal(server.Url + "/docshare/content/" + guid + ".jpg", url);
-            Assert.Equal(jpeg, await new HttpClient().GetByteArrayAsync(url));
+            Assert.Equal(jpeg, await client.GetByteArrayAsync(url));
             Assert.True(await app.ValidateImage(guid, CancellationToken.None));
             Assert.False(await app.ValidateImage(Guid.NewGuid().ToString(), CancellationToken.None));
         }

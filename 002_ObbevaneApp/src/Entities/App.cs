@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Obbevan.eApp.Entities
 {
@@ -7,6 +9,11 @@ namespace Obbevan.eApp.Entities
     /// </summary>
     public class App
     {
+        /// <summary>
+        /// Folder under which the app keeps its files, such as synced media.
+        /// </summary>
+        public static DirectoryInfo StorageDirectory { get; set; } = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
+
         public IList<GaugeInfo> Gauges { get; set; }
         public int Id { get; set; }
         public string Name { get; set; }

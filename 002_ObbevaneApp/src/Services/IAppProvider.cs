@@ -79,14 +79,14 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Reads back the value saved by SaveOfflineStatus.
         /// </summary>
-        Task<string> GetOfflineStatus(CancellationToken cancellationToken);
+        Task<string> GetOfflineStatus(CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Stores the settings as a single string; GetSettings reads it back.
         /// </summary>
         Task SaveSettings(string settings);
 
-        Task<string> GetSettings(CancellationToken cancellationToken);
+        Task<string> GetSettings(CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Asynchronously gets cached report set from disk.
@@ -130,7 +130,7 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Tells whether the survey record has been synced with the server.
         /// </summary>
-        Task<bool> IsSurveyRecordSynched(int recordId, int skinId, CancellationToken cancellationToken);
+        Task<bool> IsSurveyRecordSynched(int recordId, int skinId, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Same check as IsSurveyRecordSynched, for mobile app records.

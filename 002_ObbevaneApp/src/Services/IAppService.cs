@@ -45,7 +45,7 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Check if the values of the requested duplicate field already exists
         /// </summary>
-        Task<IList<string>> CheckDuplicateFields(int moduleId, string vals, string curid, CancellationToken cancellationToken);
+        Task<IList<string>> CheckDuplicateFields(int moduleId, string vals, string curid, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Gets the report set as XML for one report of a skin.

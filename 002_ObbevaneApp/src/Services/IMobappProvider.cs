@@ -47,7 +47,7 @@ namespace Obbevan.eApp.Services
         /// <param name="skinId"> Id of the skin to which this record belongs. </param>
         /// <param name="synced"> Indicates whether or not the record is synced with the server. </param>
         /// <param name="recCount"> The overall number of unsynced records </param>
-        Task SaveMobappRecordAsync(MobappRecord record, int index, int skinId, bool synced, int recCount = 0);
+        Task SaveMobappRecordAsync(MobappRecord record, int index, int skinId, bool synced = true, int recCount = 0);
 
         /// <summary>
         /// Replaces the media path stored for one field of the record after the file has been

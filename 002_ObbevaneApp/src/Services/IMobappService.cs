@@ -17,7 +17,7 @@ namespace Obbevan.eApp.Services
         /// <param name="skinId"> Id of the skin of the mobile app whose record is being retrieved. </param>
         /// <param name="recordId"> Id of the mobile app record being retrieved. </param>
         /// <returns> Task to be resolved to mobile app record. Returns null if error occurs. </returns>
-        Task<MobappRecord> GetMobappRecordAsync(int skinId, int recordId, CancellationToken cancellationToken);
+        Task<MobappRecord> GetMobappRecordAsync(int skinId, int recordId, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Gets the record without a cancellation token, so the call cannot be cancelled.

@@ -57,7 +57,7 @@ namespace Obbevan.eApp.Services
         /// </summary>
         /// <param name="skinId"> Id of the skin being retrieved. </param>
         /// <returns> Task to be resolved to a skin. Returns null if error occurs. </returns>
-        Task<SkinTuple> GetSkinForCachingAsync(int skinId, CancellationToken cancellationToken);
+        Task<SkinTuple> GetSkinForCachingAsync(int skinId, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Asynchronously saves media from server.

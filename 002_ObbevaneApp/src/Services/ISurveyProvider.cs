@@ -74,7 +74,7 @@ namespace Obbevan.eApp.Services
         /// <param name="skinId"> Id of the skin to which this record belongs. </param>
         /// <param name="record"> Record to which the answers belong. </param>
         /// <param name="synced"> Indicates whether or not the record is synced with the server. </param>
-        Task SaveSurveyAnswersAsync(SurveyRecord recordTuple, int skinId, SurveyRecordPrimitives record, bool synced);
+        Task SaveSurveyAnswersAsync(SurveyRecord recordTuple, int skinId, SurveyRecordPrimitives record, bool synced = true);
 
         /// <summary>
         /// Asynchronously saves a list of survey parents
@@ -91,7 +91,7 @@ namespace Obbevan.eApp.Services
         /// <param name="parentId"> Id of the parent skin to which this question belongs. </param>
         /// <param name="recordId"> Id of the record to which this question belongs. </param>
         Task SaveSurveyQuestionsAsync(IList<SurveyQuestion> questions,
-            int skinId, int parentId, int recordId);
+            int skinId, int parentId, int recordId = 0);
 
         /// <summary>
         /// Asynchronously saves a list of survey records.
@@ -100,7 +100,7 @@ namespace Obbevan.eApp.Services
         /// <param name="survey"> Survey to which the records belong. </param>
         /// <param name="parentId"> Id of the parent skin to which this record belongs. </param>
         /// <param name="synced"> Indicates whether or not the record is synced with the server. </param>
-        Task SaveSurveyRecordsAsync(IList<SurveyRecordPrimitives> records, Survey survey, int parentId, bool synced);
+        Task SaveSurveyRecordsAsync(IList<SurveyRecordPrimitives> records, Survey survey, int parentId, bool synced = true);
 
         /// <summary>
         /// Updates a stored media path; the value set and answer together pick out the primary or

@@ -17,14 +17,14 @@ namespace Obbevan.eApp.Services
         /// <param name="recordId"> Id of the survey record being retrieved. </param>
         /// <param name="survey"> Survey whose answers is being retrieved. </param>
         /// <returns> Task to be resolved to survey record answer. Returns null if error occurs. </returns>
-        Task<SurveyRecord> GetSurveyAnswersAsync(int recordId, Survey survey, CancellationToken cancellationToken);
+        Task<SurveyRecord> GetSurveyAnswersAsync(int recordId, Survey survey, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Asynchronously gets the parents of a survey.
         /// </summary>
         /// <param name="skinId"> Id of the skin whose parents are being retrieved. </param>
         /// <returns> Task to be resolved to a list of survey parents. Returns null if error occurs. </returns>
-        Task<IList<SurveyParent>> GetSurveyParentsAsync(int skinId, CancellationToken cancellationToken);
+        Task<IList<SurveyParent>> GetSurveyParentsAsync(int skinId, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Asynchronously gets a list of saved survey questions.
@@ -32,7 +32,7 @@ namespace Obbevan.eApp.Services
         /// <param name="skinId"> Id of the skin whose survey questions is being retrieved. </param>
         /// <param name="parentId"> Id of the parent skin to which the survey questions belong. </param>
         /// <returns> Task to be resolved to a list of survey questions. Returns null if error occurs. </returns>
-        Task<IList<SurveyQuestion>> GetSurveyQuestionsAsync(int skinId, int parentId, CancellationToken cancellationToken);
+        Task<IList<SurveyQuestion>> GetSurveyQuestionsAsync(int skinId, int parentId, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Asynchronously gets a list of saved records of the survey.
@@ -40,7 +40,7 @@ namespace Obbevan.eApp.Services
         /// <param name="skinId"> Id of the skin whose records are being retrieved. </param>
         /// <param name="parentId"> Id of the parent skin of the records being retrieved. </param>
         /// <returns> Task to be resolved to list of survey records and its record type. Returns null if error occurs. </returns>
-        Task<Tuple<SurveyRecordType, IList<SurveyRecordPrimitives>>> GetSurveyRecordsAsync(int skinId, int parentId, CancellationToken cancellationToken);
+        Task<Tuple<SurveyRecordType, IList<SurveyRecordPrimitives>>> GetSurveyRecordsAsync(int skinId, int parentId, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Asynchronously saves a survey record answers.

@@ -20,7 +20,7 @@ namespace Obbevan.eApp.Services.Sql
         /// Gets the app, including skins and reports, from the database asynchronously
         /// </summary>
         /// <returns></returns>
-        public async Task<App> GetAppAsync()
+        public async Task<App> GetAppDashboardAsync(int appId, CancellationToken cancellationToken)
         {
             // One connection serves every query below and is disposed when the method returns.
             // Filters, questions and fields are mapped before reports and skins are read, because
@@ -41,7 +41,7 @@ namespace Obbevan.eApp.Services.Sql
                 List<Summary> summaries = new List<Summary>();
 
                 // select the reportfilters and map them by reportid
-                foreach (ReportFilterDTO reportfilter in conn.Query<ReportFilterDTO>(SelectReportFiltersForAppCommand, this.appId))
+                foreach (ReportFilterDTO reportfilter in conn.Query<ReportFilterDTO>(SelectReportFiltersForAppCommand, appId))
                 {
                     ReportFilter filter = new ReportFilter()
                     {
@@ -62,7 +62,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // select the reports and include the filters
-                foreach (ReportDTO report in conn.Query<ReportDTO>(SelectReportsForAppCommand, this.appId))
+                foreach (ReportDTO report in conn.Query<ReportDTO>(SelectReportsForAppCommand, appId))
                 {
                     reports.Add(new Report
                     {
@@ -77,7 +77,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // select the survey questions and sort them
-                foreach (SurveyQuestionDTO surveyquesitondto in conn.Query<SurveyQuestionDTO>(SelectSurveyQuestionsForAppCommand, this.appId))
+                foreach (SurveyQuestionDTO surveyquesitondto in conn.Query<SurveyQuestionDTO>(SelectSurveyQuestionsForAppCommand, appId))
                 {
                     string additionalquestion = surveyquesitondto.AdditionalQuestion;
                     // A null AdditionalQuestion is not equal to "", so it stays null. Only a
@@ -120,7 +120,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // get the modulefields
-                foreach (FieldDTO fielddto in conn.Query<FieldDTO>(SelectSurveyModuleFieldsCommand, this.appId))
+                foreach (FieldDTO fielddto in conn.Query<FieldDTO>(SelectSurveyModuleFieldsCommand, appId))
                 {
                     // Module fields carry no MSG value, unlike the skin fields further down.
                     FieldInfo fieldinfo = new FieldInfo()
@@ -152,7 +152,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // get the secondary fields
-                foreach (FieldDTO fielddto in conn.Query<FieldDTO>(SelectSurveySecondaryFieldsCommand, this.appId))
+                foreach (FieldDTO fielddto in conn.Query<FieldDTO>(SelectSurveySecondaryFieldsCommand, appId))
                 {
                     FieldInfo fieldinfo = new FieldInfo()
                     {
@@ -181,7 +181,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // select survey info
-                foreach (SurveyExtraDTO siinfo in conn.Query<SurveyExtraDTO>(SelectSurveyExtras, this.appId))
+                foreach (SurveyExtraDTO siinfo in conn.Query<SurveyExtraDTO>(SelectSurveyExtras, appId))
                 {
                     // Survey here only holds the extras row, with Id set to the skin id so the
                     // skin loop can match it.
@@ -211,7 +211,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // select the fields and map them by skinid
-                foreach (FieldDTO fielddto in conn.Query<FieldDTO>(SelectSkinFieldsForAppCommand, this.appId))
+                foreach (FieldDTO fielddto in conn.Query<FieldDTO>(SelectSkinFieldsForAppCommand, appId))
                 {
                     // Only skin fields copy MSG. The same FieldDTO shape is used for all three
                     // field queries.
@@ -243,7 +243,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // select the app skins and add the fields
-                foreach (SkinDTO row in conn.Query<SkinDTO>(SelectSkinsForAppCommand, this.appId))
+                foreach (SkinDTO row in conn.Query<SkinDTO>(SelectSkinsForAppCommand, appId))
                 {
                     // The stored integer is cast straight to the enum, so unknown values pass
                     // through without error.
@@ -341,7 +341,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // get the app gauges
-                foreach (AppGaugeDTO data in conn.Query<AppGaugeDTO>(SelectGaugesForAppCommand, this.appId))
+                foreach (AppGaugeDTO data in conn.Query<AppGaugeDTO>(SelectGaugesForAppCommand, appId))
                 {
                     gauges.Add(new GaugeInfo()
                     {
@@ -354,7 +354,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // get the app summaries
-                foreach (AppSummaryDTO data in conn.Query<AppSummaryDTO>(SelectSummariesForAppCommand, this.appId))
+                foreach (AppSummaryDTO data in conn.Query<AppSummaryDTO>(SelectSummariesForAppCommand, appId))
                 {
                     summaries.Add(new Summary()
                     {
@@ -367,7 +367,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // pull the app out and return
-                foreach (AppDTO row in conn.Query<AppDTO>(SelectAppCommand,this.appId))
+                foreach (AppDTO row in conn.Query<AppDTO>(SelectAppCommand,appId))
                 {
                     return new App()
                     {
@@ -393,7 +393,7 @@ namespace Obbevan.eApp.Services.Sql
         /// <param name="fieldName">The name of the field</param>
         /// <param name="cancellationToken">The cancellation token</param>
         /// <returns></returns>
-        public async Task<IList<string>> GetReportFilterValuesAsync(int reportId, string fieldName, CancellationToken cancellationToken)
+        public async Task<IList<string>> GetFilterValuesAsync(string fieldName, int reportId, CancellationToken cancellationToken)
         {
             // The full report set is fetched with the 0 filter argument, and the distinct values
             // are taken from it.
@@ -414,34 +414,6 @@ namespace Obbevan.eApp.Services.Sql
             values = values.Distinct().ToList();
 
             return values;
-        }
-
-        /// <summary>
-        /// Gets a report set from an sqlite file database
-        /// </summary>
-        /// <param name="reportId"></param>
-        /// <param name="filter1"></param>
-        /// <param name="filter2"></param>
-        /// <param name="cancellationToken"></param>
-        /// <returns></returns>
-        public async Task<ReportSet> GetReportSetXMLAsync(int reportId, string filter1, string filter2, CancellationToken cancellationToken)
-        {
-            using (SQLiteConnection conn = await this.Database.Connect())
-            {
-                List<ReportFilter> filters = new List<ReportFilter>();
-
-                if (filter1 != "")
-                {
-                    filters.Add(new ReportFilter { Name = "Filter1", Value = filter1 });
-                }
-
-                if (filter2 != "")
-                {
-                    filters.Add(new ReportFilter { Name = "Filter2", Value = filter2 });
-                }
-
-                return await this.GetReportSetXMLAsync(reportId, 0, cancellationToken);
-            }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Obbevan.eApp.Services.Sql
 {
    public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
    {
-      public async Task<ReportSet> GetReportProjectionsAsync(int reportId, string filter1 = null, string filter2 = null, CancellationToken? cancellationToken = null)
+      public async Task<ReportSet> GetReportSetFilteredAsync(int reportId, string filter1, string filter2, CancellationToken cancellationToken)
       {
          List<ReportFilter> reportFilters = new List<ReportFilter>();
          using (var db = await Database.Connect())
@@ -73,7 +73,7 @@ namespace Obbevan.eApp.Services.Sql
          return reportSet;
       }
 
-      public async Task WriteSkinsAsync(IList<Skin> skins, IList<AppInfo> apps, IList<QuickAction> quickActions)
+      public async Task SaveAppBuildersAsync(IList<AppInfo> apps, IList<Skin> skins, IList<QuickAction> quickActions)
       {
          using (var db = await Database.Connect())
          lock (Database.WriteLock)

@@ -11,7 +11,7 @@ namespace Obbevan.eApp.Services.Sql
 {
     public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
     {
-        public async Task CacheApp(App app)
+        public async Task SaveAppDashboardAsync(App app)
         {
             using (var db = await Database.Connect())
             {
@@ -266,7 +266,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task SetAppMode(int appId, string appMode)
+        public async Task SaveAppMode(int appId, string appMode)
         {
             using (var db = await Database.Connect())
             {
@@ -278,7 +278,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task CacheReport(int reportId, ReportSet reportSet, int startIndex)
+        public async Task SaveReportSetAsync(int reportId, ReportSet reportSet, int startIndex)
         {
             using (var db = await Database.Connect())
             {
@@ -344,7 +344,7 @@ namespace Obbevan.eApp.Services.Sql
                                 // storage. DateTime values that parse are stored as Ticks strings,
                                 // so stored dates sort and compare as numbers. Values that fail to
                                 // parse are stored as the raw text.
-                                if (columns.Single(c => c.Id == item.Key).DataType == ReportColumnInfo.DataTypes.DateTime && DateTime.TryParse(val, out d))
+                                if (columns.Single(c => c.Id == item.Key).DataType == ReportColumnDataType.DateTime && DateTime.TryParse(val, out d))
                                     val = d.Ticks.ToString();
 
                                 db.InsertOrReplace(new Models.ReportData 

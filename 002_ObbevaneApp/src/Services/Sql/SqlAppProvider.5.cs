@@ -12,7 +12,7 @@ namespace Obbevan.eApp.Services.Sql
 {
     public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
     {
-        public async Task SetReportSetXMLAsync(int reportId, string xml)
+        public async Task SaveReportSetXMLAsync(int reportId, string xml, int startIndex)
         {
             using (var connection = await Database.Connect())
             {
@@ -39,7 +39,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task<string> GetAppMode(int appId)
+        public async Task<string> GetAppMode(int appId, CancellationToken cancellationToken)
         {
             using (var connection = await Database.Connect())
             {
@@ -48,7 +48,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task<ReportSet> GetReportSetXMLAsync(int reportId, CancellationToken cancellationToken, string command)
+        public async Task<ReportSet> GetReportSetAsync(int reportId, string command, CancellationToken cancellationToken)
         {
             using (var connection = await Database.Connect())
             {
@@ -111,7 +111,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task<ReportSet> GetReportSetXMLAsync(Report report, CancellationToken cancellationToken, string filters)
+        public async Task<ReportSet> GetReportSetFilteredXMLCompleteAsync(Report report, string filters, CancellationToken cancellationToken)
         {
             var reportSet = await GetReportSetXMLAsync(report.Id, report.SkinId, cancellationToken);
             var filterValues = filters.Split('|');

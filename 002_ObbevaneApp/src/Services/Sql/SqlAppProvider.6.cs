@@ -12,7 +12,7 @@ namespace Obbevan.eApp.Services.Sql
 {
     public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
     {
-        public async Task<bool> CheckOfflineSkinExist(int skinId, int appId)
+        public async Task<bool> SkinLoaded(int skinId, int appId)
         {
             using (var localConnection = await Database.Connect())
             {
@@ -21,7 +21,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task<ReportSet> GetOfflineReportsData(int reportId, int skinId)
+        public async Task<ReportSet> GetReportSetXMLAsync(int reportId, int skinId, CancellationToken cancellationToken)
         { 
             using (var localConnection = await Database.Connect())
             {
@@ -87,7 +87,7 @@ namespace Obbevan.eApp.Services.Sql
 
         }
 
-        public async Task UpdateOfflineSkinSatus(string status)
+        public async Task SaveOfflineStatus(string status)
         {
             using (var localConnection = await Database.Connect())
             {
@@ -118,7 +118,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task SaveUsers(IEnumerable<UserData> usersData)
+        public async Task SaveUserData(IEnumerable<UserData> usersData, CancellationToken cancellationToken)
         {
             using (var localConnection = await Database.Connect())
             {
@@ -139,7 +139,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task SaveAppConfig(string settings)
+        public async Task SaveSettings(string settings)
         {
             using (var localConnection = await Database.Connect())
             {
@@ -168,12 +168,12 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task<bool> CheckIfClientPaginationIsEnabled(App app)
+        public async Task<bool> ShowAllReportFilters(App app)
         {
             // Pagination is treated as enabled only when app info exists and ShowAllReportFilters
             // is exactly 1.
             AppInfo appInfo;
-            appInfo = await this.GetAppInfo(app.Id, default(CancellationToken));
+            appInfo = await this.GetAppAsync(app.Id);
             if (appInfo != null)
             {
                 return appInfo.ShowAllReportFilters == 1;
@@ -181,7 +181,7 @@ namespace Obbevan.eApp.Services.Sql
             return false;
         }
 
-        public async Task<ReportSet> ApplyReportFilterXMLAsync(ReportSet original, Report report, string filter1, string filter2, CancellationToken cancellationToken = default(CancellationToken))
+        public async Task<ReportSet> GetReportSetFilteredXMLAsync(Report report, string filter1, string filter2, CancellationToken cancellationToken)
         {
             ReportSet rs;
             IList<ReportFilter> filters = report.Filters;
@@ -245,7 +245,7 @@ namespace Obbevan.eApp.Services.Sql
             return rs;
         }
 
-        public async Task<ReportSet> GetPaginatedReportSetAsync(int reportId, int startIndex, CancellationToken cancellationToken)
+        public async Task<ReportSet> GetReportSetAsync(int reportId, int startIndex, CancellationToken cancellationToken)
         {
             // Pages are ten rows with an inclusive end index; startIndex 20 asks for rows 20 to
             // 29.

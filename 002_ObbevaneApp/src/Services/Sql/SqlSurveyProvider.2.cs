@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -28,7 +29,7 @@ namespace Obbevan.eApp.Services.Sql {
         /// <returns>An awaitable.</returns>
         /// <param name="recoveryInfo">The recovery information of the skin being saved.</param>
         /// <param name="records">The dictionary of records as observed in the presender for backup.</param>
-        public async Task SaveRecoveryAsync(SkinRecoveryInfo recoveryInfo, IDictionary<SurveyRecordPrimitives, SurveyRecord> records) {
+        public async Task BackupSurveyRecordsAsync(IDictionary<SurveyRecordPrimitives, SurveyRecord> records, SkinRecoveryInfo recoveryInfo) {
             using (var connection = await this.Database.Connect()) {
                 // The write lock serializes writers on the shared database. InsertOrReplace
                 // overwrites any existing recovery row with the same primary key instead of adding
@@ -57,7 +58,7 @@ namespace Obbevan.eApp.Services.Sql {
         /// <returns>The record containing all of the requested information.</returns>
         /// <param name="recordPrimitives">The record primitives to use to retrieve the record.</param>
         /// <param name="skinId">The skinId of the skin to retrieve records for.</param>
-        public async Task<SurveyRecord> GetRecordAsync(SurveyRecordPrimitives recordPrimitives, Int32 skinId) {
+        public async Task<SurveyRecord> GetSurveyAnswersAsync(Int32 skinId, SurveyRecordPrimitives recordPrimitives, CancellationToken cancellationToken) {
             using (var connection = await this.Database.Connect()) {
                 var answersData = new List<SurveyAnswer>();
                 var fieldData = new Dictionary<string, IDictionary<string, string>>();
@@ -177,7 +178,7 @@ namespace Obbevan.eApp.Services.Sql {
         /// <returns>The recovered records, or <c>null</c> if none were stored.</returns>
         /// <param name="appId">The application identifier to retrieve recovery records for.</param>
         /// <param name="skinId">The skin identifier to retrieve records for.</param>
-        public async Task<IDictionary<SurveyRecordPrimitives, SurveyRecord>> GetRecoveryRecordsAsync(Int32 appId, Int32 skinId) {
+        public async Task<IDictionary<SurveyRecordPrimitives, SurveyRecord>> GetUnsavedSurveyRecordsAsync(Int32 skinId, Int32 appId) {
             using (var connection = await this.Database.Connect()) {
                 var jsonSettings = new JsonSerializerSettings { ContractResolver = new DictionaryAsArrayResolver() };
                 foreach (var recovery in connection.Table<Recovery>().Where(p => p.AppId == appId && p.SkinId == skinId)) {
@@ -186,29 +187,6 @@ namespace Obbevan.eApp.Services.Sql {
                     return JsonConvert.DeserializeObject<Dictionary<SurveyRecordPrimitives, SurveyRecord>>(recovery.Data, jsonSettings);
                 }
                 return null;
-            }
-        }
-
-        /// <summary>
-        /// Gets the known parent addendums for the specified skin identifier.
-        /// </summary>
-        /// <returns>The parent addendums.</returns>
-        /// <param name="skinId">The skin identifier.</param>
-        public async Task<IList<SurveyParent>> GetParentAddendumsAsync(Int32 skinId) {
-            using (var connection = await this.Database.Connect()) {
-                var parentAddendums = connection.Query<SurveyParents>(SelectSurveyParents, skinId);
-                // Parents are ordered by OrderIndex. Each parent issues two extra queries, one for
-                // checkbox columns and one for textbox columns, keyed by its QuestionId.
-                var parents = from qp in parentAddendums.OrderBy(o => o.OrderIndex)
-                    select qp.ToParents(
-                        connection.Query<SurveyCheckboxColumns>(SelectSurveyCheckboxColumns, qp.QuestionId),
-                        connection.Query<SurveyTextboxColumns>(SelectSurveyTextboxColumns, qp.QuestionId)
-                    );
-
-                // ToArray runs the deferred query while the connection is still open. The
-                // per-parent column queries inside the select use that connection, so returning
-                // the bare query would run them after it is disposed.
-                return parents.ToArray();
             }
         }
     }

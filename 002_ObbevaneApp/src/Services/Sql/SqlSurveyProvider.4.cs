@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.DTO;
@@ -16,7 +17,7 @@ namespace Obbevan.eApp.Services.Sql
         /// that every answer row of the same record lands in a single SurveyRecord. Lookups are
         /// loaded first and the answer rows are joined onto them last.
         /// </summary>
-        public async Task<IList<Tuple<Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>>> GetUnsyncedSurveyRecords(int appId)
+        public async Task<IList<Tuple<Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>>> GetUnsyncedSurveyAnswersAsync(int appId, CancellationToken cancellationToken)
         {
             using (var conn = await this.Database.Connect())
             {
@@ -321,37 +322,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        /// <summary>
-        /// A record counts as holding data if it has a value set for this skin, or any SurveyValue
-        /// row with its id. The second lookup does not filter by skin.
-        /// </summary>
-        private async Task<bool> checkRecordForData(int recordId, int skinId)
-        {
-            using (var conn = await this.Database.Connect())
-            {
-                // FirstOrDefault is enough because only existence matters.
-                var checkRecordSet = conn.Table<SurveyValueSet>().Where(x => x.SkinId == skinId && x.RecordId == recordId).FirstOrDefault();
-
-                if (checkRecordSet == null)
-                {
-                    var checkRecordValueSet = conn.Table<SurveyValue>().Where(x => x.RecordId == recordId).FirstOrDefault();
-                    if (checkRecordValueSet == null)
-                    {
-                        return false;
-                    }
-                    else
-                    {
-                        return true;
-                    }
-                }
-                else
-                {
-                    return true;
-                }
-            }
-        }
-
-        private async Task<Tuple<SurveyRecordType, IList<SurveyRecordPrimitives>>> GetSurveyRecordsForProvidedIds(int skinId, int parentId)
+        public async Task<Tuple<SurveyRecordType, IList<SurveyRecordPrimitives>>> GetSurveyRecordsAsync(int skinId, int parentId, CancellationToken cancellationToken)
         {
             using (var conn = await this.Database.Connect())
             {

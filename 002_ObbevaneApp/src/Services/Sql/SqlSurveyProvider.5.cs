@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Obbevan.eApp.DTO;
 using Obbevan.eApp.Entities;
-using Obbevan.eApp.Helpers;
 using Obbevan.eApp.Models;
 using System;
 using System.Linq;
@@ -37,7 +36,7 @@ namespace Obbevan.eApp.Services.Sql
         /// <summary>
         /// Writes a survey record with its answers and values to the database
         /// </summary>
-        public async Task InsertSurveyRecord(SurveyRecordPrimitives record, int skinId, SurveyRecord recordTuple, bool synced)
+        public async Task SaveSurveyAnswersAsync(SurveyRecord recordTuple, int skinId, SurveyRecordPrimitives record, bool synced)
         {
             // The write goes ahead only when the stored record is missing or has Synced equal to
             // 1. A stored record with any other Synced value is left untouched, and the method

@@ -7,7 +7,6 @@ using SQLite;
 
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Models;
-using Obbevan.eApp.Helpers;
 
 namespace Obbevan.eApp.Services.Sql
 {
@@ -17,7 +16,7 @@ namespace Obbevan.eApp.Services.Sql
         /// Rows are written in list order, and each row's position becomes its OrderIndex. The name
         /// is stored with each single quote doubled.
         /// </summary>
-        public async Task SyncSurveyParentsAsync(IList<SurveyParent> parents, int skinId)
+        public async Task SaveSurveyParentsAsync(IList<SurveyParent> parents, int skinId)
         {
             using (var database = await this.Database.Connect())
             {
@@ -68,7 +67,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task SyncSurveyQuestionsAsync(IList<SurveyQuestion> questions, int skinId, int parentId)
+        public async Task SaveSurveyQuestionsAsync(IList<SurveyQuestion> questions, int skinId, int parentId, int recordId)
         {
             using (var database = await this.Database.Connect())
             {
@@ -117,7 +116,7 @@ namespace Obbevan.eApp.Services.Sql
             }
         }
 
-        public async Task SyncSurveyRecordsAsync(IList<SurveyRecordPrimitives> records, int parentId, Survey survey, bool synced)
+        public async Task SaveSurveyRecordsAsync(IList<SurveyRecordPrimitives> records, Survey survey, int parentId, bool synced)
         {
             using (var database = await this.Database.Connect())
             {
@@ -154,50 +153,6 @@ namespace Obbevan.eApp.Services.Sql
                     finally
                     {
                         database.Commit();
-                    }
-                }
-            }
-        }
-
-        public async Task SetSurveySecondaryValueAsync(SurveyAnswer answer, string fieldId, int skinId, SurveyRecordPrimitives record, string path, SurveySecondaryValueSet valueSet)
-        {
-            using (var database = await this.Database.Connect())
-            {
-                // The lookup and the write happen under the same lock, so no other writer holding
-                // it can add a matching row between the check and the insert. There is no
-                // transaction here.
-                lock (this.Database.WriteLock)
-                {
-                    // A value is identified by the combination of field, skin, record id and
-                    // answer id.
-                    var existingValue = database.Table<SurveyFieldValues>().FirstOrDefault(p =>
-                        p.FieldId == fieldId && p.SkinId == skinId && p.RecordId == record.Id && p.AnswerId == answer.Id);
-
-                    if (existingValue == null)
-                    {
-                        database.Insert(new SurveyFieldValues
-                        {
-                            AnswerId = answer.Id,
-                            FieldId = fieldId,
-                            RecordId = record.Id,
-                            SkinId = skinId,
-                            Value = path,
-                            OrderIndex = valueSet.OrderIndex
-                        });
-                    }
-                    else
-                    {
-                        // Update is given a new object, not the row that was found, so
-                        // existingValue serves only to decide between insert and update.
-                        database.Update(new SurveyFieldValues
-                        {
-                            AnswerId = answer.Id,
-                            FieldId = fieldId,
-                            RecordId = record.Id,
-                            SkinId = skinId,
-                            Value = path,
-                            OrderIndex = valueSet.OrderIndex
-                        });
                     }
                 }
             }

@@ -2,19 +2,215 @@ using Newtonsoft.Json;
 using Obbevan.eApp.DTO;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Models;
-using Obbevan.eApp.Mvvm;
 using Obbevan.eApp.Services.Sql.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Obbevan.eApp.Services.Sql
 {
     public partial class SqlSurveyProvider : SqlSkinProvider, ISurveyProvider
     {
+        /// <summary>
+        /// Folder, under App.StorageDirectory, that synced media files are moved to.
+        /// </summary>
+        private const string MediaDirectory = "Media";
+
+        // Media path updates. Their parameter groups are bound one after another, so ?N counts
+        // across the groups; the "|" entries are not used. With no groups nothing matches.
+        private const string UpdateSurveyModuleFieldValueCommand = "UPDATE SurveyModuleFieldValues SET Value = ?1 WHERE FieldId = ?2 AND SkinId = ?3;";
+        private const string UpdateSurveyFieldValueCommand = @"UPDATE SurveyFieldValues SET Value = ?1
+            WHERE (CAST(RecordId AS TEXT) = ?2 OR RecordTempId = ?4) AND SkinId = ?6 AND FieldId = ?7 AND IFNULL(AnswerId, 0) = ?9;";
+        private const string UpdateSurveySecondaryFieldValueCommand = @"UPDATE SurveySecondaryFieldValues SET Value = ?1
+            WHERE (CAST(ItemId AS TEXT) = ?2 OR ItemTempId = ?4) AND IFNULL(AnswerId, 0) = ?6 AND FieldId = ?10;";
+
+        /// <summary>
+        /// Gives the answers of the record (server id ?1) its id; runs after the record row has it.
+        /// </summary>
+        private const string UpdateSurveyRecordCommand = @"UPDATE SurveyAnswers SET RecordId = ?1
+            WHERE RecordTempId IN (SELECT TempId FROM SurveyRecords WHERE Id = ?3 AND SkinId = ?5) AND SkinId = ?5;";
+
+        // Unsynced survey data. ?1 is an app id; with none bound, every app is read.
+        private const string SelectUnsyncedSurveyModuleFieldValuesForAppCommand = @"SELECT v.FieldId, v.RecordId, v.RecordTempId, v.SkinId, v.Value
+            FROM SurveyModuleFieldValues v
+            JOIN SurveyRecords r ON (r.Id = v.RecordId OR r.TempId = v.RecordTempId) AND r.SkinId = v.SkinId
+            JOIN Skins s ON s.Id = v.SkinId
+            WHERE r.Synced = 0 AND (?1 IS NULL OR s.AppId = ?1);";
+        private const string SelectUnsyncedSurveyFieldValuesForAppCommand = @"SELECT v.RecordId AS ID, v.AnswerId, v.AnswerTempId, v.RecordId, v.RecordTempId, v.SkinId, v.FieldId, v.Value
+            FROM SurveyFieldValues v
+            JOIN SurveyRecords r ON (r.Id = v.RecordId OR r.TempId = v.RecordTempId) AND r.SkinId = v.SkinId
+            JOIN Skins s ON s.Id = v.SkinId
+            WHERE r.Synced = 0 AND (?1 IS NULL OR s.AppId = ?1);";
+        private const string SelectUnsyncedSurveySecondaryFieldValuesForAppCommand = @"SELECT v.ItemId, v.ItemTempId, v.AnswerId, v.AnswerTempId, v.RecordId, v.RecordTempId, v.SkinId, v.FieldId, v.Value, v.[Index]
+            FROM SurveySecondaryFieldValues v
+            JOIN SurveyRecords r ON (r.Id = v.RecordId OR r.TempId = v.RecordTempId) AND r.SkinId = v.SkinId
+            JOIN Skins s ON s.Id = v.SkinId
+            WHERE r.Synced = 0 AND (?1 IS NULL OR s.AppId = ?1)
+            ORDER BY v.SkinId, v.RecordId, v.RecordTempId, v.AnswerId, v.AnswerTempId, v.[Index];";
+        private const string SelectSkinFieldsForAppCommand = @"SELECT f.* FROM SkinFields f JOIN Skins s ON s.Id = f.SkinId
+            WHERE (?1 IS NULL OR s.AppId = ?1) ORDER BY f.SkinId, f.rowid;";
+        private const string SelectSurveySecondaryFieldsForAppCommand = @"SELECT f.* FROM SurveySecondaryFields f JOIN Skins s ON s.Id = f.SkinId
+            WHERE (?1 IS NULL OR s.AppId = ?1) ORDER BY f.SkinId, f.rowid;";
+        private const string SelectSurveyModuleFieldsCommand = @"SELECT f.* FROM SurveyModuleFields f JOIN Skins s ON s.Id = f.SkinId
+            WHERE (?1 IS NULL OR s.AppId = ?1) ORDER BY f.SkinId, f.[Order];";
+
+        /// <summary>
+        /// One row per answer of each unsynced record; a record without answers gives one row with
+        /// no answer.
+        /// </summary>
+        private const string SelectUnsyncedSurveyAnswersForAppCommand = @"SELECT a.Id AS AnswerId, a.Synced AS SASynced, a.TempId AS AnswerTempId, a.QuestionId,
+                a.AddedBy, a.AddDate, a.LastUpdatedBy AS LastupdatedBy, a.LastUpdateDate,
+                CASE WHEN a.SkinId IS NULL THEN r.Id ELSE a.RecordId END AS RecordId,
+                CASE WHEN a.SkinId IS NULL THEN r.TempId ELSE a.RecordTempId END AS RecordTempId,
+                r.eguid, r.Name AS RecordName, r.XMLDocRelated AS XmlDocRelated, r.ParentId, p.Name AS ParentName,
+                s.Id AS SkinId, s.AppId, s.Name AS SkinName, s.ModuleId AS SkinModuleId, s.Type AS SkinType, e.ShowSecondaryFields, e.Mapping
+            FROM SurveyRecords r
+            JOIN Skins s ON s.Id = r.SkinId
+            LEFT JOIN SurveyParents p ON p.Id = r.ParentId AND p.SkinId = r.SkinId
+            LEFT JOIN SurveyExtras e ON e.SkinId = r.SkinId
+            LEFT JOIN SurveyAnswers a ON (a.RecordId = r.Id OR a.RecordTempId = r.TempId) AND a.SkinId = r.SkinId
+            WHERE r.Synced = 0 AND (?1 IS NULL OR s.AppId = ?1)
+            ORDER BY r.SkinId, r.OrderIndex, a.[Order];";
+        private const string SelectAllUnsyncedSurveyModuleFieldValuesCommand = SelectUnsyncedSurveyModuleFieldValuesForAppCommand;
+        private const string SelectAllUnsyncedSurveyFieldValuesCommand = SelectUnsyncedSurveyFieldValuesForAppCommand;
+        private const string SelectAllUnsyncedSurveySecondaryFieldValuesCommand = SelectUnsyncedSurveySecondaryFieldValuesForAppCommand;
+        private const string SelectAllSkinFieldsCommand = SelectSkinFieldsForAppCommand;
+        private const string SelectAllSurveySecondaryFieldsCommand = SelectSurveySecondaryFieldsForAppCommand;
+        private const string SelectAllUnsyncedSurveyAnswersCommand = SelectUnsyncedSurveyAnswersForAppCommand;
+
+        // One record's values; the parameters are the record's id, temp id and skin id.
+        private const string SelectSurveyFieldValuesCommand = @"SELECT AnswerId, AnswerTempId, FieldId, Value FROM SurveyFieldValues
+            WHERE (RecordId = ?1 OR RecordTempId = ?2) AND SkinId = ?3;";
+        private const string SelectSurveySecondaryFieldValuesCommand = @"SELECT * FROM SurveySecondaryFieldValues
+            WHERE (RecordId = ?1 OR RecordTempId = ?2) AND SkinId = ?3 ORDER BY AnswerId, AnswerTempId, [Index];";
+        private const string SelectSurveyModuleFieldValuesCommand = @"SELECT * FROM SurveyModuleFieldValues
+            WHERE (RecordId = ?1 OR RecordTempId = ?2) AND SkinId = ?3;";
+
+        /// <summary>
+        /// Questions of a skin (first parameter) asked under a parent (second parameter).
+        /// </summary>
+        private const string SelectSurveyQuestionsForParentCommand = @"SELECT q.Id, q.Question, q.AdditionalQuestion, q.Category, q.Type, q.[Order]
+            FROM SurveyQuestions q JOIN SurveyQuestionsSurveyParents qp ON qp.QuestionId = q.Id AND qp.SkinId = q.SkinId
+            WHERE q.SkinId = ?1 AND qp.ParentId = ?2 ORDER BY q.[Order];";
+
+        /// <summary>
+        /// Records of a parent (first parameter) in a skin (second parameter).
+        /// </summary>
+        private const string SelectSurveyRecordsCommand = "SELECT Id, TempId, eguid, Name FROM SurveyRecords WHERE ParentId = ?1 AND SkinId = ?2 ORDER BY OrderIndex;";
+
+        /// <summary>
+        /// Deletes the secondary values of an answer (id, temp id) of a record (id, temp id) in a skin;
+        /// it returns no rows.
+        /// </summary>
+        private const string DeleteRedundantSurveySecondaryValuesCommand = @"DELETE FROM SurveySecondaryFieldValues
+            WHERE (AnswerId = ?1 OR AnswerTempId = ?2) AND (RecordId = ?3 OR RecordTempId = ?4) AND SkinId = ?5;";
+
+        public SqlSurveyProvider(SqlDatabase database)
+            : base(database)
+        {
+        }
+
+        /// <summary>
+        /// Reads a stored record by its id within the survey's skin.
+        /// </summary>
+        public async Task<SurveyRecord> GetSurveyAnswersAsync(int recordId, Survey survey, CancellationToken cancellationToken)
+        {
+            string tempId;
+            using (var connection = await Database.Connect())
+            {
+                var row = connection.Table<SurveyRecords>().FirstOrDefault(p => p.Id == recordId && p.SkinId == survey.Id);
+                tempId = row == null ? null : row.TempId;
+            }
+
+            return await GetSurveyAnswersAsync(survey.Id, new SurveyRecordPrimitives { Id = recordId, TempId = tempId }, cancellationToken);
+        }
+
+        public Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, Survey survey, SurveyRecord recordTuple, string logInfo, CancellationToken cancellationToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Task<IList<SurveyObject>> GetReportSurveyRecordAsync(Skin skin, int reportId, CancellationToken cancellationToken)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Runs the commands of an update in one database transaction. A file move moves the file,
+        /// when it exists, and runs its SQL updates. A record update gives the record, its values and
+        /// the answers in NewAns their server ids, runs its command and stores its sync state.
+        /// </summary>
+        private async Task Transaction(Update update)
+        {
+            using (var connection = await Database.Connect())
+            {
+                lock (Database.WriteLock)
+                {
+                    connection.BeginTransaction();
+                    try
+                    {
+                        foreach (var command in update.Commands)
+                        {
+                            var fileMove = command as FileMove;
+                            if (fileMove != null)
+                            {
+                                if (File.Exists(fileMove.FromPath) && fileMove.FromPath != fileMove.ToPath)
+                                {
+                                    Directory.CreateDirectory(Path.GetDirectoryName(fileMove.ToPath));
+                                    File.Delete(fileMove.ToPath);
+                                    File.Move(fileMove.FromPath, fileMove.ToPath);
+                                }
+
+                                foreach (var sqlUpdate in fileMove.Updates)
+                                    Execute(connection, sqlUpdate.Command, sqlUpdate.ParameterGroups);
+                            }
+
+                            var record = command as SqlUpdateSkinRecord;
+                            if (record != null)
+                            {
+                                if (record.RecordId > 0)
+                                {
+                                    connection.Execute("UPDATE SurveyRecords SET Id = ? WHERE TempId = ? AND SkinId = ?;", record.RecordId, record.RecordTempId, record.SkinId);
+                                    foreach (var table in new[] { "SurveyFieldValues", "SurveyModuleFieldValues", "SurveySecondaryFieldValues" })
+                                        connection.Execute("UPDATE " + table + " SET RecordId = ? WHERE RecordTempId = ? AND SkinId = ?;", record.RecordId, record.RecordTempId, record.SkinId);
+                                }
+
+                                Execute(connection, record.Command, record.ParameterGroups);
+
+                                foreach (var answer in record.NewAns ?? new Dictionary<string, int>())
+                                {
+                                    connection.Execute("UPDATE SurveyAnswers SET Id = ? WHERE TempId = ? AND SkinId = ?;", answer.Value, answer.Key, record.SkinId);
+                                    connection.Execute("UPDATE SurveyFieldValues SET AnswerId = ? WHERE AnswerTempId = ? AND SkinId = ?;", answer.Value, answer.Key, record.SkinId);
+                                    connection.Execute("UPDATE SurveySecondaryFieldValues SET AnswerId = ? WHERE AnswerTempId = ? AND SkinId = ?;", answer.Value, answer.Key, record.SkinId);
+                                }
+
+                                connection.Execute("UPDATE SurveyRecords SET Synced = ? WHERE (Id = ? OR TempId = ?) AND SkinId = ?;", Convert.ToByte(record.Synced), record.RecordId, record.RecordTempId, record.SkinId);
+                            }
+                        }
+
+                        connection.Commit();
+                    }
+                    catch (Exception)
+                    {
+                        connection.Rollback();
+                        throw;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs the command with its parameter groups bound one after another.
+        /// </summary>
+        private static void Execute(SQLite.SQLiteConnection connection, string command, List<List<object>> parameterGroups)
+        {
+            connection.Execute(command, parameterGroups == null ? new object[0] : parameterGroups.SelectMany(g => g).ToArray());
+        }
+
         /// <summary>
         /// Rewrites stored media references to the bare file name after moving the file. record is
         /// read only when answer is set and valueSet is null.
@@ -103,7 +299,7 @@ namespace Obbevan.eApp.Services.Sql
         /// <summary>
         /// Dumps each survey table whole as a JSON string per table, all read on one connection.
         /// </summary>
-        private async Task<SurveyDB> ExportJSON()
+        public async Task<SurveyDB> GetAllSurveyRecords(CancellationToken cancellationToken)
         {
             using (var connection = await Database.Connect())
                 return new SurveyDB
@@ -154,7 +350,7 @@ namespace Obbevan.eApp.Services.Sql
         /// gathered first, then field definitions per skin, then answer rows are joined to them by
         /// string keys.
         /// </summary>
-        private async Task<IList<Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>>> GetUnsyncedSurveyRecords()
+        public async Task<IList<Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>>> GetUnsyncedSurveyAnswersAsync(CancellationToken cancellationToken)
         {
             using (var connection = await Database.Connect())
             {

@@ -80,7 +80,8 @@ namespace Obbevan.eApp.Services.Sql
 
         /// <summary>
         /// {0} is a condition on the rows (alias rd), {1} ASC or DESC; the parameters are the report
-        /// id and the id of the column to sort by. Rows of one record come together.
+        /// id and the id of the column to sort by, whose digit-only values sort as numbers. Rows of one
+        /// record come together.
         /// </summary>
         private const string SelectReportDataCommand = @"SELECT rd.ColumnId, rd.Value, rd.RecordId, r.SkinAction, s.Type,
                 COALESCE(mr.Synced, sr.Synced, 1) AS Synced,
@@ -92,7 +93,7 @@ namespace Obbevan.eApp.Services.Sql
             LEFT JOIN MobappRecords mr ON mr.Id = rd.RecordId AND mr.SkinId = r.SkinId
             LEFT JOIN SurveyRecords sr ON sr.Id = rd.RecordId AND sr.SkinId = r.SkinId
             WHERE ({0}) AND rd.ReportId = ?
-            ORDER BY (SELECT o.Value FROM ReportData o WHERE o.ReportId = rd.ReportId AND o.RecordId = rd.RecordId AND o.ColumnId = ?) {1}, rd.[Index], rd.RecordId;";
+            ORDER BY (SELECT CASE WHEN o.Value GLOB '*[^0-9.]*' OR o.Value = '' THEN o.Value ELSE CAST(o.Value AS REAL) END FROM ReportData o WHERE o.ReportId = rd.ReportId AND o.RecordId = rd.RecordId AND o.ColumnId = ?) {1}, rd.[Index], rd.RecordId;";
 
         /// <summary>
         /// {0} and {1} are the first and last row index of the page.

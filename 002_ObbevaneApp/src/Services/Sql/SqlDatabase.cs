@@ -660,6 +660,9 @@ namespace Obbevan.eApp.Services.Sql
         {
             var connection = new SQLiteConnection(new SQLiteConnectionString(connectionString, true, key: null));
             connection.Execute("PRAGMA read_uncommitted = ON;");
+            // Foreign keys stay unenforced, SQLite's own default, which this build of the library
+            // changes; the triggers remove dependent rows.
+            connection.Execute("PRAGMA foreign_keys = OFF;");
             return connection;
         }
 

@@ -10,9 +10,10 @@ namespace Obbevan.eApp.Entities
     public class App
     {
         /// <summary>
-        /// Folder under which the app keeps its files, such as synced media.
+        /// Folder under which the app keeps its files, such as synced media: the personal folder (on
+        /// Android the app's files folder), or the current folder where there is none.
         /// </summary>
-        public static DirectoryInfo StorageDirectory { get; set; } = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Personal));
+        public static DirectoryInfo StorageDirectory { get; set; } = new DirectoryInfo(Path.Combine(".", Environment.GetFolderPath(Environment.SpecialFolder.Personal)));
 
         public IList<GaugeInfo> Gauges { get; set; }
         public int Id { get; set; }

@@ -112,10 +112,10 @@ namespace Obbevan.eApp.Services.Sql {
                 }
 
                 // fill out question
-                foreach (var ans in connection.Table<SurveyAnswers>().Where(p => p.RecordId == recordPrimitives.Id && p.RecordTempId == recordPrimitives.TempId && p.SkinId == skinId)) {
+                foreach (var ans in connection.Table<SurveyAnswers>().Where(p => (p.RecordId == recordPrimitives.Id || p.RecordId == null && recordPrimitives.Id == 0) && p.RecordTempId == recordPrimitives.TempId && p.SkinId == skinId)) {
                     var ansId = ans.Id;
                     var tempId = ans.TempId;
-                    answerId = ans.Id == 0 ? tempId : ansId.ToString();
+                    answerId = ansId.GetValueOrDefault() == 0 ? tempId : ansId.ToString();
                     var questionId = ans.QuestionId;
 
                     answersData.Add(new SurveyAnswer {
@@ -129,7 +129,7 @@ namespace Obbevan.eApp.Services.Sql {
                         ParentId = ans.ParentId,
                         Question = new SurveyQuestion {
                             Category = ans.Category,
-                            Id = ansId == 0 ? questionId : ansId.GetValueOrDefault(),
+                            Id = ansId.GetValueOrDefault() == 0 ? questionId : ansId.GetValueOrDefault(),
                             Order = ans.Order,
                             Question = ans.Question,
                             AdditionalQuestions = ans.AdditionalQuestion,
@@ -154,8 +154,9 @@ namespace Obbevan.eApp.Services.Sql {
                 // one parsed wins. When none match, modules stays null and both related-document
                 // properties are null.
                 foreach (var row in connection.Table<SurveyRecords>().Where(p => p.Id == recordPrimitives.Id)) {
-                    // XElement.Parse throws if XMLDocRelated is null or not well-formed XML.
-                    modules = XElement.Parse(row.XMLDocRelated);
+                    // A record saved without related documents has a null XMLDocRelated and keeps
+                    // none; other text must be well-formed XML.
+                    modules = row.XMLDocRelated == null ? null : XElement.Parse(row.XMLDocRelated);
                 }
 
                 // create the record to return

@@ -395,7 +395,7 @@ namespace Obbevan.eApp.Services.Sql
         /// <returns></returns>
         public async Task<IList<string>> GetFilterValuesAsync(string fieldName, int reportId, CancellationToken cancellationToken)
         {
-            // The full report set is fetched with the 0 filter argument, and the distinct values
+            // The stored report set is read whole (skin id 0 skips the pending lookup), and the values
             // are taken from it.
             ReportSet reportSet = await this.GetReportSetXMLAsync(reportId, 0, cancellationToken);
             List<string> values = new List<string>();

@@ -12,6 +12,9 @@ namespace Obbevan.eApp.Services.Sql
 {
     public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
     {
+        /// <summary>
+        /// Each save replaces the report's stored XML, whatever the start index; it is read back whole.
+        /// </summary>
         public async Task SaveReportSetXMLAsync(int reportId, string xml, int startIndex)
         {
             using (var connection = await Database.Connect())

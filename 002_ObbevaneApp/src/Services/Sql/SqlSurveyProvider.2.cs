@@ -37,7 +37,7 @@ namespace Obbevan.eApp.Services.Sql {
                 lock (this.Database.WriteLock) {
                     // The dictionary is keyed by SurveyRecordPrimitives, an object rather than a
                     // string. DictionaryAsArrayResolver writes it as an array of entries so the
-                    // keys can round-trip. GetRecoveryRecordsAsync must read it back with the same
+                    // keys can round-trip. GetUnsavedSurveyRecordsAsync must read it back with the same
                     // resolver.
                     var jsonSettings = new JsonSerializerSettings { ContractResolver = new DictionaryAsArrayResolver() };
                     connection.InsertOrReplace(new Recovery {

@@ -25,7 +25,7 @@ namespace Obbevan.eApp.Services.Sql
                 if (r == null)
                 {
                     // A record that is not in the database counts as synced, so new records pass
-                    // the check in InsertSurveyRecord and get written.
+                    // the check in SaveSurveyAnswersAsync and get written.
                     return true;
                 }
 

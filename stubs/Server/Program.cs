@@ -34,7 +34,7 @@
 //   GetModuleRecord/{acc}/{module}/{record}/{user}   the same, looked up by module
 //   GetRecordByFieldValue/{acc}/{module}/{field}/{user}?value=   the same; systemid 0 and no values when none matches
 //   GetReportMobileAppData/{acc}/{skin}/{report}/{user}   <Records><Record>…</Record>*</Records> for every row of the report
-//   ProcessSurvey3/{queue}                           success·{errors "n|field:message" or empty}·{recordId}·{corpId,indId}; mobile-app and survey records
+//   ProcessSurvey3/{queue}                           success·{recordId}|{corpId,indId}:{answer ids, comma-separated}, or fail when refused; mobile-app and survey records
 //   JSON, as api/data: GET /api/users/{acc}?since=  [UserData]; POST /api/alldata (SurveyDB, kept per user);
 //   POST /api/offline (MobileOfflineQueue with AppId) → the job, its zip built at once; GET /api/offline/{id};
 //   GET /api/offline/{id}/zip (application/zip: dashboard.xml and report-{id}.xml); POST /api/offline/{id}/kill.

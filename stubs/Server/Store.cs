@@ -577,8 +577,9 @@ namespace Obbevan.eApp.Server
 
         /// <summary>
         /// Stores the queued record (a mobile-app record or a survey record with its answers) and
-        /// answers "success·errors·recordId·corpId,indId"; the log entry corpId,indId waits for
-        /// ResolveLog.
+        /// answers "success·recordId|corpId,indId:answerIds", the answer ids comma-separated in the
+        /// order of the record's questions; the log entry corpId,indId waits for ResolveLog. A
+        /// record it refuses gives "fail".
         /// </summary>
         public object Process(int queueId)
         {
@@ -587,15 +588,15 @@ namespace Obbevan.eApp.Server
 
             var data = XElement.Parse((string)logger["XData"]);
             var skin = Skin((int)data.Element("SurveyID"));
-            var errors = "";
-            var recordId = (string)data.Element("SkinType") == "MobileApp" ? SaveMobapp(data, skin) : SaveSurvey(data, skin, ref errors);
+            var answerIds = "";
+            var recordId = (string)data.Element("SkinType") == "MobileApp" ? SaveMobapp(data, skin) : SaveSurvey(data, skin, ref answerIds);
 
-            if (errors != "")
-                return "success" + D + errors + D + 0 + D + "0,0";
+            if (recordId == 0)
+                return "fail";
             logger["FinalRecId"] = recordId;
             logger["DateComplete"] = DateTime.Now;
             logs[queueId + "," + recordId] = false;
-            return "success" + D + D + recordId + D + queueId + "," + recordId;
+            return "success" + D + recordId + "|" + queueId + "," + recordId + ":" + answerIds;
         }
 
         private static void Stamp(XElement target, XElement data, string prefix)
@@ -630,16 +631,15 @@ namespace Obbevan.eApp.Server
 
         /// <summary>
         /// A question's systemid is the id of an answer of the record to update, or else the id
-        /// of the question to answer. A required survey field left empty stops the save with the
-        /// error "questionId|fieldId:Required".
+        /// of the question to answer. A required survey field left empty, or an unknown parent, stops
+        /// the save and gives 0. answerIds gets the ids of the answers, in the order of the questions.
         /// </summary>
-        private int SaveSurvey(XElement data, XElement skin, ref string errors)
+        private int SaveSurvey(XElement data, XElement skin, ref string answerIds)
         {
             var required = skin.Element("SurveyFields").Elements("F").Where(f => (string)f.Element("Required") == "true").Select(f => (string)f.Element("FieldId")).ToList();
-            var missing = data.Elements("Question").SelectMany(q => required.Where(f => string.IsNullOrEmpty((string)q.Element(f))).Select(f => (string)q.Element("systemid") + "|" + f + ":Required")).FirstOrDefault();
+            var missing = data.Elements("Question").Any(q => required.Any(f => string.IsNullOrEmpty((string)q.Element(f))));
             var parent = ParentsOf((int)skin.Element("ID")).FirstOrDefault(p => p.Value == (string)data.Element("ParentModKV"));
-            errors = missing ?? (parent == null ? "0|ParentModKV:Unknown parent" : "");
-            if (errors != "")
+            if (missing || parent == null)
                 return 0;
 
             var record = (int)data.Element("IsExisting") == 1 ? surveys.Elements("SurveyRecord").FirstOrDefault(r => Att(r, "id") == (string)data.Element("ModKV")) : null;
@@ -665,6 +665,7 @@ namespace Obbevan.eApp.Server
                     Stamp(answer, data, "updated");
                 answer.Elements().Remove();
                 answer.Add(question.Elements().Where(e => e.Name != "systemid" && e.Name != "subitems"));
+                answerIds += (answerIds == "" ? "" : ",") + Att(answer, "id");
             }
             record.Element("Module").ReplaceNodes(data.Element("ModuleFieldValues").Elements());
             return Int(record, "id");

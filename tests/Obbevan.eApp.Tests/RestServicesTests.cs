@@ -157,10 +157,10 @@ namespace Obbevan.eApp.Tests
             var row = report.Values.Single(v => v["Record"] == "March round");
             var stored = await service.GetSurveyAnswersAsync(int.Parse(row["pvsid"]), survey, CancellationToken.None);
 
-            Assert.Equal((303, "Required", "Result"), (refused.Item2, refused.Item3, refused.Item4));
-            Assert.Null(saved);
+            Assert.Null(refused);
+            Assert.Equal((saved.Item2, saved.Item1 + "," + saved.Item2), (int.Parse(row["pvsid"]), saved.Item4));
             Assert.Equal((4, "South plant"), (report.TotalItemCount, row["Parent"]));
-            Assert.Equal("No", stored.Answers.Single().FieldData["Result"]);
+            Assert.Equal(("No", saved.Item3), (stored.Answers.Single().FieldData["Result"], stored.Answers.Single().Id.ToString()));
         }
     }
 }

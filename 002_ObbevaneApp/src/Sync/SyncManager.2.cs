@@ -156,6 +156,13 @@ namespace Obbevan.eApp.Sync
                         }
                     }
                 }
+
+                // The answers take their server ids as well, which UpdateMediaPath below matches
+                // their stored values by.
+                foreach (var answer in tuple.Item5.Answers.Where(a => a.TempId != null && parentPicklistAnswers.ContainsKey(a.TempId)))
+                {
+                    answer.Id = parentPicklistAnswers[answer.TempId];
+                }
             }
 
             // This first save stores the server id and the mapped picklist ids with the sync flag

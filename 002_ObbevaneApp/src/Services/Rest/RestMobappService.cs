@@ -58,8 +58,8 @@ namespace Obbevan.eApp.Services.Rest
 		}
 		/// <summary>
 		/// Queues the record through api/data, then has ProcessSurvey3 store it. Returns (queue id,
-		/// server record id, log sids "corpId,indId"); a reported error gives queue id -1, so no
-		/// media is sent for the record.
+		/// server record id, log sids "corpId,indId"); a record the server did not store gives queue
+		/// id -1, so no media is sent for the record.
 		/// </summary>
 		public async Task<Tuple<int, int, string>> SaveMobappRecordAsync(MobappRecord record, Skin mobapp, string logInfo, CancellationToken cancellationToken)
 		{
@@ -99,11 +99,10 @@ namespace Obbevan.eApp.Services.Rest
 
 				using (var processed = await Client.ControlledGetAsync(uri, cancellationToken))
 				{
-					// The reply is "success·errors·recordId·corpId,indId"; errors is empty when the
-					// record was stored.
+					// A stored record gives "success·recordId|corpId,indId:answerIds", as for surveys.
 					var values = (await ValidateResponseAsync(processed)).Split(Delimiter);
-					return values.Length > 3 && values[0].ToLower() == "success" && values[1] == ""
-						? new Tuple<int, int, string>(queueId, int.Parse(values[2]), values[3])
+					return values.Length > 1 && values[0].ToLower() == "success"
+						? new Tuple<int, int, string>(queueId, int.Parse(values[1].Split('|')[0]), values[1].Split(':')[0].Split('|')[1])
 						: new Tuple<int, int, string>(-1, record.Id, "0,0");
 				}
 			}

@@ -488,8 +488,8 @@ namespace Obbevan.eApp.Services.Rest
 
         /// <summary>
         /// Builds the answer XML, queues it through the JSON api/data endpoint, then asks the
-        /// server to process it. Returns null when no errors are reported, otherwise (queueId,
-        /// number, message, name).
+        /// server to process it. Returns (queueId, server record id, the answers' server ids,
+        /// log sids "corpId,indId"), or null when the server did not store the record.
         /// </summary>
         public async Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, 
             Survey survey, SurveyRecord recordTuple, string logInfo, CancellationToken cancellationToken)
@@ -585,13 +585,13 @@ namespace Obbevan.eApp.Services.Rest
                     // before processing is requested.
                     var queueId = (await response.Content.ReadAsAsync<MobileDataLogger>()).SystemId;
                     var errors = await ProcessSurveyAsync(queueId, cancellationToken);
-                    // An empty string means ProcessSurveyAsync saw no reported errors, and the
+                    // An empty string means ProcessSurveyAsync got no stored record, and the
                     // caller gets null rather than a tuple.
                     if (errors != "")
                     {
-                        // The error string from ProcessSurvey3 is expected as
-                        // "number|name:message". For "12|Total:Required" the result is (queueId,
-                        // 12, "Required", "Total"). Without a ':' or '|', indexing [1] throws, and
+                        // The stored record's reply from ProcessSurvey3 is expected as
+                        // "recordId|sids:answerIds". For "12|3,12:40,41" the result is (queueId,
+                        // 12, "40,41", "3,12"). Without a ':' or '|', indexing [1] throws, and
                         // a non-numeric first part makes int.Parse throw.
                         return new Tuple<int, int, string, string>(queueId, int.Parse(errors.Split(':')[0].Split('|')[0]), errors.Split(':')[1], errors.Split(':')[0].Split('|')[1]);
                     }
@@ -652,8 +652,8 @@ namespace Obbevan.eApp.Services.Rest
             {
                 var values = (await ValidateResponseAsync(response)).Split('·');
                 // The reply is split on '·'. The second part is returned only when the first part
-                // is "success", compared case-insensitively. Any other reply, including a lone
-                // "success", becomes "" and so reads as no errors.
+                // is "success", compared case-insensitively. Any other reply, including "fail" or a
+                // lone "success", becomes "" and so reads as no stored record.
                 return values.Length > 1 && values[0].ToLower() == "success" ? values[1] : "";
             }
         }

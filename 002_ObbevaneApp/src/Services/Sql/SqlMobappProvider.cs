@@ -528,20 +528,14 @@ namespace Obbevan.eApp.Services.Sql
 				{
 					lock (Database.WriteLock)
 					{
-						// The match needs both RecordId and RecordTempId to equal the record's, so
-						// a row stored with a NULL RecordId is only found when record.Id is also
-						// null-equivalent in the query translation.
-						var fv = connection.Table<Models.MobappFieldValues>().FirstOrDefault(p => p.FieldId == fieldId && p.SkinId == skinId && p.RecordId == record.Id && p.RecordTempId == record.TempId);
-						if (fv != null)
+						// The value is found by the record's server id or by its temp id, so a new
+						// record, whose values were stored before it had a server id, is found too.
+						try
 						{
-							fv.Value = path;
-							try
-							{
-connection.Update(fv);
-							}
-							catch(System.Exception ex)
-							{
-							}
+							connection.Execute(UpdateMediaPathCommand, path, fieldId, skinId, record.Id, record.TempId);
+						}
+						catch(System.Exception ex)
+						{
 						}
 					}
 				}

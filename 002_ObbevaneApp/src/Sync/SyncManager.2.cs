@@ -55,7 +55,7 @@ namespace Obbevan.eApp.Sync
                     tuple.Item5,
                     logPing,
                     this.cancellationToken);
-            // A null result means the server call did not complete. It is raised as a cancellation
+            // A null result means the server did not store the record. It is raised as a cancellation
             // so callers treat it like any other stopped sync.
             if (record == null)
             {

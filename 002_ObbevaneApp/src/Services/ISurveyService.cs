@@ -51,10 +51,11 @@ namespace Obbevan.eApp.Services
         /// <param name="recordTuple"> Answers to be saved. </param>
         /// <param name="logInfo"> Log information sent along with the answers. </param>
         /// <returns> 
-        /// Task to be resolved to a tuple:
-        /// List item 1 - the skin id of this answer belong to.
+        /// Task to be resolved to a tuple, or null when the server did not store the record:
+        /// List item 1 - the queue id under which the record's media are sent.
         /// List item 2 - the record id which this answer belong to.
-        /// List item 3 - the answers.
+        /// List item 3 - the server ids of the answers, comma-separated, in the order of the answers.
+        /// List item 4 - the log ids "corpId,indId".
         /// </returns> 
         Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, Survey survey, SurveyRecord recordTuple, string logInfo, CancellationToken cancellationToken);
 

@@ -1,0 +1,271 @@
+// Stand-in for Android, written for this app: the phone's system side. It starts the application and
+// its launcher activity, keeps the activity stack (NoHistory, results), the windows shown above an
+// activity (dialogs, popups), the toasts, the URLs handed to other apps, the network switch and the
+// camera's pending scan.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.Views;
+
+namespace Android.StandIn
+{
+    public static class Os
+    {
+        private static bool _layoutPending;
+
+        public static Application Application { get; private set; }
+
+        public static string DataDir { get; private set; }
+
+        /// <summary>
+        /// The device's network switch, as the connectivity service reports it.
+        /// </summary>
+        public static bool NetworkOn { get; set; } = true;
+
+        /// <summary>
+        /// The activity stack; the last one is on screen.
+        /// </summary>
+        public static List<Activity> Activities { get; } = new List<Activity>();
+
+        public static Activity Current => Activities.LastOrDefault();
+
+        /// <summary>
+        /// Dialogs and popups, each a Dialog or a ListPopupWindow; the last one is on top.
+        /// </summary>
+        public static List<object> Windows { get; } = new List<object>();
+
+        public static List<string> Toasts { get; } = new List<string>();
+
+        public static List<string> OpenedUrls { get; } = new List<string>();
+
+        /// <summary>
+        /// The camera while a scan waits for the device's user to show it a code.
+        /// </summary>
+        public static TaskCompletionSource<string> PendingScan { get; internal set; }
+
+        /// <summary>
+        /// Starts the app as Android would: the [Application] class first, then the activity
+        /// marked MainLauncher.
+        /// </summary>
+        public static void Boot(Assembly app, string dataDir)
+        {
+            DataDir = dataDir;
+            Directory.CreateDirectory(dataDir);
+            ResourceTable.Load(app);
+            UiThread.Start();
+            UiThread.Run(() =>
+            {
+                var types = app.GetTypes();
+                var applicationType = types.FirstOrDefault(t => t.GetCustomAttribute<ApplicationAttribute>() != null) ?? typeof(Application);
+                Application = (Application)Create(applicationType);
+                Application.Context = Application;
+                Application.OnCreate();
+
+                var launcher = types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+                StartActivity(Application, new Intent(Application, launcher), -1, null);
+            });
+        }
+
+        internal static void StartActivity(Context from, Intent intent, int requestCode, Android.Support.V4.App.Fragment resultFragment)
+        {
+            if (intent.Component == null)
+            {
+                // No activity of the app handles the intent: it goes to another app.
+                lock (OpenedUrls)
+                {
+                    OpenedUrls.Add(intent.Data?.ToString() ?? intent.Action);
+                }
+
+                return;
+            }
+
+            UiThread.Post(() =>
+            {
+                var caller = Current;
+                caller?.PerformPause();
+
+                var activity = (Activity)Create(intent.Component);
+                activity.Intent = intent;
+                activity.Caller = from as Activity;
+                activity.RequestCode = requestCode;
+                activity.ResultFragment = resultFragment;
+                Activities.Add(activity);
+                activity.PerformCreate();
+                if (activity.IsFinishing)
+                {
+                    return;
+                }
+
+                activity.PerformResume();
+
+                // A NoHistory activity leaves the stack once the user has moved on from it.
+                if (caller != null && caller.Attribute?.NoHistory == true && Activities.Contains(caller))
+                {
+                    Remove(caller);
+                }
+
+                RequestLayout();
+            });
+        }
+
+        internal static void Finish(Activity activity)
+        {
+            if (activity.IsFinishing)
+            {
+                return;
+            }
+
+            activity.IsFinishing = true;
+            UiThread.Post(() =>
+            {
+                var wasCurrent = activity == Current;
+                Remove(activity);
+
+                var caller = activity.Caller;
+                if (activity.RequestCode >= 0 && caller != null && Activities.Contains(caller))
+                {
+                    caller.DispatchActivityResult(activity.ResultFragment, activity.RequestCode, activity.ResultCode, activity.ResultData);
+                }
+
+                if (wasCurrent && Current != null)
+                {
+                    Current.PerformResume();
+                }
+
+                RequestLayout();
+            });
+        }
+
+        /// <summary>
+        /// The back key: closes the top dialog or popup, else the activity handles it.
+        /// </summary>
+        public static void Back()
+        {
+            var window = Windows.LastOrDefault();
+            if (window is Dialog dialog)
+            {
+                if (dialog.Cancelable)
+                {
+                    dialog.Cancel();
+                }
+            }
+            else if (window is Android.Widget.ListPopupWindow popup)
+            {
+                popup.Dismiss();
+            }
+            else
+            {
+                Current?.OnBackPressed();
+            }
+        }
+
+        internal static void ShowWindow(object window)
+        {
+            lock (Windows)
+            {
+                Windows.Add(window);
+            }
+
+            RequestLayout();
+        }
+
+        internal static void RemoveWindow(object window)
+        {
+            lock (Windows)
+            {
+                Windows.Remove(window);
+            }
+        }
+
+        internal static void ShowToast(string text)
+        {
+            lock (Toasts)
+            {
+                Toasts.Add(text);
+            }
+        }
+
+        /// <summary>
+        /// Asks for a layout pass on the UI thread: views are measured and recyclers ask their
+        /// adapters for their items. Several requests before the pass make one pass.
+        /// </summary>
+        public static void RequestLayout()
+        {
+            if (_layoutPending)
+            {
+                return;
+            }
+
+            _layoutPending = true;
+            UiThread.Post(() =>
+            {
+                _layoutPending = false;
+                var width = Android.Content.Res.Resources.System.DisplayMetrics.WidthPixels;
+                foreach (var root in Roots())
+                {
+                    root.Layout(width);
+                }
+            });
+        }
+
+        /// <summary>
+        /// The view trees on screen: the top activity's window, then each dialog's and popup's.
+        /// </summary>
+        public static IEnumerable<View> Roots()
+        {
+            var roots = new List<View>();
+            if (Current != null)
+            {
+                roots.Add(Current.Decor);
+            }
+
+            lock (Windows)
+            {
+                foreach (var window in Windows)
+                {
+                    if (window is Dialog dialog && dialog.ContentView != null)
+                    {
+                        roots.Add(dialog.ContentView);
+                    }
+                    else if (window is Android.Widget.ListPopupWindow popup)
+                    {
+                        roots.AddRange(popup.Rows);
+                    }
+                }
+            }
+
+            return roots;
+        }
+
+        private static void Remove(Activity activity)
+        {
+            activity.IsFinishing = true;
+            activity.PerformPause();
+            lock (Windows)
+            {
+                foreach (var dialog in Windows.OfType<Dialog>().Where(d => d.Context == activity).ToList())
+                {
+                    dialog.Dismiss();
+                }
+
+                Windows.RemoveAll(w => w is Android.Widget.ListPopupWindow p && p.Context == activity);
+            }
+
+            activity.PerformDestroy();
+            Activities.Remove(activity);
+        }
+
+        private static object Create(Type type)
+        {
+            var handle = type.GetConstructor(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(IntPtr), typeof(Android.Runtime.JniHandleOwnership) }, null);
+            return handle != null && type.GetConstructor(Type.EmptyTypes) == null
+                ? handle.Invoke(new object[] { IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer })
+                : Activator.CreateInstance(type, true);
+        }
+    }
+}

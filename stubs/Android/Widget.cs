@@ -57,6 +57,11 @@ namespace Android.Widget
         public string Hint { get; set; }
 
         /// <summary>
+        /// A password field, whose text the screen hides.
+        /// </summary>
+        internal bool IsPassword { get; private set; }
+
+        /// <summary>
         /// The text size in pixels: 14sp unless the layout or the app sets another.
         /// </summary>
         public float TextSize { get; private set; } = 14 * Android.Content.Res.Resources.System.DisplayMetrics.ScaledDensity;
@@ -82,6 +87,7 @@ namespace Android.Widget
             }
 
             Hint = ResourceTable.Text((string)element.Attribute(ResourceTable.AndroidNs + "hint"));
+            IsPassword = ((string)element.Attribute(ResourceTable.AndroidNs + "inputType") ?? string.Empty).Contains("Password");
         }
 
         public enum BufferType

@@ -483,6 +483,8 @@ namespace Android.Views
 
         void SetGroupVisible(int group, bool visible);
 
+        void RemoveGroup(int groupId);
+
         IMenuItem Add(int groupId, int itemId, int order, string title);
 
         void Clear();
@@ -493,6 +495,8 @@ namespace Android.Views
         int ItemId { get; }
 
         int GroupId { get; }
+
+        int Order { get; }
 
         string Title { get; }
 
@@ -539,9 +543,11 @@ namespace Android.Views
             }
         }
 
+        public void RemoveGroup(int groupId) => _items.RemoveAll(i => i.GroupId == groupId);
+
         public IMenuItem Add(int groupId, int itemId, int order, string title)
         {
-            var item = new MenuItem { GroupId = groupId, ItemId = itemId, Title = title };
+            var item = new MenuItem { GroupId = groupId, ItemId = itemId, Order = order, Title = title };
             _items.Add(item);
             return item;
         }
@@ -570,6 +576,8 @@ namespace Android.Views
         public int ItemId { get; set; }
 
         public int GroupId { get; set; }
+
+        public int Order { get; set; }
 
         public string Title { get; set; }
 

@@ -143,6 +143,65 @@ namespace Android.Widget
         }
     }
 
+    /// <summary>
+    /// A button with two states. A tap flips the state before the click listeners hear of it, as
+    /// on a phone; every change of state, by a tap or by the app, tells the change listeners.
+    /// </summary>
+    public class CompoundButton : Button
+    {
+        private bool _checked;
+
+        public CompoundButton(Context context) : base(context)
+        {
+            Click += (sender, e) => Toggle();
+        }
+
+        public CompoundButton(Context context, IAttributeSet attrs) : base(context, attrs)
+        {
+            Click += (sender, e) => Toggle();
+        }
+
+        public event EventHandler<CheckedChangeEventArgs> CheckedChange;
+
+        public bool Checked
+        {
+            get => _checked;
+            set
+            {
+                if (_checked == value)
+                {
+                    return;
+                }
+
+                _checked = value;
+                CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
+            }
+        }
+
+        public void Toggle() => Checked = !Checked;
+
+        public class CheckedChangeEventArgs : EventArgs
+        {
+            public CheckedChangeEventArgs(bool isChecked)
+            {
+                IsChecked = isChecked;
+            }
+
+            public bool IsChecked { get; }
+        }
+    }
+
+    public class Switch : CompoundButton
+    {
+        public Switch(Context context) : base(context)
+        {
+        }
+
+        public Switch(Context context, IAttributeSet attrs) : base(context, attrs)
+        {
+        }
+    }
+
     public class ImageView : View
     {
         public ImageView(Context context) : base(context)

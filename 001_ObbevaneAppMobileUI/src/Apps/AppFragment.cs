@@ -16,7 +16,6 @@ using Android.Util;
 using Android.Views;
 using Android.Views.Animations;
 using Android.Widget;
-using eApp.Mobile.UI;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Mobile.UI.Common;
 using Obbevan.eApp.Mobile.UI.Skins.Mobapps;
@@ -25,7 +24,6 @@ using Obbevan.eApp.Mobile.UI.Utils;
 using Obbevan.eApp.Mobile.UI.Widgets;
 using Obbevan.eApp.Services;
 using Obbevan.eApp.Sync;
-using Obbevan.eApp.Utils.Net;
 
 namespace Obbevan.eApp.Mobile.UI.Apps {
     /// <summary>

@@ -131,7 +131,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                     for (var index = 1; index < _columnCount; index++)
                     {
                         var column = _columns[MapColumnIndex(index - 1)];
-                        var textView = (TextView) parent.GetChildAt(index);
+                        var textView = (TextView) itemHolder.Layout.GetChildAt(index);
                         FontHelper.SetFontSize(textView);
                         textView.Text = ParseCellValue(itemValue.ContainsKey(column.Id)
                             ? itemValue[column.Id]

@@ -26,7 +26,6 @@ using Obbevan.eApp.Mobile.UI.Utils;
 using Obbevan.eApp.Mobile.UI.Skins.Surveys;
 using Obbevan.eApp.Services;
 using Obbevan.eApp.Sync;
-using Obbevan.eApp.Sync.Services;
 
 using Android.Support.V4.App;
 using Android.Graphics;

@@ -13,7 +13,6 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 
-using Obbevan.eApp.Utils;
 using Obbevan.eApp.Entities;
 
 using Obbevan.eApp.Mobile.UI.Apps;

@@ -7,7 +7,7 @@ namespace Obbevan.eApp.Mobile.UI.Login
     /// <summary>
     /// NoHistory removes the login screen from the back stack once the user leaves it.
     /// </summary>
-    [Activity(NoHistory = true, Theme = "@style/Theme.eApp.Login")]
+    [Activity(MainLauncher = true, NoHistory = true, Theme = "@style/Theme.eApp.Login")]
     public class LoginActivity : BaseActivity
     {
         protected override void OnCreate(Bundle bundle)

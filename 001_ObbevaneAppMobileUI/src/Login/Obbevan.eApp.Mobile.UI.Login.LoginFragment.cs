@@ -8,7 +8,6 @@ using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
 using Obbevan.eApp.Mobile.UI.Common;
-using Obbevan.eApp.Parameters;
 using Obbevan.eApp.Security;
 using Obbevan.eApp.Services;
 using System;

@@ -1,7 +1,8 @@
 // Stand-in for Android, written for this app: the phone's system side. It starts the application and
 // its launcher activity, keeps the activity stack (NoHistory, results), the windows shown above an
 // activity (dialogs, popups), the toasts, the URLs handed to other apps, the network switch and the
-// camera's pending scan.
+// camera's pending scan. Shutdown ends the running app so that Boot can start it again in the same
+// process, as the device does when a test restarts the app.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +18,11 @@ namespace Android.StandIn
     public static class Os
     {
         private static bool _layoutPending;
+        private static bool _booted;
+
+        // Counts the apps started in this process: work that the app posted before a shutdown
+        // (an activity to start, one to finish) is dropped when it comes to run after it.
+        private static int _generation;
 
         public static Application Application { get; private set; }
 
@@ -49,6 +55,19 @@ namespace Android.StandIn
         public static TaskCompletionSource<string> PendingScan { get; internal set; }
 
         /// <summary>
+        /// True while the camera waits for a code: the method that awaits it waits for the device's
+        /// user, not for work, so the UI thread counts as idle meanwhile.
+        /// </summary>
+        internal static bool CameraWaiting
+        {
+            get
+            {
+                var scan = PendingScan;
+                return scan != null && !scan.Task.IsCompleted;
+            }
+        }
+
+        /// <summary>
         /// Starts the app as Android would: the [Application] class first, then the activity
         /// marked MainLauncher.
         /// </summary>
@@ -56,6 +75,7 @@ namespace Android.StandIn
         {
             DataDir = dataDir;
             Directory.CreateDirectory(dataDir);
+            _booted = true;
             ResourceTable.Load(app);
             UiThread.Start();
             UiThread.Run(() =>
@@ -71,6 +91,51 @@ namespace Android.StandIn
             });
         }
 
+        /// <summary>
+        /// Ends the running app, as when its process is killed: every activity, top first, is
+        /// finished, paused if it was resumed, and destroyed with its fragments; a waiting camera
+        /// closes without a code; every dialog and popup is dismissed, and toasts and opened URLs
+        /// are forgotten. The UI thread keeps running with a new synchronization context, so that
+        /// work the old app left in flight does not keep it busy, and Boot may start the app again.
+        /// Nothing happens when no app has been started.
+        /// </summary>
+        public static void Shutdown()
+        {
+            if (!_booted)
+            {
+                return;
+            }
+
+            _booted = false;
+            UiThread.Run(() =>
+            {
+                _generation++;
+                while (Activities.Count > 0)
+                {
+                    var activity = Activities[Activities.Count - 1];
+                    Quietly(() => Remove(activity));
+                    Activities.Remove(activity);
+                }
+
+                // The camera closes as if the user had cancelled it, so that the method awaiting
+                // it ends rather than staying in flight for ever.
+                var scan = PendingScan;
+                PendingScan = null;
+                scan?.TrySetResult(null);
+                ClearWindows();
+            });
+
+            // What the app had under way (the closed camera's caller, say) may run on for a
+            // moment; what it shows meanwhile goes with the rest.
+            if (!UiThread.IsCurrent)
+            {
+                UiThread.WaitIdle(TimeSpan.FromSeconds(5));
+            }
+
+            UiThread.Run(ClearWindows);
+            UiThread.RenewContext();
+        }
+
         internal static void StartActivity(Context from, Intent intent, int requestCode, Android.Support.V4.App.Fragment resultFragment)
         {
             if (intent.Component == null)
@@ -84,8 +149,14 @@ namespace Android.StandIn
                 return;
             }
 
+            var generation = _generation;
             UiThread.Post(() =>
             {
+                if (generation != _generation)
+                {
+                    return;
+                }
+
                 var caller = Current;
                 caller?.PerformPause();
 
@@ -121,8 +192,14 @@ namespace Android.StandIn
             }
 
             activity.IsFinishing = true;
+            var generation = _generation;
             UiThread.Post(() =>
             {
+                if (generation != _generation)
+                {
+                    return;
+                }
+
                 var wasCurrent = activity == Current;
                 Remove(activity);
 
@@ -166,6 +243,14 @@ namespace Android.StandIn
 
         internal static void ShowWindow(object window)
         {
+            // A window of an activity that is gone (the app was shut down meanwhile) has nowhere
+            // to show.
+            var owner = (window as Dialog)?.Context ?? (window as Android.Widget.ListPopupWindow)?.Context;
+            if (owner is Activity activity && !Activities.Contains(activity))
+            {
+                return;
+            }
+
             lock (Windows)
             {
                 Windows.Add(window);
@@ -258,6 +343,64 @@ namespace Android.StandIn
 
             activity.PerformDestroy();
             Activities.Remove(activity);
+        }
+
+        private static void ClearWindows()
+        {
+            List<object> windows;
+            lock (Windows)
+            {
+                windows = Windows.ToList();
+            }
+
+            foreach (var window in windows)
+            {
+                Quietly(() =>
+                {
+                    if (window is Dialog dialog)
+                    {
+                        dialog.Dismiss();
+                    }
+                    else if (window is Android.Widget.ListPopupWindow popup)
+                    {
+                        popup.Dismiss();
+                    }
+                });
+            }
+
+            lock (Windows)
+            {
+                Windows.Clear();
+            }
+
+            lock (Toasts)
+            {
+                Toasts.Clear();
+            }
+
+            lock (OpenedUrls)
+            {
+                OpenedUrls.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Runs a step of the shutdown; what the app throws meanwhile is kept as a crash, and the
+        /// shutdown goes on.
+        /// </summary>
+        private static void Quietly(Action step)
+        {
+            try
+            {
+                step();
+            }
+            catch (Exception e)
+            {
+                lock (UiThread.Crashes)
+                {
+                    UiThread.Crashes.Add(e);
+                }
+            }
         }
 
         private static object Create(Type type)

@@ -14,8 +14,8 @@ namespace Android.StandIn
         private static readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
         private static Thread _thread;
         private static int _running;
-        private static int _pendingOperations;
         private static long _lastActivity;
+        private static LooperSynchronizationContext _context = new LooperSynchronizationContext();
 
         /// <summary>
         /// Exceptions that escaped a UI-thread callback: on a phone each of them ends the app.
@@ -78,8 +78,9 @@ namespace Android.StandIn
         }
 
         /// <summary>
-        /// Waits until nothing is queued or running, no async void method is in flight, and the
-        /// queue has stayed quiet for a moment; false when the timeout passes first.
+        /// Waits until nothing is queued or running, no async void method is in flight (but the
+        /// one that awaits a waiting camera, which waits for the user), and the queue has stayed
+        /// quiet for a moment; false when the timeout passes first.
         /// </summary>
         public static bool WaitIdle(TimeSpan timeout)
         {
@@ -87,7 +88,7 @@ namespace Android.StandIn
             var watch = Stopwatch.StartNew();
             while (watch.Elapsed < timeout)
             {
-                var idle = Queue.Count == 0 && Volatile.Read(ref _running) == 0 && Volatile.Read(ref _pendingOperations) == 0
+                var idle = Queue.Count == 0 && Volatile.Read(ref _running) == 0 && Volatile.Read(ref _context).Pending <= (Os.CameraWaiting ? 1 : 0)
                     && Stopwatch.GetTimestamp() - Interlocked.Read(ref _lastActivity) > quiet;
                 if (idle)
                 {
@@ -100,12 +101,27 @@ namespace Android.StandIn
             return false;
         }
 
+        /// <summary>
+        /// Gives the UI thread a new synchronization context, as a new process would have: the
+        /// async void methods of an app that was shut down report to the old one, so that they no
+        /// longer keep the thread from falling idle.
+        /// </summary>
+        internal static void RenewContext()
+        {
+            Volatile.Write(ref _context, new LooperSynchronizationContext());
+        }
+
         private static void Loop()
         {
-            SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext());
             foreach (var action in Queue.GetConsumingEnumerable())
             {
                 Interlocked.Exchange(ref _running, 1);
+                var context = Volatile.Read(ref _context);
+                if (SynchronizationContext.Current != context)
+                {
+                    SynchronizationContext.SetSynchronizationContext(context);
+                }
+
                 try
                 {
                     action();
@@ -127,6 +143,13 @@ namespace Android.StandIn
 
         private sealed class LooperSynchronizationContext : SynchronizationContext
         {
+            private int _pendingOperations;
+
+            /// <summary>
+            /// The async void methods that started here and have not yet ended.
+            /// </summary>
+            public int Pending => Volatile.Read(ref _pendingOperations);
+
             public override void Post(SendOrPostCallback d, object state) => UiThread.Post(() => d(state));
 
             public override void Send(SendOrPostCallback d, object state) => Run(() => d(state));

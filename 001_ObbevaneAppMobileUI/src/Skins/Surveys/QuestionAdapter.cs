@@ -13,7 +13,6 @@ using Android.Support.V4.App;
 using Android.Support.V4.Content;
 using Android.Views.InputMethods;
 using System.Reflection.Emit;
-using Obbevan.eApp.Mobile.UI.Apps.Helpers;
 using Plugin.CurrentActivity;
 using Obbevan.eApp.Mobile.UI.Apps;
 using Android.Webkit;
@@ -262,7 +261,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             }
         }
 
-        public void SetData(IEnumerable<SurveyQuestion> questions, IList<SurveyAnswer> answers, bool groupByType)
+        public void SetData(IEnumerable<SurveyQuestion> questions, IList<SurveyAnswer> answers, bool groupByType = false)
         {
             _answers = answers;
             // The sort is stable and GroupBy keeps first-appearance order, so groups come out in

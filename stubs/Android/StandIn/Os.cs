@@ -92,9 +92,9 @@ namespace Android.StandIn
         }
 
         /// <summary>
-        /// Ends the running app, as when its process is killed: every activity, top first, is
-        /// finished, paused if it was resumed, and destroyed with its fragments; a waiting camera
-        /// closes without a code; every dialog and popup is dismissed, and toasts and opened URLs
+        /// Ends the running app, as when its process is killed: its activities, dialogs and popups
+        /// are dropped without a lifecycle call (a killed process runs none, so what it backed up
+        /// for recovery stays), a waiting camera closes without a code, and toasts and opened URLs
         /// are forgotten. The UI thread keeps running with a new synchronization context, so that
         /// work the old app left in flight does not keep it busy, and Boot may start the app again.
         /// Nothing happens when no app has been started.
@@ -110,12 +110,7 @@ namespace Android.StandIn
             UiThread.Run(() =>
             {
                 _generation++;
-                while (Activities.Count > 0)
-                {
-                    var activity = Activities[Activities.Count - 1];
-                    Quietly(() => Remove(activity));
-                    Activities.Remove(activity);
-                }
+                Activities.Clear();
 
                 // The camera closes as if the user had cancelled it, so that the method awaiting
                 // it ends rather than staying in flight for ever.
@@ -347,27 +342,6 @@ namespace Android.StandIn
 
         private static void ClearWindows()
         {
-            List<object> windows;
-            lock (Windows)
-            {
-                windows = Windows.ToList();
-            }
-
-            foreach (var window in windows)
-            {
-                Quietly(() =>
-                {
-                    if (window is Dialog dialog)
-                    {
-                        dialog.Dismiss();
-                    }
-                    else if (window is Android.Widget.ListPopupWindow popup)
-                    {
-                        popup.Dismiss();
-                    }
-                });
-            }
-
             lock (Windows)
             {
                 Windows.Clear();
@@ -381,25 +355,6 @@ namespace Android.StandIn
             lock (OpenedUrls)
             {
                 OpenedUrls.Clear();
-            }
-        }
-
-        /// <summary>
-        /// Runs a step of the shutdown; what the app throws meanwhile is kept as a crash, and the
-        /// shutdown goes on.
-        /// </summary>
-        private static void Quietly(Action step)
-        {
-            try
-            {
-                step();
-            }
-            catch (Exception e)
-            {
-                lock (UiThread.Crashes)
-                {
-                    UiThread.Crashes.Add(e);
-                }
             }
         }
 

@@ -235,8 +235,16 @@ namespace Obbevan.eApp.Device
                 case "back":
                     App(() => Os.Back());
                     return null;
+                case "start":
+                    if (Os.Current != null)
+                    {
+                        return "the app is open already";
+                    }
+
+                    App(() => Os.Launch());
+                    return null;
                 default:
-                    return "unknown command " + verb + " (tap, type, done, menu, nav, dialog, set, scan, network, back, wait, screen, quit)";
+                    return "unknown command " + verb + " (tap, type, done, menu, nav, dialog, set, scan, network, back, start, wait, screen, quit)";
             }
         }
 

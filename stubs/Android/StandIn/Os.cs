@@ -19,6 +19,7 @@ namespace Android.StandIn
     {
         private static bool _layoutPending;
         private static bool _booted;
+        private static Type _launcher;
 
         // Counts the apps started in this process: work that the app posted before a shutdown
         // (an activity to start, one to finish) is dropped when it comes to run after it.
@@ -86,8 +87,8 @@ namespace Android.StandIn
                 Application.Context = Application;
                 Application.OnCreate();
 
-                var launcher = types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-                StartActivity(Application, new Intent(Application, launcher), -1, null);
+                _launcher = types.First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+                Launch();
             });
         }
 
@@ -129,6 +130,19 @@ namespace Android.StandIn
 
             UiThread.Run(ClearWindows);
             UiThread.RenewContext();
+        }
+
+        /// <summary>
+        /// The app's icon on the launcher: it starts the MainLauncher activity when none of the
+        /// app's activities is open (after back has closed the last one, say). The application
+        /// object lives on, as the app's process does on a phone.
+        /// </summary>
+        public static void Launch()
+        {
+            if (Current == null)
+            {
+                StartActivity(Application, new Intent(Application, _launcher), -1, null);
+            }
         }
 
         internal static void StartActivity(Context from, Intent intent, int requestCode, Android.Support.V4.App.Fragment resultFragment)

@@ -37,6 +37,7 @@ namespace Obbevan.eApp.Sync
         private Dictionary<int, short> mediaCountPerApp;
         private Dictionary<int, short> taskCountPerApp;
         private int appId;
+        private SynchronizationContext eventContext;
         private SyncManager mv => this;
         private SyncManager nm => this;
         private SyncManager syncManager => this;
@@ -187,6 +188,7 @@ namespace Obbevan.eApp.Sync
         /// </summary>
         public async Task SyncAllApps(string logInfo, CancellationToken cancellationToken, IProgress<AllAppsSyncProgressEventArgs> progress)
         {
+            eventContext = SynchronizationContext.Current;
             await SemaphoreHelper.Wait<SyncManager>(async () => {
                 // These counters are created fresh on each call, so progress starts at zero every
                 // run.
@@ -319,6 +321,7 @@ namespace Obbevan.eApp.Sync
         /// </summary>
         public async Task SyncApp(string logInfo, int appId, CancellationToken cancellationToken, IProgress<AllAppsSyncProgressEventArgs> progress)
         {
+            eventContext = SynchronizationContext.Current;
             await SemaphoreHelper.Wait<SyncManager>(async () =>
             {
                 completedRecordCountPerApp = new Dictionary<int, short>();
@@ -429,7 +432,16 @@ namespace Obbevan.eApp.Sync
         private void RaiseSyncProgressEvent(AllAppsSyncProgressEventArgs e)
         {
             var handler = SyncProgress;
-            if (handler != null) handler(this, e);
+            if (handler != null) Raise(() => handler(this, e));
+        }
+
+        /// <summary>
+        /// The sync runs on the thread pool, but its listeners update views: each event is raised
+        /// on the context that started the sync (the UI thread), when it had one.
+        /// </summary>
+        private void Raise(Action raise)
+        {
+            if (eventContext == null) raise(); else eventContext.Post(state => raise(), null);
         }
 
         /// <summary>
@@ -439,7 +451,7 @@ namespace Obbevan.eApp.Sync
         {
             IsAppSyncAvailable = isAppSyncAvailable;
             var handler = SyncStatusChanged;
-            if (handler != null) handler(this, new SyncStatusChangedEventArgs(isAppSyncAvailable));
+            if (handler != null) Raise(() => handler(this, new SyncStatusChangedEventArgs(isAppSyncAvailable)));
         }
 
         /// <summary>
@@ -449,7 +461,7 @@ namespace Obbevan.eApp.Sync
         {
             IsAppSyncAvailable = isAppSyncAvailable;
             var handler = SyncStatusChanged;
-            if (handler != null) handler(this, new SyncStatusChangedEventArgs(appId, isAppSyncAvailable));
+            if (handler != null) Raise(() => handler(this, new SyncStatusChangedEventArgs(appId, isAppSyncAvailable)));
         }
     }
 }

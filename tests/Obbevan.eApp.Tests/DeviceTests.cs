@@ -12,6 +12,9 @@ public abstract class DeviceTests : IClassFixture<ServerFixture>, IDisposable
     {
         Server = server;
         Environment.SetEnvironmentVariable("EAPP_SERVICE_URL", server.Url);
+
+        // The network switch is the phone's, not the app's: each test's phone starts with it on.
+        Android.StandIn.Os.NetworkOn = true;
     }
 
     protected ServerFixture Server { get; }

@@ -15,12 +15,24 @@ namespace Obbevan.eApp.Tests
     public sealed class ServerFixture : IAsyncLifetime
     {
         private WebApplication server;
+        private volatile TaskCompletionSource held;
+        private string heldPath;
 
         public string Url { get; private set; }
 
         public async Task InitializeAsync()
         {
             server = Obbevan.eApp.Server.Program.Create("--urls", "http://127.0.0.1:0");
+            server.Use(async (context, next) =>
+            {
+                var gate = held;
+                if (gate != null && context.Request.Path.Value.Contains(heldPath))
+                {
+                    await gate.Task;
+                }
+
+                await next();
+            });
             await server.StartAsync();
             Url = server.Urls.First();
             BaseService.HOST = Url + BaseService.DIR;
@@ -29,8 +41,26 @@ namespace Obbevan.eApp.Tests
             BaseService.MEDIA = Url;
         }
 
+        /// <summary>
+        /// Holds the requests whose path contains pathPart until Release, so that a test can read
+        /// the device while the app waits on the server.
+        /// </summary>
+        public void Hold(string pathPart)
+        {
+            heldPath = pathPart;
+            held = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        }
+
+        public void Release()
+        {
+            var gate = held;
+            held = null;
+            gate?.TrySetResult();
+        }
+
         public async Task DisposeAsync()
         {
+            Release();
             await server.DisposeAsync();
         }
 

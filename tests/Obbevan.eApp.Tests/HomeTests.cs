@@ -97,7 +97,8 @@ public class HomeTests : DeviceTests
 
         Server.Hold("GetAppDashboard");
         var caching = Task.Run(() => Phone.Do("dialog Yes"));
-        var progress = ScreenWhen("TextView progress_percentage");
+        // The indicator starts at "0%"; a share written "n %" is the caching's own progress.
+        var progress = ScreenWhen(" %\"");
         Server.Release();
 
         Assert.Matches("TextView progress_percentage \"[1-9][0-9]? %\"", progress);

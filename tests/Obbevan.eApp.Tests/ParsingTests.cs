@@ -52,7 +52,7 @@ namespace Obbevan.eApp.Tests
 
             var survey = Assert.IsType<Survey>(SkinHelper.ParseSkin(xml));
 
-            Assert.Equal(SkinType.Survey, survey.Type);
+            Assert.Equal(SkinType.BasicSurvey, survey.Type);
             Assert.Equal("<b>", survey.Mapping["AdditionalQuestions"]);
             Assert.Equal(("cat", "typex"), (survey.Mapping["Category"], survey.Mapping["Type"]));
             Assert.Equal((SurveyModuleFieldsShowStatus.Always, SurveyModuleFieldsShowStatus.Conditional, SurveyModuleFieldsShowCondition.NotEqual),

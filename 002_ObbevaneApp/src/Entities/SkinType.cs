@@ -31,9 +31,10 @@ namespace Obbevan.eApp.Entities
         MassClose = 4,
 
         /// <summary>
-        /// Same as BasicSurvey.
+        /// Same as Mobapp: the app's caching (Caching, ReportFragment) names the skins whose report
+        /// rows are mobile-app records so, and caches parents and questions for the others.
         /// </summary>
-        Survey = BasicSurvey,
+        Survey = Mobapp,
 
         /// <summary>
         /// A drill skin

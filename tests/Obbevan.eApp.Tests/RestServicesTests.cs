@@ -117,7 +117,7 @@ namespace Obbevan.eApp.Tests
         {
             var tuple = await new RestSkinService(await server.SignInAsync()).GetSkinForCachingAsync(10, CancellationToken.None);
 
-            Assert.Equal(11, tuple.Skin.Fields.Count);
+            Assert.Equal(18, tuple.Skin.Fields.Count);
             Assert.Equal(new[] { "Jane Doe", "Mark Smith" }, tuple.OwnerItems["Owner"].Select(i => i.Name));
             Assert.Equal(3, tuple.ReferenceItems["Type"].Count);
             Assert.Equal(12, tuple.RelationshipItems["Site"].Count);

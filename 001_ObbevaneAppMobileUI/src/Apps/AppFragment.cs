@@ -848,7 +848,8 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
             // Records still waiting for sync are not opened, so edits cannot overlap with a
             // pending upload.
-            bool synched = await AppProvider.IsSurveyRecordSynched(_reportAdapter.ItemKeys[e.Index], skin.Id);
+            bool synched = await AppProvider.IsSurveyRecordSynched(_reportAdapter.ItemKeys[e.Index], skin.Id)
+                           && await AppProvider.IsMobileAppRecordSynched(_reportAdapter.ItemKeys[e.Index], skin.Id, CancellationToken.None);
             if(!synched) {
                 MessageBox.Show(Activity, "This record has not completed the sync process", MessageBox.MessageBoxButtons.Ok);
                 return;
@@ -967,8 +968,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
         }
 
         private async Task SyncApp() {
-            // A new sync cancels any previous one still running; the cancelled one returns through
-            // TaskCanceledException.
+            // Only one sync runs at a time: a request made while one runs, such as the check that
+            // this sync's own end raises, is ignored.
+            if(_syncTask != null && !_syncTask.IsCompleted)
+                return;
+
             if(_syncCancellationTokenSource != null)
                 _syncCancellationTokenSource.Cancel();
             _syncCancellationTokenSource = new CancellationTokenSource();
@@ -986,7 +990,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
             _requiresDataUpdate = true;
 
             try {
-                await SyncManager.SyncApp(appSyncData, _appId, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
+                await (_syncTask = SyncManager.SyncApp(appSyncData, _appId, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>()));
             } catch(TaskCanceledException) {
                 //we got cancelled so we do not want to preceed with anything
                 return;

@@ -451,14 +451,16 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             _requestedPageIndices[startIndex] = true;
             ReportSet reports = null;
             var filters = GetFilterValues();
-            // The offline read ignores startIndex. The unfiltered read gets the stored set for the
-            // report and skin.
+            // The stored set holds every row paged in so far; the unfiltered read gets it for the
+            // report and skin, and the page is its rows from startIndex on.
             _task = (!HasFilters || string.IsNullOrEmpty(filters?.First()) && string.IsNullOrEmpty(filters?.Last()))
                 ? _appProvider.GetReportSetXMLAsync(_report.Id, _report.SkinId, _cancellationTokenSource.Token)
                     : _appProvider.GetReportSetFilteredXMLAsync(_report, filters.First(), filters.Last(), _cancellationTokenSource.Token);
             try
             {
                 reports = await _task;
+                if (startIndex > 0 && reports.Values != null)
+                    reports.Values = reports.Values.Skip(startIndex).ToList();
             }
             catch (Exception)
             {

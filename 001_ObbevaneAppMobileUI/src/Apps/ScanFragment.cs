@@ -319,6 +319,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                     }
                 }
                 value = resultText;
+                // The scanned value is loaded as a passed-in one is; a code naming no record
+                // closes the screen when a cancel would.
+                await LoadValues(value, exitIfNull);
             }
         }
 
@@ -573,7 +576,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             LinearLayout quickSkinsContainer = view.FindViewById<LinearLayout>(Resource.Id.quick_skin_container);
             foreach (var button in thisQR.QABUTTONS)
             {
-                var skinButton = new Button(this.Context) { Text = button.LABEL };
+                var skinButton = new Button(this.Context) { Id = Resource.Id.quick_skin_button, Text = button.LABEL };
                 FontHelper.SetFontSize(skinButton, 0);
                 quickSkinsContainer.AddView(skinButton);
                 skinButton.Click += (sender, e) =>

@@ -394,6 +394,11 @@ namespace Obbevan.eApp.Services.Rest {
                         BaseService.GetElementValue(field, "AllowDuplicates", false)),
                 ReadOnly = isReadOnly,
                 Type = type,
+                // A timer field may carry its settings as the positional list that TimerSettings
+                // reads, one string element an item; without them the form offers every kind of entry.
+                TIMERSETTINGS = field.Element("TimerSettings") is XElement timer
+                    ? new TimerSettings(timer.Elements("string").Select(item => item.Value).ToList())
+                    : null,
                 MSG = 
                     type == FieldType.MessageBox ?
                         BaseService.GetElementValue(field, "MSG") :

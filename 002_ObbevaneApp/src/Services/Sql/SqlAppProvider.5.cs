@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Obbevan.eApp.DTO;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Models;
@@ -13,7 +14,9 @@ namespace Obbevan.eApp.Services.Sql
     public partial class SqlAppProvider : SqlDataProvider, IAppProvider, IAppService
     {
         /// <summary>
-        /// Each save replaces the report's stored XML, whatever the start index; it is read back whole.
+        /// The first page (start index 0) replaces the report's stored XML; a later page takes the
+        /// place of the stored rows from its start index on, so the stored set holds every row
+        /// paged in so far, and it is read back whole.
         /// </summary>
         public async Task SaveReportSetXMLAsync(int reportId, string xml, int startIndex)
         {
@@ -21,6 +24,14 @@ namespace Obbevan.eApp.Services.Sql
             {
                 lock (Database.WriteLock)
                 {
+                    var stored = startIndex > 0 ? connection.Find<ReportsXML>(reportId) : null;
+                    if (stored != null)
+                    {
+                        var set = XElement.Parse(stored.XML);
+                        set.Element("NewDataSet").Elements("Table").Skip(startIndex).Remove();
+                        set.Element("NewDataSet").Add(XElement.Parse(xml).Element("NewDataSet")?.Elements("Table"));
+                        xml = set.ToString(SaveOptions.DisableFormatting);
+                    }
                     connection.InsertOrReplace(new ReportsXML() { Id = reportId, XML = xml });
                 }
             }

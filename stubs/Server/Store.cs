@@ -495,7 +495,7 @@ namespace Obbevan.eApp.Server
         private static XElement QuestionData(XElement q)
         {
             return new XElement("QuestionData", new XElement("category", Att(q, "category")), new XElement("systemid", Att(q, "id")),
-                new XElement("order", Att(q, "order")), new XElement("question", q.Value), new XElement("addq", ""));
+                new XElement("order", Att(q, "order")), new XElement("question", q.Value), new XElement("addq", ""), new XElement("type", Att(q, "type")));
         }
 
         public object Questions(int parent)
@@ -516,8 +516,9 @@ namespace Obbevan.eApp.Server
         }
 
         /// <summary>
-        /// A survey record's answers, module values and related documents, with the question,
-        /// category and order under the element names the skin maps them to.
+        /// A survey record's answers, module values and related documents (the media uploaded for
+        /// it and its seed Document elements), with the question, category and order under the
+        /// element names the skin maps them to.
         /// </summary>
         private XElement AnswersXml(string root, XElement skin, XElement record)
         {
@@ -537,6 +538,7 @@ namespace Obbevan.eApp.Server
                 }),
                 new XElement("PrimaryModuleEditData", new XElement("Record", record.Element("Module").Elements())),
                 new XElement("DocumentRelated", media.Values.Where(m => queue.TryGetValue(m.Queue, out var q) && ((int?)q["FinalRecId"] ?? 0) == Int(record, "id"))
+                    .Select(m => (m.Field, m.Url)).Concat(record.Elements("Document").Select(d => (Field: Att(d, "field"), Url: Att(d, "url"))))
                     .GroupBy(m => m.Field).Select(g => new XElement("Module", new XElement("name", g.Key), new XElement("docs", g.Select(m =>
                         new XElement("Doc", new XElement("system_filename", m.Url), new XElement("user_filename", Uri.EscapeDataString(m.Url)))))))));
         }

@@ -345,8 +345,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         /// <summary>
         /// Copies the edited values into the answer held in this fragment, so later saves pick them
         /// up. The answer is also serialized into the activity intent.
+        /// The pending records are then backed up, so a recovery finds the edit.
         /// </summary>
-        public void NotifySelectedAnswerChanged(SurveyAnswer answer) {
+        public async void NotifySelectedAnswerChanged(SurveyAnswer answer) {
             var matchingAnswer = GetAnswerByQuestion(answer.Question, false);
             if (matchingAnswer != null) {
                 matchingAnswer.FieldData = answer.FieldData;
@@ -355,6 +356,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 _questionAdapter.NotifySelectedItemChanged();
 
                 Activity.Intent.PutExtra("answer", Parameter.Serialize(matchingAnswer));
+                await BackupRecords();
             }
         }
 
@@ -470,9 +472,17 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 }
             }
 
+            // Module field values that must stay unique are checked with the server first; a
+            // duplicate is shown in an alert and nothing is saved.
+            if (await HasDups())
+            {
+                return;
+            }
+
+            // Answers that were only tapped hold no values and are dropped first (HasModifiedItems).
             // With TransferAllQuestions off, everything pending is saved. With it on, saving only
             // happens when at least one answer already existed for the questions in scope.
-            var forceSave = true;
+            var forceSave = HasModifiedItems || _survey.TransferAllQuestions;
 
             if (_survey.TransferAllQuestions)
             {
@@ -816,6 +826,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         private async Task CreateRecord(string name) {
             var record = new SurveyRecordPrimitives { Name = name, TempId = Guid.NewGuid().ToString() };
             _records.Add(record);
+            _recordDialogFragment.Items = _records.Select(r => r.Name).ToList();
             await SelectRecord(_records.Count - 1, false);
         }
 

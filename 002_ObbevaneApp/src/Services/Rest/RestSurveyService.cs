@@ -208,6 +208,7 @@ namespace Obbevan.eApp.Services.Rest
                                                                     Id = Int32.Parse(question.GetElementValue("systemid")),
                                                                     Order = ToInt(question.GetElementValue("order")),
                                                                     Question = question.GetElementValue("question"),
+                                                                    Type = question.GetElementValue("type", false),
                                                                     AdditionalQuestions = question.GetElementValue("addq").Replace("aellt;", "<")
                                                                 }).ToList();
             }

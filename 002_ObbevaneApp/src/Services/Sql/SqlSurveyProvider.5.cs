@@ -135,7 +135,7 @@ namespace Obbevan.eApp.Services.Sql
                                         {
                                             try
                                             { 
-                                                connection.Delete(x);
+                                                connection.Execute(DeleteSurveyFieldValueCommand, x.AnswerId, x.AnswerTempId, x.RecordId, x.RecordTempId, x.FieldId, x.SkinId);
                                             }
                                             catch (Exception) { }
                                         }

@@ -109,6 +109,14 @@ namespace Obbevan.eApp.Services.Sql
         private const string DeleteRedundantSurveySecondaryValuesCommand = @"DELETE FROM SurveySecondaryFieldValues
             WHERE (AnswerId = ?1 OR AnswerTempId = ?2) AND (RecordId = ?3 OR RecordTempId = ?4) AND SkinId = ?5;";
 
+        /// <summary>
+        /// Deletes one stored value: answer id, answer temp id, record id, record temp id, field and
+        /// skin, IS matching the null ids too. Delete(object) would go by the one primary key that
+        /// the mapping keeps for SurveyFieldValues, SkinId, and remove every value of the skin.
+        /// </summary>
+        private const string DeleteSurveyFieldValueCommand = @"DELETE FROM SurveyFieldValues
+            WHERE AnswerId IS ?1 AND AnswerTempId IS ?2 AND RecordId IS ?3 AND RecordTempId IS ?4 AND FieldId = ?5 AND SkinId = ?6;";
+
         public SqlSurveyProvider(SqlDatabase database)
             : base(database)
         {

@@ -25,7 +25,7 @@ public class SurveyTests : DeviceTests
         Phone.Do("tap addButton:2");
         Phone.Do("tap parentButton");
         Assert.Contains("RecyclerView selectableListRecycler 1 item", Phone.Do("type searchText north"));
-        Phone.Do("tap selectableItemText:1");
+        Phone.Do("tap textView_displayText:1");
         Phone.Do("tap recordButton");
         Phone.Do("type recordNameText March round");
 
@@ -37,7 +37,7 @@ public class SurveyTests : DeviceTests
         Assert.DoesNotContain("View questionOverlay", named);
 
         Phone.Do("tap typeButton");
-        var followUp = Phone.Do("tap selectableItemText:2");
+        var followUp = Phone.Do("tap textView_displayText:2");
         Assert.Contains("Button typeButton \"Follow-up\"", followUp);
         Assert.Contains("TextView itemText \"Extinguishers checked?\"", followUp);
         Assert.DoesNotContain("Fire exits clear?", followUp);
@@ -45,7 +45,7 @@ public class SurveyTests : DeviceTests
         Phone.Do("tap typeButton");
         Phone.Do("dialog Clear");
         Phone.Do("tap categoryButton");
-        var safety = Phone.Do("tap selectableItemText:1");
+        var safety = Phone.Do("tap textView_displayText:1");
         Assert.Contains("TextView itemText \"Fire exits clear?\"", safety);
         Assert.DoesNotContain("Extinguishers checked?", safety);
 
@@ -159,7 +159,7 @@ public class SurveyTests : DeviceTests
         Assert.Contains("Button recordButton \"" + today + "\"", OpenYardCheck());
         var records = Phone.Do("tap recordButton");
         Assert.Contains("RecyclerView recordRecycler 1 item", records);
-        Assert.Contains("TextView selectableItemText \"" + today + "\"", records);
+        Assert.Contains("TextView textView_displayText \"" + today + "\"", records);
         Phone.Do("dialog Add");
         Assert.Contains("RecyclerView recordRecycler 1 item", Phone.Do("tap recordButton"));
         Phone.Do("dialog Cancel");
@@ -169,7 +169,7 @@ public class SurveyTests : DeviceTests
         Assert.DoesNotContain("dialog \"Gate locked?\"", refused);
 
         Phone.Do("tap typeButton");
-        var daily = Phone.Do("tap selectableItemText:1");
+        var daily = Phone.Do("tap textView_displayText:1");
         Assert.Contains("Button categoryButton \"Perimeter\"", daily);
         Assert.Contains("TextView itemText \"Lights working?\"", daily);
         Assert.DoesNotContain("Fence intact?", daily);
@@ -182,7 +182,7 @@ public class SurveyTests : DeviceTests
         SignIn();
         OpenYardCheck();
         Phone.Do("tap typeButton");
-        Phone.Do("tap selectableItemText:1");
+        Phone.Do("tap textView_displayText:1");
         Phone.Do("tap containerLayout:1");
         Phone.Do("tap fieldButton:1");
         Phone.Do("dialog OK");
@@ -197,7 +197,7 @@ public class SurveyTests : DeviceTests
         Assert.Contains("toast \"Type must be selected\"", Phone.Do("menu menuActionDone"));
 
         Phone.Do("tap typeButton");
-        Phone.Do("tap selectableItemText:1");
+        Phone.Do("tap textView_displayText:1");
         Assert.Contains("message \"\"Permit\" is a duplicate. Please enter a new value.\"", Phone.Do("menu menuActionDone"));
         Phone.Do("dialog OK");
         Phone.Do("menu menuActionModuleFields");
@@ -224,7 +224,7 @@ public class SurveyTests : DeviceTests
     {
         Phone.Do("tap addButton:2");
         Phone.Do("tap parentButton");
-        Phone.Do("tap selectableItemText:" + parent);
+        Phone.Do("tap textView_displayText:" + parent);
         Phone.Do("tap recordButton");
         Phone.Do("type recordNameText " + name);
         return Phone.Do("dialog Add");
@@ -239,7 +239,7 @@ public class SurveyTests : DeviceTests
         Phone.Do("menu menuActionMore");
         Phone.Do("dialog Yard check");
         Phone.Do("tap parentButton");
-        return Phone.Do("tap selectableItemText:1");
+        return Phone.Do("tap textView_displayText:1");
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
 
         public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
-            var itemView = LayoutInflater.FromContext(parent.Context).Inflate(Resource.Layout.selectable_list_item, parent, false);
+            var itemView = LayoutInflater.FromContext(parent.Context).Inflate(Resource.Layout.list_check_item, parent, false);
             return new ViewHolder(itemView, OnItemClick);
         }
 
@@ -178,10 +178,10 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         {
             public ViewHolder(View itemView, Action<int> clickCallback) : base(itemView)
             {
-                CheckmarkImage = itemView.FindViewById<ImageView>(Resource.Id.selectableItemCheck);
+                CheckmarkImage = itemView.FindViewById<ImageView>(Resource.Id.imageView_check);
                 CheckmarkImage.SetColorFilter(new Color(ContextCompat.GetColor(CheckmarkImage.Context, Resource.Color.primary)));
 
-                ItemText = itemView.FindViewById<TextView>(Resource.Id.selectableItemText);
+                ItemText = itemView.FindViewById<TextView>(Resource.Id.textView_displayText);
 
                 // AdapterPosition is read at the tap, so the row reports the item it shows now.
                 itemView.Click += (sender, e) => clickCallback(AdapterPosition);

@@ -116,6 +116,29 @@ public class AppScreenTests : DeviceTests
     }
 
     [Fact]
+    public void AnOpenEndedDateRangeListsTheRowsOnItsSide()
+    {
+        SignIn();
+        Phone.Do("tap viewDataButton:1");
+
+        Phone.Do("tap filter1Button");
+        Phone.Do("tap textView_displayText:14");
+        Phone.Do("tap textView_displayText:1");
+        Phone.Do("set date 2026-01-01");
+        Phone.Do("dialog OK");
+        Assert.Equal(TagsInstalled(d => d >= new DateTime(2026, 1, 1)), Tags(Phone.Do("dialog Done")).OrderBy(t => t));
+
+        Phone.Do("network off");
+        Phone.Do("tap filter1Button");
+        Phone.Do("tap textView_displayText:14");
+        Phone.Do("tap imageButton_delete:1");
+        Phone.Do("tap textView_displayText:2");
+        Phone.Do("set date 2025-06-30");
+        Phone.Do("dialog OK");
+        Assert.Equal(TagsInstalled(d => d <= new DateTime(2025, 6, 30)), Tags(Phone.Do("dialog Done")).OrderBy(t => t));
+    }
+
+    [Fact]
     public void DatePresetsRunFromToday()
     {
         SignIn();
@@ -183,6 +206,14 @@ public class AppScreenTests : DeviceTests
         var cached = Phone.Do("tap small_circle:4");
         Assert.Contains(Cached, Row(cached, 4));
         Assert.Contains(Gray, Row(cached, 3));
+
+        // The mark comes from the record stored on the device: it stays after leaving the screen
+        // and after a restart.
+        Phone.Do("back");
+        Assert.Contains(Cached, Row(Phone.Do("tap viewDataButton:1"), 4));
+        Phone.Do("quit");
+        Start();
+        Phone.Do("tap viewDataButton:1");
         Phone.Do("network off");
 
         var refused = Phone.Do("tap reportItem:3");

@@ -32,9 +32,13 @@ namespace Obbevan.eApp.Services.Sql
                 foreach (var item in localConnection.Table<ReportsXML>().Where(p => p.Id == reportId))
                     rs = Rest.ReportHelper.ParseReportSet(item.XML);
 
-                // A skinId of 0 skips the pending-item lookup entirely.
+                // A skinId of 0 skips the cached- and pending-item lookups entirely.
                 if (skinId != 0)
                 {
+                    // A row counts as cached when its record is stored on the device for the
+                    // skin, as caching a row stores it.
+                    rs.CachedItems = localConnection.Query<UnSyncedDTO>(SelectSkinRecords, skinId, skinId).Select(r => r.Id).ToList();
+
                     List<string> pendingItems = new List<string>();
                     // Pending entries are stored as "Id·SkinId" text and split back on '·' below;
                     // a row whose fields fail to format is skipped rather than aborting the load.
@@ -208,13 +212,13 @@ namespace Obbevan.eApp.Services.Sql
                                     string[] filterDates;
                                     // A date range arrives as "start-end" with '·' in place of
                                     // '/', e.g. "1·5·2020-1·6·2020" becomes 1/5/2020 to 1/6/2020.
-                                    // An empty side becomes null, and a comparison with null is
-                                    // false, so an open-ended range matches nothing.
+                                    // An empty side becomes null and leaves that side of the
+                                    // range open.
                                     filterDates = filters_values[filterIndex].Replace('·', '/').Split(Char.Parse("-"));
                                     DateTime? _start_date = !string.IsNullOrEmpty(filterDates[0]) ? DateTime.Parse(filterDates[0]) : (System.DateTime?)null;
                                     DateTime? _end_date = !string.IsNullOrEmpty(filterDates[1]) ? DateTime.Parse(filterDates[1]) : (System.DateTime?)null;
                                     DateTime filterRecordValueDateTime = DateTime.Parse(filterRecordValue);
-                                    if (_start_date <= filterRecordValueDateTime && filterRecordValueDateTime <= _end_date)
+                                    if ((_start_date == null || _start_date <= filterRecordValueDateTime) && (_end_date == null || filterRecordValueDateTime <= _end_date))
                                         total_filters++;
 
                                     break;

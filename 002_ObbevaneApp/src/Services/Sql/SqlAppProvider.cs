@@ -100,6 +100,7 @@ namespace Obbevan.eApp.Services.Sql
         /// </summary>
         private const string SelectReportDataPaginationCommand = "rd.[Index] BETWEEN {0} AND {1}";
         private const string SelectUnsyncedRecords = "SELECT Id, SkinId FROM MobappRecords WHERE Synced = 0 UNION ALL SELECT Id, SkinId FROM SurveyRecords WHERE Synced = 0;";
+        private const string SelectSkinRecords = "SELECT Id, SkinId FROM MobappRecords WHERE SkinId = ? UNION ALL SELECT Id, SkinId FROM SurveyRecords WHERE SkinId = ?;";
 
         /// <summary>
         /// The app counts as online until SetAppOnline says otherwise.

@@ -112,7 +112,16 @@ public class HomeTests : DeviceTests
         var dashboard = Phone.Do("tap titleButton:1");
         Assert.Contains("activity AppActivity \"Assets\"", dashboard);
         Assert.Contains("TextView gaugeText \"Open assets\"", dashboard);
-        Assert.Contains("RecyclerView reportRecycler", dashboard);
+        Assert.Contains("RecyclerView reportRecycler 7 items", dashboard);
+        Assert.DoesNotContain("ProgressBar", dashboard);
+
+        // Each survey parent's questions were stored with it: a new record can be answered.
+        Phone.Do("back");
+        Phone.Do("tap titleButton:2");
+        Phone.Do("menu menuActionMore");
+        Phone.Do("dialog Site inspection");
+        Phone.Do("tap parentButton");
+        Assert.Contains("TextView itemText \"Pumps running?\"", Phone.Do("tap textView_displayText:2"));
     }
 
     [Fact]

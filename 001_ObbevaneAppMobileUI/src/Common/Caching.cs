@@ -246,9 +246,10 @@ namespace Obbevan.eApp.Mobile.UI.Common
             {
                 DisplayToast("Saving \"" + qaReport.LABEL + "\" Report");
 
-                // A failure while saving the XML is ignored and processing continues with the
-                // records.
+                // A failure while saving the XML or a later page is ignored and processing
+                // continues with the records.
                 await AppProvider.SaveReportSetXMLAsync(qaReport.REPORTID, reportSet.XML, startIndex);
+                await LoadLaterPages(qaReport.REPORTID, reportSet, startIndex);
             }
             catch (Exception)
             {
@@ -302,6 +303,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             try
             {
                 await AppProvider.SaveReportSetXMLAsync(report.Id, reportSet.XML, startIndex);
+                await LoadLaterPages(report.Id, reportSet, startIndex);
             }
             catch (Exception)
             {
@@ -312,15 +314,28 @@ namespace Obbevan.eApp.Mobile.UI.Common
                 await CacheWholeReport(_app, report);
         }
 
+        /// <summary>
+        /// Stores the pages after the one read from startIndex, each from its own start index on,
+        /// until the report's total or an empty page.
+        /// </summary>
+        private async Task LoadLaterPages(int reportId, ReportSet reportSet, int startIndex)
+        {
+            while (reportSet.Values.Count > 0 && (startIndex += reportSet.Values.Count) < reportSet.TotalItemCount)
+            {
+                reportSet = await AppService.GetReportSetAsync(reportId, startIndex, System.Threading.CancellationToken.None);
+                await AppProvider.SaveReportSetXMLAsync(reportId, reportSet.XML, startIndex);
+            }
+        }
+
         private void DisplayToast(string message)
         {
             Toast.MakeText(_activity, message, ToastLength.Short).Show();
         }
 
         /// <summary>
-        /// Caches one skin's parents, relationships and item lists, then marks it cached. Any
-        /// failure, including the mark step, is swallowed, so the skin may stay unmarked with no
-        /// error shown.
+        /// Caches one skin's parents with their questions, relationships and item lists, then marks
+        /// it cached. Any failure, including the mark step, is swallowed, so the skin may stay
+        /// unmarked with no error shown.
         /// </summary>
         private async Task CacheSkin(int skinId)
         {
@@ -336,6 +351,16 @@ namespace Obbevan.eApp.Mobile.UI.Common
                 {
                     IList<SurveyParent> surveyParentsList = await SurveyService.GetSurveyParentsAsync(skinId, System.Threading.CancellationToken.None);
                     await SurveyProvider.SaveSurveyParentsAsync(surveyParentsList, skinId);
+                    // Each parent's questions are stored too, so that new records can be answered
+                    // offline; catalog skins have no questions to store.
+                    if (s.Skin.Type != SkinType.Catalog)
+                    {
+                        foreach (SurveyParent parent in surveyParentsList)
+                        {
+                            var surveyQuestions = await SurveyService.GetSurveyQuestionsAsync(skinId, parent.Id);
+                            await SurveyProvider.SaveSurveyQuestionsAsync(surveyQuestions, skinId, parent.Id);
+                        }
+                    }
                     //Save Question Relationships.
                     try
                     {
@@ -428,8 +453,9 @@ namespace Obbevan.eApp.Mobile.UI.Common
 
                         if (fid != 0)
                         {
-                            // Drill skins do not store questions per record.
-                            if (skin.Type != SkinType.Drill)
+                            // Drill skins do not store questions per record, and basic surveys'
+                            // records carry none.
+                            if (skin.Type != SkinType.Drill && rec.SurveyQuestions != null)
                             {
                                 IList<SurveyQuestion> surveyQuestions = rec.SurveyQuestions;
                                 await SurveyProvider.SaveSurveyQuestionsAsync(surveyQuestions, skin.Id, fid, 0);

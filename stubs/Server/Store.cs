@@ -633,15 +633,14 @@ namespace Obbevan.eApp.Server
 
         /// <summary>
         /// A question's systemid is the id of an answer of the record to update, or else the id
-        /// of the question to answer. A required survey field left empty, or an unknown parent, stops
-        /// the save and gives 0. answerIds gets the ids of the answers, in the order of the questions.
+        /// of the question to answer. An answer's fields may be empty, as the app pads unanswered
+        /// questions with empty answers; an unknown parent stops the save and gives 0. answerIds
+        /// gets the ids of the answers, in the order of the questions.
         /// </summary>
         private int SaveSurvey(XElement data, XElement skin, ref string answerIds)
         {
-            var required = skin.Element("SurveyFields").Elements("F").Where(f => (string)f.Element("Required") == "true").Select(f => (string)f.Element("FieldId")).ToList();
-            var missing = data.Elements("Question").Any(q => required.Any(f => string.IsNullOrEmpty((string)q.Element(f))));
             var parent = ParentsOf((int)skin.Element("ID")).FirstOrDefault(p => p.Value == (string)data.Element("ParentModKV"));
-            if (missing || parent == null)
+            if (parent == null)
                 return 0;
 
             var record = (int)data.Element("IsExisting") == 1 ? surveys.Elements("SurveyRecord").FirstOrDefault(r => Att(r, "id") == (string)data.Element("ModKV")) : null;

@@ -150,8 +150,7 @@ namespace Obbevan.eApp.Tests
             var record = new SurveyRecord { Answers = new[] { answer }, ModuleFieldValues = new Dictionary<string, string> { { "Inspector", "Jane Doe" } } };
             var primitives = new SurveyRecordPrimitives { Name = "March round", Eguid = Guid.NewGuid().ToString() };
 
-            var refused = await service.SaveSurveyAnswerAsync("South plant", primitives, survey, record, LogInfo, CancellationToken.None);
-            answer.FieldData["Result"] = "No";
+            var refused = await service.SaveSurveyAnswerAsync("West plant", primitives, survey, record, LogInfo, CancellationToken.None);
             var saved = await service.SaveSurveyAnswerAsync("South plant", primitives, survey, record, LogInfo, CancellationToken.None);
             var report = await new RestAppService(principal).GetReportSetAsync(201, 0, CancellationToken.None);
             var row = report.Values.Single(v => v["Record"] == "March round");
@@ -160,7 +159,7 @@ namespace Obbevan.eApp.Tests
             Assert.Null(refused);
             Assert.Equal((saved.Item2, saved.Item1 + "," + saved.Item2), (int.Parse(row["pvsid"]), saved.Item4));
             Assert.Equal((4, "South plant"), (report.TotalItemCount, row["Parent"]));
-            Assert.Equal(("No", saved.Item3), (stored.Answers.Single().FieldData["Result"], stored.Answers.Single().Id.ToString()));
+            Assert.Equal(("", saved.Item3), (stored.Answers.Single().FieldData["Result"], stored.Answers.Single().Id.ToString()));
         }
     }
 }

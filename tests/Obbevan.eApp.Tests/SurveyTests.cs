@@ -84,6 +84,32 @@ public class SurveyTests : DeviceTests
     }
 
     [Fact]
+    public async Task NewRecordsOfTwoParentsAreEachSavedUnderTheirOwnParent()
+    {
+        SignIn();
+        NameNewInspection(2, "Two S");
+        Phone.Do("tap containerLayout:2");
+        Phone.Do("tap fieldButton:1");
+        Phone.Do("dialog Yes");
+        Phone.Do("dialog Done");
+        Phone.Do("tap parentButton");
+        Phone.Do("tap textView_displayText:1");
+        Phone.Do("tap recordButton");
+        Phone.Do("type recordNameText Two N");
+        Phone.Do("dialog Add");
+        Phone.Do("tap containerLayout:1");
+        Phone.Do("tap fieldButton:1");
+        Phone.Do("dialog No");
+        Phone.Do("dialog Done");
+
+        Assert.Contains(NoRecords, Phone.Do("menu menuActionDone"));
+        var south = (await ServerRecord(20, 202, "Two S")).Answers.Single();
+        var north = (await ServerRecord(20, 201, "Two N")).Answers.Single();
+        Assert.Equal(("Pumps running?", "Yes"), (south.Question.Question, south.FieldData["Result"]));
+        Assert.Equal(("Fire exits clear?", "No"), (north.Question.Question, north.FieldData["Result"]));
+    }
+
+    [Fact]
     public void AnAnswerLeftUnsavedIsRecoveredAfterTheAppIsKilledAndLeavingDropsIt()
     {
         SignIn();

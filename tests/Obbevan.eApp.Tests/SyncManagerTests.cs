@@ -79,18 +79,19 @@ public class SyncManagerTests : IClassFixture<ServerFixture>, IDisposable
     }
 
     /// <summary>
-    /// A survey record answered and saved as the survey screen saves it (unsynced).
+    /// A survey record answered and saved as the survey screen saves it (unsynced), under South
+    /// plant unless another parent is named.
     /// </summary>
-    private async Task<SurveyRecordPrimitives> SaveSurvey(string name, string result, string photo = "")
+    private async Task<SurveyRecordPrimitives> SaveSurvey(string name, string result, string photo = "", int parentId = 202)
     {
         var record = new SurveyRecordPrimitives { Name = name, TempId = Guid.NewGuid().ToString() };
         var answer = new SurveyAnswer
         {
-            TempId = Guid.NewGuid().ToString(), ParentId = 202, OriginalQuestionId = 303, Question = survey.Questions.Single(q => q.Id == 303),
+            TempId = Guid.NewGuid().ToString(), ParentId = parentId, OriginalQuestionId = 303, Question = survey.Questions.Single(q => q.Id == 303),
             AddDate = DateTime.Now, LastUpdateDate = DateTime.Now, FieldData = new Dictionary<string, string> { { "Result", result }, { "Photo", photo } }
         };
         var answers = new SurveyRecord { Answers = new List<SurveyAnswer> { answer }, ModuleFieldValues = new Dictionary<string, string> { { "Inspector", "Jane Doe" } } };
-        await db.Surveys.SaveSurveyRecordsAsync(new List<SurveyRecordPrimitives> { record }, survey, 202, false);
+        await db.Surveys.SaveSurveyRecordsAsync(new List<SurveyRecordPrimitives> { record }, survey, parentId, false);
         await db.Surveys.SaveSurveyAnswersAsync(answers, 20, record, false);
         return record;
     }
@@ -148,7 +149,7 @@ public class SyncManagerTests : IClassFixture<ServerFixture>, IDisposable
     {
         await Device();
         using var _ = db;
-        await SaveSurvey("Refused round", "");
+        await SaveSurvey("Refused round", "", parentId: 299);
         await SaveSurvey("May round", "No");
         await SaveAsset("Hoist", Picture());
         var status = new List<string>();
@@ -170,7 +171,7 @@ public class SyncManagerTests : IClassFixture<ServerFixture>, IDisposable
         await Device();
         using var _ = db;
         await SaveSurvey("June round", "Yes", Picture());
-        await SaveSurvey("Refused round", "");
+        await SaveSurvey("Refused round", "", parentId: 299);
 
         var first = sync.SyncAllApps(LogInfo, CancellationToken.None, new Recorder());
         var second = sync.SyncAllApps(LogInfo, CancellationToken.None, new Recorder());

@@ -1392,12 +1392,13 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
 
         /// <summary>
         /// Unsaved or new records (Id 0 or a TempId) are written as records first so the answers
-        /// have an owner row. Needs _selectedParent to be set.
+        /// have an owner row, under the parent of their answers, else the selected parent.
         /// </summary>
         public async Task SaveAnswersOffline(SurveyRecord recordTuple, SurveyRecordPrimitives record, bool synced) {
             if (record.Id == 0 || record.TempId != null) {
                 try {
-                    await SurveyProvider.SaveSurveyRecordsAsync(new List<SurveyRecordPrimitives> { record }, _survey, _selectedParent.Id, false);
+                    var parentId = recordTuple.Answers?.FirstOrDefault(a => a.ParentId != 0)?.ParentId ?? _selectedParent.Id;
+                    await SurveyProvider.SaveSurveyRecordsAsync(new List<SurveyRecordPrimitives> { record }, _survey, parentId, false);
                 } catch (Exception e) {
                     ShowError(e);
                 }

@@ -88,9 +88,11 @@ public class MobappFormTests : DeviceTests
         Phone.Do("type fieldText:4 two");
         Assert.Contains("TextView fieldLabel \"Visit no.\"\n      EditText fieldText \"\"", Phone.Do("menu mNext"));
         Phone.Do("type fieldText:1 Pump C");
+        Assert.Contains("EditText fieldText \"Pump B\"", Phone.Do("menu mPrevious"));
         Assert.Contains("message \"Delete this record?\"", Phone.Do("menu mDelete"));
-        Assert.Contains("EditText fieldText \"Pump B\"", Phone.Do("dialog Yes"));
+        Assert.Contains("EditText fieldText \"Pump A\"", Phone.Do("dialog Yes"));
 
+        // Pump B, deleted after Next and Previous left it, is not saved: only A and C are.
         Phone.Do("network off");
         Assert.Contains("TextView dataProgressText \"2 records to upload\"", Phone.Do("menu mSave"));
     }

@@ -17,9 +17,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
     /// <summary>
     /// The mobile-app form shared by its two screens: the form's view and menu, the records it
     /// steps through, their checks, and keeping them. A record the user changes is backed up for
-    /// crash recovery at each change, and saved on the device as unsynced when the user moves off
-    /// it or saves; sync then sends it. The subclasses decide which records the form holds and
-    /// load their values.
+    /// crash recovery at each change, and saved on the device as unsynced when the user saves;
+    /// sync then sends it. The subclasses decide which records the form holds and load their
+    /// values.
     /// </summary>
     public abstract class BaseMobappFragment : BaseFragment
     {
@@ -28,7 +28,6 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
         /// left as it was loaded is neither checked again nor saved.
         /// </summary>
         private readonly HashSet<MobappRecord> _changedRecords = new HashSet<MobappRecord>();
-        private readonly List<Task> _pendingSaves = new List<Task>();
         private SkinAction _action;
         private int _appId;
         private bool _isReport;
@@ -183,21 +182,20 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
         }
 
         /// <summary>
-        /// Saves the record being left when the user changed it, then moves one on. The subclass
-        /// calls this once the record passed its checks, and binds the new position itself.
+        /// Moves one on; the record being left stays in Records and is saved with the others on
+        /// Save. The subclass calls this once the record passed its checks, and binds the new
+        /// position itself.
         /// </summary>
         protected virtual void OnNextMenuItemClick()
         {
-            SaveIfChanged(SelectedIndex);
             SelectedIndex++;
         }
 
         /// <summary>
-        /// Saves the record being left when the user changed it, then moves one back.
+        /// Moves one back; the record being left stays in Records, as on Next.
         /// </summary>
         protected virtual void OnPreviousMenuItemClick()
         {
-            SaveIfChanged(SelectedIndex);
             if (SelectedIndex > 0)
             {
                 SelectedIndex--;
@@ -407,36 +405,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
 
         private async Task Leave()
         {
-            await Task.WhenAll(_pendingSaves.ToList());
             _changedRecords.Clear();
             await BackupRecords();
             Activity?.Finish();
-        }
-
-        private void SaveIfChanged(int index)
-        {
-            if (index < 0 || index >= Records.Count || !_changedRecords.Contains(Records[index]) || IsEmpty(Records[index]))
-            {
-                return;
-            }
-
-            TrackSave(SaveMobappOffline(index, false));
-        }
-
-        /// <summary>
-        /// Keeps a save that runs on while the form moves on, so leaving waits for it.
-        /// </summary>
-        private async void TrackSave(Task save)
-        {
-            _pendingSaves.Add(save);
-            try
-            {
-                await save;
-            }
-            finally
-            {
-                _pendingSaves.Remove(save);
-            }
         }
 
         /// <summary>

@@ -258,7 +258,7 @@ public class AppScreenTests : DeviceTests
         var synced = Phone.Do("menu menuActionSync");
         Assert.Single(Regex.Matches(synced, "toast \"Sync in progress...\""));
         Assert.DoesNotContain("still busy", synced);
-        Assert.Contains(Gray, Row(synced, 3));
+        Assert.Contains(Cached, Row(synced, 3));
         Assert.Contains("Feed pump 2 (serviced)", await ServerRecord(1002));
         Assert.Contains("activity MobappActivity", Phone.Do("tap reportItem:3"));
     }

@@ -112,7 +112,8 @@ public class HomeTests : DeviceTests
         var dashboard = Phone.Do("tap titleButton:1");
         Assert.Contains("activity AppActivity \"Assets\"", dashboard);
         Assert.Contains("TextView gaugeText \"Open assets\"", dashboard);
-        Assert.Contains("RecyclerView reportRecycler 7 items", dashboard);
+        // Every page was stored: the last row is listed and no loader row is left.
+        Assert.Contains("TextView \"Tank meter\"", dashboard);
         Assert.DoesNotContain("ProgressBar", dashboard);
 
         // Each survey parent's questions were stored with it: a new record can be answered.

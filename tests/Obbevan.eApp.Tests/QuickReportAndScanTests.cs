@@ -41,7 +41,7 @@ public class QuickReportAndScanTests : DeviceTests
         Phone.Do("network on");
         var synced = Phone.Do("menu menu_sync");
         Assert.Contains("toast \"Syncing...\"", synced);
-        Assert.Contains("FillColor=#FF888888", Row(synced, 4));
+        Assert.Contains("FillColor=#FF00897B", Row(synced, 4));
         using var client = new HttpClient();
         Assert.Contains("Flow meter (read)", await client.GetStringAsync($"{Server.Url}{BaseService.DIR}GetMobileAppRecord/1/10/1005/7"));
     }

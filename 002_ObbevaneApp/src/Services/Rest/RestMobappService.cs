@@ -94,17 +94,11 @@ namespace Obbevan.eApp.Services.Rest
 			{
 				response.EnsureSuccessStatusCode();
 				var queueId = (await response.Content.ReadAsAsync<MobileDataLogger>(cancellationToken)).SystemId;
-				var uri = string.Format("ProcessSurvey3/{0}", queueId);
-				uri.LogEndPoint();
-
-				using (var processed = await Client.ControlledGetAsync(uri, cancellationToken))
-				{
-					// A stored record gives "success·recordId|corpId,indId:answerIds", as for surveys.
-					var values = (await ValidateResponseAsync(processed)).Split(Delimiter);
-					return values.Length > 1 && values[0].ToLower() == "success"
-						? new Tuple<int, int, string>(queueId, int.Parse(values[1].Split('|')[0]), values[1].Split(':')[0].Split('|')[1])
-						: new Tuple<int, int, string>(-1, record.Id, "0,0");
-				}
+				// A stored record gives "recordId|corpId,indId:answerIds", as for surveys.
+				var stored = await ProcessSurveyAsync(queueId, cancellationToken);
+				return stored != ""
+					? new Tuple<int, int, string>(queueId, int.Parse(stored.Split('|')[0]), stored.Split(':')[0].Split('|')[1])
+					: new Tuple<int, int, string>(-1, record.Id, "0,0");
 			}
 		}
 		#endregion

@@ -644,21 +644,6 @@ namespace Obbevan.eApp.Services.Rest
             }
         }
 
-        private async Task<String> ProcessSurveyAsync(int queueId, CancellationToken cancellationToken)
-        {
-            var commandString = String.Format("ProcessSurvey3/{0}", queueId);
-            commandString.LogEndPoint();
-
-            using (var response = await Client.ControlledGetAsync(commandString, cancellationToken))
-            {
-                var values = (await ValidateResponseAsync(response)).Split('·');
-                // The reply is split on '·'. The second part is returned only when the first part
-                // is "success", compared case-insensitively. Any other reply, including "fail" or a
-                // lone "success", becomes "" and so reads as no stored record.
-                return values.Length > 1 && values[0].ToLower() == "success" ? values[1] : "";
-            }
-        }
-
         private static int ToInt(string value)
         {
             int parsedValue;

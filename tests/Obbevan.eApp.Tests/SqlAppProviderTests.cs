@@ -30,10 +30,35 @@ public class SqlAppProviderTests
         Assert.Equal(7, quickActions.Single().ID);
         Assert.True(await db.Apps.SkinLoaded(20, 2));
 
-        await db.Apps.SaveAppBuildersAsync(TestDatabase.AppInfos(1), new List<Skin> { TestDatabase.FormSkin() }, new List<QuickAction>());
-        (apps, skins, _) = await db.Apps.GetAppBuildersAsync(CancellationToken.None);
+        // With no survey skin left, the quick actions are saved all the same.
+        await db.Apps.SaveAppBuildersAsync(TestDatabase.AppInfos(1), new List<Skin> { TestDatabase.FormSkin() }, new List<QuickAction> { TestDatabase.QuickAction(8) });
+        (apps, skins, quickActions) = await db.Apps.GetAppBuildersAsync(CancellationToken.None);
         Assert.Equal(1, apps.Single().Id);
         Assert.Equal(10, skins.Single().Id);
+        Assert.Contains(8, quickActions.Select(q => q.ID));
+    }
+
+    [Fact]
+    public async Task AFailedSaveKeepsWhatWasStoredAndReachesTheCaller()
+    {
+        using var db = await TestDatabase.Open();
+        var unlabelled = TestDatabase.FormSkin();
+        unlabelled.Fields.Add(new FieldInfo { Id = "note", Type = FieldType.TextField });
+
+        await Assert.ThrowsAnyAsync<Exception>(() => db.Apps.SaveAppBuildersAsync(TestDatabase.AppInfos(1), new List<Skin> { unlabelled }, new List<QuickAction>()));
+        var (apps, skins, _) = await db.Apps.GetAppBuildersAsync(CancellationToken.None);
+        Assert.Equal(new[] { 1, 2 }, apps.Select(a => a.Id));
+        Assert.Equal(new[] { 10, 20 }, skins.Select(s => s.Id));
+
+        var gauges = new List<GaugeInfo> { new GaugeInfo { Label = "Open", Value = 3, Threshold = 5, ReportId = 100 } };
+        await Assert.ThrowsAnyAsync<Exception>(() => db.Apps.SaveAppDashboardAsync(new App { Id = 1, Skins = new List<Skin> { unlabelled }, Reports = new List<Report>(), Gauges = gauges, Summaries = new List<Summary>() }));
+        Assert.Empty((await db.Apps.GetAppDashboardAsync(1, CancellationToken.None)).Gauges);
+
+        await db.Apps.SaveAppDashboardAsync(new App { Id = 1, Skins = new List<Skin> { TestDatabase.FormSkin() }, Reports = new List<Report> { Report() }, Gauges = new List<GaugeInfo>(), Summaries = new List<Summary>() });
+        var rows = db.Apps.GetReportSet(ReportXml(2));
+        rows.Values[1]["pvsid"] = "";
+        await Assert.ThrowsAnyAsync<Exception>(() => db.Apps.SaveReportSetAsync(100, rows, 0));
+        Assert.Empty((await db.Apps.GetReportSetAsync(100, 0, CancellationToken.None)).Values);
     }
 
     [Fact]
@@ -54,6 +79,17 @@ public class SqlAppProviderTests
     }
 
     [Fact]
+    public async Task ASurveyTypeSkinSentAsAPlainSkinLoadsWithTheApp()
+    {
+        using var db = await TestDatabase.Open();
+        var check = new Skin { Id = 11, Name = "Check", ModuleId = 1, Type = SkinType.BasicSurvey, Fields = new List<FieldInfo>() };
+        await db.Apps.SaveAppDashboardAsync(new App { Id = 1, Skins = new List<Skin> { TestDatabase.FormSkin(), check }, Reports = new List<Report>(), Gauges = new List<GaugeInfo>(), Summaries = new List<Summary>() });
+
+        var app = await db.Apps.GetAppDashboardAsync(1, CancellationToken.None);
+        Assert.IsType<Survey>(app.Skins.Single(s => s.Id == 11));
+    }
+
+    [Fact]
     public async Task ReportSetIsSavedReadFilteredAndPaged()
     {
         using var db = await TestDatabase.Open();
@@ -66,6 +102,8 @@ public class SqlAppProviderTests
         Assert.Equal(new[] { "2", "4", "6", "8", "10", "12" }, byDate.Values.Select(v => v["pvsid"]));
         var byValue = await db.Apps.GetReportSetFilteredXMLAsync(report, null, "open", CancellationToken.None);
         Assert.Equal(new[] { "3", "6", "9", "12" }, byValue.Values.Select(v => v["pvsid"]));
+        var since = await db.Apps.GetReportSetFilteredXMLCompleteAsync(report, "date~2024_02_01-", CancellationToken.None);
+        Assert.Equal(new[] { "1", "3", "5", "7", "9", "11" }, since.Values.Select(v => v["pvsid"]));
 
         // As rows: cached by index, read back a page of ten at a time, and filtered in SQL.
         await db.Apps.SaveAppDashboardAsync(new App { Id = 1, Skins = new List<Skin> { TestDatabase.FormSkin() }, Reports = new List<Report> { report }, Gauges = new List<GaugeInfo>(), Summaries = new List<Summary>() });
@@ -77,6 +115,22 @@ public class SqlAppProviderTests
         Assert.Equal(byDate.Values.Select(v => v["pvsid"]), (await db.Apps.GetReportSetFilteredAsync(100, "2024·01·01-2024·01·31", null, CancellationToken.None)).Values.Select(v => v["pvsid"]));
         Assert.Equal(byValue.Values.Select(v => v["pvsid"]), (await db.Apps.GetReportSetFilteredAsync(100, null, "open", CancellationToken.None)).Values.Select(v => v["pvsid"]));
         Assert.Equal(new[] { "done", "open" }, (await db.Apps.GetFilterValuesAsync("status", 100, CancellationToken.None)).OrderBy(v => v));
+    }
+
+    [Fact]
+    public async Task ReportRowsOfTwoReportsAreKeptApartAndFilteredByTheirFirstTwoFilters()
+    {
+        using var db = await TestDatabase.Open();
+        var report = Report();
+        report.Filters.Add(new ReportFilter { Name = "pvsid", Type = ReportColumnDataType.Number });
+        var other = new Report { Id = 101, SkinId = 10, Title = "Other", SkinAction = SkinAction.Read, Filters = new List<ReportFilter>() };
+        await db.Apps.SaveAppDashboardAsync(new App { Id = 1, Skins = new List<Skin> { TestDatabase.FormSkin() }, Reports = new List<Report> { report, other }, Gauges = new List<GaugeInfo>(), Summaries = new List<Summary>() });
+        await db.Apps.SaveReportSetAsync(100, db.Apps.GetReportSet(ReportXml(12)), 0);
+        await db.Apps.SaveReportSetAsync(101, db.Apps.GetReportSet(ReportXml(2)), 0);
+
+        Assert.Equal(Enumerable.Range(1, 10).Select(i => i.ToString()), (await db.Apps.GetReportSetAsync(100, 0, CancellationToken.None)).Values.Select(v => v["pvsid"]));
+        Assert.Equal(new[] { "3", "6", "9", "12" }, (await db.Apps.GetReportSetFilteredAsync(100, null, "open", CancellationToken.None)).Values.Select(v => v["pvsid"]));
+        Assert.Equal(12, (await db.Apps.GetReportSetFilteredAsync(100, null, null, CancellationToken.None)).Values.Count);
     }
 
     [Fact]

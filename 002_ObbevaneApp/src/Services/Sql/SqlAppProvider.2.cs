@@ -293,8 +293,9 @@ namespace Obbevan.eApp.Services.Sql
                     if (survey != null)
                     {
                         // SingleOrDefault throws if two extras rows share this skin id, so each
-                        // survey skin may have at most one extras row.
-                        Survey skinsurvey = surveyinfo.SingleOrDefault(s => s.Id == row.Id);
+                        // survey skin may have at most one extras row. A skin with none, such as a
+                        // survey-type skin sent as a plain skin, keeps a new survey's settings.
+                        Survey skinsurvey = surveyinfo.SingleOrDefault(s => s.Id == row.Id) ?? new Survey();
 
                         if (skinquestionmap.ContainsKey(row.Id))
                         {

@@ -28,7 +28,7 @@ namespace Obbevan.eApp.Services.Sql
          // Filters are matched by position. filter1 goes with the first filter row the query
          // returns, and filter2 goes with the second. A null argument leaves that column
          // unfiltered.
-         for (int i = 0, iMax = reportFilters.Count; i < iMax; i++)
+         for (int i = 0, iMax = Math.Min(reportFilters.Count, filters.Length); i < iMax; i++)
          {
             if (filters[i] != null)
             {
@@ -65,8 +65,8 @@ namespace Obbevan.eApp.Services.Sql
          }
 
 		 // INTERSECT keeps only records that match every filter. With a text filter and a date
-		 // filter, a record must satisfy both to be returned.
-		 var recordIds = String.Concat("rd.RecordId IN (", String.Join(" INTERSECT ", reportDataFilters), ")");
+		 // filter, a record must satisfy both to be returned. With no filter, every record is.
+		 var recordIds = reportDataFilters.Count == 0 ? "1" : String.Concat("rd.RecordId IN (", String.Join(" INTERSECT ", reportDataFilters), ")");
 		 var reportSet = await GetReportSetAsync(reportId, recordIds, cancellationToken);
          // The total is the number of rows returned, not a separate count query.
          reportSet.TotalItemCount = reportSet.Values.Count;
@@ -261,27 +261,27 @@ namespace Obbevan.eApp.Services.Sql
                            db.InsertOrReplace(dbField);
                         }
                      }
-
-                     // Quick actions are written inside the survey branch, so they are upserted
-                     // once per survey. They are never written when no skin is a survey.
-                     // InsertOrReplace by Id makes the repeated writes overwrite the same rows.
-                     foreach (var qa in quickActions)
-                     {
-                        var quickAction = new QuickActions
-                        {
-                           Id = qa.ID,
-                           XML = qa.XML
-                        };
-                        db.InsertOrReplace(quickAction);
-                     }
                   }
                }
-            }
-            finally
-            {
-               // The commit sits in finally, so whatever statements ran before an exception are
-               // committed while the exception still propagates.
+
+               // Quick actions are written once, whatever kinds of skin the list holds.
+               foreach (var qa in quickActions)
+               {
+                  var quickAction = new QuickActions
+                  {
+                     Id = qa.ID,
+                     XML = qa.XML
+                  };
+                  db.InsertOrReplace(quickAction);
+               }
+
                db.Commit();
+            }
+            catch (Exception)
+            {
+               // A failure rolls back every statement above and still reaches the caller.
+               db.Rollback();
+               throw;
             }
          }
       }

@@ -250,17 +250,15 @@ namespace Obbevan.eApp.Services.Sql
                                 db.InsertOrReplace(rf);
                             }
                         }
+
+                        db.Commit();
                     }
                     catch (Exception)
                     {
-                    }
-                    finally
-                    {
-                        // Commit runs in finally even when the try block threw and the catch
-                        // swallowed the error. Whatever rows were written before the failure are
-                        // kept, so a partial app can end up cached with no error reaching the
-                        // caller.
-                        db.Commit();
+                        // A failure rolls back every row of the app and reaches the caller, so a
+                        // partial app is never cached.
+                        db.Rollback();
+                        throw;
                     }
                 }
             }
@@ -358,13 +356,15 @@ namespace Obbevan.eApp.Services.Sql
                             }
                             index++;
                         }
-                    }
-                    finally
-                    {
-                        // There is no catch here, so an exception still reaches the caller. Commit
-                        // in finally first keeps every row written before the throw, such as the
-                        // sort state and earlier pages.
+
                         db.Commit();
+                    }
+                    catch (Exception)
+                    {
+                        // A failure rolls back every row written before it, such as the sort state,
+                        // and still reaches the caller.
+                        db.Rollback();
+                        throw;
                     }
                 }
             }

@@ -149,9 +149,10 @@ namespace Obbevan.eApp.Services.Sql
                                 DateTime? date2 = string.IsNullOrEmpty(range[1]) ? null : (DateTime?)DateTime.Parse(range[1]);
 
                                 DateTime currentDate = DateTime.Parse(recordValue);
-                                if (date1 <= currentDate)
+                                // An empty side leaves that side of the range open.
+                                if (date1 == null || date1 <= currentDate)
                                 {
-                                    if (currentDate <= date2)
+                                    if (date2 == null || currentDate <= date2)
                                     {
                                         i++;
                                     }

@@ -100,14 +100,14 @@ namespace Obbevan.eApp.Services.Sql
                     if (version == SchemaVersion)
                         return;
 
-                    // The version is written before the tables are built. If a later step throws,
-                    // the next start reads the new version and skips the rebuild.
-                    connection.Execute(string.Format("PRAGMA user_version = {0};", SchemaVersion));
-
                     // Tables must exist before the triggers, because each CREATE TRIGGER names the
                     // tables it deletes from or updates.
                     InitializeTables(connection);
                     InitializeTriggers(connection);
+
+                    // The version is written once the tables and triggers are built. If a step
+                    // throws, or the app is stopped before, the next start rebuilds again.
+                    connection.Execute(string.Format("PRAGMA user_version = {0};", SchemaVersion));
                 }
             });
         }
@@ -520,7 +520,7 @@ namespace Obbevan.eApp.Services.Sql
                     Value TEXT,
                     [Index] INTEGER NOT NULL CHECK ([Index] >= 0),
                     UNIQUE (ColumnId, ReportId, RecordId),
-                    UNIQUE (ColumnId, [Index]),
+                    UNIQUE (ColumnId, ReportId, [Index]),
                     FOREIGN KEY (ColumnId, ReportId) REFERENCES ReportColumns (Id, ReportId)
                         ON UPDATE CASCADE ON DELETE NO ACTION
                 );",

@@ -61,12 +61,14 @@ namespace Obbevan.eApp.Services.Sql
                                         Value = item.Value,
                                     });
                             }
-                        }
-                        finally
-                        {
-                            // Commit also runs after a failed insert, so the rows written before
-                            // the failure stay saved.
+
                             connection.Commit();
+                        }
+                        catch (Exception)
+                        {
+                            // A failed insert rolls back the rows written before it.
+                            connection.Rollback();
+                            throw;
                         }
                     }
                 }
@@ -98,10 +100,13 @@ namespace Obbevan.eApp.Services.Sql
                                         Name = item.Name,
                                     });
                             }
-						}
-						finally
-						{
+
 							connection.Commit();
+						}
+						catch (Exception)
+						{
+							connection.Rollback();
+							throw;
 						}
 					}
                 }
@@ -134,10 +139,13 @@ namespace Obbevan.eApp.Services.Sql
                                         Name = item.Name,
                                     });
                             }
-						}
-						finally
-						{
+
 							connection.Commit();
+						}
+						catch (Exception)
+						{
+							connection.Rollback();
+							throw;
 						}
 					}
                 }
@@ -196,11 +204,13 @@ namespace Obbevan.eApp.Services.Sql
                                     });
                             }
 
-						}
-						finally
-						{
-							// Committing in finally keeps the items saved before a failure.
 							connection.Commit();
+						}
+						catch (Exception)
+						{
+							// A failure rolls back the items saved before it.
+							connection.Rollback();
+							throw;
 						}
 					}
                 }

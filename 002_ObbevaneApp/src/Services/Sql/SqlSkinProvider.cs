@@ -173,7 +173,8 @@ namespace Obbevan.eApp.Services.Sql
 
         /// <summary>
         /// Reads one page of cached relationship records, decodes each record's dependencies,
-        /// writes the page back to the cache and returns it with the total match count.
+        /// writes the records decoded whole back to the cache and returns the page with the total
+        /// match count.
         /// </summary>
         public Task<Tuple<IList<RelationshipItem>, int>> GetRelationshipItemsAsync(int skinId, string fieldId, string query, int startIndex, CancellationToken cancellationToken)
         {
@@ -182,6 +183,8 @@ namespace Obbevan.eApp.Services.Sql
                 using (var connection = await Database.Connect())
                 {
                     var items = new List<RelationshipItem>();
+                    // Only records whose Extra was decoded whole are written back below.
+                    var decodedItems = new List<RelationshipItem>();
 
                     // Arguments follow the order of the parameters in the SQL text. 25000 is the
                     // page size, so one call returns at most that many rows.
@@ -192,6 +195,7 @@ namespace Obbevan.eApp.Services.Sql
                         var text = o.Extra;
 
                         var extra = new List<RelationshipItem.DependentFields>();
+                        var decoded = false;
 
                         try
                         {
@@ -206,11 +210,12 @@ namespace Obbevan.eApp.Services.Sql
                                 f.FieldValue = line[0];
                                 // A part that fails to parse, or an empty or null Extra, stops
                                 // decoding for this record. Entries already read stay, and the
-                                // record is still returned.
+                                // record is still returned, but not written back.
                                 f.Related = new List<int>(line[1].Split(',').Select(s => int.Parse(s)));
 
                                 extra.Add(f);
                             }
+                            decoded = true;
                         }
                         catch
                         {
@@ -223,6 +228,8 @@ namespace Obbevan.eApp.Services.Sql
                             Name = o.Name,
                             Dependencies = extra
                         });
+                        if (decoded)
+                            decodedItems.Add(items[items.Count - 1]);
                     }
 
                     // A blank query is passed as null so the count matches every name. The page
@@ -231,9 +238,10 @@ namespace Obbevan.eApp.Services.Sql
                     var totalCount = connection.ExecuteScalar<int>(SelectRelationshipItemTotalCountCommand, fieldId, skinId, string.IsNullOrWhiteSpace(query) ? null : query);
                     if (totalCount > 0)
                     {
-                        // The page just read is written back through its own connection under the
-                        // write lock. This runs only when the filter matches at least one row.
-                        await SaveRelationshipItemsAsync(items, skinId, fieldId);
+                        // The records of the page whose Extra was decoded whole are written back
+                        // through their own connection under the write lock, so a stored Extra is
+                        // never cut short. This runs only when the filter matches at least one row.
+                        await SaveRelationshipItemsAsync(decodedItems, skinId, fieldId);
                     }
 
                     return new Tuple<IList<RelationshipItem>, int>(items, totalCount);

@@ -68,6 +68,36 @@ public class SqlSurveyProviderTests
     }
 
     [Fact]
+    public async Task AnUnsavedRecordReadsBackItsOwnRelatedDocuments()
+    {
+        using var db = await TestDatabase.Open();
+        var records = new[] { new SurveyRecordPrimitives { TempId = "r1", Name = "One" }, new SurveyRecordPrimitives { TempId = "r2", Name = "Two" } };
+        await db.Surveys.SaveSurveyRecordsAsync(records, TestDatabase.SurveySkin(), 1, false);
+        foreach (var (record, module) in records.Zip(new[] { "Photo", "Plan" }))
+        {
+            var documents = new RelatedDocuments { XMLDocModules = $"<Modules><Module><name>{module}</name></Module></Modules>" };
+            await db.Surveys.SaveSurveyAnswersAsync(new SurveyRecord { Answers = new List<SurveyAnswer>(), RelatedDocuments = documents }, 20, record, false);
+        }
+
+        var saved = await db.Surveys.GetSurveyAnswersAsync(20, records[0], CancellationToken.None);
+        Assert.Equal("Photo", saved.RelatedDocuments.DocumentModules.Single().Name);
+    }
+
+    [Fact]
+    public async Task AWriteThatFailsReachesTheCaller()
+    {
+        using var db = await TestDatabase.Open();
+        var record = new SurveyRecordPrimitives { TempId = "r1", Name = "Visit" };
+        // Another connection holds the write lock, so every write fails.
+        using var other = new SQLite.SQLiteConnection(db.Path);
+        other.Execute("BEGIN IMMEDIATE;");
+
+        await Assert.ThrowsAsync<SQLite.SQLiteException>(() => db.Surveys.SaveSurveyRecordsAsync(new[] { record }, TestDatabase.SurveySkin(), 1, false));
+        var answers = new SurveyRecord { Answers = new List<SurveyAnswer>(), ModuleFieldValues = new Dictionary<string, string> { { "site", "HQ" } } };
+        await Assert.ThrowsAsync<SQLite.SQLiteException>(() => db.Surveys.SaveSurveyAnswersAsync(answers, 20, record, false));
+    }
+
+    [Fact]
     public async Task RecoveryBackupIsSavedReadAndDeleted()
     {
         using var db = await TestDatabase.Open();

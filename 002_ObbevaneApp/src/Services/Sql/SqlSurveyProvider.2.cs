@@ -150,10 +150,10 @@ namespace Obbevan.eApp.Services.Sql {
 
                 // fill out modules - related documents
                 XElement modules = null;
-                // Rows are matched on Id alone, without TempId. When several rows match, the last
-                // one parsed wins. When none match, modules stays null and both related-document
-                // properties are null.
-                foreach (var row in connection.Table<SurveyRecords>().Where(p => p.Id == recordPrimitives.Id)) {
+                // The record's row is matched as SaveSurveyAnswersAsync matches it: by a nonzero Id
+                // or by its TempId, within the skin. When none match, modules stays null and both
+                // related-document properties are null.
+                foreach (var row in connection.Table<SurveyRecords>().Where(p => ((p.Id != 0 && p.Id == recordPrimitives.Id) || (p.TempId != null && p.TempId == recordPrimitives.TempId)) && p.SkinId == skinId)) {
                     // A record saved without related documents has a null XMLDocRelated and keeps
                     // none; other text must be well-formed XML.
                     modules = row.XMLDocRelated == null ? null : XElement.Parse(row.XMLDocRelated);

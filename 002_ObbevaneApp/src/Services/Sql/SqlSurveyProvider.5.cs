@@ -54,9 +54,8 @@ namespace Obbevan.eApp.Services.Sql
                         {
                             record.Eguid = Guid.NewGuid().ToString();
                         }
-                        // The transaction starts while the write lock is held. The finally block
-                        // always commits, so whatever rows were written before an exception
-                        // reached the outer catch are kept.
+                        // The transaction starts while the write lock is held. An exception that
+                        // reaches the outer catch rolls back every row written and goes to the caller.
                         connection.BeginTransaction();
 
                         try
@@ -213,8 +212,7 @@ namespace Obbevan.eApp.Services.Sql
                                 foreach (var item in recordTuple.ModuleFieldValues)
                                 {
                                     // This insert has no try of its own, unlike the answer
-                                    // inserts. A failure here skips the remaining module values,
-                                    // and the rows already written are still committed.
+                                    // inserts. A failure here rolls back the whole write.
                                     connection.InsertOrReplace(new SurveyModuleFieldValues
                                     {
                                         FieldId = item.Key,
@@ -225,9 +223,14 @@ namespace Obbevan.eApp.Services.Sql
                                     });
                                 }
                             }
+
+                            connection.Commit();
                         }
-                        catch (Exception) { }
-                        finally { connection.Commit(); }
+                        catch (Exception)
+                        {
+                            connection.Rollback();
+                            throw;
+                        }
                     }
                 }
             }

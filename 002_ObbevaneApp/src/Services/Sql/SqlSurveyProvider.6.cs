@@ -76,9 +76,8 @@ namespace Obbevan.eApp.Services.Sql
                     database.BeginTransaction();
                     try
                     {
-                        // The first failing question ends the loop and the error is swallowed. The
-                        // questions written before it stay and are committed, and the rest of the
-                        // list is not written.
+                        // The first failing question ends the loop, rolls back the questions
+                        // written before it and goes to the caller.
                         try
                         {
                             foreach (var question in questions)
@@ -105,11 +104,13 @@ namespace Obbevan.eApp.Services.Sql
                         }
                         catch (Exception)
                         {
+                            database.Rollback();
+                            throw;
                         }
                     }
                     finally
                     {
-                        // The commit is reached whether or not the loop finished.
+                        // After a rollback no transaction is left, and this commit does nothing.
                         database.Commit();
                     }
                 }
@@ -125,8 +126,8 @@ namespace Obbevan.eApp.Services.Sql
                     database.BeginTransaction();
                     try
                     {
-                        // As with questions, a failure stops the remaining records without raising
-                        // an error. The earlier records are still committed.
+                        // As with questions, a failure rolls back the records written before it
+                        // and goes to the caller.
                         try
                         {
                             var index = 0;
@@ -148,6 +149,8 @@ namespace Obbevan.eApp.Services.Sql
                         }
                         catch (Exception)
                         {
+                            database.Rollback();
+                            throw;
                         }
                     }
                     finally

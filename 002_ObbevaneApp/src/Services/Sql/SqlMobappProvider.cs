@@ -40,14 +40,14 @@ namespace Obbevan.eApp.Services.Sql
 		
 		private const string SelectAllUnsyncedMobappFieldValuesCommand = @"SELECT mr.Id as 'ID', mr.TempId as 'TEMPID', mr.eguid, mfv.SkinId, mfv.RecordId, mfv.RecordTempId, mfv.FieldId, mfv.Value, s.AppId
             FROM MobappFieldValues mfv
-            JOIN MobappRecords mr ON mfv.RecordId = mr.Id OR mfv.RecordTempId = mr.TempId
+            JOIN MobappRecords mr ON (mfv.RecordId = mr.Id OR mfv.RecordTempId = mr.TempId) AND mr.SkinId = mfv.SkinId
             JOIN Skins s ON mfv.SkinId = s.Id
             WHERE mr.Synced = 0 AND s.Type = 0
             ORDER BY mfv.[Index], mfv.SkinId  ASC;";
 		
 		private const string SelectUnsyncedMobappFieldValuesCommand = @"SELECT mr.Id as 'ID', mr.TempId as 'TEMPID', mr.eguid, mfv.SkinId, mfv.RecordId, mfv.RecordTempId, mfv.FieldId, mfv.Value, s.AppId
             FROM MobappFieldValues mfv
-            JOIN MobappRecords mr ON mfv.RecordId = mr.Id OR mfv.RecordTempId = mr.TempId
+            JOIN MobappRecords mr ON (mfv.RecordId = mr.Id OR mfv.RecordTempId = mr.TempId) AND mr.SkinId = mfv.SkinId
             JOIN Skins s ON mfv.SkinId = s.Id
             WHERE mr.Synced = 0 AND s.Type in (0,4) AND s.AppId = @AppId
             ORDER BY mfv.[Index], mfv.SkinId  ASC;";
@@ -156,9 +156,9 @@ namespace Obbevan.eApp.Services.Sql
 			{
 				using (SQLiteConnection connection = await Database.Connect())
 				{
-					// Only the first matching RecordId is used, whatever skin it belongs to. With
-					// no match, sid is 0 and the values of records with RecordId 0 are read.
-					var query = connection.Table<Models.MobappFieldValues>().Where(p => p.FieldId == fieldId && p.Value == value);
+					// Only the first matching RecordId in the skin is used. With no match, sid is 0
+					// and the values of records with RecordId 0 are read.
+					var query = connection.Table<Models.MobappFieldValues>().Where(p => p.SkinId == skinId && p.FieldId == fieldId && p.Value == value);
 					int foundId = 0;
 					foreach (var record in query)
 					{
@@ -504,14 +504,13 @@ namespace Obbevan.eApp.Services.Sql
 									                           {
 										                           FieldId = fieldValue.Key, SkinId = skinId, RecordId = record.Id == 0 ? (int?)null : record.Id, RecordTempId = record.TempId, Index = index++, Value = fieldValue.Value + ((fieldValue.Key == "_timer") ? string.Format("|{0}", recCount) : "")
 									                           });
-						}
-						catch (System.Exception ex) {}
-						
-						finally
-						{
-							// Commit runs even after an exception, which is swallowed, so any rows
-							// written before the failure are kept.
+
 							connection.Commit();
+						}
+						catch (System.Exception)
+						{
+							connection.Rollback();
+							throw;
 						}
 					}
 				}

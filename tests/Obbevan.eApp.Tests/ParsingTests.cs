@@ -138,6 +138,39 @@ namespace Obbevan.eApp.Tests
             Assert.Equal((0, ""), Pair(RelationshipItem.Parse2(null)));
         }
 
+        [Fact]
+        public void SkinForCachingWithoutRelationshipListsHasNoListItems()
+        {
+            var tuple = new RestSkinService(null).GetSkinForCaching("<Skin>" + SkinCommon(false, "MobileApp") + "</Skin>");
+
+            Assert.Equal("Site visit", tuple.Skin.Name);
+            Assert.Empty(tuple.OwnerItems);
+            Assert.Empty(tuple.RelationshipItems);
+        }
+
+        [Fact]
+        public void ReportSurveyRecordWithoutRelatedDocumentsIsRead()
+        {
+            var survey = new Survey { Type = SkinType.BasicSurvey, Mapping = new Dictionary<string, string> { { "Question", "q" }, { "Order", "o" }, { "Category", "c" }, { "Type", "t" } } };
+            var xml = "<X><ThisSurveyRecord><systemid>9</systemid><SurveyAnswers><ModuleData><ParentKV>North plant·201</ParentKV></ModuleData>" +
+                "<Record><systemid>5</systemid><parentid>301</parentid><addeddate>2026-01-15</addeddate><addeduser>7</addeduser><updateddate /><updateduser /><q>Exits clear?</q><o>1</o></Record></SurveyAnswers>" +
+                "<SurveyRecords><KVs><FieldType>Text Box</FieldType></KVs></SurveyRecords></ThisSurveyRecord></X>";
+
+            var record = new RestSurveyService(null).GetReportSurveyRecord(survey, xml).Single();
+
+            Assert.Equal((9, "Exits clear?"), (record.sid, record.SurveyAnswers.Answers.Single().Question.Question));
+            Assert.Null(record.SurveyAnswers.RelatedDocuments.XMLDocModules);
+        }
+
+        [Fact]
+        public void PliDataWithoutRowsReadsBackItsOwnString()
+        {
+            var data = new PLIData("1¬p1±North»f1:Text Box:Name::º");
+
+            Assert.Equal("1¬p1±North»f1:Text Box:Name::º", data.GetString());
+            Assert.Empty(new PLIData(data.GetString()).Rows);
+        }
+
         static (int, string) Pair(ParsableLegacyEntity e) => (e.Id, e.Name);
     }
 }

@@ -1,3 +1,6 @@
+using System.Xml.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Obbevan.eApp.Entities;
 using Obbevan.eApp.Services.Rest;
 using Xunit;
@@ -160,6 +163,32 @@ namespace Obbevan.eApp.Tests
             Assert.Equal((saved.Item2, saved.Item1 + "," + saved.Item2), (int.Parse(row["pvsid"]), saved.Item4));
             Assert.Equal((4, "South plant"), (report.TotalItemCount, row["Parent"]));
             Assert.Equal(("", saved.Item3), (stored.Answers.Single().FieldData["Result"], stored.Answers.Single().Id.ToString()));
+        }
+
+        [Fact]
+        public async Task AnswersReadWithoutRelatedDocumentsOrDetailDataAreSavedThroughTheQueue()
+        {
+            var principal = await server.SignInAsync();
+            var survey = (Survey)(await new RestSurveyService(principal).GetSkinForCachingAsync(21, CancellationToken.None)).Skin;
+            var reply = "<SurveyData><ModuleData><ParentKV>East yard·211</ParentKV></ModuleData><Record><systemid>311</systemid><parentid>311</parentid>" +
+                "<addeddate>2026-03-02</addeddate><addeduser>7</addeduser><updateddate /><updateduser /><question>Gate locked?</question><order>1</order><SubItems><Item><systemid>1</systemid></Item></SubItems></Record></SurveyData>";
+            await using var other = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            other.MapGet("{**path}", () => Results.Content(new XElement("string", reply).ToString(), "application/xml"));
+            await other.StartAsync();
+            var host = BaseService.HOST;
+            BaseService.HOST = other.Urls.First() + BaseService.DIR;
+            var service = new RestSurveyService(principal);
+            BaseService.HOST = host;
+
+            var read = await service.GetSurveyAnswersAsync(1, survey, CancellationToken.None);
+            var primitives = new SurveyRecordPrimitives { Name = "Bare round", Eguid = Guid.NewGuid().ToString() };
+            survey.ShowSecondaryFields = true;
+            var saved = await new RestSurveyService(principal).SaveSurveyAnswerAsync("East yard", primitives, survey, read, LogInfo, CancellationToken.None);
+
+            Assert.Null(read.RelatedDocuments.DocumentModules);
+            Assert.Null(read.Answers.Single().FieldData);
+            Assert.Null(read.Answers.Single().SecondaryFieldData.Single().ValueDictionary);
+            Assert.NotNull(saved);
         }
     }
 }

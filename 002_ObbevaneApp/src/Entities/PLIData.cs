@@ -159,9 +159,8 @@ namespace Obbevan.eApp.Entities
                 str.Length--;
                 str.Append("·");
             }
-            // Info and 'º' were already appended, so this condition always holds, and with no rows
-            // it removes that 'º'.
-            if (str.Length > 0)
+            // Drops the trailing '·' of the last row; with no rows the 'º' stays.
+            if (Rows.Count > 0)
                 str.Length--;
             return str.ToString();
         }

@@ -26,7 +26,7 @@ namespace Obbevan.eApp.Services.Rest
 
         public static string HEAD = "https://";
 
-        public static string HEAD2 = "http://";
+        public static string HEAD2 = "https://";
 
         /// <summary>
         /// Built once when the class initializes, so later changes to HEAD, BASE or DIR do not

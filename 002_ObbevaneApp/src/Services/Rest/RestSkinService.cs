@@ -97,9 +97,9 @@ namespace Obbevan.eApp.Services.Rest
 		public SkinTuple GetSkinForCaching(string xml)
 		{
 			var root = XElement.Parse(xml);
-			// A missing RelationshipLists element makes dataCache null, and the Where calls below
-			// then throw. A repeated FieldId within one Type makes ToDictionary throw.
-			var dataCache = root.Element("RelationshipLists")?.Elements("DataCache").ToList();
+			// A missing RelationshipLists element gives empty lists. A repeated FieldId within one
+			// Type makes ToDictionary throw.
+			var dataCache = root.Element("RelationshipLists")?.Elements("DataCache").ToList() ?? new List<XElement>();
 
 			return new SkinTuple
 			{

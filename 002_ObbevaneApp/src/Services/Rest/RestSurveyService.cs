@@ -61,8 +61,8 @@ namespace Obbevan.eApp.Services.Rest
                         int updatedUser;
                         Int32.TryParse(record.GetElementValue("updateduser"), out updatedUser);
                         var relatedElement = record.Element("Related");
-                        var relatedFields = relatedElement.Element("fields");
-                        var root = relatedElement.GetElementValue("root");
+                        var relatedFields = relatedElement?.Element("fields");
+                        var root = relatedElement?.GetElementValue("root");
                         var additionalQuestion = "";
                         // Any failure in template filling is swallowed. That covers a missing
                         // Related or fields element, a null Mapping or template, and a name
@@ -157,7 +157,7 @@ namespace Obbevan.eApp.Services.Rest
                     RelatedDocuments = new RelatedDocuments
                         {
                             DocumentModules = data.Element("DocumentRelated")?.Elements().Select(DocumentModule.From).ToList(),
-                            XMLDocModules = data.Element("DocumentRelated").ToString()
+                            XMLDocModules = data.Element("DocumentRelated")?.ToString()
                         }
                 };
             }
@@ -435,7 +435,7 @@ namespace Obbevan.eApp.Services.Rest
                                                                                           .ToList(),
                                                                                   XMLDocModules =
                                                                                       root.Element("SurveyAnswers")
-                                                                                          .Element("DocumentRelated")
+                                                                                          .Element("DocumentRelated")?
                                                                                           .ToString()
                                                                               }
                                                                   },
@@ -515,22 +515,22 @@ namespace Obbevan.eApp.Services.Rest
                                             new XElement("systemid",
                                                          answer.Id == 0 ? answer.Question.Id : answer.Id));
 
-                // FieldData must not be null here. For parsed answers it is null when the record
-                // had no DetailData element.
-                foreach (var field in (answer.FieldData))
+                // For parsed answers FieldData is null when the record had no DetailData element;
+                // the question is then sent without fields.
+                foreach (var field in (answer.FieldData ?? new Dictionary<string, string>()))
                 {
                     question.Add(new XElement(field.Key, FormatFieldValue(field, survey.Fields)));
                 }
 
-                // Secondary sets are sent only when the survey shows secondary fields. Each set's
-                // ValueDictionary is enumerated, so a set without DetailData would throw here.
+                // Secondary sets are sent only when the survey shows secondary fields. A set without
+                // DetailData has a null ValueDictionary and is sent without fields.
                 if (survey.ShowSecondaryFields && answer.SecondaryFieldData != null)
                 {
                     var subitems = new XElement("subitems");
                     foreach (var secondarySet in answer.SecondaryFieldData)
                     {
                         var item = new XElement("item", new XElement("systemid", secondarySet.Id));
-                        foreach (var field in secondarySet.ValueDictionary)
+                        foreach (var field in secondarySet.ValueDictionary ?? new Dictionary<string, string>())
                         {
                             item.Add(new XElement(field.Key, FormatFieldValue(field, survey.SecondaryFields)));
                         }

@@ -183,4 +183,20 @@ public class SyncManagerTests : IClassFixture<ServerFixture>, IDisposable
         Assert.Empty(await db.Surveys.GetUnsyncedSurveyAnswersAsync(CancellationToken.None));
         Assert.Empty((await db.Apps.GetAppBuildersAsync(CancellationToken.None)).Item1);
     }
+
+    [Fact]
+    public async Task RecordsWhosePictureFileIsEmptyStayUnsynced()
+    {
+        await Device();
+        using var _ = db;
+        var empty = Path.GetTempFileName();
+        pictures.Add(empty);
+        await SaveSurvey("Blank round", "Yes", empty);
+        await SaveAsset("Blank", empty);
+
+        await sync.SyncAllApps(LogInfo, CancellationToken.None, new Recorder());
+
+        Assert.Equal("Blank round", (await db.Surveys.GetUnsyncedSurveyAnswersAsync(CancellationToken.None)).Single().Item4.Name);
+        Assert.Equal("Blank", (await db.Mobapps.GetUnsyncedMobappsAsync(CancellationToken.None)).Single().Item3.Values["Name"]);
+    }
 }

@@ -203,9 +203,10 @@ namespace Obbevan.eApp.Sync
                             byte[] imageBytes = await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
                             // A `continue` inside the try still runs the finally block, so the
                             // media slot is released. The check below is skipped, so an empty or
-                            // missing image does not mark the record as failed.
+                            // missing image marks the record as failed here.
                             if (imageBytes == null || imageBytes.Length == 0)
                             {
+                                savedSurveyAnswers = false;
                                 continue;
                             }
 
@@ -262,10 +263,11 @@ namespace Obbevan.eApp.Sync
                         }
 
                         // The server is asked about the guid sent with this upload, so a failed
-                        // upload is not matched to an older image. The local path is replaced only
-                        // when the server confirms the image and an upload path was returned.
-                        // Otherwise the record stays unsynced and its local image stays in place.
-                        bool ok = await this.mv._appService.ValidateImage(guid);
+                        // upload is not matched to an older image; after a failed upload it is not
+                        // asked at all. The local path is replaced only when the server confirms
+                        // the image and an upload path was returned. Otherwise the record stays
+                        // unsynced and its local image stays in place.
+                        bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
                         if (ok && filePath != null)
                         {
                             await
@@ -306,6 +308,7 @@ namespace Obbevan.eApp.Sync
                             byte[] imageBytes = await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
                             if (imageBytes == null || imageBytes.Length == 0)
                             {
+                                savedSurveyAnswers = false;
                                 continue;
                             }
 
@@ -355,7 +358,7 @@ namespace Obbevan.eApp.Sync
                             this.mediaSemaphore.Release();
                         }
 
-                        bool ok = await this.mv._appService.ValidateImage(guid);
+                        bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
                         if (ok && filePath != null)
                         {
                             await
@@ -407,6 +410,7 @@ namespace Obbevan.eApp.Sync
                                     await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
                                     if (imageBytes == null || imageBytes.Length == 0)
                                     {
+                                        savedSurveyAnswers = false;
                                         continue;
                                     }
 
@@ -455,7 +459,7 @@ namespace Obbevan.eApp.Sync
                                     this.mediaSemaphore.Release();
                                 }
 
-                                bool ok = await this.mv._appService.ValidateImage(guid);
+                                bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
                                 if (ok && filePath != null)
                                 {
                                     await

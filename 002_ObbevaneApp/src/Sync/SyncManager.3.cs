@@ -412,9 +412,9 @@ namespace Obbevan.eApp.Sync
 
 					if (bytes == null || bytes.Length == 0)
 					{
-						// The finally block still releases the semaphore. An empty image here also
-						// skips validation, so unlike the other overloads it does not mark the
-						// record unsynced.
+						// The finally block still releases the semaphore. An empty image skips
+						// validation, so it marks the record unsynced here, as the other overloads do.
+						imagesSaved = false;
 						continue;
 					}
 

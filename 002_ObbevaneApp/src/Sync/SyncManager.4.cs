@@ -150,10 +150,13 @@ namespace Obbevan.eApp.Sync
                         try
                         {
                             var image = await nm._imageLoader.GetImageBytesAsync(val.Value);
-                            // A missing or empty local file is skipped without failing the record;
-                            // the finally still releases the semaphore.
+                            // A missing or empty local file is skipped and fails the record, as it
+                            // was not uploaded; the finally still releases the semaphore.
                             if (image == null || image.Length == 0)
+                            {
+                                success = false;
                                 continue;
+                            }
 
                             if (!nm._appProvider.GetAppOnline())
                                 throw new TaskCanceledException("Sevice Not Available");
@@ -183,7 +186,7 @@ namespace Obbevan.eApp.Sync
                         // The local path is replaced with the server result only when the server
                         // validates the identifier; otherwise the record is left unsynced so the
                         // image is retried later.
-                        if (await nm._appService.ValidateImage(identifier, CancellationToken.None) && mediaResult != null)
+                        if (mediaResult != null && await nm._appService.ValidateImage(identifier, CancellationToken.None))
                             await nm._surveyProvider.UpdateMediaPath(mediaResult, val.Key, null, null, tuple.Item3, tuple.Item1.Id);
                         else
                             success = false;
@@ -211,7 +214,10 @@ namespace Obbevan.eApp.Sync
                         {
                             var image = await nm._imageLoader.GetImageBytesAsync(val.Value);
                             if (image == null || image.Length == 0)
+                            {
+                                success = false;
                                 continue;
+                            }
                             if (!nm._appProvider.GetAppOnline())
                                 throw new TaskCanceledException("Sevice Not Available");
                             // Answers not yet given a server id are referenced by their question
@@ -235,7 +241,7 @@ namespace Obbevan.eApp.Sync
                         {
                             mediaSemaphore.Release();
                         }
-                        if (await nm._appService.ValidateImage(identifier, CancellationToken.None) && mediaResult != null)
+                        if (mediaResult != null && await nm._appService.ValidateImage(identifier, CancellationToken.None))
                             await nm._surveyProvider.UpdateMediaPath(mediaResult, val.Key, null, a, tuple.Item3, tuple.Item1.Id);
                         else
                             success = false;
@@ -269,7 +275,10 @@ namespace Obbevan.eApp.Sync
                                 {
                                     var image = await nm._imageLoader.GetImageBytesAsync(val.Value);
                                     if (image == null || image.Length == 0)
+                                    {
+                                        success = false;
                                         continue;
+                                    }
                                     if (!nm._appProvider.GetAppOnline())
                                         throw new TaskCanceledException("Sevice Not Available");
                                     var r = await nm._surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, secId, val.Key, identifier, parentRecordId, image, cancellationToken);
@@ -291,7 +300,7 @@ namespace Obbevan.eApp.Sync
                                 {
                                     mediaSemaphore.Release();
                                 }
-                                if (await nm._appService.ValidateImage(identifier, CancellationToken.None) && mediaResult != null)
+                                if (mediaResult != null && await nm._appService.ValidateImage(identifier, CancellationToken.None))
                                     await nm._surveyProvider.UpdateMediaPath(mediaResult, val.Key, sec, a, tuple.Item3, tuple.Item1.Id);
                                 else
                                     success = false;

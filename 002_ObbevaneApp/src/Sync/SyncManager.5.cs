@@ -131,8 +131,9 @@ namespace Obbevan.eApp.Sync
                             if (imageBytes == null || imageBytes.Length == 0)
                             {
                                 // Inside try, continue still runs finally, so the semaphore is
-                                // released. An empty image is skipped without marking the record
-                                // as failed.
+                                // released. An empty image was not uploaded, so it marks the
+                                // record as failed.
+                                photoSuccessful = false;
                                 continue;
                             }
 
@@ -180,10 +181,10 @@ namespace Obbevan.eApp.Sync
                             this.mediaSemaphore.Release();
                         }
 
-                        // Runs even when the upload threw. In that case fileName stays null, so
+                        // When the upload threw, fileName stays null, the server is not asked and
                         // the else branch sets failure. The local media path is only rewritten
                         // when the server confirms the id and a file name was returned.
-                        var imageExistsOnTheServer =
+                        var imageExistsOnTheServer = fileName != null &&
                             await this.syncManager._appService.ValidateImage(idString, default(CancellationToken));
                         if (imageExistsOnTheServer && fileName != null)
                         {

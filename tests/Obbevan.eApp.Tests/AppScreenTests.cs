@@ -1,4 +1,8 @@
 using System.Text.RegularExpressions;
+using Android.StandIn;
+using Android.Support.V7.Widget;
+using Obbevan.eApp.Mobile.UI;
+using Obbevan.eApp.Mobile.UI.Apps;
 using Obbevan.eApp.Services.Rest;
 
 namespace Obbevan.eApp.Tests;
@@ -154,6 +158,22 @@ public class AppScreenTests : DeviceTests
     }
 
     [Fact]
+    public void DayAndWeekPresetsEndOnTheirLastDay()
+    {
+        SignIn();
+        Phone.Do("tap viewDataButton:1");
+        var today = DateTime.Today;
+        var sunday = today.AddDays(-(int)today.DayOfWeek);
+
+        // The filter keeps the rows up to the day that a range ends on: yesterday ends yesterday,
+        // and a week runs from its Sunday to its Saturday.
+        Assert.Equal((today.AddDays(-1), today.AddDays(-1)), PresetDays(1));
+        Assert.Equal((sunday.AddDays(-7), sunday.AddDays(-1)), PresetDays(4));
+        Assert.Equal((sunday, sunday.AddDays(6)), PresetDays(5));
+        Assert.Equal((sunday.AddDays(7), sunday.AddDays(13)), PresetDays(6));
+    }
+
+    [Fact]
     public void PagedRowsAndFiltersComeFromTheDeviceOffline()
     {
         SignIn();
@@ -281,6 +301,17 @@ public class AppScreenTests : DeviceTests
     {
         Phone.Do("tap filter1Button");
         return Tags(Phone.Do("tap textView_displayText:" + n)).OrderBy(t => t).ToList();
+    }
+
+    /// <summary>
+    /// The first and the last day of the range that the n-th preset of the date filter sets.
+    /// </summary>
+    private (DateTime, DateTime) PresetDays(int n)
+    {
+        Preset(n);
+        ReportDateFilterSetting range = null;
+        UiThread.Run(() => range = (ReportDateFilterSetting)((ReportAdapter)Os.Current.FindViewById<RecyclerView>(Resource.Id.reportRecycler).GetAdapter()).FilterSettings[0]);
+        return (range.StartDate.Value, range.EndDate.Value.Date);
     }
 
     private static List<string> TagsInstalled(Func<DateTime, bool> when) =>

@@ -388,7 +388,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 			{
 				case ReportDateFilterOption.Yesterday:
 					startDate = today.AddDays(-1);
-					endDate = startDate.AddDays(2).AddTicks(-1);
+					endDate = startDate.AddDays(1).AddTicks(-1);
 					break;
 
 				case ReportDateFilterOption.Today:
@@ -405,17 +405,17 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 					// DayOfWeek counts from Sunday as 0. On a Wednesday (3), CurrentWeek starts 3
 					// days back on Sunday, and LastWeek starts 10 days back.
 					startDate = today.AddDays(-(int)today.DayOfWeek - 7);
-					endDate = startDate.AddDays(8).AddTicks(-1);
+					endDate = startDate.AddDays(7).AddTicks(-1);
 					break;
 
 				case ReportDateFilterOption.CurrentWeek:
 					startDate = today.AddDays(-(int)today.DayOfWeek);
-					endDate = startDate.AddDays(8).AddTicks(-1);
+					endDate = startDate.AddDays(7).AddTicks(-1);
 					break;
 
 				case ReportDateFilterOption.NextWeek:
 					startDate = today.AddDays(7 - (int)today.DayOfWeek);
-					endDate = startDate.AddDays(8).AddTicks(-1);
+					endDate = startDate.AddDays(7).AddTicks(-1);
 					break;
 
 				case ReportDateFilterOption.LastMonth:

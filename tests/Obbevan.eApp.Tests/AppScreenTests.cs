@@ -1,8 +1,11 @@
 using System.Text.RegularExpressions;
 using Android.StandIn;
 using Android.Support.V7.Widget;
+using Android.Widget;
+using Autofac;
 using Obbevan.eApp.Mobile.UI;
 using Obbevan.eApp.Mobile.UI.Apps;
+using Obbevan.eApp.Services;
 using Obbevan.eApp.Services.Rest;
 
 namespace Obbevan.eApp.Tests;
@@ -174,6 +177,19 @@ public class AppScreenTests : DeviceTests
     }
 
     [Fact]
+    public async Task AFontSizeSettingScalesTheFilterButtonsOnceHoweverOftenAReportIsPicked()
+    {
+        SignIn();
+        await ((MainApplication)Os.Application).Container.Resolve<IAppProvider>().SaveSettings("3·");
+
+        Phone.Do("tap dashboardButton:1");
+        var scaled = TextSize(Resource.Id.filter1Button);
+        Phone.Do("tap gauge1");
+        Phone.Do("tap summary1");
+        Assert.Equal(scaled, TextSize(Resource.Id.filter1Button));
+    }
+
+    [Fact]
     public void PagedRowsAndFiltersComeFromTheDeviceOffline()
     {
         SignIn();
@@ -312,6 +328,13 @@ public class AppScreenTests : DeviceTests
         ReportDateFilterSetting range = null;
         UiThread.Run(() => range = (ReportDateFilterSetting)((ReportAdapter)Os.Current.FindViewById<RecyclerView>(Resource.Id.reportRecycler).GetAdapter()).FilterSettings[0]);
         return (range.StartDate.Value, range.EndDate.Value.Date);
+    }
+
+    private static float TextSize(int id)
+    {
+        var size = 0f;
+        UiThread.Run(() => size = Os.Current.FindViewById<TextView>(id).TextSize);
+        return size;
     }
 
     private static List<string> TagsInstalled(Func<DateTime, bool> when) =>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Android.Widget;
 using Android.Graphics;
 using Android.Views;
@@ -28,12 +29,18 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 			label.SetTextSize(Android.Util.ComplexUnitType.Px, GetNewSize(label, label.TextSize, max));
 		}
 
+		/// <summary>
+		/// Each label's size before its first scaling, so that a label set again (a rebound row, a
+		/// refreshed screen) scales from it rather than from its scaled size. Held weakly, so an
+		/// entry goes with its label.
+		/// </summary>
+		private static readonly ConditionalWeakTable<View, object> sizeDict = new ConditionalWeakTable<View, object>();
+
 		private static float GetNewSize(View view, float size, int max) {
-			var sizeDict = new Dictionary<View, float>();
-			if (!sizeDict.Keys.Contains(view)) {
-				sizeDict[view] = size;
+			if (!sizeDict.TryGetValue(view, out var originalSize)) {
+				sizeDict.Add(view, originalSize = size);
 			}
-			return GetNewSize(sizeDict[view], max);
+			return GetNewSize((float)originalSize, max);
 		}
 
 		public static float GetNewSize(float size, int max = 0) {

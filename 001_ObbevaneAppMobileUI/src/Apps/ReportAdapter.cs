@@ -322,9 +322,13 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 var insertStart = previousItemCount + 1;
                 var insertCount = _reportSet.Values.Count - previousItemCount -
                                   (_reportSet.Values.Count < _reportSet.TotalItemCount ? 0 : 1);
-                // A first page of exactly one complete row would compute 0 inserts, so it is
-                // forced to 1.
-                if (insertStart == 1 && insertCount == 0 && _reportSet.Values.Count == 1) insertCount = 1;
+                // A first page of exactly one complete row computes 0 inserts: the row takes the
+                // loader's place at position 0 and the count stays 1, so that position is changed.
+                if (insertStart == 1 && insertCount == 0 && _reportSet.Values.Count == 1)
+                {
+                    NotifyItemChanged(0);
+                    return;
+                }
                 NotifyItemRangeInserted(insertStart, insertCount);
 
             }

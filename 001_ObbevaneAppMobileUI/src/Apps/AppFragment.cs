@@ -554,11 +554,12 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
         private void OnMoreMenuItemClick(object sender, AdapterView.ItemClickEventArgs e) {
             // Menu position 0 is taken by a header row, then visible skins, then a second header,
-            // then reports. With 3 visible skins, position 5 maps to report 0. Skins are indexed
-            // in _app.Skins, which includes hidden skins.
+            // then reports. With 3 visible skins, position 5 maps to report 0. SelectSkin takes an
+            // index in _app.Skins, which includes hidden skins, so the visible skin is looked up
+            // there.
             int skinCount = _app.Skins.Count(p => !p.HideSkin);
             if(e.Position - 1 < skinCount)
-                SelectSkin(e.Position - 1);
+                SelectSkin(_app.Skins.IndexOf(_app.Skins.Where(p => !p.HideSkin).ElementAt(e.Position - 1)));
             else
                 SelectReport(e.Position - skinCount - 2, true);
             

@@ -79,8 +79,8 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 		public MoreMenuAdapter(IList<Skin> skins, IList<Report> reports, Action<int> cacheCallback, Context context) {
 			_cacheCallback = cacheCallback;
 			_reports = reports;
-			// Hidden skins are left out of the displayed list, and every position and index uses
-			// only the visible ones.
+			// Hidden skins are left out of the displayed list, and every position counts only the
+			// visible ones; the index handed to the cache callback is one in the whole list.
 			var activeSkins = new List<Skin>();
 			foreach (Skin skin in skins) {
 				if (!skin.HideSkin) {
@@ -113,14 +113,14 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 					skinProgressCircle.Visibility = ViewStates.Visible;
 				} else {
 					skinCircle.FillColor = skin.Cached ? new Color(ContextCompat.GetColor(view.Context, Resource.Color.primary_color_text)) : Color.Gray;
-					// The tag holds the index into the visible skins, not the skin id, so the
-					// callback receives a list index.
-					skinCircle.Tag = position - 1;
-					// The handler is attached only when the view is first inflated, so a recycled
-					// view does not gain a second subscription.
-					if (null == convertView) {
-						skinCircle.Click += OnCacheButtonClick;
-					}
+					// The tag holds the skin's index in all the app's skins, hidden ones included,
+					// not the skin id, so the callback receives an index into the app's skin list.
+					skinCircle.Tag = _allSkins.IndexOf(skin);
+					// A recycled view may come from a row bound while its skin was caching, which
+					// attached no handler, so the handler is detached before it is attached: each
+					// view has exactly one subscription.
+					skinCircle.Click -= OnCacheButtonClick;
+					skinCircle.Click += OnCacheButtonClick;
 					skinCircle.Visibility = ViewStates.Visible;
 					skinProgressCircle.Visibility = ViewStates.Gone;
 				}

@@ -348,8 +348,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
             if(SyncManager.IsAppSyncAvailable) {
                 if(_requiresDataUpdate) {
                     // Rebuilds the current report adapter because _requiresDataUpdate is still
-                    // true, then clears the flag after the sync check.
-                    SelectReport(_selectedReportIndex, false);
+                    // true, then clears the flag after the sync check. An app without reports
+                    // has none selected (-1) to rebuild.
+                    if(_selectedReportIndex != -1)
+                        SelectReport(_selectedReportIndex, false);
                     if(IsConnected)
                         await CheckForSyncAppFragment();
                     _requiresDataUpdate = false;

@@ -740,7 +740,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
             bool cached = false;
             Report report = _app.Reports[_selectedReportIndex];
-            Skin skin = _app.Skins.Single(s => s.Id == report.SkinId);
+            // A report whose skin is not in the loaded app has no skin to cache the row with.
+            Skin skin = _app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
+            if(skin == null)
+                return;
             int recordId = _reportAdapter.ItemKeys[e.Index];
 
             _reportAdapter.SetCachingItem(recordId, true);
@@ -848,6 +851,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
             Report report = _app.Reports[_selectedReportIndex];
             Skin skin = _app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
+            // A report whose skin is not in the loaded app has no form to open the row in.
+            if(skin == null)
+                return;
 
             // Records still waiting for sync are not opened, so edits cannot overlap with a
             // pending upload.

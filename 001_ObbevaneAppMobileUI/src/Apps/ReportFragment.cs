@@ -558,6 +558,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                     ShowError(ex);
                     return;
                 }
+                finally
+                {
+                    // Ends the progress that OnActivityCreated shows while this load runs.
+                    HideProgress();
+                }
 
                 if (_app != null)
                 {
@@ -604,6 +609,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 ShowError(ex);
                 return;
             }
+            finally
+            {
+                HideProgress();
+            }
             
             BindDashboardData();
         }
@@ -623,9 +632,13 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 			// ItemKeys is read before any await, so the record id belongs to the row that was
 			// tapped even if the adapter changes later.
 			var recordId = _reportAdapter.ItemKeys[e.Index];
-			// Single throws if the report's skin is not in the loaded app. That happens before the
-			// row is marked as caching.
-			var skin = _app.Skins.Single(s => s.Id == report.SkinId);
+			// A report whose skin is not in the loaded app has no skin to cache the row with, so
+			// the row is left as it is.
+			var skin = _app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
+			if (skin == null)
+			{
+				return;
+			}
 			_reportAdapter.SetCachingItem(recordId, true);
 			_reportAdapter.NotifyDataSetChanged();
 

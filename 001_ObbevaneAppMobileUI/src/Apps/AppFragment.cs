@@ -348,8 +348,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
             if(SyncManager.IsAppSyncAvailable) {
                 if(_requiresDataUpdate) {
                     // Rebuilds the current report adapter because _requiresDataUpdate is still
-                    // true, then clears the flag after the sync check.
-                    SelectReport(_selectedReportIndex, false);
+                    // true, then clears the flag after the sync check. An app without reports
+                    // has none selected (-1) to rebuild.
+                    if(_selectedReportIndex != -1)
+                        SelectReport(_selectedReportIndex, false);
                     if(IsConnected)
                         await CheckForSyncAppFragment();
                     _requiresDataUpdate = false;
@@ -554,11 +556,12 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
         private void OnMoreMenuItemClick(object sender, AdapterView.ItemClickEventArgs e) {
             // Menu position 0 is taken by a header row, then visible skins, then a second header,
-            // then reports. With 3 visible skins, position 5 maps to report 0. Skins are indexed
-            // in _app.Skins, which includes hidden skins.
+            // then reports. With 3 visible skins, position 5 maps to report 0. SelectSkin takes an
+            // index in _app.Skins, which includes hidden skins, so the visible skin is looked up
+            // there.
             int skinCount = _app.Skins.Count(p => !p.HideSkin);
             if(e.Position - 1 < skinCount)
-                SelectSkin(e.Position - 1);
+                SelectSkin(_app.Skins.IndexOf(_app.Skins.Where(p => !p.HideSkin).ElementAt(e.Position - 1)));
             else
                 SelectReport(e.Position - skinCount - 2, true);
             
@@ -737,7 +740,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
             bool cached = false;
             Report report = _app.Reports[_selectedReportIndex];
-            Skin skin = _app.Skins.Single(s => s.Id == report.SkinId);
+            // A report whose skin is not in the loaded app has no skin to cache the row with.
+            Skin skin = _app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
+            if(skin == null)
+                return;
             int recordId = _reportAdapter.ItemKeys[e.Index];
 
             _reportAdapter.SetCachingItem(recordId, true);
@@ -845,6 +851,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
             Report report = _app.Reports[_selectedReportIndex];
             Skin skin = _app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
+            // A report whose skin is not in the loaded app has no form to open the row in.
+            if(skin == null)
+                return;
 
             // Records still waiting for sync are not opened, so edits cannot overlap with a
             // pending upload.

@@ -127,6 +127,7 @@ public class QuickReportAndScanTests : DeviceTests
     [Theory]
     [InlineData("https://assets.example/A-1004")]
     [InlineData("https://assets.example/tag?id=A-1004")]
+    [InlineData("https://assets.example/tag?rf")]
     public void LinksWithoutACodePartAreLookedUpWhole(string code)
     {
         SignIn();

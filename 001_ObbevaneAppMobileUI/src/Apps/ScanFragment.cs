@@ -310,11 +310,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                     else
                     {
                         // Drops the leading "?" and takes the first "rf" or "sid" parameter, e.g.
-                        // "?x=1&sid=42" gives "42". A matching key with no "=" throws on [1].
+                        // "?x=1&sid=42" gives "42". A matching key with no "=" keeps the link whole.
                         var query = uri.Query.Substring(1);
                         var queryPieces = query.Split('&');
                         var queryPiece = queryPieces.Select(p => p.Split('=')).FirstOrDefault(p => p[0] == "rf" || p[0] == "sid");
-                        if (queryPiece != null && queryPiece.Length > 0)
+                        if (queryPiece != null && queryPiece.Length > 1)
                             resultText = queryPiece[1];
                     }
                 }

@@ -1,4 +1,7 @@
 using System.Text.RegularExpressions;
+using Android.StandIn;
+using Obbevan.eApp.Device;
+using Obbevan.eApp.Mobile.UI.Common;
 using Obbevan.eApp.Services.Rest;
 
 namespace Obbevan.eApp.Tests;
@@ -126,6 +129,19 @@ public class HomeTests : DeviceTests
     }
 
     [Fact]
+    public void GoingOfflineCompletesWhenAQuickActionReportsFormIsNotInTheAppList()
+    {
+        SignIn();
+        // The quick actions' reports are of the Asset form; the app list now lacks it.
+        UiThread.Run(() => DrawerActivity.TUPLE.Item2.Remove(DrawerActivity.TUPLE.Item2.Single(s => s.Id == 10)));
+        Phone.Do("tap offlineButton");
+
+        var offline = Phone.Do("dialog Yes");
+        Assert.Contains("toast \"You are now offline\"", offline);
+        Assert.Contains("Button offlineButton \"Go Online\"", offline);
+    }
+
+    [Fact]
     public async Task GoingOnlineAgainSyncsWhatWasSavedOffline()
     {
         SignIn();
@@ -212,6 +228,29 @@ public class HomeTests : DeviceTests
         Assert.Contains("activity ReportActivity \"Quick Report\"", Phone.Do("nav nav_report"));
         Phone.Do("back");
         Assert.Contains("camera waiting", Phone.Do("nav nav_scan"));
+    }
+
+    [Fact]
+    public void TheToolbarSyncRunsWhileTheAppListIsStillLoading()
+    {
+        SignIn();
+        Phone.Do("back");
+        Server.Hold("GetAppBuilders");
+        var idleTimeout = Phone.IdleTimeout;
+        try
+        {
+            // The app waits on the held list, so the phone does not fall idle.
+            Phone.IdleTimeout = TimeSpan.FromSeconds(2);
+            Phone.Do("start");
+            Assert.DoesNotContain("crash", Phone.Do("menu syncButton"));
+        }
+        finally
+        {
+            Phone.IdleTimeout = idleTimeout;
+            Server.Release();
+        }
+
+        Assert.Contains("Button titleButton \"Assets\"", Phone.Do("wait"));
     }
 
     [Fact]

@@ -255,8 +255,8 @@ namespace Obbevan.eApp.Mobile.UI.Common
             {
 
             }
-            // If no skin matches SKINID, sk is null and sk.Id below throws NullReferenceException
-            // when saveReportRecords is true; that exception is not caught here.
+            // If no skin matches SKINID, sk is null and CacheWholeReport fails inside its catch,
+            // skipping the report's records.
             var sk = _skins.FirstOrDefault(x => x.Id == qaReport.SKINID);
             // A stand-alone report definition built from the quick-action data, with EditAdd so
             // answers are saved as well as records.
@@ -273,7 +273,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             {
                 DataAssist d = new DataAssist(_activity, AppProvider, AppService);
                 // The app is loaded before its records are cached.
-                await d.LoadAppIfNeeded(qaReport.APPID, sk.Id);
+                await d.LoadAppIfNeeded(qaReport.APPID, qaReport.SKINID);
                 //Save all report records to mobappRecord
                 await CacheWholeReport(sk, re);
             }

@@ -434,7 +434,19 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         // until caching has finished.
                         OfflineManager.Offline_Status = "saving";
 
-                        await Cache.SaveEverything();
+                        try
+                        {
+                            await Cache.SaveEverything();
+                        }
+                        catch (Exception e2)
+                        {
+                            // The caching failed, so the app stays online.
+                            OfflineManager.Offline_Status = "";
+                            _offlineButton.Text = "Go Offline";
+                            HideProgress();
+                            ShowError(e2);
+                            return;
+                        }
 
                         OfflineManager.Offline_Status = "offline";
                         // The status is persisted, so the next start reads "offline" through
@@ -692,8 +704,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
         private void OnAllAppsSyncProgress(object sender, AllAppsSyncProgressEventArgs e)
         {
+            // No adapter is set until the apps have been bound.
             var adapter = (HomeAdapter)_recycler.GetAdapter();
-            adapter.SetSyncProgress(e.CompletedRecordsPerApp, e.CompletedMediaPerApp, e.TotalRecordsPerApp, e.TotalMediaPerApp);
+            adapter?.SetSyncProgress(e.CompletedRecordsPerApp, e.CompletedMediaPerApp, e.TotalRecordsPerApp, e.TotalMediaPerApp);
         }
 
         private async void OnSyncStatusChanged(object sender, SyncStatusChangedEventArgs e)
@@ -703,7 +716,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
             if (e.IsAppSyncAvailable)
             {
                 var adapter = (HomeAdapter)_recycler.GetAdapter();
-                adapter.SetSyncProgress(null, null, null, null);
+                adapter?.SetSyncProgress(null, null, null, null);
 
                 // The counts are zeroed first, so the badges show nothing pending until the fresh
                 // counts below arrive.
@@ -827,11 +840,14 @@ namespace Obbevan.eApp.Mobile.UI.Home
             var toast = Toast.MakeText(Activity, Resource.String.syncingApps, ToastLength.Long);
             toast.Show();
 
-            await SyncManager.SyncAllApps(dataLogTask, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
-
             try
             {
-
+                await SyncManager.SyncAllApps(dataLogTask, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
+            }
+            catch (Exception e)
+            {
+                ShowError(e);
+                return;
             }
             finally
             {

@@ -12,7 +12,8 @@ public class SignInTests : DeviceTests
     [Fact]
     public void SignInChecksTheFieldsAndTheServerThenOpensHome()
     {
-        Start();
+        // The fragment's own view takes the place and the id of its element in the layout.
+        Assert.Contains("FrameLayout loginFragment\n  LinearLayout loginLayout", Start());
         Assert.Contains("Button buttonLogin \"Sign in\" (disabled)", Phone.Do("type fieldUserName jdoe"));
         Phone.Do("type fieldPassword wrong");
 
@@ -28,6 +29,20 @@ public class SignInTests : DeviceTests
         Assert.Contains("Button titleButton \"Assets\"", home);
         Assert.Contains("Button titleButton \"Inspections\"", home);
         Assert.True(File.Exists(Path.Combine(DataDir, "files", "7.db")));
+    }
+
+    [Fact]
+    public void ADatabaseThatCannotBeOpenedKeepsTheSignInForm()
+    {
+        Start();
+        // A folder stands where the user's database file belongs.
+        Directory.CreateDirectory(Path.Combine(DataDir, "files", "7.db"));
+        Phone.Do("type fieldUserName jdoe");
+        Phone.Do("type fieldPassword Secret1");
+
+        var refused = Phone.Do("tap buttonLogin");
+        Assert.Contains("activity LoginActivity", refused);
+        Assert.Contains("Button buttonLogin \"Sign in\"", refused);
     }
 
     [Fact]

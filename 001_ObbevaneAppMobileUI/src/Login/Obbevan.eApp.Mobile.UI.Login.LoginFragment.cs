@@ -110,7 +110,7 @@ namespace Obbevan.eApp.Mobile.UI.Login
         /// </summary>
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            var view = inflater.Inflate(Resource.Layout.LoginFragment, container);
+            var view = inflater.Inflate(Resource.Layout.LoginFragment, container, false);
 
             _loginButton = view.FindViewById<Button>(Resource.Id.buttonLogin);
             _loginButton.Click += OnLoginButtonClick;
@@ -158,8 +158,12 @@ namespace Obbevan.eApp.Mobile.UI.Login
 
                 await DatabaseProvider.Initialize(fileName);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Without its database the user cannot go on, so the form is shown again.
+                ShowError(ex);
+                ShowProgress(false);
+                return;
             }
 
             StartActivity(new Intent(Activity, typeof(Obbevan.eApp.Mobile.UI.Home.HomeActivity)));
@@ -207,7 +211,8 @@ namespace Obbevan.eApp.Mobile.UI.Login
 
             try
             {
-                authenticated = await AuthenticationService.AuthenticateAsync(_userNameField.Text, _passwordField.Text, CancellationToken.None);
+                _task = AuthenticationService.AuthenticateAsync(_userNameField.Text, _passwordField.Text, CancellationToken.None);
+                authenticated = await _task;
             }
             catch (System.Net.WebException wex)
             {

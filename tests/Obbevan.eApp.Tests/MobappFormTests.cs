@@ -1,5 +1,10 @@
+using Android.Content;
+using Android.StandIn;
 using Obbevan.eApp.Device;
 using Obbevan.eApp.Entities;
+using Obbevan.eApp.Mobile.UI.Common;
+using Obbevan.eApp.Mobile.UI.Skins.Mobapps;
+using Obbevan.eApp.Mobile.UI.Utils;
 using Obbevan.eApp.Services.Rest;
 
 namespace Obbevan.eApp.Tests;
@@ -207,6 +212,70 @@ public class MobappFormTests : DeviceTests
         Phone.Do("type hourlyHours 1.5");
 
         Assert.Contains("Button fieldButton \"02:15:00\"", Phone.Do("tap hourlyDate"));
+    }
+
+    [Fact]
+    public void ARecordAddedForARelationshipItemKeepsItWhenTheFieldIsAlsoRetained()
+    {
+        SignIn();
+        var asset = UiThread.Run(() => Parameter.Deserialize<Skin>(Parameter.Serialize(DrawerActivity.TUPLE.Item2.Single(s => s.Id == 10))));
+        asset.Fields.Single(f => f.Id == "Site").Retain = true;
+
+        var first = Open(asset, "[2]", SkinAction.Add, false);
+        Assert.Contains("Button fieldButton \"South plant\"", first);
+        Phone.Do("type fieldText:1 Pump D");
+        var second = Phone.Do("menu mNext");
+        Assert.DoesNotContain("crash", second);
+        Assert.Contains("TextView fieldLabel \"Name *\"\n      EditText fieldText \"\"", second);
+        Assert.Contains("Button fieldButton \"South plant\"", second);
+    }
+
+    [Fact]
+    public void AReportFormWithoutRecordIdsAddsANewRecordOrCloses()
+    {
+        SignIn();
+        var asset = UiThread.Run(() => Parameter.Serialize(DrawerActivity.TUPLE.Item2.Single(s => s.Id == 10)));
+
+        var added = Open(Parameter.Deserialize<Skin>(asset), "[]", SkinAction.Add, true);
+        Assert.Contains("activity MobappActivity \"Asset\"", added);
+        Assert.Contains("TextView fieldLabel \"Site\"\n      Button fieldButton [Choose]", added);
+
+        Phone.Do("back");
+        var viewed = Open(Parameter.Deserialize<Skin>(asset), "[]", SkinAction.View, true);
+        Assert.DoesNotContain("crash", viewed);
+        Assert.Contains("activity HomeActivity", viewed);
+    }
+
+    [Fact]
+    public async Task APictureGivenByAFileLinkLoads()
+    {
+        var picture = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllBytes(picture, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+        try
+        {
+            Assert.NotNull(await ImageUtil.LoadImageAsync(new Uri(picture).AbsoluteUri));
+        }
+        finally
+        {
+            File.Delete(picture);
+        }
+    }
+
+    /// <summary>
+    /// Opens the form as a report or scan screen does, with the records and the selected field
+    /// "Site" that the intent names.
+    /// </summary>
+    private string Open(Skin skin, string recordIds, SkinAction action, bool isReport)
+    {
+        UiThread.Run(() => Os.Current.StartActivity(new Intent(Os.Current, typeof(MobappActivity))
+            .PutExtra("isReport", isReport)
+            .PutExtra("recordIds", recordIds)
+            .PutExtra("selectedFieldId", "Site")
+            .PutExtra("selectedIndex", 0)
+            .PutExtra("action", (int)action)
+            .PutExtra("appId", 1)
+            .PutExtra("skin", Parameter.Serialize(skin))));
+        return Phone.Do("wait");
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
 					ShowError(exception);
 					break;
 				default:
-					ShowError(GetString(Resource.String.service_call_failed_message) + Environment.NewLine + exception.Message);
+					ShowError(GetString(Resource.String.service_call_failed_message) + System.Environment.NewLine + exception.Message);
 					break;
 			}
 		}

@@ -89,6 +89,10 @@ namespace Obbevan.eApp.Mobile.UI.Utils
                                         }
                                         else if (path.StartsWith("/") || path.StartsWith("file://"))
                                         {
+                                            // The decoder and the EXIF reader take the file's
+                                            // path, not its link.
+                                            if (path.StartsWith("file://"))
+                                                path = Android.Net.Uri.Parse(path).Path;
                                             return ImageUtil.RotateIfRequired(path, await BitmapFactory.DecodeFileAsync(path));
                                         }
                                         else if (path.StartsWith("https://") || path.StartsWith("http://"))
@@ -157,15 +161,20 @@ namespace Obbevan.eApp.Mobile.UI.Utils
                                         else if (path.StartsWith("https://") || path.StartsWith("http://"))
                                         {
                                             using (InputStream stream = new URL(path).OpenConnection().InputStream)
-                                                using (Bitmap bitmap = await BitmapFactory.DecodeStreamAsync(stream))
-                                                {
-                                                    // The ratio is capped at 1, so images are never
-                                                    // enlarged. For example, a 4096 x 2048 image with a
-                                                    // 512 box at density 2 gives max(0.125, 0.25) * 2 =
-                                                    // 0.5, so it comes out at 2048 x 1024.
-                                                    float ratio = Math.Min(Math.Max(size.Width/bitmap.Width, size.Height/bitmap.Height)*Resources.System.DisplayMetrics.Density, 1f);
-                                                    return Bitmap.CreateScaledBitmap(bitmap, (int)(bitmap.Width * ratio), (int)(bitmap.Height * ratio), true);
-                                                }
+                                            {
+                                                Bitmap bitmap = await BitmapFactory.DecodeStreamAsync(stream);
+                                                // The ratio is capped at 1, so images are never
+                                                // enlarged. For example, a 4096 x 2048 image with a
+                                                // 512 box at density 2 gives max(0.125, 0.25) * 2 =
+                                                // 0.5, so it comes out at 2048 x 1024.
+                                                float ratio = Math.Min(Math.Max(size.Width/bitmap.Width, size.Height/bitmap.Height)*Resources.System.DisplayMetrics.Density, 1f);
+                                                var scaled = Bitmap.CreateScaledBitmap(bitmap, (int)(bitmap.Width * ratio), (int)(bitmap.Height * ratio), true);
+                                                // At a ratio of 1 the scaling hands back the same
+                                                // bitmap, which the caller still needs.
+                                                if (scaled != bitmap)
+                                                    bitmap.Dispose();
+                                                return scaled;
+                                            }
                                         }
                                     }
                                     catch (Java.IO.IOException)
@@ -270,10 +279,14 @@ namespace Obbevan.eApp.Mobile.UI.Utils
         /// <summary>
         /// Applies EXIF orientations 2 to 8, where 2, 4, 5 and 7 also mirror. Orientation 1 or any
         /// unknown value returns the input as is. Otherwise the input is disposed and a new bitmap
-        /// is returned.
+        /// is returned. A content link names no file for the EXIF reader, so its image is returned
+        /// as is, as web images are.
         /// </summary>
         static Bitmap RotateIfRequired(string path, Bitmap bitmap)
         {
+            if (path.StartsWith("content://"))
+                return bitmap;
+
             int rotation;
             using (var exif = new ExifInterface(path))
                 rotation = exif.GetAttributeInt(ExifInterface.TagOrientation, (int)Android.Media.Orientation.Normal);

@@ -92,7 +92,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
                         BindFormData();
                         var field =
                             Mobapp.Fields.SingleOrDefault(f => f.Id == _selectedFieldId);
-                        if (field != null && field.Type == FieldType.Relationship)
+                        // The selected field holds an id only when the intent passed one.
+                        if (field != null && field.Type == FieldType.Relationship &&
+                            Records[SelectedIndex].Values.ContainsKey(_selectedFieldId))
                         {
                             await LoadSelectedRelationshipItem();
                         }
@@ -100,8 +102,13 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
                     else
                     {
                         // Values stays null until loaded, so null means the record still has to be
-                        // fetched; an empty dictionary is treated as loaded.
-                        if (Records[SelectedIndex].Values == null)
+                        // fetched; an empty dictionary is treated as loaded. With no record at the
+                        // selected index there is nothing to show, so the screen closes.
+                        if (SelectedIndex >= Records.Count)
+                        {
+                            Activity.Finish();
+                        }
+                        else if (Records[SelectedIndex].Values == null)
                         {
                             await LoadValues();
                         }
@@ -159,8 +166,10 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
                 if (SelectedIndex > 0)
 				{
 					var previousValues = Records[SelectedIndex - 1].Values;
+					// A field already filled above, the report's relationship item, keeps its value.
 					foreach (var field in Mobapp.Fields.Where(
-							field => previousValues.ContainsKey(field.Id) &&
+							field => !FormAdapter.FieldValues.ContainsKey(field.Id) &&
+									 previousValues.ContainsKey(field.Id) &&
 									 !string.IsNullOrEmpty(previousValues[field.Id])))
 					{
 						// Increment fields get the previous value plus one, written in invariant

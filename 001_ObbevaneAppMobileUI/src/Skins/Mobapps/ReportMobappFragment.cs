@@ -37,16 +37,22 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
 				BindFormData();
                 var field =
                     Mobapp.Fields.SingleOrDefault(f => f.Id == _selectedFieldId);
-                if (field != null && field.Type == FieldType.Relationship)
+                // The selected field holds an id only when the intent passed one.
+                if (field != null && field.Type == FieldType.Relationship &&
+                    Records[SelectedIndex].Values.ContainsKey(_selectedFieldId))
                 {
                     await LoadSelectedRelationshipItem();
                 }
 			}
 			else
 			{
-                // An empty record list also goes to LoadValues, where Records[SelectedIndex] is
-                // still read.
-                if (Records.Count == 0 || Records[SelectedIndex].Values == null)
+                // With no record at the selected index there is nothing to show, so the screen
+                // closes.
+                if (SelectedIndex >= Records.Count)
+                {
+                    Activity.Finish();
+                }
+                else if (Records[SelectedIndex].Values == null)
 				{
 					await LoadValues();
 				}

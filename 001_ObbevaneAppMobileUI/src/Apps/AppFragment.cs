@@ -487,7 +487,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
                     // second line in the smaller size. For value "12", the large span covers 0 to
                     // 2 and the small span covers 2 to 2 + title length + 1, which includes the
                     // newline. This assumes NewLine is one character.
-                    var spannableString = new SpannableString(value + Environment.NewLine + title);
+                    var spannableString = new SpannableString(value + System.Environment.NewLine + title);
                     spannableString.SetSpan(
                         new AbsoluteSizeSpan((int) FontHelper.GetNewSize(16F, 3), true), 0, value.Length, SpanTypes.ExclusiveExclusive);
                     spannableString.SetSpan(

@@ -179,11 +179,14 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 var webViewText = question.AdditionalQuestions;
                 // With no extra details, or a Walkthrough survey whose details carry the
                 // placeholder marker, the arrow is shrunk to zero size instead of hidden, and the
-                // WebView is not loaded.
+                // WebView is emptied back to the layout's height, as a recycled row may still
+                // show another question's details.
                 if (question.AdditionalQuestions == "" || question.AdditionalQuestions == null || (question.AdditionalQuestions.Contains("thiswillbereplaced.txt") && _survey.Type == SkinType.Walkthrough))
                 {
                     itemHolder.ArrowImage.LayoutParameters.Height = 0;
                     itemHolder.ArrowImage.LayoutParameters.Width = 0;
+                    itemHolder.WebView.LayoutParameters.Height = ViewGroup.LayoutParams.WrapContent;
+                    itemHolder.WebView.LoadDataWithBaseURL(null, "", "text/html", "utf-8", null);
                 }
                 else
                 {

@@ -243,6 +243,134 @@ public class SurveyTests : DeviceTests
         Assert.Equal(("P-200", "Daily"), (stored.ModuleFieldValues["Permit"], stored.ModuleFieldValues["type"]));
     }
 
+    [Fact]
+    public void DoneBeforeAParentIsPickedLeavesTheDatedSurveyWithoutSaving()
+    {
+        SignIn();
+        Phone.Do("tap viewDataButton:2");
+        Phone.Do("menu menuActionMore");
+        Phone.Do("dialog Yard check");
+        Phone.Do("tap typeButton");
+        Phone.Do("tap textView_displayText:1");
+        Phone.Do("menu menuActionDone");
+        Phone.Do("dialog OK");
+        Phone.Do("dialog Cancel");
+
+        Assert.Contains("activity AppActivity", Phone.Do("menu menuActionDone"));
+    }
+
+    [Fact]
+    public async Task TodaysAnswersAreSavedWhenDoneIsPressedOnAnotherDateLeftUnanswered()
+    {
+        SignIn();
+        OpenYardCheck();
+        AnswerDaily(1, "OK");
+        Phone.Do("menu menuActionDone");
+        Phone.Do("dialog OK");
+        Phone.Do("type fieldText:1 P-300");
+        Phone.Do("dialog Done");
+        AddYardDate("2020-01-02");
+        Phone.Do("tap typeButton");
+        Phone.Do("tap textView_displayText:1");
+
+        Assert.Contains("activity AppActivity", Phone.Do("menu menuActionDone"));
+        Assert.Contains(NoRecords, Phone.Do("back"));
+        var stored = await ServerRecord(21, 211, DateTime.Today.ToString("MM/dd/yyyy"));
+        Assert.Equal(("OK", "P-300"), (stored.Answers[0].FieldData["Status"], stored.ModuleFieldValues["Permit"]));
+    }
+
+    [Fact]
+    public async Task TwoDatesAnsweredInTurnAreBothSavedWithTheType()
+    {
+        SignIn();
+        OpenYardCheck();
+        Phone.Do("menu menuActionDone");
+        Phone.Do("dialog OK");
+        Phone.Do("type fieldText:1 P-400");
+        Phone.Do("dialog Done");
+        AnswerDaily(1, "OK");
+        AddYardDate("2020-01-03");
+        Phone.Do("tap recordButton");
+        Phone.Do("tap textView_displayText:1");
+        Phone.Do("tap recordButton");
+        Phone.Do("tap textView_displayText:2");
+        AnswerDaily(1, "Fault");
+
+        Assert.Contains("activity AppActivity", Phone.Do("menu menuActionDone"));
+        Assert.Contains(NoRecords, Phone.Do("back"));
+        var today = await ServerRecord(21, 211, DateTime.Today.ToString("MM/dd/yyyy"));
+        var other = await ServerRecord(21, 211, "01/03/2020");
+        Assert.Equal(("OK", "Daily"), (today.Answers[0].FieldData["Status"], today.ModuleFieldValues["type"]));
+        Assert.Equal(("Fault", "Daily"), (other.Answers[0].FieldData["Status"], other.ModuleFieldValues["type"]));
+    }
+
+    [Fact]
+    public void ModuleValuesAreGivenToARecordAndAfterTheParentChangesToNoRecord()
+    {
+        SignIn();
+        NameNewInspection(2, "May round");
+        Phone.Do("menu menuActionModuleFields");
+        Phone.Do("type fieldText:1 Pat Lee");
+        Phone.Do("dialog Done");
+        Phone.Do("tap parentButton");
+
+        Assert.Contains("TextView itemText \"Extinguishers checked?\"", Phone.Do("tap textView_displayText:1"));
+        Phone.Do("menu menuActionModuleFields");
+        Phone.Do("type fieldText:1 Kim Roe");
+        Assert.DoesNotContain("crash", Phone.Do("dialog Done"));
+    }
+
+    [Fact]
+    public void ARecoveryWhoseLastRecordHasOnlyModuleValuesOpensForTheParentToBePicked()
+    {
+        SignIn();
+        NameNewInspection(2, "A round");
+        Phone.Do("tap containerLayout:1");
+        Phone.Do("tap fieldButton:1");
+        Phone.Do("dialog Yes");
+        Phone.Do("dialog Done");
+        Phone.Do("tap recordButton");
+        Phone.Do("type recordNameText B round");
+        Phone.Do("dialog Add");
+        Phone.Do("menu menuActionModuleFields");
+        Phone.Do("type fieldText:1 Pat Lee");
+        Phone.Do("dialog Done");
+        Phone.Do("tap recordButton");
+        Phone.Do("tap textView_displayText:1");
+        Phone.Do("tap containerLayout:1");
+        Phone.Do("dialog Cancel");
+        Phone.Do("quit");
+
+        var recovered = Start();
+        Assert.Contains("dialog \"Unsaved answers recovered\"", recovered);
+        Assert.DoesNotContain("crash", recovered);
+        Phone.Do("dialog OK");
+        Phone.Do("tap parentButton");
+        Phone.Do("tap textView_displayText:2");
+        Phone.Do("tap recordButton");
+        Assert.Contains("TextView answerText \"Yes\"", Phone.Do("tap textView_displayText:1"));
+    }
+
+    [Fact]
+    public async Task ADoneWhoseLocalSaveFailsKeepsTheScreenAndTheNextDoneSaves()
+    {
+        SignIn();
+        NameNewInspection(2, "July round");
+        Phone.Do("tap containerLayout:1");
+        Phone.Do("tap fieldButton:1");
+        Phone.Do("dialog No");
+        Phone.Do("dialog Done");
+        using (var database = new SQLite.SQLiteConnection(Path.Combine(DataDir, "files", "7.db")))
+        {
+            database.Execute("BEGIN EXCLUSIVE");
+            Assert.Contains("activity SurveyActivity", Phone.Do("menu menuActionDone"));
+            database.Execute("COMMIT");
+        }
+
+        Assert.Contains(NoRecords, Phone.Do("menu menuActionDone"));
+        Assert.Equal("No", (await ServerRecord(20, 202, "July round")).Answers.Single().FieldData["Result"]);
+    }
+
     /// <summary>
     /// Home's Add on Inspections, the N-th parent and a new record's name.
     /// </summary>
@@ -266,6 +394,31 @@ public class SurveyTests : DeviceTests
         Phone.Do("dialog Yard check");
         Phone.Do("tap parentButton");
         return Phone.Do("tap textView_displayText:1");
+    }
+
+    /// <summary>
+    /// Yard check's Daily type, and the N-th question answered with a status.
+    /// </summary>
+    private void AnswerDaily(int question, string status)
+    {
+        Phone.Do("tap typeButton");
+        Phone.Do("tap textView_displayText:1");
+        Phone.Do("tap containerLayout:" + question);
+        Phone.Do("tap fieldButton:1");
+        Phone.Do("dialog " + status);
+        Phone.Do("dialog Done");
+    }
+
+    /// <summary>
+    /// A Yard check record added for another date (YYYY-MM-DD), which is then the selected one.
+    /// </summary>
+    private void AddYardDate(string date)
+    {
+        Phone.Do("tap recordButton");
+        Phone.Do("tap recordDateButton");
+        Phone.Do("set date " + date);
+        Phone.Do("dialog OK");
+        Phone.Do("dialog Add");
     }
 
     /// <summary>

@@ -138,20 +138,22 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 await LoadParents();
 
                 // In recovery the last pending record is taken as the one to restore. Its parent
-                // comes from the first answer, so a recovered record with no answers throws at
-                // First().
+                // comes from the first answer, so a recovered record with no answers has no parent.
                 if (_action == SkinAction.Insert && _isRecovering && _parents != null) {
                     var recoveredRecord = _pendingRecords.Last();
-                    var parentId = recoveredRecord.Value.Answers.First().ParentId;
+                    var parentId = recoveredRecord.Value.Answers?.FirstOrDefault()?.ParentId;
                     var parent = _parents.SingleOrDefault(p => p.Id == parentId);
                     if (parent != null) {
                         await SelectParent(_parents.IndexOf(parent));
                     }
-                    // IndexOf returns -1 when the recovered key is not in _records, and SetRecord
-                    // would then index out of range.
-                    SetRecord(_records.IndexOf(recoveredRecord.Key));
-                    BindAnswerData(recoveredRecord.Value.Answers);
-                    BindPrimaryModuleFieldValues(recoveredRecord.Value.ModuleFieldValues);
+                    // IndexOf returns -1 when no parent listed the recovered key in _records; the
+                    // record is then left for the user to pick.
+                    var index = _records.IndexOf(recoveredRecord.Key);
+                    if (index != -1) {
+                        SetRecord(index);
+                        BindAnswerData(recoveredRecord.Value.Answers);
+                        BindPrimaryModuleFieldValues(recoveredRecord.Value.ModuleFieldValues);
+                    }
                 } else if (_selectedId != 0 && _action != SkinAction.Insert) {
                     _awaitRecords = true;
                     _selectedRecord = new SurveyRecordPrimitives { Id = _selectedId };
@@ -459,7 +461,8 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
 
         /// <summary>
         /// Validates, pads and saves every pending record offline, then closes the activity. Finish
-        /// runs even when nothing was saved, so an unsaved session ends without a result.
+        /// runs even when nothing was saved, so an unsaved session ends without a result; a failed
+        /// save keeps the screen open.
         /// </summary>
         public async Task SaveAndFinish()
         {
@@ -480,18 +483,19 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             }
 
             // Answers that were only tapped hold no values and are dropped first (HasModifiedItems).
-            // With TransferAllQuestions off, everything pending is saved. With it on, saving only
-            // happens when at least one answer already existed for the questions in scope.
-            var forceSave = HasModifiedItems || _survey.TransferAllQuestions;
+            // With TransferAllQuestions off, or no record selected, everything pending is saved.
+            // With it on, the selected record is only saved when at least one answer already
+            // existed for the questions in scope.
+            var forceSave = HasModifiedItems || (_survey.TransferAllQuestions && _selectedRecord != null);
 
-            if (_survey.TransferAllQuestions)
+            if (_survey.TransferAllQuestions && _selectedRecord != null)
             {
                 List<SurveyQuestion> AllQuestions;
                 bool found;
 
                 // Makes sure the selected record has a pending entry before its answer list is
-                // replaced below.
-                if (_pendingRecords.Count == 0)
+                // replaced below; an entry may be keyed by another object of the same Id or TempId.
+                if (!_pendingRecords.ContainsKey(_selectedRecord))
                 {
                     var record = GetSelectedRecord();
                     if (record == null)
@@ -552,11 +556,15 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                     forceSave = false;
                 }
 
-                // Throws when _selectedRecord is null or has no pending entry. That can happen
-                // when _pendingRecords was not empty but did not contain the selected record.
-                _pendingRecords[_selectedRecord].Answers = _answers;
+                _pendingRecords[GetSelectedRecord()].Answers = _answers;
+                // Without an answer in scope the selected record is not saved; the other pending
+                // records still are.
                 if (!found)
-                    forceSave = false;
+                {
+                    _pendingRecords.Remove(GetSelectedRecord());
+                    if (_pendingRecords.Count == 0)
+                        forceSave = false;
+                }
             }
 
             if (forceSave)
@@ -570,12 +578,15 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                             record.Value.ModuleFieldValues = new Dictionary<string, string>();
                         }
 
-                        // Dictionary.Add throws when the "Type" key is already present, for
-                        // example when the same records are saved a second time. A null key from a
-                        // missing Mapping also throws.
-                        record.Value.ModuleFieldValues.Add(_survey.Mapping?["Type"], _selectedQuestionType);
+                        // Set rather than added: the values may hold the "Type" key already, or be
+                        // shared by two records. A null key from a missing Mapping throws.
+                        record.Value.ModuleFieldValues[_survey.Mapping?["Type"]] = _selectedQuestionType;
                     }
-                    await SaveAnswersOffline(record.Value, record.Key, false);
+                    // A record that could not be stored keeps the screen open, with its backup.
+                    if (!await SaveAnswersOffline(record.Value, record.Key, false))
+                    {
+                        return;
+                    }
                 }
                 // Tells the caller to refresh its list.
                 Activity.SetResult(Result.Ok, new Intent().PutExtra("requiresUpdate", true));
@@ -635,10 +646,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 }
              } catch (Exception) { }
 
-            // A new, empty record gets answers pre-filled from each question's AnswerDefault. This
-            // relies on SelectQuestion having appended a new answer; if it returns early because
-            // no type is selected, Last() edits some other answer or throws when the list is
-            // empty.
+            // A new, empty record gets answers pre-filled from each question's AnswerDefault.
+            // SelectQuestion adds no answer while a required type is not selected, and the
+            // question then keeps no default.
             if (questions.Count == 0 && _originalQuestions != null)
             {
                 foreach (var question in _originalQuestions)
@@ -646,7 +656,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                     if (question.AnswerDefault != "" && question.AnswerDefault != null)
                     {
                         SelectQuestion(question);
-                        _answers.Last().FieldData[_survey.PrimaryAnswerFieldId] = question.AnswerDefault;
+                        var answer = GetAnswerByQuestion(question, false);
+                        if (answer != null)
+                            answer.FieldData[_survey.PrimaryAnswerFieldId] = question.AnswerDefault;
                     }
                 }
 
@@ -926,8 +938,8 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
 
         protected virtual SurveyRecordPrimitives GetSelectedRecord() {
             // Finds the pending key equal to the selected record by Id (for saved records) or by
-            // TempId (for new ones). This throws when _selectedRecord is null.
-            return _pendingRecords.Keys.SingleOrDefault(i => (i.Id != 0 && i.Id == _selectedRecord.Id) || (i.TempId != null && i.TempId == _selectedRecord.TempId));
+            // TempId (for new ones); null when no record is selected.
+            return _selectedRecord == null ? null : _pendingRecords.Keys.SingleOrDefault(i => (i.Id != 0 && i.Id == _selectedRecord.Id) || (i.TempId != null && i.TempId == _selectedRecord.TempId));
         }
 
         /// <summary>
@@ -1393,14 +1405,17 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         /// <summary>
         /// Unsaved or new records (Id 0 or a TempId) are written as records first so the answers
         /// have an owner row, under the parent of their answers, else the selected parent.
+        /// Returns false, with the error shown, when either write failed.
         /// </summary>
-        public async Task SaveAnswersOffline(SurveyRecord recordTuple, SurveyRecordPrimitives record, bool synced) {
+        public async Task<bool> SaveAnswersOffline(SurveyRecord recordTuple, SurveyRecordPrimitives record, bool synced) {
+            var saved = true;
             if (record.Id == 0 || record.TempId != null) {
                 try {
                     var parentId = recordTuple.Answers?.FirstOrDefault(a => a.ParentId != 0)?.ParentId ?? _selectedParent.Id;
                     await SurveyProvider.SaveSurveyRecordsAsync(new List<SurveyRecordPrimitives> { record }, _survey, parentId, false);
                 } catch (Exception e) {
                     ShowError(e);
+                    saved = false;
                 }
             }
 
@@ -1408,7 +1423,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 await SurveyProvider.SaveSurveyAnswersAsync(recordTuple, _survey.Id, record, synced);
             } catch (Exception e) {
                 ShowError(e);
+                saved = false;
             }
+            return saved;
         }
 
         /// <summary>
@@ -1439,9 +1456,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             }
 
             if (_action == SkinAction.Insert) {
-                // First() throws when a pending record has an empty answer list, such as one
-                // created from the module fields dialog.
-                BindRecordData(new Tuple<SurveyRecordType, IList<SurveyRecordPrimitives> >(_survey.RecordType, _pendingRecords.Where(r => r.Value.Answers?.First()?.ParentId == _selectedParent.Id).Select(r => r.Key).ToList()));
+                // A pending record with an empty answer list, such as one created from the module
+                // fields dialog, has no parent and is not listed.
+                BindRecordData(new Tuple<SurveyRecordType, IList<SurveyRecordPrimitives> >(_survey.RecordType, _pendingRecords.Where(r => r.Value.Answers?.FirstOrDefault()?.ParentId == _selectedParent.Id).Select(r => r.Key).ToList()));
             } else {
                 await LoadRecords(_selectedParent.Id);
             }

@@ -158,6 +158,19 @@ public class HomeTests : DeviceTests
         Assert.Contains("Button offlineButton \"Go Offline\"", online);
         Assert.Contains(NoRecords, online);
         Assert.Contains("Pump 25", await ServerReport(101));
+
+        // A record that the server does not take when going online stays to be synced.
+        Phone.Do("tap offlineButton");
+        Phone.Do("dialog Yes");
+        Phone.Do("tap addButton:1");
+        Phone.Do("type fieldText:1 Pump 26");
+        Phone.Do("menu mSave");
+        Phone.Do("tap offlineButton");
+        Server.Fail("api/data");
+        Phone.Do("dialog Yes");
+        Server.Release();
+        Assert.Contains(NoRecords, Phone.Do("menu syncButton"));
+        Assert.Contains("Pump 26", await ServerReport(101));
     }
 
     [Fact]

@@ -17,6 +17,7 @@ namespace Obbevan.eApp.Tests
         private WebApplication server;
         private volatile TaskCompletionSource held;
         private string heldPath;
+        private volatile string failedPath;
 
         public string Url { get; private set; }
 
@@ -29,6 +30,13 @@ namespace Obbevan.eApp.Tests
                 if (gate != null && context.Request.Path.Value.Contains(heldPath))
                 {
                     await gate.Task;
+                }
+
+                var failed = failedPath;
+                if (failed != null && context.Request.Path.Value.Contains(failed))
+                {
+                    context.Response.StatusCode = 500;
+                    return;
                 }
 
                 await next();
@@ -51,8 +59,17 @@ namespace Obbevan.eApp.Tests
             held = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
+        /// <summary>
+        /// Answers the requests whose path contains pathPart with a server error until Release.
+        /// </summary>
+        public void Fail(string pathPart)
+        {
+            failedPath = pathPart;
+        }
+
         public void Release()
         {
+            failedPath = null;
             var gate = held;
             held = null;
             gate?.TrySetResult();

@@ -482,7 +482,12 @@ namespace Obbevan.eApp.Mobile.UI.Home
                             // by the task the sync just left behind.
                             _loadAppsTask = null;
 
-                            await SyncManager.Flush();
+                            // The local copy is flushed only once every record has reached the
+                            // server, so a record the sync could not send stays to be synced.
+                            if ((await AppProvider.GetUnsyncedRecordCountPerApp()).Count == 0)
+                            {
+                                await SyncManager.Flush();
+                            }
 
                             await LoadApps(cacheQA: true);
 

@@ -30,7 +30,7 @@ namespace Obbevan.eApp.Sync
 				{
 					try
 					{
-						int ping = await mv._appService.GetPing();
+						int ping = await _appService.GetPing();
 						loginfo = loginfo.Replace("<Ping></Ping>", "<Ping>" + ping.ToString() + "</Ping>");
 					}catch
 					{
@@ -42,7 +42,7 @@ namespace Obbevan.eApp.Sync
 				{
 					// Item1 is the server log id, Item2 the server record id and Item3 the log
 					// string that later media uploads and ResolveLog must carry.
-					Tuple<int, int, string, string> tuple2 = await mv._surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, loginfo, cancellationToken);
+					Tuple<int, int, string, string> tuple2 = await _surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, loginfo, cancellationToken);
 					logId = tuple2.Item1;
 					tuple.Item3.Id = tuple2.Item2;
 					log = tuple2.Item3;
@@ -67,7 +67,7 @@ namespace Obbevan.eApp.Sync
 					};
 					this.progress.Report(args);
 
-					mv.RaiseSyncProgressEvent(args);
+					RaiseSyncProgressEvent(args);
 				}
 				catch (Exception ex)
 				{
@@ -89,7 +89,7 @@ namespace Obbevan.eApp.Sync
 
 				// Stores the server id with the synced flag off before any media upload, so an
 				// interruption leaves the record pending.
-				await mv._surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, null, null, false).ConfigureAwait(true);
+				await _surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, null, null, false).ConfigureAwait(true);
 
 				bool imagesSaved = true;
 
@@ -111,11 +111,11 @@ namespace Obbevan.eApp.Sync
 
 						try
 						{
-							var bytes = await mv._imageLoader.GetImageBytesAsync(a1.Value);
+							var bytes = await _imageLoader.GetImageBytesAsync(a1.Value);
 
 							if (bytes != null && bytes.Length > 0)
 							{
-								url = await mv._surveyService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
+								url = await _surveyService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
 
 								if (completedMediaCountPerApp.ContainsKey(tuple.Item1.Id))
 								{
@@ -134,7 +134,7 @@ namespace Obbevan.eApp.Sync
 								};
 								this.progress.Report(args);
 
-								mv.RaiseSyncProgressEvent(args);
+								RaiseSyncProgressEvent(args);
 							}
 						}
 						catch (TaskCanceledException)
@@ -156,9 +156,9 @@ namespace Obbevan.eApp.Sync
 
 						// If the image was empty or the upload failed, url is null. The record
 						// then stays unsynced even if validation passes.
-						if (await mv._appService.ValidateImage(name) && url != null)
+						if (await _appService.ValidateImage(name) && url != null)
 						{
-							await mv._surveyProvider.UpdateMediaPath(url, a1.Key, null, null, tuple.Item3, tuple.Item1.Id);
+							await _surveyProvider.UpdateMediaPath(url, a1.Key, null, null, tuple.Item3, tuple.Item1.Id);
 						}
 						else
 						{
@@ -169,13 +169,13 @@ namespace Obbevan.eApp.Sync
 				}
 
 				// The synced flag is true only if every media file got through.
-				await mv._surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, null, null, imagesSaved).ConfigureAwait(false);;
+				await _surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, null, null, imagesSaved).ConfigureAwait(false);;
 
 				if (imagesSaved)
 				{
 					// The server log is resolved only after all media are confirmed, so a partly
 					// synced record keeps its log open.
-					await mv._appService.ResolveLog(log).ConfigureAwait(true);
+					await _appService.ResolveLog(log).ConfigureAwait(true);
 				}
 				break;
 			}
@@ -196,7 +196,7 @@ namespace Obbevan.eApp.Sync
 			{
 				try
 				{
-					int ping = await mv._appService.GetPing();
+					int ping = await _appService.GetPing();
 					loginfo = loginfo.Replace("<Ping></Ping>", "<Ping>" + ping.ToString() + "</Ping>");
 				}
 				catch
@@ -207,7 +207,7 @@ namespace Obbevan.eApp.Sync
 
 			try
 			{
-				Tuple<int, int, string> tuple2 = await mv._mobappService.SaveMobappRecordAsync(tuple.Item2, tuple.Item1, loginfo, cancellationToken);
+				Tuple<int, int, string> tuple2 = await _mobappService.SaveMobappRecordAsync(tuple.Item2, tuple.Item1, loginfo, cancellationToken);
 				logId = tuple2.Item1;
 				tuple.Item2.Id = tuple2.Item2;
 				log = tuple2.Item3;
@@ -230,7 +230,7 @@ namespace Obbevan.eApp.Sync
 				};
 				this.progress.Report(args);
 
-				mv.RaiseSyncProgressEvent(args);
+				RaiseSyncProgressEvent(args);
 			}
 			catch (Exception ex)
 			{
@@ -245,7 +245,7 @@ namespace Obbevan.eApp.Sync
 			if (logId != -1)
 			{
 
-				await mv._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, false).ConfigureAwait(true);
+				await _mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, false).ConfigureAwait(true);
 
 				bool imagesSaved = true;
 
@@ -261,11 +261,11 @@ namespace Obbevan.eApp.Sync
 
 						try
 						{
-							var bytes = await mv._imageLoader.GetImageBytesAsync(a1.Value);
+							var bytes = await _imageLoader.GetImageBytesAsync(a1.Value);
 
 							if (bytes != null && bytes.Length > 0)
 							{
-								url = await mv._mobappService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
+								url = await _mobappService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
 
 								if (completedMediaCountPerApp.ContainsKey(tuple.Item1.Id))
 								{
@@ -284,7 +284,7 @@ namespace Obbevan.eApp.Sync
 								};
 								this.progress.Report(args);
 
-								mv.RaiseSyncProgressEvent(args);
+								RaiseSyncProgressEvent(args);
 							}
 						}
 						catch (TaskCanceledException)
@@ -301,9 +301,9 @@ namespace Obbevan.eApp.Sync
 							mediaSemaphore.Release();
 						}
 
-						if (await mv._appService.ValidateImage(name) && url != null)
+						if (await _appService.ValidateImage(name) && url != null)
 						{
-							await mv._mobappProvider.UpdateMediaPath(url, a1.Key, tuple.Item2, tuple.Item1.Id);
+							await _mobappProvider.UpdateMediaPath(url, a1.Key, tuple.Item2, tuple.Item1.Id);
 						}
 						else
 						{
@@ -313,11 +313,11 @@ namespace Obbevan.eApp.Sync
 
 				}
 
-				await mv._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, imagesSaved).ConfigureAwait(false); ;
+				await _mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, imagesSaved).ConfigureAwait(false); ;
 
 				if (imagesSaved)
 				{
-					await mv._appService.ResolveLog(log);
+					await _appService.ResolveLog(log);
 				}
 			}
 		}
@@ -337,7 +337,7 @@ namespace Obbevan.eApp.Sync
 			{
 				try
 				{
-					int ping = await mv._appService.GetPing();
+					int ping = await _appService.GetPing();
 					loginfo = loginfo.Replace("<Ping></Ping>", "<Ping>" + ping.ToString() + "</Ping>");
 				}
 				catch
@@ -348,7 +348,7 @@ namespace Obbevan.eApp.Sync
 
 			try
 			{
-				Tuple<int, int, string> tuple2 = await mv._mobappService.SaveMobappRecordAsync(tuple.Item3, tuple.Item2, loginfo, cancellationToken);
+				Tuple<int, int, string> tuple2 = await _mobappService.SaveMobappRecordAsync(tuple.Item3, tuple.Item2, loginfo, cancellationToken);
 				logId = tuple2.Item1;
 				tuple.Item3.Id = tuple2.Item2;
 				log = tuple2.Item3;
@@ -371,7 +371,7 @@ namespace Obbevan.eApp.Sync
 				};
 				this.progress.Report(args);
 
-				mv.RaiseSyncProgressEvent(args);
+				RaiseSyncProgressEvent(args);
 			}
 			catch (Exception)
 			{
@@ -388,7 +388,7 @@ namespace Obbevan.eApp.Sync
 				return;
 			}
 
-			await mv._mobappProvider.UpdateMobappRecordAsync(tuple.Item3, tuple.Item2.Id, false).ConfigureAwait(true);
+			await _mobappProvider.UpdateMobappRecordAsync(tuple.Item3, tuple.Item2.Id, false).ConfigureAwait(true);
 
 			bool imagesSaved = true;
 
@@ -408,7 +408,7 @@ namespace Obbevan.eApp.Sync
 
 				try
 				{
-					var bytes = await mv._imageLoader.GetImageBytesAsync(a1.Value);
+					var bytes = await _imageLoader.GetImageBytesAsync(a1.Value);
 
 					if (bytes == null || bytes.Length == 0)
 					{
@@ -418,7 +418,7 @@ namespace Obbevan.eApp.Sync
 						continue;
 					}
 
-					url = await mv._mobappService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
+					url = await _mobappService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
 
 					if (completedMediaCountPerApp.ContainsKey(tuple.Item1))
 					{
@@ -437,7 +437,7 @@ namespace Obbevan.eApp.Sync
 					};
 					this.progress.Report(args);
 
-					mv.RaiseSyncProgressEvent(args);
+					RaiseSyncProgressEvent(args);
 				}
 				catch (TaskCanceledException)
 				{
@@ -455,9 +455,9 @@ namespace Obbevan.eApp.Sync
 
 				// A null url, from a failed upload, keeps the record unsynced whatever validation
 				// returns.
-				if (await mv._appService.ValidateImage(name) && url != null)
+				if (await _appService.ValidateImage(name) && url != null)
 				{
-					await mv._mobappProvider.UpdateMediaPath(url, a1.Key, tuple.Item3, tuple.Item2.Id);
+					await _mobappProvider.UpdateMediaPath(url, a1.Key, tuple.Item3, tuple.Item2.Id);
 				}
 				else
 				{
@@ -465,11 +465,11 @@ namespace Obbevan.eApp.Sync
 				}
 			}
 
-			await mv._mobappProvider.UpdateMobappRecordAsync(tuple.Item3, tuple.Item2.Id, imagesSaved).ConfigureAwait(false);
+			await _mobappProvider.UpdateMobappRecordAsync(tuple.Item3, tuple.Item2.Id, imagesSaved).ConfigureAwait(false);
 
 			if (imagesSaved)
 			{
-				await mv._appService.ResolveLog(log);
+				await _appService.ResolveLog(log);
 			}
 		}
 

@@ -38,7 +38,7 @@ namespace Obbevan.eApp.Sync
                 int ping = -1;
                 try
                 {
-                    ping = await this.mv._appService.GetPing();
+                    ping = await this._appService.GetPing();
                     logPing = logPing.Replace("<Ping></Ping>", "<Ping>" + ping + "</Ping>");
                 }
                 catch
@@ -48,7 +48,7 @@ namespace Obbevan.eApp.Sync
             }
             var record =
                 await
-                this.mv._surveyService.SaveSurveyAnswerAsync(
+                this._surveyService.SaveSurveyAnswerAsync(
                     tuple.Item3.Name,
                     tuple.Item4,
                     tuple.Item2,
@@ -90,7 +90,7 @@ namespace Obbevan.eApp.Sync
                                                      TotalRecordsPerApp = this.taskCountPerApp,
                                                  };
             this.progress.Report(p);
-            this.mv.RaiseSyncProgressEvent(p);
+            this.RaiseSyncProgressEvent(p);
 
             // A server id of -1 means there is nothing to attach images or picklist ids to, so the
             // record is left as it is locally.
@@ -169,7 +169,7 @@ namespace Obbevan.eApp.Sync
             // false. That way a crash during the image uploads leaves the record marked as not
             // synced.
             await
-                this.mv._surveyProvider.UpdateSurveyRecordAsync(
+                this._surveyProvider.UpdateSurveyRecordAsync(
                     tuple.Item4,
                     tuple.Item2.Id,
                     parentPicklistAnswers,
@@ -200,7 +200,7 @@ namespace Obbevan.eApp.Sync
                         string guid = System.Guid.NewGuid().ToString();
                         try
                         {
-                            byte[] imageBytes = await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
+                            byte[] imageBytes = await this._imageLoader.GetImageBytesAsync(fieldData.Value);
                             // A `continue` inside the try still runs the finally block, so the
                             // media slot is released. The check below is skipped, so an empty or
                             // missing image marks the record as failed here.
@@ -212,7 +212,7 @@ namespace Obbevan.eApp.Sync
 
                             filePath =
                             await
-                            this.mv._surveyService.SaveMediaAsync(
+                            this._surveyService.SaveMediaAsync(
                                 Id,
                                 -1,
                                 -1,
@@ -242,7 +242,7 @@ namespace Obbevan.eApp.Sync
                                     TotalRecordsPerApp = this.taskCountPerApp,
                                 };
                             this.progress.Report(mediaProgressIndicator);
-                            this.mv.RaiseSyncProgressEvent(mediaProgressIndicator);
+                            this.RaiseSyncProgressEvent(mediaProgressIndicator);
                         }
                         catch (TaskCanceledException)
                         {
@@ -267,11 +267,11 @@ namespace Obbevan.eApp.Sync
                         // asked at all. The local path is replaced only when the server confirms
                         // the image and an upload path was returned. Otherwise the record stays
                         // unsynced and its local image stays in place.
-                        bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
+                        bool ok = filePath != null && await this._appService.ValidateImage(guid);
                         if (ok && filePath != null)
                         {
                             await
-                                this.mv._surveyProvider.UpdateMediaPath(
+                                this._surveyProvider.UpdateMediaPath(
                                     filePath,
                                     fieldData.Key,
                                     null,
@@ -305,7 +305,7 @@ namespace Obbevan.eApp.Sync
                         string guid = System.Guid.NewGuid().ToString();
                         try
                         {
-                            byte[] imageBytes = await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
+                            byte[] imageBytes = await this._imageLoader.GetImageBytesAsync(fieldData.Value);
                             if (imageBytes == null || imageBytes.Length == 0)
                             {
                                 savedSurveyAnswers = false;
@@ -314,7 +314,7 @@ namespace Obbevan.eApp.Sync
 
                             filePath =
                             await
-                            this.mv._surveyService.SaveMediaAsync(
+                            this._surveyService.SaveMediaAsync(
                                 Id,
                                 answer.Id == 0 ? answer.Question.Id : answer.Id,
                                 -1,
@@ -342,7 +342,7 @@ namespace Obbevan.eApp.Sync
                                     TotalRecordsPerApp = this.taskCountPerApp,
                                 };
                             this.progress.Report(mediaProgressIndicator);
-                            this.mv.RaiseSyncProgressEvent(mediaProgressIndicator);
+                            this.RaiseSyncProgressEvent(mediaProgressIndicator);
                         }
                         catch (TaskCanceledException)
                         {
@@ -358,11 +358,11 @@ namespace Obbevan.eApp.Sync
                             this.mediaSemaphore.Release();
                         }
 
-                        bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
+                        bool ok = filePath != null && await this._appService.ValidateImage(guid);
                         if (ok && filePath != null)
                         {
                             await
-                                this.mv._surveyProvider.UpdateMediaPath(
+                                this._surveyProvider.UpdateMediaPath(
                                     filePath,
                                     fieldData.Key,
                                     null,
@@ -407,7 +407,7 @@ namespace Obbevan.eApp.Sync
                                 try
                                 {
                                     byte[] imageBytes =
-                                    await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
+                                    await this._imageLoader.GetImageBytesAsync(fieldData.Value);
                                     if (imageBytes == null || imageBytes.Length == 0)
                                     {
                                         savedSurveyAnswers = false;
@@ -416,7 +416,7 @@ namespace Obbevan.eApp.Sync
 
                                     filePath =
                                     await
-                                    this.mv._surveyService.SaveMediaAsync(
+                                    this._surveyService.SaveMediaAsync(
                                         Id,
                                         answer.Id == 0 ? answer.Question.Id : answer.Id,
                                         count,
@@ -443,7 +443,7 @@ namespace Obbevan.eApp.Sync
                                             TotalRecordsPerApp = this.taskCountPerApp,
                                         };
                                     this.progress.Report(mediaProgressIndicator);
-                                    this.mv.RaiseSyncProgressEvent(mediaProgressIndicator);
+                                    this.RaiseSyncProgressEvent(mediaProgressIndicator);
                                 }
                                 catch (TaskCanceledException)
                                 {
@@ -459,11 +459,11 @@ namespace Obbevan.eApp.Sync
                                     this.mediaSemaphore.Release();
                                 }
 
-                                bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
+                                bool ok = filePath != null && await this._appService.ValidateImage(guid);
                                 if (ok && filePath != null)
                                 {
                                     await
-                                        this.mv._surveyProvider.UpdateMediaPath(
+                                        this._surveyProvider.UpdateMediaPath(
                                             filePath,
                                             fieldData.Key,
                                             valueSet,
@@ -488,7 +488,7 @@ namespace Obbevan.eApp.Sync
             // The final save sets the sync flag only if every image in the record, its answers and
             // value sets was uploaded and confirmed.
             await
-                this.mv._surveyProvider.UpdateSurveyRecordAsync(
+                this._surveyProvider.UpdateSurveyRecordAsync(
                     tuple.Item4,
                     tuple.Item2.Id,
                     parentPicklistAnswers,
@@ -500,7 +500,7 @@ namespace Obbevan.eApp.Sync
             {
                 try
                 {
-                    await this.mv._appService.ResolveLog(pcState);
+                    await this._appService.ResolveLog(pcState);
                 }
                 catch
                 {

@@ -35,7 +35,7 @@ namespace Obbevan.eApp.Sync
             {
                 try
                 {
-                    var r = await nm._appService.GetPing(CancellationToken.None);
+                    var r = await _appService.GetPing(CancellationToken.None);
                     logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + r + "</Ping>");
                 }
                 catch { }
@@ -44,12 +44,12 @@ namespace Obbevan.eApp.Sync
             {
                 try
                 {
-                    if (!nm._appProvider.GetAppOnline())
+                    if (!_appProvider.GetAppOnline())
                         throw new TaskCanceledException("Sevice Not Available");
                     // The result carries the server interval id, the record id, a comma-separated
                     // option id log and the parent record id used by every media upload and by
                     // ResolveLog.
-                    var x = await nm._surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, logInfo, cancellationToken);
+                    var x = await _surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, logInfo, cancellationToken);
                     if (x == null)
                     {
                         // interval stays -1 on any failure, which is the signal below to skip the
@@ -66,7 +66,7 @@ namespace Obbevan.eApp.Sync
                     completedRecordCountPerApp[appId]++;
                     var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
                     this.progress.Report(eventArgs);
-                    nm.RaiseSyncProgressEvent(eventArgs);
+                    RaiseSyncProgressEvent(eventArgs);
                 }
                 catch (TaskCanceledException) { }
                 catch (Exception) { }
@@ -128,7 +128,7 @@ namespace Obbevan.eApp.Sync
             }
             // Saved with synced=false first so the server id and option ids persist even if the
             // process stops during the image uploads.
-            await nm._surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, dictOptionIds, dictRatingValueIds, false).ConfigureAwait(true);
+            await _surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, dictOptionIds, dictRatingValueIds, false).ConfigureAwait(true);
             var success = true;
 
             if (tuple.Item1.ModuleFields != null && tuple.Item4.ModuleFieldValues != null)
@@ -149,7 +149,7 @@ namespace Obbevan.eApp.Sync
                         string identifier = id.ToString();
                         try
                         {
-                            var image = await nm._imageLoader.GetImageBytesAsync(val.Value);
+                            var image = await _imageLoader.GetImageBytesAsync(val.Value);
                             // A missing or empty local file is skipped and fails the record, as it
                             // was not uploaded; the finally still releases the semaphore.
                             if (image == null || image.Length == 0)
@@ -158,18 +158,18 @@ namespace Obbevan.eApp.Sync
                                 continue;
                             }
 
-                            if (!nm._appProvider.GetAppOnline())
+                            if (!_appProvider.GetAppOnline())
                                 throw new TaskCanceledException("Sevice Not Available");
 
                             // The fresh GUID identifier lets ValidateImage confirm the server
                             // stored this exact upload.
-                            var r = await nm._surveyService.SaveMediaAsync(interval, -1, -1, val.Key, identifier, parentRecordId, image, cancellationToken);
+                            var r = await _surveyService.SaveMediaAsync(interval, -1, -1, val.Key, identifier, parentRecordId, image, cancellationToken);
                             mediaResult = r;
 
                             completedMediaCountPerApp[appId]++;
                             var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
                             this.progress.Report(eventArgs);
-                            nm.RaiseSyncProgressEvent(eventArgs);
+                            RaiseSyncProgressEvent(eventArgs);
                         }
                         catch (TaskCanceledException)
                         {
@@ -186,8 +186,8 @@ namespace Obbevan.eApp.Sync
                         // The local path is replaced with the server result only when the server
                         // validates the identifier; otherwise the record is left unsynced so the
                         // image is retried later.
-                        if (mediaResult != null && await nm._appService.ValidateImage(identifier, CancellationToken.None))
-                            await nm._surveyProvider.UpdateMediaPath(mediaResult, val.Key, null, null, tuple.Item3, tuple.Item1.Id);
+                        if (mediaResult != null && await _appService.ValidateImage(identifier, CancellationToken.None))
+                            await _surveyProvider.UpdateMediaPath(mediaResult, val.Key, null, null, tuple.Item3, tuple.Item1.Id);
                         else
                             success = false;
                         mediaResult = null;
@@ -212,22 +212,22 @@ namespace Obbevan.eApp.Sync
                         string identifier = id.ToString();
                         try
                         {
-                            var image = await nm._imageLoader.GetImageBytesAsync(val.Value);
+                            var image = await _imageLoader.GetImageBytesAsync(val.Value);
                             if (image == null || image.Length == 0)
                             {
                                 success = false;
                                 continue;
                             }
-                            if (!nm._appProvider.GetAppOnline())
+                            if (!_appProvider.GetAppOnline())
                                 throw new TaskCanceledException("Sevice Not Available");
                             // Answers not yet given a server id are referenced by their question
                             // id instead.
-                            var r = await nm._surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, -1, val.Key, identifier, parentRecordId, image, cancellationToken);
+                            var r = await _surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, -1, val.Key, identifier, parentRecordId, image, cancellationToken);
                             mediaResult = r;
                             completedMediaCountPerApp[appId]++;
                             var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
                             this.progress.Report(eventArgs);
-                            nm.RaiseSyncProgressEvent(eventArgs);
+                            RaiseSyncProgressEvent(eventArgs);
                         }
                         catch (TaskCanceledException)
                         {
@@ -241,8 +241,8 @@ namespace Obbevan.eApp.Sync
                         {
                             mediaSemaphore.Release();
                         }
-                        if (mediaResult != null && await nm._appService.ValidateImage(identifier, CancellationToken.None))
-                            await nm._surveyProvider.UpdateMediaPath(mediaResult, val.Key, null, a, tuple.Item3, tuple.Item1.Id);
+                        if (mediaResult != null && await _appService.ValidateImage(identifier, CancellationToken.None))
+                            await _surveyProvider.UpdateMediaPath(mediaResult, val.Key, null, a, tuple.Item3, tuple.Item1.Id);
                         else
                             success = false;
                         mediaResult = null;
@@ -273,20 +273,20 @@ namespace Obbevan.eApp.Sync
                                 string identifier = id.ToString();
                                 try
                                 {
-                                    var image = await nm._imageLoader.GetImageBytesAsync(val.Value);
+                                    var image = await _imageLoader.GetImageBytesAsync(val.Value);
                                     if (image == null || image.Length == 0)
                                     {
                                         success = false;
                                         continue;
                                     }
-                                    if (!nm._appProvider.GetAppOnline())
+                                    if (!_appProvider.GetAppOnline())
                                         throw new TaskCanceledException("Sevice Not Available");
-                                    var r = await nm._surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, secId, val.Key, identifier, parentRecordId, image, cancellationToken);
+                                    var r = await _surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, secId, val.Key, identifier, parentRecordId, image, cancellationToken);
                                     mediaResult = r;
                                     completedMediaCountPerApp[appId]++;
                                     var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
                                     this.progress.Report(eventArgs);
-                                    nm.RaiseSyncProgressEvent(eventArgs);
+                                    RaiseSyncProgressEvent(eventArgs);
                                 }
                                 catch (TaskCanceledException)
                                 {
@@ -300,8 +300,8 @@ namespace Obbevan.eApp.Sync
                                 {
                                     mediaSemaphore.Release();
                                 }
-                                if (mediaResult != null && await nm._appService.ValidateImage(identifier, CancellationToken.None))
-                                    await nm._surveyProvider.UpdateMediaPath(mediaResult, val.Key, sec, a, tuple.Item3, tuple.Item1.Id);
+                                if (mediaResult != null && await _appService.ValidateImage(identifier, CancellationToken.None))
+                                    await _surveyProvider.UpdateMediaPath(mediaResult, val.Key, sec, a, tuple.Item3, tuple.Item1.Id);
                                 else
                                     success = false;
                                 mediaResult = null;
@@ -314,7 +314,7 @@ namespace Obbevan.eApp.Sync
             }
             // The final save marks the record synced only if every image upload and validation
             // succeeded; otherwise it stays pending for the next sync.
-            await nm._surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, dictOptionIds, dictRatingValueIds, success).ConfigureAwait(false);
+            await _surveyProvider.UpdateSurveyRecordAsync(tuple.Item3, tuple.Item1.Id, dictOptionIds, dictRatingValueIds, success).ConfigureAwait(false);
 
             if (success)
             {
@@ -322,7 +322,7 @@ namespace Obbevan.eApp.Sync
                 {
                     // Resolving the server log is best effort; a failure here does not undo the
                     // local synced state.
-                    await nm._appService.ResolveLog(parentRecordId, CancellationToken.None);
+                    await _appService.ResolveLog(parentRecordId, CancellationToken.None);
                 }
                 catch { }
             }

@@ -40,7 +40,7 @@ namespace Obbevan.eApp.Sync
                     {
                         try
                         {
-                            int wifiSignal = await this.syncManager._appService.GetPing(cancellationToken: default(CancellationToken));
+                            int wifiSignal = await this._appService.GetPing(cancellationToken: default(CancellationToken));
                             logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + wifiSignal + "</Ping>");
                         }
                         catch
@@ -53,7 +53,7 @@ namespace Obbevan.eApp.Sync
                     {
                         var response =
                             await
-                            this.syncManager._mobappService.SaveMobappRecordAsync(
+                            this._mobappService.SaveMobappRecordAsync(
                                 tuple.Item2,
                                 tuple.Item1,
                                 logInfo,
@@ -77,7 +77,7 @@ namespace Obbevan.eApp.Sync
                                 TotalRecordsPerApp = this.taskCountPerApp
                             };
                         this.progress.Report(progArgs);
-                        this.syncManager.RaiseSyncProgressEvent(progArgs);
+                        this.RaiseSyncProgressEvent(progArgs);
                         
                     }
                     catch (TaskCanceledException)
@@ -101,7 +101,7 @@ namespace Obbevan.eApp.Sync
                     // with the real outcome, so an interruption in between leaves it marked as not
                     // fully uploaded.
                     await
-                        this.syncManager._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, false)
+                        this._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, false)
                             .ConfigureAwait(true);
                 
                     var photoSuccessful = true;
@@ -127,7 +127,7 @@ namespace Obbevan.eApp.Sync
                         var idString = Guid.NewGuid().ToString();
                         try
                         {
-                            var imageBytes = await this.syncManager._imageLoader.GetImageBytesAsync(imageData.Value);
+                            var imageBytes = await this._imageLoader.GetImageBytesAsync(imageData.Value);
                             if (imageBytes == null || imageBytes.Length == 0)
                             {
                                 // Inside try, continue still runs finally, so the semaphore is
@@ -140,14 +140,14 @@ namespace Obbevan.eApp.Sync
                             // Going offline is turned into the cancellation path, so it marks only
                             // this photo as failed and does not abort the other photos of the
                             // record.
-                            if (!this.syncManager._appProvider.GetAppOnline())
+                            if (!this._appProvider.GetAppOnline())
                             {
                                 throw new TaskCanceledException("Sevice Not Available");                                
                             }
 
                             fileName =
                             await
-                            this.syncManager._mobappService.SaveMediaAsync(
+                            this._mobappService.SaveMediaAsync(
                                 status,
                                 -1,
                                 -1,
@@ -166,7 +166,7 @@ namespace Obbevan.eApp.Sync
                                     TotalRecordsPerApp = this.taskCountPerApp
                                 };
                             this.progress.Report(progArgs);
-                            this.syncManager.RaiseSyncProgressEvent(progArgs);
+                            this.RaiseSyncProgressEvent(progArgs);
                         }
                         catch(TaskCanceledException)
                         {
@@ -185,11 +185,11 @@ namespace Obbevan.eApp.Sync
                         // the else branch sets failure. The local media path is only rewritten
                         // when the server confirms the id and a file name was returned.
                         var imageExistsOnTheServer = fileName != null &&
-                            await this.syncManager._appService.ValidateImage(idString, default(CancellationToken));
+                            await this._appService.ValidateImage(idString, default(CancellationToken));
                         if (imageExistsOnTheServer && fileName != null)
                         {
                             await
-                                this.syncManager._mobappProvider.UpdateMediaPath(
+                                this._mobappProvider.UpdateMediaPath(
                                     fileName,
                                     imageData.Key,
                                     tuple.Item2,
@@ -203,7 +203,7 @@ namespace Obbevan.eApp.Sync
 
                     // The final status records whether every media item succeeded. A record with
                     // no local media counts as successful.
-                    await this.syncManager._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, photoSuccessful)
+                    await this._mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, photoSuccessful)
                         .ConfigureAwait(false);
 
                     // The server log entry is only cleared when all media succeeded. Otherwise the
@@ -212,7 +212,7 @@ namespace Obbevan.eApp.Sync
                     {
                         try
                         {
-                            await this.syncManager._appService.ResolveLog(mobappResponse, cancellationToken: default(CancellationToken));            
+                            await this._appService.ResolveLog(mobappResponse, cancellationToken: default(CancellationToken));            
                         }
                         catch 
                         {

@@ -25,8 +25,7 @@ namespace Obbevan.eApp.Sync
 
         private Task _syncTask;
 
-        // State of the running sync, read by the per-record uploaders in the other pieces, which
-        // name the SyncManager mv, nm or syncManager.
+        // State of the running sync, read by the per-record uploaders in the other partial files.
         private SemaphoreSlim recordSemaphore;
         private SemaphoreSlim mediaSemaphore;
         private CancellationToken cancellationToken;
@@ -38,9 +37,6 @@ namespace Obbevan.eApp.Sync
         private Dictionary<int, short> taskCountPerApp;
         private int appId;
         private SynchronizationContext eventContext;
-        private SyncManager mv => this;
-        private SyncManager nm => this;
-        private SyncManager syncManager => this;
 
         public SyncManager(
             IImageLoader imageLoader,

@@ -20,8 +20,8 @@ namespace Obbevan.eApp.Sync
 			{
 				await recordSemaphore.WaitAsync(cancellationToken);
 
-				int logId = -1;
-				string log = "0,0";
+				int queueId = -1;
+				string logSids = "0,0";
 				string loginfo = this.logInfo;
 
 				// The ping is best effort. If it fails, the placeholder stays empty and the record
@@ -40,12 +40,12 @@ namespace Obbevan.eApp.Sync
 
 				try
 				{
-					// Item1 is the server log id, Item2 the server record id and Item3 the log
+					// Item1 is the queue id, Item2 the server record id and Item3 the log sids
 					// string that later media uploads and ResolveLog must carry.
-					Tuple<int, int, string, string> tuple2 = await _surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, loginfo, cancellationToken);
-					logId = tuple2.Item1;
-					tuple.Item3.Id = tuple2.Item2;
-					log = tuple2.Item3;
+					Tuple<int, int, string, string> result = await _surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, loginfo, cancellationToken);
+					queueId = result.Item1;
+					tuple.Item3.Id = result.Item2;
+					logSids = result.Item3;
 
 					// Counters are keyed by the survey's id. The progress args hold these same
 					// dictionaries, so listeners see live counts.
@@ -80,9 +80,9 @@ namespace Obbevan.eApp.Sync
 					recordSemaphore.Release();
 				}
 
-				// A log id of -1 means the server returned no log. The record is then left as it
+				// A queue id of -1 means the server returned no log. The record is then left as it
 				// is locally, and no media are sent.
-				if (logId == -1)
+				if (queueId == -1)
 				{
 					break;
 				}
@@ -95,11 +95,11 @@ namespace Obbevan.eApp.Sync
 
 				// Pairs each image or signature module field with the record's module field values
 				// whose key is that field's id.
-				foreach (var a1 in tuple.Item1.ModuleFields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item4.ModuleFieldValues.Where(v => v.Key == f.Id)))
+				foreach (var fieldValue in tuple.Item1.ModuleFields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item4.ModuleFieldValues.Where(v => v.Key == f.Id)))
 				{
 					// Only values that are local paths are uploaded. Remote values are left
 					// unchanged.
-					if ((!string.IsNullOrWhiteSpace(a1.Value)) && IsLocalPath(a1.Value))
+					if ((!string.IsNullOrWhiteSpace(fieldValue.Value)) && IsLocalPath(fieldValue.Value))
 					{
 						await mediaSemaphore.WaitAsync(cancellationToken);
 
@@ -111,11 +111,11 @@ namespace Obbevan.eApp.Sync
 
 						try
 						{
-							var bytes = await _imageLoader.GetImageBytesAsync(a1.Value);
+							var bytes = await _imageLoader.GetImageBytesAsync(fieldValue.Value);
 
 							if (bytes != null && bytes.Length > 0)
 							{
-								url = await _surveyService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
+								url = await _surveyService.SaveMediaAsync(queueId, -1, -1, fieldValue.Key, name, logSids, bytes, cancellationToken);
 
 								if (completedMediaCountPerApp.ContainsKey(tuple.Item1.Id))
 								{
@@ -158,7 +158,7 @@ namespace Obbevan.eApp.Sync
 						// then stays unsynced even if validation passes.
 						if (await _appService.ValidateImage(name) && url != null)
 						{
-							await _surveyProvider.UpdateMediaPath(url, a1.Key, null, null, tuple.Item3, tuple.Item1.Id);
+							await _surveyProvider.UpdateMediaPath(url, fieldValue.Key, null, null, tuple.Item3, tuple.Item1.Id);
 						}
 						else
 						{
@@ -175,7 +175,7 @@ namespace Obbevan.eApp.Sync
 				{
 					// The server log is resolved only after all media are confirmed, so a partly
 					// synced record keeps its log open.
-					await _appService.ResolveLog(log).ConfigureAwait(true);
+					await _appService.ResolveLog(logSids).ConfigureAwait(true);
 				}
 				break;
 			}
@@ -187,8 +187,8 @@ namespace Obbevan.eApp.Sync
 		{
 			await recordSemaphore.WaitAsync(cancellationToken);
 
-			int logId = -1;
-			string log = "0,0";
+			int queueId = -1;
+			string logSids = "0,0";
 			string loginfo = this.logInfo;
 
 			if (
@@ -207,10 +207,10 @@ namespace Obbevan.eApp.Sync
 
 			try
 			{
-				Tuple<int, int, string> tuple2 = await _mobappService.SaveMobappRecordAsync(tuple.Item2, tuple.Item1, loginfo, cancellationToken);
-				logId = tuple2.Item1;
-				tuple.Item2.Id = tuple2.Item2;
-				log = tuple2.Item3;
+				Tuple<int, int, string> result = await _mobappService.SaveMobappRecordAsync(tuple.Item2, tuple.Item1, loginfo, cancellationToken);
+				queueId = result.Item1;
+				tuple.Item2.Id = result.Item2;
+				logSids = result.Item3;
 
 				if (completedRecordCountPerApp.ContainsKey(tuple.Item1.Id))
 				{
@@ -241,17 +241,17 @@ namespace Obbevan.eApp.Sync
 				recordSemaphore.Release();
 			}
 
-			// Media upload and local updates run only when the server returned a log id.
-			if (logId != -1)
+			// Media upload and local updates run only when the server returned a queue id.
+			if (queueId != -1)
 			{
 
 				await _mobappProvider.UpdateMobappRecordAsync(tuple.Item2, tuple.Item1.Id, false).ConfigureAwait(true);
 
 				bool imagesSaved = true;
 
-				foreach (var a1 in tuple.Item1.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item2.Values.Where(v => v.Key == f.Id)))
+				foreach (var fieldValue in tuple.Item1.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item2.Values.Where(v => v.Key == f.Id)))
 				{
-					if ((!string.IsNullOrWhiteSpace(a1.Value)) && IsLocalPath(a1.Value))
+					if ((!string.IsNullOrWhiteSpace(fieldValue.Value)) && IsLocalPath(fieldValue.Value))
 					{
 						await mediaSemaphore.WaitAsync(cancellationToken);
 
@@ -261,11 +261,11 @@ namespace Obbevan.eApp.Sync
 
 						try
 						{
-							var bytes = await _imageLoader.GetImageBytesAsync(a1.Value);
+							var bytes = await _imageLoader.GetImageBytesAsync(fieldValue.Value);
 
 							if (bytes != null && bytes.Length > 0)
 							{
-								url = await _mobappService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
+								url = await _mobappService.SaveMediaAsync(queueId, -1, -1, fieldValue.Key, name, logSids, bytes, cancellationToken);
 
 								if (completedMediaCountPerApp.ContainsKey(tuple.Item1.Id))
 								{
@@ -303,7 +303,7 @@ namespace Obbevan.eApp.Sync
 
 						if (await _appService.ValidateImage(name) && url != null)
 						{
-							await _mobappProvider.UpdateMediaPath(url, a1.Key, tuple.Item2, tuple.Item1.Id);
+							await _mobappProvider.UpdateMediaPath(url, fieldValue.Key, tuple.Item2, tuple.Item1.Id);
 						}
 						else
 						{
@@ -317,7 +317,7 @@ namespace Obbevan.eApp.Sync
 
 				if (imagesSaved)
 				{
-					await _appService.ResolveLog(log);
+					await _appService.ResolveLog(logSids);
 				}
 			}
 		}
@@ -329,8 +329,8 @@ namespace Obbevan.eApp.Sync
 		{
 			await recordSemaphore.WaitAsync(cancellationToken);
 
-			int logId = -1;
-			string log = "0,0";
+			int queueId = -1;
+			string logSids = "0,0";
 			string loginfo = this.logInfo;
 
 			if (loginfo.Contains("<Ping></Ping>"))
@@ -348,10 +348,10 @@ namespace Obbevan.eApp.Sync
 
 			try
 			{
-				Tuple<int, int, string> tuple2 = await _mobappService.SaveMobappRecordAsync(tuple.Item3, tuple.Item2, loginfo, cancellationToken);
-				logId = tuple2.Item1;
-				tuple.Item3.Id = tuple2.Item2;
-				log = tuple2.Item3;
+				Tuple<int, int, string> result = await _mobappService.SaveMobappRecordAsync(tuple.Item3, tuple.Item2, loginfo, cancellationToken);
+				queueId = result.Item1;
+				tuple.Item3.Id = result.Item2;
+				logSids = result.Item3;
 
 				if (completedRecordCountPerApp.ContainsKey(tuple.Item1))
 				{
@@ -382,7 +382,7 @@ namespace Obbevan.eApp.Sync
 				recordSemaphore.Release();
 			}
 
-			if (logId == -1)
+			if (queueId == -1)
 			{
 				// No server log was returned, so the record stays unmarked and no media are sent.
 				return;
@@ -392,10 +392,10 @@ namespace Obbevan.eApp.Sync
 
 			bool imagesSaved = true;
 
-			foreach (var a1 in tuple.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item3.Values.Where(v => v.Key == f.Id)))
+			foreach (var fieldValue in tuple.Item2.Fields.Where(f => f.Type == FieldType.Image || f.Type == FieldType.Signature).SelectMany(f => tuple.Item3.Values.Where(v => v.Key == f.Id)))
 			{
 				// Blank or non-local values are skipped, and the media semaphore is not taken.
-				if (string.IsNullOrWhiteSpace(a1.Value) || !IsLocalPath(a1.Value))
+				if (string.IsNullOrWhiteSpace(fieldValue.Value) || !IsLocalPath(fieldValue.Value))
 				{
 					continue;
 				}
@@ -408,7 +408,7 @@ namespace Obbevan.eApp.Sync
 
 				try
 				{
-					var bytes = await _imageLoader.GetImageBytesAsync(a1.Value);
+					var bytes = await _imageLoader.GetImageBytesAsync(fieldValue.Value);
 
 					if (bytes == null || bytes.Length == 0)
 					{
@@ -418,7 +418,7 @@ namespace Obbevan.eApp.Sync
 						continue;
 					}
 
-					url = await _mobappService.SaveMediaAsync(logId, -1, -1, a1.Key, name, log, bytes, cancellationToken);
+					url = await _mobappService.SaveMediaAsync(queueId, -1, -1, fieldValue.Key, name, logSids, bytes, cancellationToken);
 
 					if (completedMediaCountPerApp.ContainsKey(tuple.Item1))
 					{
@@ -457,7 +457,7 @@ namespace Obbevan.eApp.Sync
 				// returns.
 				if (await _appService.ValidateImage(name) && url != null)
 				{
-					await _mobappProvider.UpdateMediaPath(url, a1.Key, tuple.Item3, tuple.Item2.Id);
+					await _mobappProvider.UpdateMediaPath(url, fieldValue.Key, tuple.Item3, tuple.Item2.Id);
 				}
 				else
 				{
@@ -469,7 +469,7 @@ namespace Obbevan.eApp.Sync
 
 			if (imagesSaved)
 			{
-				await _appService.ResolveLog(log);
+				await _appService.ResolveLog(logSids);
 			}
 		}
 

@@ -18,16 +18,16 @@ namespace Obbevan.eApp.Sync
         private async Task HandleMedia(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> tuple)
         {
             // If it's a new record then need to upload information
-            bool pneedToUpdateAnswerId = tuple.Item4.Id == 0;
-            string relativePath = "";
+            bool needToUpdateAnswerIds = tuple.Item4.Id == 0;
+            string answerIds = "";
 
             // The caller holds a recordSemaphore slot for the whole call, which limits how many
             // records are uploaded at the same time.
 
-            int Id = -1;
+            int queueId = -1;
             // The state string from the server is sent with every image and later used to resolve
             // the log.
-            string pcState = "0,0";
+            string logSids = "0,0";
 
             // add ping
             string logPing = this.logInfo;
@@ -59,14 +59,14 @@ namespace Obbevan.eApp.Sync
             // so callers treat it like any other stopped sync.
             if (record == null)
             {
-                Id = -1;
+                queueId = -1;
                 throw new TaskCanceledException("Service Not Available");
             }
 
-            Id = record.Item1;
+            queueId = record.Item1;
             tuple.Item4.Id = record.Item2;
-            relativePath = record.Item3;
-            pcState = record.Item4;
+            answerIds = record.Item3;
+            logSids = record.Item4;
             // The record counts as done once the server has accepted it, before any of its images
             // are uploaded.
             if (this.completedRecordCountPerApp.ContainsKey(tuple.Item1))
@@ -94,7 +94,7 @@ namespace Obbevan.eApp.Sync
 
             // A server id of -1 means there is nothing to attach images or picklist ids to, so the
             // record is left as it is locally.
-            if (Id == -1)
+            if (queueId == -1)
             {
                 return;
             }
@@ -105,14 +105,14 @@ namespace Obbevan.eApp.Sync
 
             // The ids are mapped only for a record that had no server id before this upload. For
             // an existing record, both dictionaries stay null.
-            if (pneedToUpdateAnswerId)
+            if (needToUpdateAnswerIds)
             {
                 parentPicklistAnswers = new Dictionary<string, int>();
                 parentPicklistTagAnswers = new Dictionary<string, int>();
                 // The server returns one comma-separated entry per answer, in the same order as
                 // tuple.Item5.Answers, so position i maps to Answers[i].TempId. For "15,,22|7",
                 // Answers[0] gets 15, Answers[1] is skipped and Answers[2] gets 22.
-                string[] picklistAnswers = relativePath.Split(',');
+                string[] picklistAnswers = answerIds.Split(',');
                 for (int i = 0; i < picklistAnswers.Length; i++)
                 {
                     if (picklistAnswers[i] != "")
@@ -213,12 +213,12 @@ namespace Obbevan.eApp.Sync
                             filePath =
                             await
                             this._surveyService.SaveMediaAsync(
-                                Id,
+                                queueId,
                                 -1,
                                 -1,
                                 fieldData.Key,
                                  guid,
-                                pcState,
+                                logSids,
                                 imageBytes,
                                 this.cancellationToken);
 
@@ -315,12 +315,12 @@ namespace Obbevan.eApp.Sync
                             filePath =
                             await
                             this._surveyService.SaveMediaAsync(
-                                Id,
+                                queueId,
                                 answer.Id == 0 ? answer.Question.Id : answer.Id,
                                 -1,
                                 fieldData.Key,
                                 guid,
-                                pcState,
+                                logSids,
                                 imageBytes,
                                 this.cancellationToken);
 
@@ -417,12 +417,12 @@ namespace Obbevan.eApp.Sync
                                     filePath =
                                     await
                                     this._surveyService.SaveMediaAsync(
-                                        Id,
+                                        queueId,
                                         answer.Id == 0 ? answer.Question.Id : answer.Id,
                                         count,
                                         fieldData.Key,
                                         guid,
-                                        pcState,
+                                        logSids,
                                         imageBytes,
                                         this.cancellationToken);
                                     if (this.completedMediaCountPerApp.ContainsKey(tuple.Item1))
@@ -500,7 +500,7 @@ namespace Obbevan.eApp.Sync
             {
                 try
                 {
-                    await this._appService.ResolveLog(pcState);
+                    await this._appService.ResolveLog(logSids);
                 }
                 catch
                 {

@@ -22,12 +22,12 @@ namespace Obbevan.eApp.Sync
             var needInsert = false;
             if (tuple.Item3.Id == 0)
                 needInsert = true;
-            var log = "";
+            var answerIds = "";
             // The record upload runs under recordSemaphore; it is released before any media upload
             // so other records can proceed while images go up.
             await recordSemaphore.WaitAsync(cancellationToken);
-            int interval = -1;
-            string parentRecordId = "0,0";
+            int queueId = -1;
+            string logSids = "0,0";
             string logInfo = this.logInfo;
             // The <Ping></Ping> placeholder is filled with the ping result when one comes back; if
             // the ping throws, the placeholder is sent empty.
@@ -35,8 +35,8 @@ namespace Obbevan.eApp.Sync
             {
                 try
                 {
-                    var r = await _appService.GetPing(CancellationToken.None);
-                    logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + r + "</Ping>");
+                    var ping = await _appService.GetPing(CancellationToken.None);
+                    logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + ping + "</Ping>");
                 }
                 catch { }
             }
@@ -46,21 +46,21 @@ namespace Obbevan.eApp.Sync
                 {
                     if (!_appProvider.GetAppOnline())
                         throw new TaskCanceledException("Sevice Not Available");
-                    // The result carries the server interval id, the record id, a comma-separated
-                    // option id log and the parent record id used by every media upload and by
+                    // The result carries the queue id, the record id, a comma-separated
+                    // option id list and the log sids used by every media upload and by
                     // ResolveLog.
-                    var x = await _surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, logInfo, cancellationToken);
-                    if (x == null)
+                    var result = await _surveyService.SaveSurveyAnswerAsync(tuple.Item2.Name, tuple.Item3, tuple.Item1, tuple.Item4, logInfo, cancellationToken);
+                    if (result == null)
                     {
-                        // interval stays -1 on any failure, which is the signal below to skip the
+                        // queueId stays -1 on any failure, which is the signal below to skip the
                         // local save and all media.
-                        interval = -1;
+                        queueId = -1;
                         throw new TaskCanceledException("Service Not Available");
                     }
-                    interval = x.Item1;
-                    tuple.Item3.Id = x.Item2;
-                    log = x.Item3;
-                    parentRecordId = x.Item4;
+                    queueId = result.Item1;
+                    tuple.Item3.Id = result.Item2;
+                    answerIds = result.Item3;
+                    logSids = result.Item4;
                     // Counts are incremented only after a non-null server result, so a failed
                     // record never advances progress.
                     completedRecordCountPerApp[appId]++;
@@ -75,9 +75,9 @@ namespace Obbevan.eApp.Sync
             {
                 recordSemaphore.Release();
             }
-            // Without a server interval there is nothing to attach images to, and the record stays
+            // Without a queue id there is nothing to attach images to, and the record stays
             // unsynced locally.
-            if (interval == -1)
+            if (queueId == -1)
                 return;
             Dictionary<string, int> dictOptionIds = null;
             Dictionary<string, int> dictRatingValueIds = null;
@@ -86,16 +86,16 @@ namespace Obbevan.eApp.Sync
                 dictOptionIds = new Dictionary<string, int>();
                 dictRatingValueIds = new Dictionary<string, int>();
 
-                // The log holds one entry per answer, in the same order as Item4.Answers; index i
+                // answerIds holds one entry per answer, in the same order as Item4.Answers; index i
                 // maps entry i to answer i. For example "12,,7|3" gives 12 for answer 0, skips
                 // answer 1 and gives 7 for answer 2.
-                string[] optionIds = log.Split(',');
+                string[] optionIds = answerIds.Split(',');
 
                 for (int i = 0; i < optionIds.Length; i++)
                 {
                     if (optionIds[i] != "")
                     {
-                        // A log with more entries than answers throws on Answers[i]; the empty
+                        // A list with more entries than answers throws on Answers[i]; the empty
                         // catch drops that entry.
                         try
                         {
@@ -163,8 +163,7 @@ namespace Obbevan.eApp.Sync
 
                             // The fresh GUID identifier lets ValidateImage confirm the server
                             // stored this exact upload.
-                            var r = await _surveyService.SaveMediaAsync(interval, -1, -1, val.Key, identifier, parentRecordId, image, cancellationToken);
-                            mediaResult = r;
+                            mediaResult = await _surveyService.SaveMediaAsync(queueId, -1, -1, val.Key, identifier, logSids, image, cancellationToken);
 
                             completedMediaCountPerApp[appId]++;
                             var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
@@ -222,8 +221,7 @@ namespace Obbevan.eApp.Sync
                                 throw new TaskCanceledException("Sevice Not Available");
                             // Answers not yet given a server id are referenced by their question
                             // id instead.
-                            var r = await _surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, -1, val.Key, identifier, parentRecordId, image, cancellationToken);
-                            mediaResult = r;
+                            mediaResult = await _surveyService.SaveMediaAsync(queueId, a.Id == 0 ? a.Question.Id : a.Id, -1, val.Key, identifier, logSids, image, cancellationToken);
                             completedMediaCountPerApp[appId]++;
                             var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
                             this.progress.Report(eventArgs);
@@ -281,8 +279,7 @@ namespace Obbevan.eApp.Sync
                                     }
                                     if (!_appProvider.GetAppOnline())
                                         throw new TaskCanceledException("Sevice Not Available");
-                                    var r = await _surveyService.SaveMediaAsync(interval, a.Id == 0 ? a.Question.Id : a.Id, secId, val.Key, identifier, parentRecordId, image, cancellationToken);
-                                    mediaResult = r;
+                                    mediaResult = await _surveyService.SaveMediaAsync(queueId, a.Id == 0 ? a.Question.Id : a.Id, secId, val.Key, identifier, logSids, image, cancellationToken);
                                     completedMediaCountPerApp[appId]++;
                                     var eventArgs = new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp };
                                     this.progress.Report(eventArgs);
@@ -322,7 +319,7 @@ namespace Obbevan.eApp.Sync
                 {
                     // Resolving the server log is best effort; a failure here does not undo the
                     // local synced state.
-                    await _appService.ResolveLog(parentRecordId, CancellationToken.None);
+                    await _appService.ResolveLog(logSids, CancellationToken.None);
                 }
                 catch { }
             }

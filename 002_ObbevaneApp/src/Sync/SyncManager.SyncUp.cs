@@ -28,8 +28,8 @@ namespace Obbevan.eApp.Sync
 
                 // -1 means the record upload did not complete; the media and status steps below
                 // run only when it changes.
-                var status = -1;
-                var mobappResponse = "0,0";
+                var queueId = -1;
+                var logSids = "0,0";
                 var logInfo = this.logInfo;
                 try
                 {
@@ -40,8 +40,8 @@ namespace Obbevan.eApp.Sync
                     {
                         try
                         {
-                            int wifiSignal = await this._appService.GetPing(cancellationToken: default(CancellationToken));
-                            logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + wifiSignal + "</Ping>");
+                            int ping = await this._appService.GetPing(cancellationToken: default(CancellationToken));
+                            logInfo = logInfo.Replace("<Ping></Ping>", "<Ping>" + ping + "</Ping>");
                         }
                         catch
                         {
@@ -61,9 +61,9 @@ namespace Obbevan.eApp.Sync
                         // Item1 of the response is passed as the first argument of every
                         // SaveMediaAsync call for this record, and Item3 is used both for
                         // SaveMediaAsync and to resolve the log entry.
-                        status = response.Item1;
+                        queueId = response.Item1;
                         tuple.Item2.Id = response.Item2;
-                        mobappResponse = response.Item3;
+                        logSids = response.Item3;
                         // The per-app counters and the dictionaries in the event args are shared
                         // by all concurrent uploads. Handlers receive these live dictionaries, not
                         // snapshots.
@@ -95,7 +95,7 @@ namespace Obbevan.eApp.Sync
                     this.recordSemaphore.Release();
                 }
 
-                if (status != -1)
+                if (queueId != -1)
                 {
                     // The record is first stored with false. It is stored again after its media
                     // with the real outcome, so an interruption in between leaves it marked as not
@@ -148,12 +148,12 @@ namespace Obbevan.eApp.Sync
                             fileName =
                             await
                             this._mobappService.SaveMediaAsync(
-                                status,
+                                queueId,
                                 -1,
                                 -1,
                                 imageData.Key,
                                 idString,
-                                mobappResponse,
+                                logSids,
                                 imageBytes,
                                 this.cancellationToken);
                             this.completedMediaCountPerApp[this.appId]++;
@@ -212,7 +212,7 @@ namespace Obbevan.eApp.Sync
                     {
                         try
                         {
-                            await this._appService.ResolveLog(mobappResponse, cancellationToken: default(CancellationToken));            
+                            await this._appService.ResolveLog(logSids, cancellationToken: default(CancellationToken));            
                         }
                         catch 
                         {

@@ -15,7 +15,7 @@ namespace Obbevan.eApp.Sync
 
     public partial class SyncManager
     {
-        private async Task HandleMedia(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> tuple)
+        private async Task UploadSurveyRecord(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> tuple)
         {
             // If it's a new record then need to upload information
             bool needToUpdateAnswerIds = tuple.Item4.Id == 0;

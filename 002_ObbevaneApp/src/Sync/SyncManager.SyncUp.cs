@@ -228,7 +228,7 @@ namespace Obbevan.eApp.Sync
 
         #region save and load
 
-        private async Task SaveAppListAsync()
+        private async Task FlushDatabaseAsync()
         {
             await _databaseProvider.Flush();
         }

@@ -86,7 +86,7 @@ namespace Obbevan.eApp.Sync
                 await _syncTask;
             }
 
-            await SaveAppListAsync();
+            await FlushDatabaseAsync();
         }
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace Obbevan.eApp.Sync
                         RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
 
                         // With a count of 1, the survey records are handled strictly one at a
-                        // time. This keeps HandleMedia calls from overlapping, and keeps the plain
+                        // time. This keeps UploadSurveyRecord calls from overlapping, and keeps the plain
                         // Dictionary counters they update from being changed concurrently. A
                         // mobapp record holds the same slot only while the record itself is sent.
                         recordSemaphore = new SemaphoreSlim(1);
@@ -282,8 +282,8 @@ namespace Obbevan.eApp.Sync
                                 try
                                 {
                                     // The record and each of its media count as done, and are
-                                    // reported, inside HandleMedia.
-                                    await HandleMedia(tuple);
+                                    // reported, inside UploadSurveyRecord.
+                                    await UploadSurveyRecord(tuple);
                                 }
                                 finally
                                 {
@@ -398,7 +398,7 @@ namespace Obbevan.eApp.Sync
                                 
                                 try
                                 {
-                                    await HandleMedia(tuple);
+                                    await UploadSurveyRecord(tuple);
                                 }
                                 finally {
                                     recordSemaphore.Release();

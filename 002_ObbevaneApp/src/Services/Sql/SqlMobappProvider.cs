@@ -264,7 +264,7 @@ namespace Obbevan.eApp.Services.Sql
 							                                                              }));
 						}
 						
-						foreach (var s in (from o in connection.Table<Skins>() where o.Type == 0 orderby o.Id select o).AsEnumerable())
+						foreach (var s in (from o in connection.Table<Skins>() where o.Type == (int)SkinType.Mobapp orderby o.Id select o).AsEnumerable())
 						{
 							var id = s.Id;
 							skins.Add(new Skin
@@ -361,7 +361,7 @@ namespace Obbevan.eApp.Services.Sql
 					
 					// This includes Type 4 skins, matching the value query for this app, so Single
 					// below can find every skin the values refer to.
-					foreach (var s in (from o in connection.Table<Skins>() where (o.Type == 0 || o.Type == 4) && o.AppId == appId orderby o.Id select o).AsEnumerable())
+					foreach (var s in (from o in connection.Table<Skins>() where (o.Type == (int)SkinType.Mobapp || o.Type == (int)SkinType.MassClose) && o.AppId == appId orderby o.Id select o).AsEnumerable())
 					{
 						var id = s.Id;
 						skins.Add(new Skin

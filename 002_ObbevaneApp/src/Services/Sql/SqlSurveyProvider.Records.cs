@@ -25,7 +25,7 @@ namespace Obbevan.eApp.Services.Sql
                 Dictionary<string, IDictionary<string, string>>
                     valuesByAnswer = new Dictionary<string, IDictionary<string, string>>();
                 Dictionary<int, IList<FieldInfo>>
-                    retainedFieldsBySkin = new Dictionary<int, IList<FieldInfo>>();
+                    moduleFieldsBySkin = new Dictionary<int, IList<FieldInfo>>();
                 Dictionary<string, IDictionary<string, string>>
                     valuesByRecord = new Dictionary<string, IDictionary<string, string>>();
                 Dictionary<int, IList<FieldInfo>>
@@ -177,7 +177,7 @@ namespace Obbevan.eApp.Services.Sql
                     }
                 }
 
-                // The results go into retainedFieldsBySkin, which becomes Survey.ModuleFields
+                // The results go into moduleFieldsBySkin, which becomes Survey.ModuleFields
                 // further down.
                 var moduleFieldRows = conn.Query<FieldDTO>(SelectSurveyModuleFieldsCommand, appId);
                 foreach (var row in moduleFieldRows)
@@ -196,13 +196,13 @@ namespace Obbevan.eApp.Services.Sql
                         ReadOnly = row.ReadOnly == 1,
                         Type = (FieldType)row.Type
                     };
-                    if (retainedFieldsBySkin.ContainsKey(skinId))
+                    if (moduleFieldsBySkin.ContainsKey(skinId))
                     {
-                        retainedFieldsBySkin[skinId].Add(fieldInfo);
+                        moduleFieldsBySkin[skinId].Add(fieldInfo);
                     }
                     else
                     {
-                        retainedFieldsBySkin.Add(skinId, new List<FieldInfo>() { fieldInfo });
+                        moduleFieldsBySkin.Add(skinId, new List<FieldInfo>() { fieldInfo });
                     }
                 }
 
@@ -227,7 +227,7 @@ namespace Obbevan.eApp.Services.Sql
                         {
                             Id = skinId,
                             Fields = fieldsBySkin[skinId],
-                            ModuleFields = retainedFieldsBySkin.ContainsKey(skinId) ? retainedFieldsBySkin[skinId] : null,
+                            ModuleFields = moduleFieldsBySkin.ContainsKey(skinId) ? moduleFieldsBySkin[skinId] : null,
                             ModuleId = row.SkinModuleId,
                             Name = row.SkinName,
                             SecondaryFields = secondaryFieldsBySkin.ContainsKey(skinId) ? secondaryFieldsBySkin[skinId] : null,
@@ -326,15 +326,15 @@ namespace Obbevan.eApp.Services.Sql
         {
             using (var conn = await this.Database.Connect())
             {
-                List<SurveyRecordPrimitives> parents = new List<SurveyRecordPrimitives>();
+                List<SurveyRecordPrimitives> records = new List<SurveyRecordPrimitives>();
                 // Text is the record type whenever the skin has no SurveyExtras row.
                 SurveyRecordType recordType = SurveyRecordType.Text; 
  
-                var explicitRecordType = conn.Table<SurveyExtras>().Where(p => p.SkinId == skinId);
+                var extrasRows = conn.Table<SurveyExtras>().Where(p => p.SkinId == skinId);
                 // If several SurveyExtras rows match, the last one read decides the type.
-                foreach (var skin in explicitRecordType)
+                foreach (var extras in extrasRows)
                 {
-                    recordType = (SurveyRecordType)skin.RecordType;
+                    recordType = (SurveyRecordType)extras.RecordType;
                 }
             
                 // The parameters are passed as parent id and then skin id, so they must match the
@@ -342,7 +342,7 @@ namespace Obbevan.eApp.Services.Sql
                 var results = conn.Query<SurveyRecordDTO>(SelectSurveyRecordsCommand, parentId, skinId);
                 foreach (var row in results)
                 {
-                    parents.Add(new SurveyRecordPrimitives()
+                    records.Add(new SurveyRecordPrimitives()
                     {
                         Id = row.Id,
                         Name = row.Name,
@@ -352,7 +352,7 @@ namespace Obbevan.eApp.Services.Sql
                 }
                 // An empty list is returned when the parent has no records. The record type is
                 // still resolved in that case.
-                return new Tuple<SurveyRecordType, IList<SurveyRecordPrimitives>>(recordType, parents);
+                return new Tuple<SurveyRecordType, IList<SurveyRecordPrimitives>>(recordType, records);
             }
         }
     }

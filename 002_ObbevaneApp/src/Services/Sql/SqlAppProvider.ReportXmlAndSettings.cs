@@ -97,8 +97,7 @@ namespace Obbevan.eApp.Services.Sql
             {
                 // Writes share one lock so that two transactions on the settings-style tables
                 // never interleave.
-                object someLock = Database.WriteLock;
-                lock (someLock)
+                lock (Database.WriteLock)
                 {
                     localConnection.BeginTransaction();
                     try
@@ -147,8 +146,7 @@ namespace Obbevan.eApp.Services.Sql
         {
             using (var localConnection = await Database.Connect())
             {
-                object someLock = Database.WriteLock;
-                lock (someLock)
+                lock (Database.WriteLock)
                 {
                     localConnection.BeginTransaction();
                     try

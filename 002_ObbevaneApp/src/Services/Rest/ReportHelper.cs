@@ -27,20 +27,20 @@ namespace Obbevan.eApp.Services.Rest
         /// </summary>
         internal static ReportSet ParseReportSet(string xml)
         {
-            XElement roo = XElement.Parse(xml.EscapeXmlCharacters());
-            var s = new ReportSet
+            XElement root = XElement.Parse(xml.EscapeXmlCharacters());
+            var reportSet = new ReportSet
             {
-                SortAscending = Convert.ToBoolean(BaseService.GetElementValue(roo.Element("sorting"), "asc")),
-                SortColumnId = BaseService.GetElementValue(roo.Element("sorting"), "column"),
-                TotalItemCount = int.Parse(BaseService.GetElementValue(roo, "TotalRows")),
+                SortAscending = Convert.ToBoolean(BaseService.GetElementValue(root.Element("sorting"), "asc")),
+                SortColumnId = BaseService.GetElementValue(root.Element("sorting"), "column"),
+                TotalItemCount = int.Parse(BaseService.GetElementValue(root, "TotalRows")),
                 XML = xml
             };
 
-            XElement col = roo.Element("Columns");
+            XElement columns = root.Element("Columns");
 
-            if (col != null)
+            if (columns != null)
             {
-                s.Columns = col.Elements().Select(column => new ReportColumnInfo
+                reportSet.Columns = columns.Elements().Select(column => new ReportColumnInfo
                 {
                     DataType = ToReportColumnDataType(BaseService.GetElementValue(column, "DataType", false)),
                     Field = BaseService.GetElementValue(column, "Field"),
@@ -49,19 +49,19 @@ namespace Obbevan.eApp.Services.Rest
                 }).ToList();
             }
 
-            XElement data = roo.Element("NewDataSet");
+            XElement data = root.Element("NewDataSet");
 
             if (data != null)
             {
                 // ToDictionary throws if two cells in a row decode to the same name.
-                s.Values = data.Elements("Table").Select(row => row.Elements().ToDictionary
+                reportSet.Values = data.Elements("Table").Select(row => row.Elements().ToDictionary
                 (
                     column => DecodeColumnHeader(column.Name.LocalName),
                     column => column.Value.SanitizeMixedEncoding()
                 )).ToList();
             }
 
-            return s;
+            return reportSet;
         }
 
         private static ReportColumnDataType ToReportColumnDataType(string value)

@@ -166,21 +166,21 @@ namespace Obbevan.eApp.Services.Rest
 					response.EnsureSuccessStatusCode();
 
 					var raw = await response.Content.ReadAsStringAsync();
-					var index2 = raw.IndexOfAny(new[] {'\r', '\n'});
+					var lineEnd = raw.IndexOfAny(new[] {'\r', '\n'});
 					// Only the first line of the reply is taken as the stored name. A reply with
 					// no line break at all is treated as a failure and becomes the exception
 					// message.
-					var mediaName2 = index2 == -1 ? "Unknown error" : raw.Substring(0, index2).Trim();
+					var storedName = lineEnd == -1 ? "Unknown error" : raw.Substring(0, lineEnd).Trim();
 
 					// The reply is accepted only when it is a GUID, optionally braced or
 					// parenthesised and optionally followed by a file extension. Anything else is
 					// an error text from the endpoint.
-					if (MediaNameRegex.IsMatch(mediaName2))
-						return BaseService.MEDIA + "/docshare/content/" + mediaName2;
+					if (MediaNameRegex.IsMatch(storedName))
+						return BaseService.MEDIA + "/docshare/content/" + storedName;
 
 					throw new RestServiceException(
 						$"Failed to complete uploading of the resource at the field '{fieldName}'. Queue: {queueId}",
-						response.RequestMessage.RequestUri.OriginalString, new Exception(mediaName2));
+						response.RequestMessage.RequestUri.OriginalString, new Exception(storedName));
 				}
 			}
 		}

@@ -585,16 +585,16 @@ namespace Obbevan.eApp.Services.Rest
                     // ProcessSurvey3 is then asked to process that id, so the POST must succeed
                     // before processing is requested.
                     var queueId = (await response.Content.ReadAsAsync<MobileDataLogger>()).SystemId;
-                    var errors = await ProcessSurveyAsync(queueId, cancellationToken);
+                    var stored = await ProcessSurveyAsync(queueId, cancellationToken);
                     // An empty string means ProcessSurveyAsync got no stored record, and the
                     // caller gets null rather than a tuple.
-                    if (errors != "")
+                    if (stored != "")
                     {
                         // The stored record's reply from ProcessSurvey3 is expected as
                         // "recordId|sids:answerIds". For "12|3,12:40,41" the result is (queueId,
                         // 12, "40,41", "3,12"). Without a ':' or '|', indexing [1] throws, and
                         // a non-numeric first part makes int.Parse throw.
-                        return new Tuple<int, int, string, string>(queueId, int.Parse(errors.Split(':')[0].Split('|')[0]), errors.Split(':')[1], errors.Split(':')[0].Split('|')[1]);
+                        return new Tuple<int, int, string, string>(queueId, int.Parse(stored.Split(':')[0].Split('|')[0]), stored.Split(':')[1], stored.Split(':')[0].Split('|')[1]);
                     }
                     else
                         return null;

@@ -69,14 +69,14 @@ namespace Obbevan.eApp.Services.Rest {
 
                 // It starts empty so that the Mapping entry gets an empty string when
                 // AdditionalQuestions cannot be read.
-                string test="";
+                string additionalQuestions="";
 
                 try
                 {
-                    test = BaseService.GetElementValue(sureveyXml, "AdditionalQuestions");
+                    additionalQuestions = BaseService.GetElementValue(sureveyXml, "AdditionalQuestions");
                     // The server sends the less-than sign as the escaped token "aellt;", and it is
                     // put back here so the text can be read as markup.
-                    test = test.Replace("aellt;", "<");
+                    additionalQuestions = additionalQuestions.Replace("aellt;", "<");
                 }
                 catch
                 {
@@ -89,7 +89,7 @@ namespace Obbevan.eApp.Services.Rest {
                     {
                         {"Category", BaseService.GetElementValue(sureveyXml, "Category") ?? "categoryx"},
                         {"Question", BaseService.GetElementValue(sureveyXml, "Question") ?? "questionx"},
-                        {"AdditionalQuestions", (test ?? "")},
+                        {"AdditionalQuestions", (additionalQuestions ?? "")},
                         {"Order", BaseService.GetElementValue(sureveyXml, "Order") ?? "orderx"},
                         {
                             "Type",
@@ -228,17 +228,17 @@ namespace Obbevan.eApp.Services.Rest {
 
                 // TypeItems is optional, so a read failure leaves the string empty before it is
                 // handed to ParseToListFromXml.
-                string test2 = "";
+                string typeItems = "";
 
                     try
                     {
-                        test2 = BaseService.GetElementValue(sureveyXml, "TypeItems");
+                        typeItems = BaseService.GetElementValue(sureveyXml, "TypeItems");
                     }
                     catch
                     {
                     }
 
-                survey.TypeSiloItems = SiloItem.ParseToListFromXml(test2);
+                survey.TypeSiloItems = SiloItem.ParseToListFromXml(typeItems);
 
                 // This calls Split with no null check, so unlike QuestionCategoryOrder above it
                 // needs CategoryItems to be present.

@@ -53,9 +53,9 @@ namespace Obbevan.eApp.Services
         Task<ReportSet> GetReportSetXMLAsync(int reportId, int skinId, CancellationToken cancellationToken);
 
         /// <summary>
-        /// Gets a report set with up to two filter values; report holds the report id.
+        /// Gets a report set with up to two filter values.
         /// </summary>
-        Task<ReportSet> GetReportSetFilteredAsync(int report, string filter1, string filter2, CancellationToken cancellationToken);
+        Task<ReportSet> GetReportSetFilteredAsync(int reportId, string filter1, string filter2, CancellationToken cancellationToken);
 
         /// <summary>
         /// Get the Ping value from the server which is determines if the app is online

@@ -53,6 +53,6 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Parses records from a string that is already at hand, with no network call.
         /// </summary>
-        List<MobappRecord> GetReportMobappRecord(string v);
+        List<MobappRecord> GetReportMobappRecord(string xml);
     }
 }

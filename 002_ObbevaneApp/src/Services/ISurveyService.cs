@@ -67,7 +67,7 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Builds a skin for caching from a string that is already at hand.
         /// </summary>
-        SkinTuple GetSkinForCaching(string v);
+        SkinTuple GetSkinForCaching(string xml);
 
         /// <summary>
         /// Parses survey parents from XML that is already at hand.
@@ -77,6 +77,6 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Parses report records of the skin from a string that is already at hand.
         /// </summary>
-        List<SurveyObject> GetReportSurveyRecord(Skin skin, string v);
+        List<SurveyObject> GetReportSurveyRecord(Skin skin, string xml);
     }
 }

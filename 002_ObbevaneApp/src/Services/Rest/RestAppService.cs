@@ -117,9 +117,9 @@ namespace Obbevan.eApp.Services.Rest
 		/// Filter values go by position, matching the report's first and second filter; a null
 		/// value leaves that filter out.
 		/// </summary>
-		public async Task<ReportSet> GetReportSetFilteredAsync(int report, string filter1, string filter2, CancellationToken cancellationToken)
+		public async Task<ReportSet> GetReportSetFilteredAsync(int reportId, string filter1, string filter2, CancellationToken cancellationToken)
 		{
-			var uri = string.Format("GetReportDataFiltered/{0}/{1}/{2}?filter1={3}&filter2={4}", Principal.Identity.AccountId, report, Principal.Identity.UserId,
+			var uri = string.Format("GetReportDataFiltered/{0}/{1}/{2}?filter1={3}&filter2={4}", Principal.Identity.AccountId, reportId, Principal.Identity.UserId,
 				filter1 == null ? "" : Uri.EscapeDataString(filter1), filter2 == null ? "" : Uri.EscapeDataString(filter2));
 			return await GetReportSetFromAsync(uri, cancellationToken);
 		}

@@ -52,9 +52,9 @@ namespace Obbevan.eApp.Services.Rest
 			using (var response = await Client.ControlledGetAsync(uri, cancellationToken))
 				return GetReportMobappRecord(await ValidateResponseAsync(response));
 		}
-		public List<MobappRecord> GetReportMobappRecord(string v)
+		public List<MobappRecord> GetReportMobappRecord(string xml)
 		{
-			return XElement.Parse(v).Elements("Record").Select(ParseRecord).ToList();
+			return XElement.Parse(xml).Elements("Record").Select(ParseRecord).ToList();
 		}
 		/// <summary>
 		/// Queues the record through api/data, then has ProcessSurvey3 store it. Returns (queue id,

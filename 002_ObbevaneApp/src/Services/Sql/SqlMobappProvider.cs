@@ -590,7 +590,7 @@ namespace Obbevan.eApp.Services.Sql
 		}
 
 
-		public List<MobappRecord> GetReportMobappRecord(string v)
+		public List<MobappRecord> GetReportMobappRecord(string xml)
 		{
 			throw new NotSupportedException();
 		}

@@ -323,7 +323,7 @@ namespace Obbevan.eApp.Services.Sql
                 };
         }
 
-        public SkinTuple GetSkinForCaching(string v)
+        public SkinTuple GetSkinForCaching(string xml)
         {
             throw new NotSupportedException();
         }
@@ -333,7 +333,7 @@ namespace Obbevan.eApp.Services.Sql
             throw new NotSupportedException();
         }
 
-        public List<SurveyObject> GetReportSurveyRecord(Skin skin, string v)
+        public List<SurveyObject> GetReportSurveyRecord(Skin skin, string xml)
         {
             throw new NotSupportedException();
         }

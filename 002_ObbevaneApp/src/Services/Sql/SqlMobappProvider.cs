@@ -156,7 +156,7 @@ namespace Obbevan.eApp.Services.Sql
 			{
 				using (SQLiteConnection connection = await Database.Connect())
 				{
-					// Only the first matching RecordId in the skin is used. With no match, sid is 0
+					// Only the first matching RecordId in the skin is used. With no match, foundId is 0
 					// and the values of records with RecordId 0 are read.
 					var query = connection.Table<Models.MobappFieldValues>().Where(p => p.SkinId == skinId && p.FieldId == fieldId && p.Value == value);
 					int foundId = 0;
@@ -166,29 +166,24 @@ namespace Obbevan.eApp.Services.Sql
 						break;
 					}
 
-					int sid = 0;
-
 					Dictionary<string, string> values = new Dictionary<string, string>();
-
-					if(sid == 0)
-						sid = foundId;
 
 					var result = 
 					(from o in connection.Table<Models.MobappFieldValues>()
-					where o.SkinId == skinId && o.RecordId == sid
+					where o.SkinId == skinId && o.RecordId == foundId
 					orderby o.Index ascending
 						select o).AsEnumerable();
 				
 					foreach (Models.MobappFieldValues i in result)	
 						values.Add(i.FieldId, i.Value);
 
-					var record2 = new MobappRecord()
+					var foundRecord = new MobappRecord()
 					{
-						Id = sid,
+						Id = foundId,
 						Values = values
 					};
 
-					return record2;
+					return foundRecord;
 				}
 			}, cancellationToken);
 		}
@@ -443,11 +438,11 @@ namespace Obbevan.eApp.Services.Sql
 				using (SQLiteConnection connection = await Database.Connect())
 				{
 					// The lookup runs on its own connection. If no record matches,
-					// GetMobappRecordOnlyAsync throws, and orginalRecord stays null.
-					MobappRecord orginalRecord = null;
+					// GetMobappRecordOnlyAsync throws, and originalRecord stays null.
+					MobappRecord originalRecord = null;
 					try
 					{
-						orginalRecord = await GetMobappRecordOnlyAsync(skinId, record.Id);
+						originalRecord = await GetMobappRecordOnlyAsync(skinId, record.Id);
 					}
 					catch {}
 
@@ -456,10 +451,10 @@ namespace Obbevan.eApp.Services.Sql
 					{
 						try
 						{
-							// When orginalRecord is null this throws and is swallowed, so nothing
+							// When originalRecord is null this throws and is swallowed, so nothing
 							// is deleted. The delete only matches rows whose RecordId is NULL,
 							// meaning values saved under a temp id alone.
-							await DeleteSyncedMobappRecordFieldValuesAsync(orginalRecord, skinId);
+							await DeleteSyncedMobappRecordFieldValuesAsync(originalRecord, skinId);
 						}
 						catch { }
 					}
@@ -474,9 +469,9 @@ namespace Obbevan.eApp.Services.Sql
 
 						// The stored temp id is kept when the caller has none, so the record row
 						// and its values keep linking by TempId.
-						if (record.TempId == null && orginalRecord != null)
+						if (record.TempId == null && originalRecord != null)
 						{
-							record.TempId = orginalRecord.TempId;
+							record.TempId = originalRecord.TempId;
 						}
 
 						//insert or update the current record

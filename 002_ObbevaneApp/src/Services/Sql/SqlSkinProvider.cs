@@ -188,9 +188,9 @@ namespace Obbevan.eApp.Services.Sql
 
                     // Arguments follow the order of the parameters in the SQL text. 25000 is the
                     // page size, so one call returns at most that many rows.
-                    var query1 = connection.Query<RelationshipItemDTO>(SelectRelationshipItemsCommand, fieldId, skinId, query, startIndex, 25000);
+                    var rows = connection.Query<RelationshipItemDTO>(SelectRelationshipItemsCommand, fieldId, skinId, query, startIndex, 25000);
 
-                    foreach (var o in query1)
+                    foreach (var o in rows)
                     {
                         var text = o.Extra;
 

@@ -170,26 +170,26 @@ namespace Obbevan.eApp.Services.Sql
 
                                 // Module fields have no stored order of their own, so their list
                                 // position is recorded, counting from 0.
-                                int rc = 0;
+                                int moduleFieldsOrder = 0;
 
                                 if(survey.ModuleFields != null)
                                 {
-                                    foreach (var surveyQuestion in survey.ModuleFields)
+                                    foreach (var moduleField in survey.ModuleFields)
                                     {
                                         var smf = new Models.SurveyModuleFields
                                         {
-                                            Id = surveyQuestion.Id,
+                                            Id = moduleField.Id,
                                             SkinId = skin.Id,
-                                            Type = (int)surveyQuestion.Type,
-                                            Label = surveyQuestion.Label,
-                                            Required = Convert.ToByte(surveyQuestion.Required),
-                                            Retain = Convert.ToByte(surveyQuestion.Retain),
-                                            AllowDuplicates = Convert.ToByte(surveyQuestion.AllowDuplicates),
-                                            ReadOnly = Convert.ToByte(surveyQuestion.ReadOnly),
-                                            Increment = Convert.ToByte(surveyQuestion.Increment),
-                                            IsScannable = Convert.ToByte(surveyQuestion.IsScannable),
-                                            Items = surveyQuestion.Items == null ? null : string.Join(",", surveyQuestion.Items),
-                                            Order = rc++
+                                            Type = (int)moduleField.Type,
+                                            Label = moduleField.Label,
+                                            Required = Convert.ToByte(moduleField.Required),
+                                            Retain = Convert.ToByte(moduleField.Retain),
+                                            AllowDuplicates = Convert.ToByte(moduleField.AllowDuplicates),
+                                            ReadOnly = Convert.ToByte(moduleField.ReadOnly),
+                                            Increment = Convert.ToByte(moduleField.Increment),
+                                            IsScannable = Convert.ToByte(moduleField.IsScannable),
+                                            Items = moduleField.Items == null ? null : string.Join(",", moduleField.Items),
+                                            Order = moduleFieldsOrder++
                                         };
 
                                         db.InsertOrReplace(smf);
@@ -198,24 +198,24 @@ namespace Obbevan.eApp.Services.Sql
 
                                 if (survey.SecondaryFields != null)
                                 {
-                                    foreach (var surveyQuestion in survey.SecondaryFields)
+                                    foreach (var secondaryField in survey.SecondaryFields)
                                     {
-                                        var smf = new Models.SurveySecondaryFields
+                                        var ssf = new Models.SurveySecondaryFields
                                         {
-                                            Id = surveyQuestion.Id,
+                                            Id = secondaryField.Id,
                                             SkinId = skin.Id,
-                                            Type = (int)surveyQuestion.Type,
-                                            Label = surveyQuestion.Label,
-                                            Required = Convert.ToByte(surveyQuestion.Required),
-                                            Retain = Convert.ToByte(surveyQuestion.Retain),
-                                            AllowDuplicates = Convert.ToByte(surveyQuestion.AllowDuplicates),
-                                            ReadOnly = Convert.ToByte(surveyQuestion.ReadOnly),
-                                            Increment = Convert.ToByte(surveyQuestion.Increment),
-                                            IsScannable = Convert.ToByte(surveyQuestion.IsScannable),
-                                            Items = surveyQuestion.Items == null ? null : string.Join(",", surveyQuestion.Items)
+                                            Type = (int)secondaryField.Type,
+                                            Label = secondaryField.Label,
+                                            Required = Convert.ToByte(secondaryField.Required),
+                                            Retain = Convert.ToByte(secondaryField.Retain),
+                                            AllowDuplicates = Convert.ToByte(secondaryField.AllowDuplicates),
+                                            ReadOnly = Convert.ToByte(secondaryField.ReadOnly),
+                                            Increment = Convert.ToByte(secondaryField.Increment),
+                                            IsScannable = Convert.ToByte(secondaryField.IsScannable),
+                                            Items = secondaryField.Items == null ? null : string.Join(",", secondaryField.Items)
                                         };
 
-                                        db.InsertOrReplace(smf);
+                                        db.InsertOrReplace(ssf);
                                     }
                                 }
                             }

@@ -65,19 +65,19 @@ namespace Obbevan.eApp.Services.Sql
                                 // A row whose report-id column is missing or not an integer throws
                                 // here and is skipped by the catch, leaving it out of
                                 // PendingItems.
-                                int reportIdColumn = Int32.Parse(item[ReportIdColumnId].ToString());
+                                int recordId = Int32.Parse(item[ReportIdColumnId]);
 
-                                foreach (string items in pendingItems)
+                                foreach (string pendingItem in pendingItems)
                                 {
-                                    int reportIdFromList = Int32.Parse(items.Split(Char.Parse("·"))[0]);
-                                    int skinIdFromList = Int32.Parse(items.Split(Char.Parse("·"))[1]);
+                                    int recordIdFromList = Int32.Parse(pendingItem.Split(Char.Parse("·"))[0]);
+                                    int skinIdFromList = Int32.Parse(pendingItem.Split(Char.Parse("·"))[1]);
 
                                     // Only pending entries for the requested skin count; the same
                                     // report id under another skin is ignored. A row matched by
                                     // two entries is added twice.
-                                    if (reportIdFromList == reportIdColumn && skinIdFromList == skinId)
+                                    if (recordIdFromList == recordId && skinIdFromList == skinId)
                                     {
-                                        rs.PendingItems.Add(reportIdColumn.ToString());
+                                        rs.PendingItems.Add(recordId.ToString());
                                     }
                                 }
                             }
@@ -189,16 +189,16 @@ namespace Obbevan.eApp.Services.Sql
             IList<ReportFilter> filters = report.Filters;
             // Exactly two filter slots are checked, matched by index to report.Filters, so the
             // report needs at least two filters once a slot is non-null.
-            string[] filters_values = new string[] { filter1, filter2 };
+            string[] filterValues = new string[] { filter1, filter2 };
             rs = await GetReportSetXMLAsync(report.Id, report.SkinId, cancellationToken);
-            List<Dictionary<string, string>> _values = new List<Dictionary<string, string>> { };
+            List<Dictionary<string, string>> values = new List<Dictionary<string, string>> { };
 
             foreach (var value in rs.Values)
             {
-                int total_filters = 0;
-                for (int filterIndex = 0; filterIndex < filters_values.Length; filterIndex++)
+                int matchedFilters = 0;
+                for (int filterIndex = 0; filterIndex < filterValues.Length; filterIndex++)
                 {
-                    if (filters_values[filterIndex] != null)
+                    if (filterValues[filterIndex] != null)
                     {
                         if (value.Keys.Contains(report.Filters[filterIndex].Name) == true)
                         {
@@ -212,12 +212,12 @@ namespace Obbevan.eApp.Services.Sql
                                     // '/', e.g. "1·5·2020-1·6·2020" becomes 1/5/2020 to 1/6/2020.
                                     // An empty side becomes null and leaves that side of the
                                     // range open.
-                                    filterDates = filters_values[filterIndex].Replace('·', '/').Split(Char.Parse("-"));
-                                    DateTime? _start_date = !string.IsNullOrEmpty(filterDates[0]) ? DateTime.Parse(filterDates[0]) : (System.DateTime?)null;
-                                    DateTime? _end_date = !string.IsNullOrEmpty(filterDates[1]) ? DateTime.Parse(filterDates[1]) : (System.DateTime?)null;
+                                    filterDates = filterValues[filterIndex].Replace('·', '/').Split(Char.Parse("-"));
+                                    DateTime? startDate = !string.IsNullOrEmpty(filterDates[0]) ? DateTime.Parse(filterDates[0]) : (System.DateTime?)null;
+                                    DateTime? endDate = !string.IsNullOrEmpty(filterDates[1]) ? DateTime.Parse(filterDates[1]) : (System.DateTime?)null;
                                     DateTime filterRecordValueDateTime = DateTime.Parse(filterRecordValue);
-                                    if ((_start_date == null || _start_date <= filterRecordValueDateTime) && (_end_date == null || filterRecordValueDateTime <= _end_date))
-                                        total_filters++;
+                                    if ((startDate == null || startDate <= filterRecordValueDateTime) && (endDate == null || filterRecordValueDateTime <= endDate))
+                                        matchedFilters++;
 
                                     break;
 
@@ -226,22 +226,22 @@ namespace Obbevan.eApp.Services.Sql
 
                                     // Int32 and String filters compare as exact, case-sensitive
                                     // text.
-                                    if (filters_values[filterIndex] == filterRecordValue)
-                                        total_filters++;
+                                    if (filterValues[filterIndex] == filterRecordValue)
+                                        matchedFilters++;
 
                                     break;
                             }
                         }
                     }
                     else
-                        total_filters++;
+                        matchedFilters++;
                 }
 
-                if (total_filters == 2)
-                    _values.Add(value);
+                if (matchedFilters == 2)
+                    values.Add(value);
             }
 
-            rs.Values = _values;
+            rs.Values = values;
             rs.TotalItemCount = rs.Values.Count;
 
             return rs;

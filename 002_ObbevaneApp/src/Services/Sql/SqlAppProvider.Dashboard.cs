@@ -77,9 +77,9 @@ namespace Obbevan.eApp.Services.Sql
                 }
 
                 // select the survey questions and sort them
-                foreach (SurveyQuestionDTO surveyquesitondto in conn.Query<SurveyQuestionDTO>(SelectSurveyQuestionsForAppCommand, appId))
+                foreach (SurveyQuestionDTO questionDto in conn.Query<SurveyQuestionDTO>(SelectSurveyQuestionsForAppCommand, appId))
                 {
-                    string additionalquestion = surveyquesitondto.AdditionalQuestion;
+                    string additionalquestion = questionDto.AdditionalQuestion;
                     // A null AdditionalQuestion is not equal to "", so it stays null. Only a
                     // non-empty value gets the prefix, e.g. "abc" becomes
                     // "thiswillbereplaced.textabc".
@@ -91,31 +91,31 @@ namespace Obbevan.eApp.Services.Sql
                     
                     try
                     {
-                        defaultanswer = surveyquesitondto.AnswerDefault;
+                        defaultanswer = questionDto.AnswerDefault;
                     }
                     catch { }
                     SurveyQuestion question = new SurveyQuestion()
                     {
-                        Category = surveyquesitondto.Category,
-                        Id = surveyquesitondto.Id,
+                        Category = questionDto.Category,
+                        Id = questionDto.Id,
                         AnswerDefault = defaultanswer,
-                        Order = surveyquesitondto.Order,
-                        Question = surveyquesitondto.Question,                        
+                        Order = questionDto.Order,
+                        Question = questionDto.Question,                        
                         AdditionalQuestions = additionalquestion,
-                        Type = surveyquesitondto.Type
+                        Type = questionDto.Type
                     };
 
                     // if we already have a skin id, add it to the survey info question list
-                    if (skinquestionmap.ContainsKey(surveyquesitondto.SkinId))
+                    if (skinquestionmap.ContainsKey(questionDto.SkinId))
                     {
                         // Questions keep the order the query returns them in. Nothing here sorts
                         // them by Order.
-                        skinquestionmap[surveyquesitondto.SkinId].Add(question);
+                        skinquestionmap[questionDto.SkinId].Add(question);
                     }
                     // otherwise create a nrw instance
                     else
                     {
-                        skinquestionmap.Add(surveyquesitondto.SkinId, new List<SurveyQuestion>() { question });
+                        skinquestionmap.Add(questionDto.SkinId, new List<SurveyQuestion>() { question });
                     }
                 }
 

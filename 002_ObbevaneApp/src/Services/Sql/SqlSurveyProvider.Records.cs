@@ -211,7 +211,7 @@ namespace Obbevan.eApp.Services.Sql
                 var answerRows = conn.Query<UnSyncedSurveyAnswersDTO>(SelectUnsyncedSurveyAnswersForAppCommand, appId);
 
                 Dictionary<int, Survey> surveysBySkin = new Dictionary<int, Survey>();
-                Dictionary<string, SurveyParent> parentsByParentId = new Dictionary<string, SurveyParent>();
+                Dictionary<string, SurveyParent> parentsByKey = new Dictionary<string, SurveyParent>();
                 Dictionary<string, SurveyRecordPrimitives> recordsByRecordKey = new Dictionary<string, SurveyRecordPrimitives>();
 
                 foreach (var row in answerRows)
@@ -241,9 +241,9 @@ namespace Obbevan.eApp.Services.Sql
                     // Parents are keyed per skin, so the same parent id under two skins gives two
                     // separate SurveyParent objects.
                     var parentKey = String.Format("{0},{1}", skinId, parentId);
-                    if (!parentsByParentId.ContainsKey(parentKey))
+                    if (!parentsByKey.ContainsKey(parentKey))
                     {
-                        parentsByParentId.Add(parentKey, new SurveyParent()
+                        parentsByKey.Add(parentKey, new SurveyParent()
                         {
                             Id = parentId,
                             Name = row.ParentName
@@ -302,7 +302,7 @@ namespace Obbevan.eApp.Services.Sql
                     {
                         recordsByKeys.Add(recordKey, new Tuple<Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord>(
                         surveysBySkin[skinId],
-                        parentsByParentId[parentKey],
+                        parentsByKey[parentKey],
                         recordsByRecordKey[recordKey],
                         new SurveyRecord()
                         {

@@ -25,8 +25,7 @@ namespace Obbevan.eApp.Sync
 
         private Task _syncTask;
 
-        // State of the running sync, read by the per-record uploaders in the other pieces, which
-        // name the SyncManager mv, nm or syncManager.
+        // State of the running sync, read by the per-record uploaders in the other partial files.
         private SemaphoreSlim recordSemaphore;
         private SemaphoreSlim mediaSemaphore;
         private CancellationToken cancellationToken;
@@ -38,9 +37,6 @@ namespace Obbevan.eApp.Sync
         private Dictionary<int, short> taskCountPerApp;
         private int appId;
         private SynchronizationContext eventContext;
-        private SyncManager mv => this;
-        private SyncManager nm => this;
-        private SyncManager syncManager => this;
 
         public SyncManager(
             IImageLoader imageLoader,
@@ -90,7 +86,7 @@ namespace Obbevan.eApp.Sync
                 await _syncTask;
             }
 
-            await SaveAppListAsync();
+            await FlushDatabaseAsync();
         }
 
         /// <summary>
@@ -266,7 +262,7 @@ namespace Obbevan.eApp.Sync
                         RaiseSyncProgressEvent(new AllAppsSyncProgressEventArgs { CompletedMediaPerApp = completedMediaCountPerApp, CompletedRecordsPerApp = completedRecordCountPerApp, TotalMediaPerApp = mediaCountPerApp, TotalRecordsPerApp = taskCountPerApp });
 
                         // With a count of 1, the survey records are handled strictly one at a
-                        // time. This keeps HandleMedia calls from overlapping, and keeps the plain
+                        // time. This keeps UploadSurveyRecord calls from overlapping, and keeps the plain
                         // Dictionary counters they update from being changed concurrently. A
                         // mobapp record holds the same slot only while the record itself is sent.
                         recordSemaphore = new SemaphoreSlim(1);
@@ -286,8 +282,8 @@ namespace Obbevan.eApp.Sync
                                 try
                                 {
                                     // The record and each of its media count as done, and are
-                                    // reported, inside HandleMedia.
-                                    await HandleMedia(tuple);
+                                    // reported, inside UploadSurveyRecord.
+                                    await UploadSurveyRecord(tuple);
                                 }
                                 finally
                                 {
@@ -402,7 +398,7 @@ namespace Obbevan.eApp.Sync
                                 
                                 try
                                 {
-                                    await HandleMedia(tuple);
+                                    await UploadSurveyRecord(tuple);
                                 }
                                 finally {
                                     recordSemaphore.Release();

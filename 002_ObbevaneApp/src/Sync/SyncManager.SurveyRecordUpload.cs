@@ -15,19 +15,19 @@ namespace Obbevan.eApp.Sync
 
     public partial class SyncManager
     {
-        private async Task HandleMedia(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> tuple)
+        private async Task UploadSurveyRecord(Tuple<int, Survey, SurveyParent, SurveyRecordPrimitives, SurveyRecord> tuple)
         {
             // If it's a new record then need to upload information
-            bool pneedToUpdateAnswerId = tuple.Item4.Id == 0;
-            string relativePath = "";
+            bool needToUpdateAnswerIds = tuple.Item4.Id == 0;
+            string answerIds = "";
 
             // The caller holds a recordSemaphore slot for the whole call, which limits how many
             // records are uploaded at the same time.
 
-            int Id = -1;
+            int queueId = -1;
             // The state string from the server is sent with every image and later used to resolve
             // the log.
-            string pcState = "0,0";
+            string logSids = "0,0";
 
             // add ping
             string logPing = this.logInfo;
@@ -38,7 +38,7 @@ namespace Obbevan.eApp.Sync
                 int ping = -1;
                 try
                 {
-                    ping = await this.mv._appService.GetPing();
+                    ping = await this._appService.GetPing();
                     logPing = logPing.Replace("<Ping></Ping>", "<Ping>" + ping + "</Ping>");
                 }
                 catch
@@ -48,7 +48,7 @@ namespace Obbevan.eApp.Sync
             }
             var record =
                 await
-                this.mv._surveyService.SaveSurveyAnswerAsync(
+                this._surveyService.SaveSurveyAnswerAsync(
                     tuple.Item3.Name,
                     tuple.Item4,
                     tuple.Item2,
@@ -59,14 +59,14 @@ namespace Obbevan.eApp.Sync
             // so callers treat it like any other stopped sync.
             if (record == null)
             {
-                Id = -1;
+                queueId = -1;
                 throw new TaskCanceledException("Service Not Available");
             }
 
-            Id = record.Item1;
+            queueId = record.Item1;
             tuple.Item4.Id = record.Item2;
-            relativePath = record.Item3;
-            pcState = record.Item4;
+            answerIds = record.Item3;
+            logSids = record.Item4;
             // The record counts as done once the server has accepted it, before any of its images
             // are uploaded.
             if (this.completedRecordCountPerApp.ContainsKey(tuple.Item1))
@@ -90,11 +90,11 @@ namespace Obbevan.eApp.Sync
                                                      TotalRecordsPerApp = this.taskCountPerApp,
                                                  };
             this.progress.Report(p);
-            this.mv.RaiseSyncProgressEvent(p);
+            this.RaiseSyncProgressEvent(p);
 
             // A server id of -1 means there is nothing to attach images or picklist ids to, so the
             // record is left as it is locally.
-            if (Id == -1)
+            if (queueId == -1)
             {
                 return;
             }
@@ -105,14 +105,14 @@ namespace Obbevan.eApp.Sync
 
             // The ids are mapped only for a record that had no server id before this upload. For
             // an existing record, both dictionaries stay null.
-            if (pneedToUpdateAnswerId)
+            if (needToUpdateAnswerIds)
             {
                 parentPicklistAnswers = new Dictionary<string, int>();
                 parentPicklistTagAnswers = new Dictionary<string, int>();
                 // The server returns one comma-separated entry per answer, in the same order as
                 // tuple.Item5.Answers, so position i maps to Answers[i].TempId. For "15,,22|7",
                 // Answers[0] gets 15, Answers[1] is skipped and Answers[2] gets 22.
-                string[] picklistAnswers = relativePath.Split(',');
+                string[] picklistAnswers = answerIds.Split(',');
                 for (int i = 0; i < picklistAnswers.Length; i++)
                 {
                     if (picklistAnswers[i] != "")
@@ -169,7 +169,7 @@ namespace Obbevan.eApp.Sync
             // false. That way a crash during the image uploads leaves the record marked as not
             // synced.
             await
-                this.mv._surveyProvider.UpdateSurveyRecordAsync(
+                this._surveyProvider.UpdateSurveyRecordAsync(
                     tuple.Item4,
                     tuple.Item2.Id,
                     parentPicklistAnswers,
@@ -200,7 +200,7 @@ namespace Obbevan.eApp.Sync
                         string guid = System.Guid.NewGuid().ToString();
                         try
                         {
-                            byte[] imageBytes = await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
+                            byte[] imageBytes = await this._imageLoader.GetImageBytesAsync(fieldData.Value);
                             // A `continue` inside the try still runs the finally block, so the
                             // media slot is released. The check below is skipped, so an empty or
                             // missing image marks the record as failed here.
@@ -212,13 +212,13 @@ namespace Obbevan.eApp.Sync
 
                             filePath =
                             await
-                            this.mv._surveyService.SaveMediaAsync(
-                                Id,
+                            this._surveyService.SaveMediaAsync(
+                                queueId,
                                 -1,
                                 -1,
                                 fieldData.Key,
                                  guid,
-                                pcState,
+                                logSids,
                                 imageBytes,
                                 this.cancellationToken);
 
@@ -242,7 +242,7 @@ namespace Obbevan.eApp.Sync
                                     TotalRecordsPerApp = this.taskCountPerApp,
                                 };
                             this.progress.Report(mediaProgressIndicator);
-                            this.mv.RaiseSyncProgressEvent(mediaProgressIndicator);
+                            this.RaiseSyncProgressEvent(mediaProgressIndicator);
                         }
                         catch (TaskCanceledException)
                         {
@@ -267,11 +267,11 @@ namespace Obbevan.eApp.Sync
                         // asked at all. The local path is replaced only when the server confirms
                         // the image and an upload path was returned. Otherwise the record stays
                         // unsynced and its local image stays in place.
-                        bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
+                        bool ok = filePath != null && await this._appService.ValidateImage(guid);
                         if (ok && filePath != null)
                         {
                             await
-                                this.mv._surveyProvider.UpdateMediaPath(
+                                this._surveyProvider.UpdateMediaPath(
                                     filePath,
                                     fieldData.Key,
                                     null,
@@ -305,7 +305,7 @@ namespace Obbevan.eApp.Sync
                         string guid = System.Guid.NewGuid().ToString();
                         try
                         {
-                            byte[] imageBytes = await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
+                            byte[] imageBytes = await this._imageLoader.GetImageBytesAsync(fieldData.Value);
                             if (imageBytes == null || imageBytes.Length == 0)
                             {
                                 savedSurveyAnswers = false;
@@ -314,13 +314,13 @@ namespace Obbevan.eApp.Sync
 
                             filePath =
                             await
-                            this.mv._surveyService.SaveMediaAsync(
-                                Id,
+                            this._surveyService.SaveMediaAsync(
+                                queueId,
                                 answer.Id == 0 ? answer.Question.Id : answer.Id,
                                 -1,
                                 fieldData.Key,
                                 guid,
-                                pcState,
+                                logSids,
                                 imageBytes,
                                 this.cancellationToken);
 
@@ -342,7 +342,7 @@ namespace Obbevan.eApp.Sync
                                     TotalRecordsPerApp = this.taskCountPerApp,
                                 };
                             this.progress.Report(mediaProgressIndicator);
-                            this.mv.RaiseSyncProgressEvent(mediaProgressIndicator);
+                            this.RaiseSyncProgressEvent(mediaProgressIndicator);
                         }
                         catch (TaskCanceledException)
                         {
@@ -358,11 +358,11 @@ namespace Obbevan.eApp.Sync
                             this.mediaSemaphore.Release();
                         }
 
-                        bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
+                        bool ok = filePath != null && await this._appService.ValidateImage(guid);
                         if (ok && filePath != null)
                         {
                             await
-                                this.mv._surveyProvider.UpdateMediaPath(
+                                this._surveyProvider.UpdateMediaPath(
                                     filePath,
                                     fieldData.Key,
                                     null,
@@ -407,7 +407,7 @@ namespace Obbevan.eApp.Sync
                                 try
                                 {
                                     byte[] imageBytes =
-                                    await this.mv._imageLoader.GetImageBytesAsync(fieldData.Value);
+                                    await this._imageLoader.GetImageBytesAsync(fieldData.Value);
                                     if (imageBytes == null || imageBytes.Length == 0)
                                     {
                                         savedSurveyAnswers = false;
@@ -416,13 +416,13 @@ namespace Obbevan.eApp.Sync
 
                                     filePath =
                                     await
-                                    this.mv._surveyService.SaveMediaAsync(
-                                        Id,
+                                    this._surveyService.SaveMediaAsync(
+                                        queueId,
                                         answer.Id == 0 ? answer.Question.Id : answer.Id,
                                         count,
                                         fieldData.Key,
                                         guid,
-                                        pcState,
+                                        logSids,
                                         imageBytes,
                                         this.cancellationToken);
                                     if (this.completedMediaCountPerApp.ContainsKey(tuple.Item1))
@@ -443,7 +443,7 @@ namespace Obbevan.eApp.Sync
                                             TotalRecordsPerApp = this.taskCountPerApp,
                                         };
                                     this.progress.Report(mediaProgressIndicator);
-                                    this.mv.RaiseSyncProgressEvent(mediaProgressIndicator);
+                                    this.RaiseSyncProgressEvent(mediaProgressIndicator);
                                 }
                                 catch (TaskCanceledException)
                                 {
@@ -459,11 +459,11 @@ namespace Obbevan.eApp.Sync
                                     this.mediaSemaphore.Release();
                                 }
 
-                                bool ok = filePath != null && await this.mv._appService.ValidateImage(guid);
+                                bool ok = filePath != null && await this._appService.ValidateImage(guid);
                                 if (ok && filePath != null)
                                 {
                                     await
-                                        this.mv._surveyProvider.UpdateMediaPath(
+                                        this._surveyProvider.UpdateMediaPath(
                                             filePath,
                                             fieldData.Key,
                                             valueSet,
@@ -488,7 +488,7 @@ namespace Obbevan.eApp.Sync
             // The final save sets the sync flag only if every image in the record, its answers and
             // value sets was uploaded and confirmed.
             await
-                this.mv._surveyProvider.UpdateSurveyRecordAsync(
+                this._surveyProvider.UpdateSurveyRecordAsync(
                     tuple.Item4,
                     tuple.Item2.Id,
                     parentPicklistAnswers,
@@ -500,7 +500,7 @@ namespace Obbevan.eApp.Sync
             {
                 try
                 {
-                    await this.mv._appService.ResolveLog(pcState);
+                    await this._appService.ResolveLog(logSids);
                 }
                 catch
                 {

@@ -131,7 +131,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
         public SyncManager SyncManager { get; set; }
 
         public LinearLayout _noNetworkRedBar;
-        private NoNetworkBar NNB;
+        private NoNetworkBar _noNetworkBar;
 
 
         /// <summary>
@@ -191,9 +191,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
            
             // Created once per retained instance. The bar view passed here may still be unset;
             // OnCreateView assigns the real view after inflating.
-            if(NNB == null)
+            if(_noNetworkBar == null)
             {
-                NNB = new NoNetworkBar(_noNetworkRedBar, Context, AppProvider, TrySync);
+                _noNetworkBar = new NoNetworkBar(_noNetworkRedBar, Context, AppProvider, TrySync);
             }
         }
 
@@ -271,11 +271,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
             _noNetworkRedBar = view.FindViewById<LinearLayout>(Resource.Id.noNetworkLinearLayout);
             // The bar was created in OnCreate before this view existed, so it has to be given the
             // new view on every rebuild.
-            NNB._noNetworkRedBar = _noNetworkRedBar;
+            _noNetworkBar.BarView = _noNetworkRedBar;
             // The offline bar is shown only when offline mode is off, that is Offline_Status is
             // "", and there is no connection.
-            if(OfflineManager.Offline_Status == "" && NNB != null && NNB.NoConnection())
-                NNB.ShowOfflineMessage();
+            if(OfflineManager.Offline_Status == "" && _noNetworkBar != null && _noNetworkBar.NoConnection())
+                _noNetworkBar.ShowOfflineMessage();
 
             Console.WriteLine(string.Format("Report Index: {0}", _selectedReportIndex));
 
@@ -841,9 +841,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
                 }
                 catch { }
                 
-                if(!cached && ((NNB.NoConnection()) || (!AppProvider.GetAppOnline())))
+                if(!cached && ((_noNetworkBar.NoConnection()) || (!AppProvider.GetAppOnline())))
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                     return;
                 }
             }
@@ -938,7 +938,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
         {
             // The connection check comes first, so the offline-mode message shows only when a
             // connection exists.
-            if(NNB.NoConnection())
+            if(_noNetworkBar.NoConnection())
             {
                     MessageBox.Show(Activity, "You are currently not connected to the internet.  Sync is not available.", MessageBox.MessageBoxButtons.Ok);
                     return;

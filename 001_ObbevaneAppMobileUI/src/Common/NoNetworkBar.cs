@@ -21,7 +21,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
         /// The bar's view. Screens create the NoNetworkBar before their view exists and set this
         /// once they have inflated it.
         /// </summary>
-        public LinearLayout _noNetworkRedBar
+        public LinearLayout BarView
         {
             get => _bar;
             set
@@ -45,7 +45,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             _context = context;
             _appProvider = appProvider;
             _trySync = trySync;
-            _noNetworkRedBar = bar;
+            BarView = bar;
         }
 
         /// <summary>

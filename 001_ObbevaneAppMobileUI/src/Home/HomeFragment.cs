@@ -83,7 +83,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
         /// </summary>
         private bool _openRecoveringRecords;
         public LinearLayout _noNetworkRedBar;
-        private NoNetworkBar NNB;
+        private NoNetworkBar _noNetworkBar;
 
         public override async void OnActivityCreated(Bundle savedInstanceState)
         {
@@ -150,11 +150,11 @@ namespace Obbevan.eApp.Mobile.UI.Home
             this.HasOptionsMenu = true;
             // Retaining the instance keeps the load tasks and lists across configuration changes.
             this.RetainInstance = true;
-            if (NNB == null)
+            if (_noNetworkBar == null)
             {
                 // The bar is created before any view exists; OnCreateView supplies its view
                 // afterwards.
-                NNB = new NoNetworkBar(_noNetworkRedBar, this.Context, AppProvider, TrySync);
+                _noNetworkBar = new NoNetworkBar(_noNetworkRedBar, this.Context, AppProvider, TrySync);
             }
         }
 
@@ -195,12 +195,12 @@ namespace Obbevan.eApp.Mobile.UI.Home
             progress_percentage = view.FindViewById<TextView>(Resource.Id.progress_percentage);
 
             _noNetworkRedBar = view.FindViewById<LinearLayout>(Resource.Id.noNetworkRedBar);
-            // This runs before the null check that follows, so NNB must already have been created
-            // in OnCreate.
-            NNB._noNetworkRedBar = _noNetworkRedBar;
-            if (NNB != null && NNB.NoConnection())
+            // This runs before the null check that follows, so _noNetworkBar must already have been
+            // created in OnCreate.
+            _noNetworkBar.BarView = _noNetworkRedBar;
+            if (_noNetworkBar != null && _noNetworkBar.NoConnection())
             {
-                NNB.ShowOfflineMessage();
+                _noNetworkBar.ShowOfflineMessage();
             }
 
             return view;
@@ -289,9 +289,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             adapter.AddButtonClick += (sender, e) =>
             {
-                if (NNB.NoConnection())
+                if (_noNetworkBar.NoConnection())
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                 }
                 else
                 {
@@ -338,9 +338,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
                 // dashboard opens from local data.
                 if (OfflineManager.Offline_Status == "")
                 {
-                    if (NNB.NoConnection() || !AppProvider.GetAppOnline())
+                    if (_noNetworkBar.NoConnection() || !AppProvider.GetAppOnline())
                     {
-                        NNB.ShowOfflineMessage();
+                        _noNetworkBar.ShowOfflineMessage();
                         return;
                     }
 
@@ -366,9 +366,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             adapter.PurgeButtonClick += (sender, e) =>
             {
-                if (NNB.NoConnection())
+                if (_noNetworkBar.NoConnection())
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                     return;
                 }
 
@@ -399,9 +399,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             adapter.OfflineButtonClick += (sender, e) =>
             {
-                if (NNB.NoConnection())
+                if (_noNetworkBar.NoConnection())
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                     return;
                 }
 
@@ -836,9 +836,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
             // the sync then stops.
             var dataLogTask = _datalogInfo.ToXML(); ;
 
-            if (NNB.NoConnection() || !AppProvider.GetAppOnline())
+            if (_noNetworkBar.NoConnection() || !AppProvider.GetAppOnline())
             {
-                NNB.ShowOfflineMessage();
+                _noNetworkBar.ShowOfflineMessage();
                 return;
             }
 

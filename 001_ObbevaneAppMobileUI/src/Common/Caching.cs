@@ -32,13 +32,13 @@ namespace Obbevan.eApp.Mobile.UI.Common
 
         private HomeFragment _homeFragment;
 
-        private NavigationView NavigationView;
+        private NavigationView _navigationView;
 
         /// <summary>
         /// Shared across instances and read elsewhere as text; SaveEverything resets it to "0%" at
         /// the end so a later run does not start by showing the last percentage.
         /// </summary>
-        public static String PERC = "0%";
+        public static String Percentage = "0%";
         public IAppService AppService { get; set; }
         public IAppProvider AppProvider { get; set; }
         public IMobappService MobappService { get; set; }
@@ -61,8 +61,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             _apps = appLayoutMetadata.Item1.ToList();
             _skins = appLayoutMetadata.Item2.ToList();
             _quickActions = appLayoutMetadata.Item3.ToList();
-            _homeFragment = homeFragment;
-            NavigationView = drawerActivity.GetNavView();
+            _navigationView = drawerActivity.GetNavView();
 
             AppService = homeFragment.AppService;
             AppProvider = homeFragment.AppProvider;
@@ -82,12 +81,12 @@ namespace Obbevan.eApp.Mobile.UI.Common
             Toast.MakeText(_activity, "Saving Quick Actions...", ToastLength.Long).Show();
             DisplayCacheIndicator();
             List<int> doneIds = new List<int>();
-            foreach (var x in _quickActions[0].NEWRECORDDEFINITIONS)
+            foreach (var definition in _quickActions[0].NEWRECORDDEFINITIONS)
             {
-                if (!doneIds.Contains(x.APPID))
+                if (!doneIds.Contains(definition.APPID))
                 {
-                    await LoadDashboard(x.APPID, false, false);
-                    doneIds.Add(x.APPID);
+                    await LoadDashboard(definition.APPID, false, false);
+                    doneIds.Add(definition.APPID);
                 }
             }
             HideCacheIndicator();
@@ -127,35 +126,35 @@ namespace Obbevan.eApp.Mobile.UI.Common
             // percentage. Example: 4 reports and 2 apps give a total of 14, and after the reports
             // the bar reads 4 * 100 / 14 = 28 %.
             var total = allQaReports.Length + _apps.Count * 5;
-            var multiple = 0;
+            var done = 0;
 
             foreach (Obbevan.eApp.Entities.QuickAction.QAReport qaReport in allQaReports)
             {
                 await LoadItems(qaReport, 0, true);
-                multiple++;
-                UpdateCacheIndicatorText(multiple, total);
+                done++;
+                UpdateCacheIndicatorText(done, total);
             }
             foreach (AppInfo app in _apps)
             {
                 // Apps are saved with dashboard and records; exceptions other than the ignored web
                 // statuses propagate and leave the indicator showing.
                 await LoadDashboard(app.Id, true, true);
-                multiple = multiple + 5;
-                UpdateCacheIndicatorText(multiple, total);
+                done = done + 5;
+                UpdateCacheIndicatorText(done, total);
             }
-            PERC = "0%";
+            Percentage = "0%";
             HideCacheIndicator();
             Toast.MakeText(_activity, "Save Complete", ToastLength.Long).Show();
         }
 
-        private void UpdateCacheIndicatorText(int num, int length)
+        private void UpdateCacheIndicatorText(int done, int total)
         {
             // Integer division truncates, so 13 of 14 shows 92 %. A total of zero would throw
             // DivideByZeroException, but the only caller calls this inside loops, which run only
             // when the total is positive. Note the space before % here, unlike the "0%" set
             // elsewhere.
-            PERC = String.Format("{0} %", ((num * 100) / length));
-            _homeFragment.progress_percentage.Text = PERC;
+            Percentage = String.Format("{0} %", ((done * 100) / total));
+            _homeFragment.progress_percentage.Text = Percentage;
         }
 
         private void DisplayCacheIndicator()
@@ -169,15 +168,15 @@ namespace Obbevan.eApp.Mobile.UI.Common
         {
             DisplayViewGroups(true);
             _homeFragment.HideProgress();
-            NavigationView.Visibility = ViewStates.Visible;
+            _navigationView.Visibility = ViewStates.Visible;
         }
 
         private void DisplayViewGroups(bool visible)
         {
             // Group ids 1, 2 and 3 are hidden or shown together; any other group is left as it is.
-            NavigationView.Menu.SetGroupVisible(1, visible);
-            NavigationView.Menu.SetGroupVisible(2, visible);
-            NavigationView.Menu.SetGroupVisible(3, visible);
+            _navigationView.Menu.SetGroupVisible(1, visible);
+            _navigationView.Menu.SetGroupVisible(2, visible);
+            _navigationView.Menu.SetGroupVisible(3, visible);
         }
 
         private async Task LoadDashboard(int appid, bool shouldSaveDashboard, bool saveReportRecords)
@@ -255,12 +254,12 @@ namespace Obbevan.eApp.Mobile.UI.Common
             {
 
             }
-            // If no skin matches SKINID, sk is null and CacheWholeReport fails inside its catch,
+            // If no skin matches SKINID, skin is null and CacheWholeReport fails inside its catch,
             // skipping the report's records.
-            var sk = _skins.FirstOrDefault(x => x.Id == qaReport.SKINID);
+            var skin = _skins.FirstOrDefault(x => x.Id == qaReport.SKINID);
             // A stand-alone report definition built from the quick-action data, with EditAdd so
             // answers are saved as well as records.
-            Report re = new Report()
+            Report report = new Report()
             {
                 Id = qaReport.REPORTID,
                 SkinId = qaReport.SKINID,
@@ -271,15 +270,15 @@ namespace Obbevan.eApp.Mobile.UI.Common
             };
             if (saveReportRecords)
             {
-                DataAssist d = new DataAssist(_activity, AppProvider, AppService);
+                DataAssist dataAssist = new DataAssist(_activity, AppProvider, AppService);
                 // The app is loaded before its records are cached.
-                await d.LoadAppIfNeeded(qaReport.APPID, qaReport.SKINID);
+                await dataAssist.LoadAppIfNeeded(qaReport.APPID, qaReport.SKINID);
                 //Save all report records to mobappRecord
-                await CacheWholeReport(sk, re);
+                await CacheWholeReport(skin, report);
             }
         }
 
-        private async Task LoadItems(App _app, Report report, int startIndex, bool saveReportRecords)
+        private async Task LoadItems(App app, Report report, int startIndex, bool saveReportRecords)
         {
             var reportRecordsTask = AppService.GetReportSetAsync(report.Id, startIndex, new System.Threading.CancellationTokenSource().Token);
             ReportSet reportSet;
@@ -311,7 +310,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             }
             //Save all report records to mobappRecord
             if (saveReportRecords)
-                await CacheWholeReport(_app, report);
+                await CacheWholeReport(app, report);
         }
 
         /// <summary>
@@ -412,11 +411,11 @@ namespace Obbevan.eApp.Mobile.UI.Common
             }
         }
 
-        private async Task CacheWholeReport(App _app, Report report)
+        private async Task CacheWholeReport(App app, Report report)
         {
             // SingleOrDefault throws if two skins share the id; a missing skin gives null and the
             // call below fails inside its catch, skipping the report.
-            var skin = _app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
+            var skin = app.Skins.SingleOrDefault(s => s.Id == report.SkinId);
             await CacheWholeReport(skin, report);
         }
 
@@ -465,7 +464,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
 
                             // SingleOrDefault throws if two records share sid, and that aborts the
                             // rest of this report through the outer catch.
-                            SurveyRecordPrimitives surveyRecord = surveyRecords.Item2.SingleOrDefault((Func<SurveyRecordPrimitives, bool>)((SurveyRecordPrimitives r) => r.Id == rec.sid));
+                            SurveyRecordPrimitives surveyRecord = surveyRecords.Item2.SingleOrDefault(r => r.Id == rec.sid);
 
                             if (surveyRecord != null)
                             {

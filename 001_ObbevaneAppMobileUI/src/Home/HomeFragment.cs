@@ -109,7 +109,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
             {
                 // While saving is still under way, only the progress view is shown; apps are not
                 // loaded until the status changes.
-                progress_percentage.Text = Caching.PERC;
+                progress_percentage.Text = Caching.Percentage;
                 ShowProgress();
             }
             else

@@ -133,7 +133,7 @@ public class HomeTests : DeviceTests
     {
         SignIn();
         // The quick actions' reports are of the Asset form; the app list now lacks it.
-        UiThread.Run(() => DrawerActivity.TUPLE.Item2.Remove(DrawerActivity.TUPLE.Item2.Single(s => s.Id == 10)));
+        UiThread.Run(() => DrawerActivity.AppBuilders.Item2.Remove(DrawerActivity.AppBuilders.Item2.Single(s => s.Id == 10)));
         Phone.Do("tap offlineButton");
 
         var offline = Phone.Do("dialog Yes");

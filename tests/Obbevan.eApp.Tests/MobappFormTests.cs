@@ -218,7 +218,7 @@ public class MobappFormTests : DeviceTests
     public void ARecordAddedForARelationshipItemKeepsItWhenTheFieldIsAlsoRetained()
     {
         SignIn();
-        var asset = UiThread.Run(() => Parameter.Deserialize<Skin>(Parameter.Serialize(DrawerActivity.TUPLE.Item2.Single(s => s.Id == 10))));
+        var asset = UiThread.Run(() => Parameter.Deserialize<Skin>(Parameter.Serialize(DrawerActivity.AppBuilders.Item2.Single(s => s.Id == 10))));
         asset.Fields.Single(f => f.Id == "Site").Retain = true;
 
         var first = Open(asset, "[2]", SkinAction.Add, false);
@@ -234,7 +234,7 @@ public class MobappFormTests : DeviceTests
     public void AReportFormWithoutRecordIdsAddsANewRecordOrCloses()
     {
         SignIn();
-        var asset = UiThread.Run(() => Parameter.Serialize(DrawerActivity.TUPLE.Item2.Single(s => s.Id == 10)));
+        var asset = UiThread.Run(() => Parameter.Serialize(DrawerActivity.AppBuilders.Item2.Single(s => s.Id == 10)));
 
         var added = Open(Parameter.Deserialize<Skin>(asset), "[]", SkinAction.Add, true);
         Assert.Contains("activity MobappActivity \"Asset\"", added);

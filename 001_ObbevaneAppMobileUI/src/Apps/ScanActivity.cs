@@ -23,8 +23,8 @@ namespace Obbevan.eApp.Mobile.UI.Apps
         {
             base.OnCreate(bundle);
             // Read before the layout makes the fragment, which takes them in its OnCreate.
-            _qa = DrawerActivity.TUPLE.Item3.ToList();
-            _skins = DrawerActivity.TUPLE.Item2;
+            _qa = DrawerActivity.AppBuilders.Item3.ToList();
+            _skins = DrawerActivity.AppBuilders.Item2;
             Index = Intent.GetIntExtra("Index", 0);
             InflateMainView(Resource.Layout.activity_scan);
             Title = _qa[0].QaScanCodes[Index].NAME;

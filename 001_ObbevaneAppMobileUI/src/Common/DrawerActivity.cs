@@ -33,14 +33,14 @@ namespace Obbevan.eApp.Mobile.UI.Common
 
         /// <summary>
         /// Set when a user signs in; the first drawer screen afterwards drops what the previous
-        /// user's app builders left in TUPLE.
+        /// user's app builders left in AppBuilders.
         /// </summary>
         public static bool FirstTime { get; set; }
 
         /// <summary>
         /// The apps, skins and quick actions that the home screen loaded last.
         /// </summary>
-        public static Tuple<IList<AppInfo>, IList<Skin>, IList<QuickAction>> TUPLE { get; set; }
+        public static Tuple<IList<AppInfo>, IList<Skin>, IList<QuickAction>> AppBuilders { get; set; }
 
         protected NavigationView NavigationView { get; private set; }
 
@@ -54,7 +54,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             if (FirstTime)
             {
                 FirstTime = false;
-                TUPLE = null;
+                AppBuilders = null;
             }
 
             _drawerLayout = FindViewById<DrawerLayout>(Resource.Id.drawerLayout);
@@ -69,7 +69,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
         }
 
         /// <summary>
-        /// Lists the quick actions of TUPLE in the drawer. The home fragment's services load a
+        /// Lists the quick actions of AppBuilders in the drawer. The home fragment's services load a
         /// form's app when one of its entries opens a new record.
         /// </summary>
         public void SetNav(HomeFragment homeFragment)
@@ -80,7 +80,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             menu.RemoveGroup(RecordGroup);
             menu.RemoveGroup(ReportGroup);
 
-            var quickAction = TUPLE.Item3[0];
+            var quickAction = AppBuilders.Item3[0];
             var scanCodes = quickAction.QaScanCodes ?? new List<QuickAction.QAScanQRCode>();
             for (var i = 0; i < scanCodes.Count; i++)
             {
@@ -90,7 +90,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
             var newRecords = quickAction.NEWRECORDDEFINITIONS ?? new List<QuickAction.NewRecordDefinition>();
             for (var i = 0; i < newRecords.Count; i++)
             {
-                var skin = TUPLE.Item2.FirstOrDefault(s => s.Id == newRecords[i].SKINID);
+                var skin = AppBuilders.Item2.FirstOrDefault(s => s.Id == newRecords[i].SKINID);
                 menu.Add(RecordGroup, Resource.Id.nav_record, i, string.Format(GetString(Resource.String.nav_new_record), skin?.Name));
             }
 
@@ -121,8 +121,8 @@ namespace Obbevan.eApp.Mobile.UI.Common
                     StartActivity(new Intent(this, typeof(ScanActivity)).PutExtra("Index", item.Order));
                     return;
                 case RecordGroup:
-                    var definition = TUPLE.Item3[0].NEWRECORDDEFINITIONS[item.Order];
-                    var skin = TUPLE.Item2.SingleOrDefault(s => s.Id == definition.SKINID);
+                    var definition = AppBuilders.Item3[0].NEWRECORDDEFINITIONS[item.Order];
+                    var skin = AppBuilders.Item2.SingleOrDefault(s => s.Id == definition.SKINID);
                     if (skin == null)
                     {
                         return;
@@ -135,7 +135,7 @@ namespace Obbevan.eApp.Mobile.UI.Common
                     StartActivity(intent.PutExtra("appId", definition.APPID).PutExtra("skin", Parameter.Serialize(skin)));
                     return;
                 case ReportGroup:
-                    var report = TUPLE.Item3[0].NEWREPORTDEFINITIONS[item.Order];
+                    var report = AppBuilders.Item3[0].NEWREPORTDEFINITIONS[item.Order];
                     StartActivity(new Intent(this, typeof(ReportActivity))
                         .PutExtra("reportId", report.REPORTID.ToString())
                         .PutExtra("appId", report.APPID.ToString())

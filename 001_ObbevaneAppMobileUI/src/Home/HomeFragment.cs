@@ -427,7 +427,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         _offlineButton.Text = "Go Online";
 
 
-                        var Cache = new Caching(DrawerActivity.TUPLE, Activity, this);
+                        var Cache = new Caching(DrawerActivity.AppBuilders, Activity, this);
 
 
                         // The "saving" status makes OnActivityCreated and CheckForSync hold off
@@ -593,7 +593,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
                 if (tuple != null)
                 {
-                    DrawerActivity.TUPLE = tuple;
+                    DrawerActivity.AppBuilders = tuple;
                     // The navigation and the cached quick actions are only set up when at least
                     // one quick action exists.
                     if (tuple.Item3.Count != 0)
@@ -603,7 +603,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         if (cacheQA)
                         {
 
-                            var Cache = new Caching(DrawerActivity.TUPLE, Activity, this);
+                            var Cache = new Caching(DrawerActivity.AppBuilders, Activity, this);
                             Cache.CacheQA();
                         }
                     }
@@ -664,7 +664,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             if (data != null)
             {
-                DrawerActivity.TUPLE = data;
+                DrawerActivity.AppBuilders = data;
                 if (data.Item3.Count != 0)
                 {
                     var drawerAct = Activity as DrawerActivity;

@@ -93,8 +93,8 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             try
             {
-                var variable = await AppProvider.GetSettings();
-                SettingsManager.ProcessSettings(variable);
+                var settings = await AppProvider.GetSettings();
+                SettingsManager.ProcessSettings(settings);
             }
             catch
             {
@@ -118,8 +118,8 @@ namespace Obbevan.eApp.Mobile.UI.Home
                 {
                     ShowProgress();
                 }
-                var offlineSatus = await AppProvider.GetOfflineStatus();
-                OfflineManager.Offline_Status = offlineSatus;
+                var offlineStatus = await AppProvider.GetOfflineStatus();
+                OfflineManager.Offline_Status = offlineStatus;
                 if (OfflineManager.Offline_Status == "offline")
                 {
                     Toast.MakeText(Activity, "You are offline", ToastLength.Long).Show();
@@ -427,7 +427,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         _offlineButton.Text = "Go Online";
 
 
-                        var Cache = new Caching(DrawerActivity.AppBuilders, Activity, this);
+                        var caching = new Caching(DrawerActivity.AppBuilders, Activity, this);
 
 
                         // The "saving" status makes OnActivityCreated and CheckForSync hold off
@@ -436,7 +436,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
                         try
                         {
-                            await Cache.SaveEverything();
+                            await caching.SaveEverything();
                         }
                         catch (Exception e2)
                         {
@@ -603,8 +603,8 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         if (cacheQA)
                         {
 
-                            var Cache = new Caching(DrawerActivity.AppBuilders, Activity, this);
-                            Cache.CacheQA();
+                            var caching = new Caching(DrawerActivity.AppBuilders, Activity, this);
+                            caching.CacheQA();
                         }
                     }
 
@@ -830,11 +830,11 @@ namespace Obbevan.eApp.Mobile.UI.Home
             // cancelled.
             _syncCancellationTokenSource = new CancellationTokenSource();
 
-            var _datalogInfo = new DataLogInfo(Context, AppService);
+            var dataLogInfo = new DataLogInfo(Context, AppService);
 
-            // The data log task is created before the connection check, so it is built even when
+            // The data log is built before the connection check, so it is built even when
             // the sync then stops.
-            var dataLogTask = _datalogInfo.ToXML(); ;
+            var dataLog = dataLogInfo.ToXML();
 
             if (_noNetworkBar.NoConnection() || !AppProvider.GetAppOnline())
             {
@@ -847,7 +847,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             try
             {
-                await SyncManager.SyncAllApps(dataLogTask, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
+                await SyncManager.SyncAllApps(dataLog, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
             }
             catch (Exception e)
             {
@@ -901,10 +901,10 @@ namespace Obbevan.eApp.Mobile.UI.Home
         private class OfflineConfirmDialogFragment : BaseDialogFragment
         {
             private EventHandler<DialogClickEventArgs> _positiveButtonClickHandler;
-            private string message = "";
-            public OfflineConfirmDialogFragment(string str)
+            private string _message = "";
+            public OfflineConfirmDialogFragment(string message)
             {
-                message = str;
+                _message = message;
             }
 
             public override void OnCreate(Bundle savedInstanceState)
@@ -916,7 +916,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
             public override Dialog OnCreateDialog(Bundle savedInstanceState)
             {
                 return new AlertDialog.Builder(Activity)
-                    .SetMessage(message)
+                    .SetMessage(_message)
                     .SetPositiveButton(global::Android.Resource.String.Yes, _positiveButtonClickHandler)
                     .SetNegativeButton(global::Android.Resource.String.No, (EventHandler<DialogClickEventArgs>)null)
                     .Create();

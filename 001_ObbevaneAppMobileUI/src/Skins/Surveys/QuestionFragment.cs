@@ -381,72 +381,72 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             {
                 // The payload uses the form "id·value¶id·value" with the trailing separator
                 // removed. For example, fields A=1 and B empty give "A·1¶B·".
-                string ids = "";
-                List<string> dupIds = new List<string>();
+                string idValuePairs = "";
+                List<string> uniqueFieldIds = new List<string>();
                 if (_survey.ModuleFields == null)
                     return false;
 
-                var temp = _survey.ModuleFields.ToList();
-                foreach (FieldInfo fi in temp)
+                var moduleFields = _survey.ModuleFields.ToList();
+                foreach (FieldInfo field in moduleFields)
                 {
-                    if (fi.AllowDuplicates == false)
+                    if (field.AllowDuplicates == false)
                     {
-                        dupIds.Add(fi.Id);
+                        uniqueFieldIds.Add(field.Id);
                     }
                 }
 
-                foreach (string id in dupIds)
+                foreach (string id in uniqueFieldIds)
                 {
-                    string tval = "";
+                    string value = "";
                     // Throws when _primaryModuleFieldValues is null. The outer catch then turns
                     // that into "no duplicates".
                     if (_primaryModuleFieldValues.Keys.Contains(id))
-                        tval = _primaryModuleFieldValues[id];
-                    ids += id + "·" + tval + "¶";
+                        value = _primaryModuleFieldValues[id];
+                    idValuePairs += id + "·" + value + "¶";
                 }
-                ids = ids.TrimEnd('¶');
+                idValuePairs = idValuePairs.TrimEnd('¶');
 
                 if (IsConnected && OfflineManager.Offline_Status != "offline")
                 {
-                    IList<string> retIDs = new List<string>();
+                    IList<string> duplicateIds = new List<string>();
                     try
                     {
-                        // A failed check leaves retIDs empty, which counts as no duplicates.
-                        retIDs = await AppService.CheckDuplicateFields(_survey.ModuleId, ids, _selectedId.ToString());
+                        // A failed check leaves duplicateIds empty, which counts as no duplicates.
+                        duplicateIds = await AppService.CheckDuplicateFields(_survey.ModuleId, idValuePairs, _selectedId.ToString());
                     }
                     catch (Exception)
                     {
 
                     }
-                    if (retIDs.Count > 0)
+                    if (duplicateIds.Count > 0)
                     {
-                        List<FieldInfo> fi = fi = temp.Where(x => retIDs.Contains(x.Id)).ToList();
+                        List<FieldInfo> duplicateFields = moduleFields.Where(x => duplicateIds.Contains(x.Id)).ToList();
 
-                        var saveGroup = "";
-                        foreach (FieldInfo f in fi)
+                        var message = "";
+                        foreach (FieldInfo field in duplicateFields)
                         {
-                            saveGroup += "\"" + f.Label + "\"" + ", ";
+                            message += "\"" + field.Label + "\"" + ", ";
                         }
                         // Removes the trailing ", " left by the loop. For example, "\"Name\", "
                         // becomes "\"Name\"".
-                        saveGroup = saveGroup.TrimEnd(' ');
-                        saveGroup = saveGroup.TrimEnd(',');
-                        if (fi.Count > 1)
+                        message = message.TrimEnd(' ');
+                        message = message.TrimEnd(',');
+                        if (duplicateFields.Count > 1)
                         {
-                            saveGroup += " are duplicates. Please enter new values.";
+                            message += " are duplicates. Please enter new values.";
                         }
                         else
                         {
-                            saveGroup += " is a duplicate. Please enter a new value.";
+                            message += " is a duplicate. Please enter a new value.";
                         }
-                        var dupalertDialog = new Android.Support.V7.App.AlertDialog.Builder(Activity);
-                        dupalertDialog.SetMessage(saveGroup);
-                        dupalertDialog.SetPositiveButton(global::Android.Resource.String.Ok, delegate
+                        var duplicateAlert = new Android.Support.V7.App.AlertDialog.Builder(Activity);
+                        duplicateAlert.SetMessage(message);
+                        duplicateAlert.SetPositiveButton(global::Android.Resource.String.Ok, delegate
                         {
                             return;
                         });
-                        Dialog dup = dupalertDialog.Create();
-                        dup.Show();
+                        Dialog duplicateDialog = duplicateAlert.Create();
+                        duplicateDialog.Show();
                         return true;
                     }
                 }
@@ -490,7 +490,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
 
             if (_survey.TransferAllQuestions && _selectedRecord != null)
             {
-                List<SurveyQuestion> AllQuestions;
+                List<SurveyQuestion> questionsInScope;
                 bool found;
 
                 // Makes sure the selected record has a pending entry before its answer list is
@@ -510,7 +510,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                     }
                 }
 
-                AllQuestions = _questions.ToList();
+                questionsInScope = _questions.ToList();
                 found = false;
                 // With TypeToParent, only questions of the chosen type are filled in; with no type
                 // chosen nothing is saved. An empty answer is created for each unanswered question
@@ -519,13 +519,13 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 {
                     if (_survey.TypeToParent)
                     {
-                        AllQuestions = _questions.Where(x => x.Type == _selectedQuestionType).ToList();
+                        questionsInScope = _questions.Where(x => x.Type == _selectedQuestionType).ToList();
                     }
                     else
                     {
-                        AllQuestions = _questions.ToList();
+                        questionsInScope = _questions.ToList();
                     }
-                    foreach (SurveyQuestion sq in AllQuestions)
+                    foreach (SurveyQuestion sq in questionsInScope)
                     {
                         var answer = GetAnswerByQuestion(sq, true);
 
@@ -960,9 +960,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             _answerCancellationTokenSource = new CancellationTokenSource();
             _answerTask = SurveyService.GetSurveyAnswersAsync(_selectedRecord.Id, _survey, _answerCancellationTokenSource.Token);
 
-            SurveyRecord recordTuple;
+            SurveyRecord surveyRecord;
             try {
-                recordTuple = await _answerTask;
+                surveyRecord = await _answerTask;
             } catch (TaskCanceledException) {
                 return;
             }
@@ -976,15 +976,15 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 return;
             }
 
-            if (recordTuple != null) {
-                BindAnswerData(recordTuple.Answers);
-                BindPrimaryModuleFieldValues(recordTuple.ModuleFieldValues);
-                BindRelatedDocuments(recordTuple.RelatedDocuments);
+            if (surveyRecord != null) {
+                BindAnswerData(surveyRecord.Answers);
+                BindPrimaryModuleFieldValues(surveyRecord.ModuleFieldValues);
+                BindRelatedDocuments(surveyRecord.RelatedDocuments);
 
                 // When _awaitRecords is set, the offline save is left to LoadRecords so it runs
                 // after the record list exists locally.
                 if (!_awaitRecords) {
-                    await SaveAnswersOffline(recordTuple, _selectedRecord, true);
+                    await SaveAnswersOffline(surveyRecord, _selectedRecord, true);
                 }
             }
         }
@@ -997,9 +997,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             _answerCancellationTokenSource = new CancellationTokenSource();
             _answerTask = SurveyProvider.GetSurveyAnswersAsync(_survey.Id, _selectedRecord, _answerCancellationTokenSource.Token);
 
-            SurveyRecord recordTuple;
+            SurveyRecord surveyRecord;
             try {
-                recordTuple = await _answerTask;
+                surveyRecord = await _answerTask;
             } catch (TaskCanceledException) {
                 return;
             } catch (Exception e) {
@@ -1007,15 +1007,15 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 return;
             }
 
-            if (recordTuple != null) {
-                BindAnswerData(recordTuple.Answers);
-                BindPrimaryModuleFieldValues(recordTuple.ModuleFieldValues);
-                BindRelatedDocuments(recordTuple.RelatedDocuments);
+            if (surveyRecord != null) {
+                BindAnswerData(surveyRecord.Answers);
+                BindPrimaryModuleFieldValues(surveyRecord.ModuleFieldValues);
+                BindRelatedDocuments(surveyRecord.RelatedDocuments);
             }
 
             // loadRemotely is false at every call site shown here, so this always falls to the
             // else branch.
-            if ((recordTuple?.Answers == null || recordTuple.Answers.Count == 0) && _selectedRecord.Id != 0 && loadRemotely) {
+            if ((surveyRecord?.Answers == null || surveyRecord.Answers.Count == 0) && _selectedRecord.Id != 0 && loadRemotely) {
                 await LoadAnswers();
             } else {
                 _awaitRecords = false;
@@ -1219,12 +1219,12 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             if (_awaitRecords) {
                 _awaitRecords = false;
 
-                var recordTuple = new SurveyRecord {
+                var surveyRecord = new SurveyRecord {
                     Answers = _answers,
                     ModuleFieldValues = _primaryModuleFieldValues,
                     RelatedDocuments = RelatedDocuments
                 };
-                await SaveAnswersOffline(recordTuple, _selectedRecord, true);
+                await SaveAnswersOffline(surveyRecord, _selectedRecord, true);
             }
         }
 
@@ -1407,11 +1407,11 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         /// have an owner row, under the parent of their answers, else the selected parent.
         /// Returns false, with the error shown, when either write failed.
         /// </summary>
-        public async Task<bool> SaveAnswersOffline(SurveyRecord recordTuple, SurveyRecordPrimitives record, bool synced) {
+        public async Task<bool> SaveAnswersOffline(SurveyRecord surveyRecord, SurveyRecordPrimitives record, bool synced) {
             var saved = true;
             if (record.Id == 0 || record.TempId != null) {
                 try {
-                    var parentId = recordTuple.Answers?.FirstOrDefault(a => a.ParentId != 0)?.ParentId ?? _selectedParent.Id;
+                    var parentId = surveyRecord.Answers?.FirstOrDefault(a => a.ParentId != 0)?.ParentId ?? _selectedParent.Id;
                     await SurveyProvider.SaveSurveyRecordsAsync(new List<SurveyRecordPrimitives> { record }, _survey, parentId, false);
                 } catch (Exception e) {
                     ShowError(e);
@@ -1420,7 +1420,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
             }
 
             try {
-                await SurveyProvider.SaveSurveyAnswersAsync(recordTuple, _survey.Id, record, synced);
+                await SurveyProvider.SaveSurveyAnswersAsync(surveyRecord, _survey.Id, record, synced);
             } catch (Exception e) {
                 ShowError(e);
                 saved = false;
@@ -1570,17 +1570,17 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         /// value.
         /// </summary>
         public bool ShouldShowPrimaryModuleFieldsOnDismiss() {
-            var primaryModuleFieldVaueTrigger = _survey.ModuleFieldsShowConditionFieldId;
+            var conditionFieldId = _survey.ModuleFieldsShowConditionFieldId;
 
             var shouldShowFields = false;
             if (_survey.ShowModuleFieldsOnExit == SurveyModuleFieldsShowStatus.Always) {
                 shouldShowFields = true;
             } else if (_survey.ShowModuleFieldsOnExit == SurveyModuleFieldsShowStatus.Condition) {
-                if (_primaryModuleFieldValues != null && _primaryModuleFieldValues.ContainsKey(primaryModuleFieldVaueTrigger)) {
+                if (_primaryModuleFieldValues != null && _primaryModuleFieldValues.ContainsKey(conditionFieldId)) {
                     if (_survey.ModuleFieldsShowCondition == SurveyModuleFieldsShowCondition.EqualTo) {
-                        shouldShowFields = _primaryModuleFieldValues[primaryModuleFieldVaueTrigger] == _survey.ModuleFieldsShowConditionFieldValue;
+                        shouldShowFields = _primaryModuleFieldValues[conditionFieldId] == _survey.ModuleFieldsShowConditionFieldValue;
                     } else if (_survey.ModuleFieldsShowCondition == SurveyModuleFieldsShowCondition.NotEqualTo) {
-                        shouldShowFields = _primaryModuleFieldValues[primaryModuleFieldVaueTrigger] != _survey.ModuleFieldsShowConditionFieldValue;
+                        shouldShowFields = _primaryModuleFieldValues[conditionFieldId] != _survey.ModuleFieldsShowConditionFieldValue;
                     }
                 }
             }

@@ -15,19 +15,19 @@ namespace Obbevan.eApp.Mobile.UI.Apps
     [Activity(Theme = "@style/Theme.eApp", ParentActivity = typeof(HomeActivity))]
     public class ScanActivity : ChildActivity
     {
-        public List<QuickAction> _qa;
+        public List<QuickAction> QuickActions;
         public int Index;
-        public IEnumerable<Skin> _skins;
+        public IEnumerable<Skin> Skins;
 
         protected override void OnCreate(Bundle bundle)
         {
             base.OnCreate(bundle);
             // Read before the layout makes the fragment, which takes them in its OnCreate.
-            _qa = DrawerActivity.AppBuilders.Item3.ToList();
-            _skins = DrawerActivity.AppBuilders.Item2;
+            QuickActions = DrawerActivity.AppBuilders.Item3.ToList();
+            Skins = DrawerActivity.AppBuilders.Item2;
             Index = Intent.GetIntExtra("Index", 0);
             InflateMainView(Resource.Layout.activity_scan);
-            Title = _qa[0].QaScanCodes[Index].NAME;
+            Title = QuickActions[0].QaScanCodes[Index].NAME;
         }
     }
 }

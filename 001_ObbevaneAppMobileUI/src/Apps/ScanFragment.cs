@@ -100,11 +100,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps
         protected Skin Mobapp;
         protected MobappRecord Record;
 
-        private List<QuickAction> _qa;
+        private List<QuickAction> _quickActions;
 
         private View view;
 
-        private QuickAction.QAScanQRCode thisQR;
+        private QuickAction.QAScanQRCode _scanCode;
 
         public override void OnCreate(Bundle savedInstanceState)
         {
@@ -115,10 +115,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             // recreated.
             RetainInstance = true;            
             activity = Activity as ScanActivity;
-            _qa = activity._qa;
+            _quickActions = activity.QuickActions;
             // The scan code is always taken from the first quick action, picked by the activity's
             // Index.
-            thisQR = _qa[0].QaScanCodes[activity.Index];
+            _scanCode = _quickActions[0].QaScanCodes[activity.Index];
             SetReports();
             _scanner = new ZXing.Mobile.MobileBarcodeScanner() { BottomText = GetString(Resource.String.scan_help_message) };
         }
@@ -136,11 +136,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 
             // A "ScanCodeId" extra supplies the value directly, so the camera is skipped and the
             // record loads after a short delay.
-            string ScanId = Activity.Intent.GetStringExtra("ScanCodeId");
-            if (!string.IsNullOrWhiteSpace(ScanId) && openingScan)
+            string scanCodeId = Activity.Intent.GetStringExtra("ScanCodeId");
+            if (!string.IsNullOrWhiteSpace(scanCodeId) && openingScan)
             {
                 openingScan = false;
-                value = ScanId;
+                value = scanCodeId;
                 ShowQuickScanView();
             }
             // Buttons are built only when the activity is not changing configuration; see
@@ -162,7 +162,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
         /// </summary>
         private void SetReports()
         {
-            foreach (var qreport in thisQR.QaReports)
+            foreach (var qreport in _scanCode.QaReports)
             {
                 Report report = new Report();
                 report.Id = qreport.REPORTID;
@@ -336,10 +336,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             var cts = new CancellationTokenSource();
             // Online lookup uses PRIMARYMODULE, while the offline lookup uses SKIN, with the same
             // identifier field and value.
-            Task<MobappRecord> mr = MobappService.GetMobappByFieldValue(thisQR.PRIMARYMODULE, thisQR.IDENTIFIERFIELD, value, cts.Token);
+            Task<MobappRecord> recordTask = MobappService.GetMobappByFieldValue(_scanCode.PRIMARYMODULE, _scanCode.IDENTIFIERFIELD, value, cts.Token);
             try
             {
-                Record = await mr;
+                Record = await recordTask;
             }
             catch (TaskCanceledException) { }
             catch (WebException) { await LoadValuesOffline(value, exitIfNull); return; } // internet connection... try an offline load
@@ -350,10 +350,10 @@ namespace Obbevan.eApp.Mobile.UI.Apps
         private async Task LoadValuesOffline(string value, bool exitIfNull)
         {
             var cts = new CancellationTokenSource();
-            Task<MobappRecord> mr = MobappProvider.GetMobappByFieldValue(thisQR.SKIN, thisQR.IDENTIFIERFIELD, value, cts.Token);
+            Task<MobappRecord> recordTask = MobappProvider.GetMobappByFieldValue(_scanCode.SKIN, _scanCode.IDENTIFIERFIELD, value, cts.Token);
             try
             {
-                Record = await mr;
+                Record = await recordTask;
             }
             catch (TaskCanceledException) { }
             catch (Exception) { }
@@ -399,18 +399,18 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 FontHelper.SetFontSize(values, 3);
                 string label = "";
                 string value = "";
-                foreach (var det in thisQR.DETAILLAYOUT)
+                foreach (var detail in _scanCode.DETAILLAYOUT)
                 {
-                    if (Record.Values.ContainsKey(det.FIELDID))
+                    if (Record.Values.ContainsKey(detail.FIELDID))
                     {
-                        string val = Record.Values[det.FIELDID];
+                        string val = Record.Values[detail.FIELDID];
                         // Values stored as "key·text" show only the part after the first "·", e.g.
                         // "12·Pump A" gives "Pump A".
                         if (val.Contains('·'))
                         {
                             val = val.Split('·')[1];
                         }
-                        label += "\n" + det.LABEL + ":";
+                        label += "\n" + detail.LABEL + ":";
                         value += "\n" + val;
                     }
                 }
@@ -423,7 +423,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 skin_record_pic_offline.Visibility = ViewStates.Gone;
                 // An empty picture value shows the offline placeholder. Https pictures are fetched
                 // only when connected; any other value is read as a local file path.
-                var picString = Record.Values[thisQR.PICTUREFIELD];
+                var picString = Record.Values[_scanCode.PICTUREFIELD];
                 if (picString == "")
                 {
                     skin_record_pic.Visibility = ViewStates.Gone;
@@ -452,14 +452,14 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 
                 // The identifier field is shown as the record name, with the same "·" handling as
                 // the details.
-                string field1Value = Record.Values[thisQR.IDENTIFIERFIELD];
-                if (field1Value.Contains('·'))
+                string identifierValue = Record.Values[_scanCode.IDENTIFIERFIELD];
+                if (identifierValue.Contains('·'))
                 {
-                    field1Value = field1Value.Split('·')[1];
+                    identifierValue = identifierValue.Split('·')[1];
                 }
                 TextView skin_name = view.FindViewById(Resource.Id.skin_name) as TextView;
                 FontHelper.SetFontSize(skin_name, 0);
-                skin_name.Text = field1Value;
+                skin_name.Text = identifierValue;
             }
             else if (message)
             {
@@ -546,7 +546,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             base.OnPrepareOptionsMenu(menu);
         }
 
-        private bool first;
+        private bool _resumedBefore;
 
         /// <summary>
         /// The first resume after creation skips the sync check; later resumes run it. Either way,
@@ -557,11 +557,11 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             base.OnResume();
             if (SyncManager.IsAppSyncAvailable)
             {
-                if (first)
+                if (_resumedBefore)
                 {
                     await CheckForSync();
                 }
-                first = true;
+                _resumedBefore = true;
                 _requiresDataUpdate = false;
             }
         }
@@ -574,7 +574,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             Activity.InvalidateOptionsMenu();
 
             LinearLayout quickSkinsContainer = view.FindViewById<LinearLayout>(Resource.Id.quick_skin_container);
-            foreach (var button in thisQR.QABUTTONS)
+            foreach (var button in _scanCode.QABUTTONS)
             {
                 var skinButton = new Button(this.Context) { Id = Resource.Id.quick_skin_button, Text = button.LABEL };
                 FontHelper.SetFontSize(skinButton, 0);
@@ -587,26 +587,26 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                         // scanned record; with no record a blank form opens; otherwise a child
                         // form opens filtered by its own identifier field, or by the parent's
                         // field when none is mapped.
-                        var skin = activity._skins.FirstOrDefault(x => x.Id == button.SKINID);
-                        Intent _intent;
+                        var skin = activity.Skins.FirstOrDefault(x => x.Id == button.SKINID);
+                        Intent intent;
                         if (skin is Survey)
                         {
-                            _intent = new Intent(activity, typeof(Mobile.UI.Skins.Surveys.SurveyActivity))
-                                .PutExtra("action", 1)
+                            intent = new Intent(activity, typeof(Mobile.UI.Skins.Surveys.SurveyActivity))
+                                .PutExtra("action", (int)SkinAction.Create)
                                 .PutExtra("selectedId", 0);
                         }
-                        else if (thisQR.SKIN == button.SKINID && Record != null)
+                        else if (_scanCode.SKIN == button.SKINID && Record != null)
                         {
-                            _intent = new Intent(Activity, typeof(Skins.Mobapps.MobappActivity))
-                                .PutExtra("action", (int)2)
-                                .PutExtra("isReport", (bool)true)
+                            intent = new Intent(Activity, typeof(Skins.Mobapps.MobappActivity))
+                                .PutExtra("action", (int)SkinAction.Update)
+                                .PutExtra("isReport", true)
                                 .PutExtra("recordIds", Obbevan.eApp.Mobile.UI.Common.Parameter.Serialize(new List<int> { Record.Id }))
-                                .PutExtra("selectedFieldId", thisQR.IDENTIFIERFIELD)
+                                .PutExtra("selectedFieldId", _scanCode.IDENTIFIERFIELD)
                                 .PutExtra("selectedIndex", 0);
                         }
                         else if (Record == null)
                         {
-                            _intent = new Intent(activity, typeof(Skins.Mobapps.MobappActivity));
+                            intent = new Intent(activity, typeof(Skins.Mobapps.MobappActivity));
 
                         }
                         else
@@ -616,25 +616,25 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                             {
                                 // A missing key in CHILDIDENTIFIERFIELD throws, which selects the
                                 // fallback field.
-                                field = thisQR.CHILDIDENTIFIERFIELD[skin.Id];
+                                field = _scanCode.CHILDIDENTIFIERFIELD[skin.Id];
                             }
                             catch
                             {
-                                field = thisQR.IDENTIFIERFIELD;
+                                field = _scanCode.IDENTIFIERFIELD;
                             }
 
-                            _intent = new Intent(Activity, typeof(Skins.Mobapps.MobappActivity))
-                                .PutExtra("isReport", (bool)true)
+                            intent = new Intent(Activity, typeof(Skins.Mobapps.MobappActivity))
+                                .PutExtra("isReport", true)
                                 .PutExtra("recordIds", Obbevan.eApp.Mobile.UI.Common.Parameter.Serialize(new List<int> { Record.Id }))
                                 .PutExtra("selectedFieldId", field)
                                 .PutExtra("selectedIndex", 0)
-                                .PutExtra("action", (int)1)
+                                .PutExtra("action", (int)SkinAction.Create)
                                 .PutExtra("appId", button.APPID)
                                 .PutExtra("skin", Obbevan.eApp.Mobile.UI.Common.Parameter.Serialize(skin));
                         }
                         // appId and skin are always set here, so they override any value set
                         // above.
-                        StartActivity(_intent.PutExtra("appId", button.APPID).PutExtra("skin", Obbevan.eApp.Mobile.UI.Common.Parameter.Serialize(skin)));
+                        StartActivity(intent.PutExtra("appId", button.APPID).PutExtra("skin", Obbevan.eApp.Mobile.UI.Common.Parameter.Serialize(skin)));
                     }
                     catch { }
                 };
@@ -663,7 +663,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             {
                 try
                 {
-                    identifierString = thisQR.IDENTIFIERFIELD_LABEL + "," + Record.Values[thisQR.IDENTIFIERFIELD];
+                    identifierString = _scanCode.IDENTIFIERFIELD_LABEL + "," + Record.Values[_scanCode.IDENTIFIERFIELD];
                 }
                 catch { }
             }
@@ -674,8 +674,8 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 {
                     // appId always comes from the first report of the scan code, whichever row was
                     // tapped.
-                    QuickAction.QAReport qaReport = thisQR.QaReports[0];
-                    var skin = activity._skins.FirstOrDefault(x => x.Id == report.SkinId);
+                    QuickAction.QAReport qaReport = _scanCode.QaReports[0];
+                    var skin = activity.Skins.FirstOrDefault(x => x.Id == report.SkinId);
                     Intent intent;
                     if (skin is Survey)
                     {
@@ -685,7 +685,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                     else
                     {
                         intent = new Intent(Activity, typeof(Skins.Mobapps.MobappActivity))
-                        .PutExtra("isReport", (bool)true)
+                        .PutExtra("isReport", true)
                         .PutExtra("recordIds", Obbevan.eApp.Mobile.UI.Common.Parameter.Serialize(adapList[index].ItemKeys))
                         .PutExtra("selectedFieldId", report.SkinFieldId)
                         .PutExtra("selectedIndex", e.Index);
@@ -711,8 +711,8 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 adapList.Add(adapter);
             }
             var layoutParams = recycleList[index].LayoutParameters;
-            // The slot height is set to 160 dp in pixels; see PixelsToDp.
-            layoutParams.Height = PixelsToDp(160);
+            // The slot height is set to 160 dp in pixels; see DpToPixels.
+            layoutParams.Height = DpToPixels(160);
         }
 
         private void ResizeLastReport()
@@ -738,13 +738,13 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 
         /// <summary>
         /// Offline_Status "" means online: sync if connected, otherwise redisplay the current
-        /// record. "saving" does nothing. "offline" reloads from local data, and "first" decides
-        /// whether a missing record closes the screen.
+        /// record. "saving" does nothing. "offline" reloads from local data, and _resumedBefore
+        /// decides whether a missing record closes the screen.
         /// </summary>
         private async Task CheckForSync(bool showMessage = false)
         {
-            var oMgr = OfflineManager.Offline_Status; // reduce queries
-            if (oMgr == "")
+            var offlineStatus = OfflineManager.Offline_Status; // reduce queries
+            if (offlineStatus == "")
             {
                 if (IsConnected)
                 {
@@ -755,14 +755,14 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                     ShowPage(false);
                 }
             }
-            else if (oMgr == "saving")
+            else if (offlineStatus == "saving")
             {
             }
-            else if (oMgr == "offline")
+            else if (offlineStatus == "offline")
             {
                 if (showMessage)
                     ShowError("Cannot sync while offline");
-                await LoadValuesOffline(value, first);
+                await LoadValuesOffline(value, _resumedBefore);
             }
         }
 
@@ -808,9 +808,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps
         /// <summary>
         /// Treats the argument as dp and returns pixels, e.g. 160 at density 3.0 gives 480.
         /// </summary>
-        private int PixelsToDp(int pixels)
+        private int DpToPixels(int dp)
         {
-            return (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, pixels, Resources.DisplayMetrics);
+            return (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, dp, Resources.DisplayMetrics);
         }
 
         public override void OnHiddenChanged(bool hidden)

@@ -893,9 +893,9 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
         }
 
         private void ShowMoreMenu(IMenuItem item) {
-            var moreMenuActionView = new int[2];
+            var actionViewLocation = new int[2];
             var actionView = Activity.FindViewById(item.ItemId);
-            actionView.GetLocationInWindow(moreMenuActionView);
+            actionView.GetLocationInWindow(actionViewLocation);
 
             // A base margin of 4dp in pixels, used when the centering margin below comes to zero.
             var margin = (int) (4 * Resources.DisplayMetrics.Density);
@@ -912,7 +912,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps {
 
             _moreMenu.AnchorView = actionView;
             // Right-aligns the popup with the fragment's right edge, inset by the margin.
-            _moreMenu.HorizontalOffset = View.Right - moreMenuActionView[0] - moreMenuWidth - (horizontalMargin == 0 ? margin : horizontalMargin);
+            _moreMenu.HorizontalOffset = View.Right - actionViewLocation[0] - moreMenuWidth - (horizontalMargin == 0 ? margin : horizontalMargin);
             _moreMenu.VerticalOffset = (-actionView.Height) - verticalMargin;
 
             var maxHeight = View.Bottom + verticalMargin;

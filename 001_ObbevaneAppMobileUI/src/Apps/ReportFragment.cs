@@ -643,7 +643,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 			_reportAdapter.NotifyDataSetChanged();
 
 			bool saved = false;
-			var owners = new List<Task>();
+			var taskList = new List<Task>();
 
 			try
 			{
@@ -724,23 +724,23 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 
 				if (skinTuple.OwnerItems != null)
 				{
-					owners.AddRange(skinTuple.OwnerItems.Select(list => SurveyProvider.SaveOwnerItemsAsync(list.Value, skin.Id)));
+					taskList.AddRange(skinTuple.OwnerItems.Select(list => SurveyProvider.SaveOwnerItemsAsync(list.Value, skin.Id)));
 				}
 
 				if (skinTuple.ReferenceItems != null)
 				{
-					owners.AddRange(skinTuple.ReferenceItems.Select(list => SurveyProvider.SaveReferenceItemsAsync(list.Value, skin.Id, list.Key)));
+					taskList.AddRange(skinTuple.ReferenceItems.Select(list => SurveyProvider.SaveReferenceItemsAsync(list.Value, skin.Id, list.Key)));
 				}
 
 				if (skinTuple.RelationshipItems != null)
 				{
-					owners.AddRange(skinTuple.RelationshipItems.Select(list => SurveyProvider.SaveRelationshipItemsAsync(list.Value, skinTuple.Skin.Id, list.Key)));
+					taskList.AddRange(skinTuple.RelationshipItems.Select(list => SurveyProvider.SaveRelationshipItemsAsync(list.Value, skinTuple.Skin.Id, list.Key)));
 				}
 
 				// Owner, reference and relationship lists and the cached flag are saved at the
 				// same time. The row counts as cached only after all of them finish.
-				owners.Add(SurveyProvider.UpdateSkinAsCachedAsync(skin.Id));
-				await Task.WhenAll(owners);
+				taskList.Add(SurveyProvider.UpdateSkinAsCachedAsync(skin.Id));
+				await Task.WhenAll(taskList);
 
 				if (saved)
 				{
@@ -797,7 +797,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 			.PutExtra("skin", Parameter.Serialize(skin));
 			
 			// The result comes back to OnActivityResult and sets _requiresDataUpdate.
-			StartActivityForResult(intent, (int)SkinRequestCode);
+			StartActivityForResult(intent, SkinRequestCode);
 		}
 
         private void ShowMoreMenu(IMenuItem item)
@@ -817,7 +817,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 
             // getSupportActionBarSize not available until API 21- use themeAttributes approach instead
             var typedValue = new TypedValue();
-            int verticallyCenterAnchor = Resources.GetDimensionPixelSize(Resource.Dimension.popup_window_width);
+            int popupWidth = Resources.GetDimensionPixelSize(Resource.Dimension.popup_window_width);
 
             if (Activity.Theme.ResolveAttribute(Android.Resource.Attribute.ActionBarSize, typedValue, true))
             {
@@ -830,7 +830,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             int totalHeight = (displayAbove ? (padding * 2) : 0);
 
             _moreMenu.AnchorView = moreMenu;
-            _moreMenu.HorizontalOffset = View.Right - location[0] - verticallyCenterAnchor - (padding == 0 ? paddingUnit : padding);
+            _moreMenu.HorizontalOffset = View.Right - location[0] - popupWidth - (padding == 0 ? paddingUnit : padding);
 
             _moreMenu.VerticalOffset = (-moreMenu.Height - totalHeight);
             var popupBottom = ((View.Bottom + totalHeight));
@@ -842,7 +842,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 _moreMenu.Height = popupBottom;
             }
 
-            _moreMenu.SetContentWidth(verticallyCenterAnchor);
+            _moreMenu.SetContentWidth(popupWidth);
 
             _moreMenu.Show();
         }
@@ -892,12 +892,12 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             Toast toast = Toast.MakeText(Activity, Resource.String.toastSyncing, ToastLength.Long);
             toast.Show();
 
-            var _newinfo = new DataLogInfo(Context, AppService);
-            string globalsettings = _newinfo.ToXML();
+            var dataLogInfo = new DataLogInfo(Context, AppService);
+            string appSyncData = dataLogInfo.ToXML();
 
             // This sentinel string from DataLogInfo aborts the sync. In that case the toast stays
             // up until its own timeout.
-            if (globalsettings == "No Connection")
+            if (appSyncData == "No Connection")
             {
                 return;
             }
@@ -905,7 +905,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             // Set before the sync so that an interrupted sync still causes a refresh on the next
             // resume. It is cleared only after a sync and reload both succeed.
             _requiresDataUpdate = true;
-            _syncTask = SyncManager.SyncApp(globalsettings, _appId, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
+            _syncTask = SyncManager.SyncApp(appSyncData, _appId, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
 
             try
             {

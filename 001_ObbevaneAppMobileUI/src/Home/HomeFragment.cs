@@ -305,7 +305,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
                     if (skin is Survey)
                     {
                         intent = new Intent(Activity, typeof(SurveyActivity))
-                            .PutExtra("action", 1)
+                            .PutExtra("action", (int)SkinAction.Create)
                             .PutExtra("selectedId", 0);
                     }
                     else

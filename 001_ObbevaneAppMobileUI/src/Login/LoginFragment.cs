@@ -134,8 +134,8 @@ namespace Obbevan.eApp.Mobile.UI.Login
             _userNameField = view.FindViewById<EditText>(Resource.Id.fieldUserName);
             _userNameField.TextChanged += OnInputFieldTextChanged;
 
-            Button _forgotPassword = view.FindViewById<Button>(Resource.Id.buttonForgot);
-            _forgotPassword.Click += (a, b) =>
+            Button forgotPasswordButton = view.FindViewById<Button>(Resource.Id.buttonForgot);
+            forgotPasswordButton.Click += (a, b) =>
             {
                 string uri = System.Uri.UnescapeDataString("http://login.example/lb/ResetPassword.aspx");
                 Android.Net.Uri url = Android.Net.Uri.Parse(uri);

@@ -17,7 +17,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
     public class DatePickerFragment : BaseDialogFragment
     {
         private Button DateButton;
-        private DateTime Datedate;
+        private DateTime _selectedDate;
         public static Button FromButton;
         private NumberPicker hours;
         private NumberPicker minutes;
@@ -42,7 +42,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
             DateButton = view.FindViewById<Button>(Resource.Id.date1);
             DateButton.Click += (a, b) =>
                                 {
-                                    var newFragment = new DatePickerFragment2();
+                                    var newFragment = new DateDialogFragment();
 
                                     // The bundle never carries "dateTime", so the date sub-picker
                                     // always opens on today.
@@ -55,13 +55,13 @@ namespace Obbevan.eApp.Mobile.UI.Skins
             try
             {
                 d = DateTime.Parse(FromButton.Text);
-                Datedate = d;
+                _selectedDate = d;
                 DateButton.Text = $"{d.Month}/{d.Day}/{d.Year}";
             }
             catch
             {
                 d = DateTime.Now;
-                Datedate = d;
+                _selectedDate = d;
                 DateButton.Text = $"{d.Month}/{d.Day}/{d.Year}";
             }
 
@@ -117,9 +117,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         public override void OnDestroy()
         {
             base.OnDestroy();
-            int year = Datedate.Year;
-            int month = Datedate.Month;
-            int day = Datedate.Day;
+            int year = _selectedDate.Year;
+            int month = _selectedDate.Month;
+            int day = _selectedDate.Day;
             int hour = 0;
             // Converts back to 24-hour: 12 AM becomes 0, 12 PM becomes 12, 3 PM becomes 15.
             if (AM.Alpha == 1.0f)
@@ -154,10 +154,10 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         private void SetDate(DateTime date)
         {
             DateButton.Text = $"{date.Month}/{date.Day}/{date.Year}";
-            Datedate = date;
+            _selectedDate = date;
         }
 
-        class DatePickerFragment2 : BaseDialogFragment
+        class DateDialogFragment : BaseDialogFragment
         {
             public Action<DateTime> DoneCallback;
 

@@ -34,7 +34,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         static TextView TimerLabel = null;
         public static FormAdapter FA = null;
         static bool HideTimer = false;
-        public static DateTime ST;
+        public static DateTime ResumedStartTime;
         
         public override void OnActivityCreated(Bundle savedInstanceState)
         {
@@ -164,7 +164,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                 // Resetting to the default DateTime clears any start left over from a previous
                 // dialog before the Start handler sets it again.
                 FA.StartingTime = new DateTime();
-                var sv = "";
+                var newEntry = "";
                 string value = FA.GetFieldValue("_timer", Position);
                 start.Click += (a, b) => {
                     if (start.Text == "Start")
@@ -172,7 +172,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                         FA.TimerRunning = true;
                         value = FA.GetFieldValue("_timer", Position);
                         if (value == null) value = "";
-                        sv = "";
+                        newEntry = "";
                         var update = false;
                         if (value.Contains("|||") == true)
                         {
@@ -183,13 +183,13 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                             // '|' is parsed. This makes elapsed time count from the stored start
                             // rather than from when the dialog was reopened.
                             FA.StartingTime = DateTime.Parse(all.Last().Replace("¬", "").Split('|')[0]);
-                            ST = FA.StartingTime;
+                            ResumedStartTime = FA.StartingTime;
                         }
                         else {
                             FA.StartingTime = DateTime.Now;
-                            sv = "·" + FA.StartingTime.ToString("yyyy-MM-dd HH:mm:ss") + "|||" + TIMERSETTINGS.DescriptionValue;
+                            newEntry = "·" + FA.StartingTime.ToString("yyyy-MM-dd HH:mm:ss") + "|||" + TIMERSETTINGS.DescriptionValue;
                         }
-                        var add = value + sv;
+                        var add = value + newEntry;
                         // A '¬' is written only when the field has none yet, so it marks the first
                         // entry written into the field. When resuming, the last segment is
                         // prefixed with '¬' in place and nothing new is appended.
@@ -207,7 +207,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                                 add = value;
                             }
                             else {
-                                add = value + "·¬" + sv;
+                                add = value + "·¬" + newEntry;
                             }
                         }
                         FA.SetFieldValue(add, Position);
@@ -217,14 +217,14 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                     }
                     else {
                         FA.TimerRunning = false;
-                        var y = DateTime.Now;
+                        var stopTime = DateTime.Now;
                         value = FA.GetFieldValue("_timer", Position);
-                        var ts = y - FA.StartingTime;
+                        var ts = stopTime - FA.StartingTime;
                         // Closes the open entry by turning "|||" into "|end|seconds|", which keeps
                         // the description after it. For example, a start at 10:00:00 and a stop at
                         // 10:01:30.6 produce "|…10:01:30|90|". Every "|||" in the field is
                         // rewritten, so at most one entry should be open when Stop is pressed.
-                        value = value.Replace("|||", "|" + y.ToString("yyyy-MM-dd HH:mm:ss") + "|" + ts.TotalSeconds.ToString().Split('.')[0] + "|");
+                        value = value.Replace("|||", "|" + stopTime.ToString("yyyy-MM-dd HH:mm:ss") + "|" + ts.TotalSeconds.ToString().Split('.')[0] + "|");
                         TIMERSETTINGS.DescriptionValue = "";
                         FA.SetFieldValue(value, Position);
                         start.Text = "Start";
@@ -413,13 +413,13 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                 }
 
                 saveHour.Click += (a, b) => {
-                    Double dou = 0;
-                    if (Double.TryParse(hour.Text, out dou))
+                    Double hoursBack = 0;
+                    if (Double.TryParse(hour.Text, out hoursBack))
                     {
                         DateTime endDate = DateTime.Now;
                         // The start is computed backwards from now. For example, 1.5 hours entered
                         // at 12:00 gives 10:30 to 12:00, stored as 5400 seconds.
-                        DateTime startDate = endDate.AddHours(-dou);
+                        DateTime startDate = endDate.AddHours(-hoursBack);
                         var ta = endDate - startDate;
                         var str = "";
                         // Convert.ToInt32 rounds and throws OverflowException past int range. That
@@ -582,9 +582,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins
             if (value == null) value = "";
             if (value.Contains("|||"))
             {
-                var x = value.Split(new string[] { "|||" }, StringSplitOptions.None);
-                string start = x[0];
-                string end = x[1];
+                var parts = value.Split(new string[] { "|||" }, StringSplitOptions.None);
+                string start = parts[0];
+                string end = parts[1];
                 value = start + "|||" + val;
                 FA.SetFieldValue(value, Position);
             }
@@ -598,20 +598,20 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         string Time()
         {
             string time = "00:00:00";
-            if (ST != DateTime.MinValue)
+            if (ResumedStartTime != DateTime.MinValue)
             {
-                time = (DateTime.Now - ST).ToString();
+                time = (DateTime.Now - ResumedStartTime).ToString();
             }
             else {
                 time = stopWatch.Elapsed.ToString();
             }
-            var at = time.Split('.');
-            if (at.Length > 2)
+            var parts = time.Split('.');
+            if (parts.Length > 2)
             {
-                time = at[0] + "." + at[1];
+                time = parts[0] + "." + parts[1];
             }
             else {
-                time = at[0];
+                time = parts[0];
             }
             return time;
         }
@@ -632,7 +632,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
             else
             {
                 stopWatch.Reset();
-                ST = new DateTime();
+                ResumedStartTime = new DateTime();
                 TimerLabel.Text = Time();
             }
         }

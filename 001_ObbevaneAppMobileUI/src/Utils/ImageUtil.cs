@@ -238,10 +238,10 @@ namespace Obbevan.eApp.Mobile.UI.Utils
                                 {
                                     using (var stream = new FileStream(path, FileMode.Create))
                                     {
-                                        var formt = path.ToLowerInvariant().EndsWith(".png")
+                                        var format = path.ToLowerInvariant().EndsWith(".png")
                                                         ? Bitmap.CompressFormat.Png
                                                         : Bitmap.CompressFormat.Jpeg;
-                                        await bitmap.CompressAsync(formt, 60, stream);
+                                        await bitmap.CompressAsync(format, 60, stream);
                                         bitmap.Dispose();
                                         bitmap = null;
                                         GC.Collect();

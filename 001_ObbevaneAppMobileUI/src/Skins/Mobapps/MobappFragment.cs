@@ -26,9 +26,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
 		private CancellationTokenSource _loadValuesCancellationTokenSource;
 		private Task<MobappRecord> _loadValuesTask;
 		private string _selectedFieldId;
-        private RelationshipItem relitem;
+        private RelationshipItem relationshipItem;
         private bool fromReport;
-        private bool rotate;
+        private bool loaded;
         public MobappFragment()
         {
             
@@ -38,9 +38,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
         /// When true, the records to show are read from the activity intent on first creation
         /// instead of starting with an empty list.
         /// </summary>
-        public MobappFragment(bool v)
+        public MobappFragment(bool fromReport)
         {
-            this.fromReport = v;
+            this.fromReport = fromReport;
         }
         public override async void OnActivityCreated(Bundle savedInstanceState)
 		{
@@ -53,9 +53,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
             }
             // OnActivityCreated runs again after rotation; this flag makes the intent parsing and
             // loading run only once per instance.
-            if (rotate == false)
+            if (loaded == false)
             {
-                rotate = true;
+                loaded = true;
                 if (fromReport)
                 {
                     _action = (SkinAction)Activity.Intent.GetIntExtra("action", 0);
@@ -159,9 +159,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
 				});
                 // New records opened from a report carry the last fetched relationship item in the
                 // selected field.
-                if (fromReport && relitem != null && !string.IsNullOrEmpty(_selectedFieldId))
+                if (fromReport && relationshipItem != null && !string.IsNullOrEmpty(_selectedFieldId))
                 {
-                    Records.Last().Values[_selectedFieldId] = relitem.ToString();
+                    Records.Last().Values[_selectedFieldId] = relationshipItem.ToString();
                 }
                 if (SelectedIndex > 0)
 				{
@@ -292,7 +292,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
 			try
 			{
 				item = await _loadSelectedItemTask;
-                relitem = item;
+                relationshipItem = item;
             }
 			catch (TaskCanceledException)
 			{
@@ -326,7 +326,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Mobapps
 			try
 			{
 				item = await _loadSelectedItemTask;
-                relitem = item;
+                relationshipItem = item;
             }
 			catch (TaskCanceledException)
 			{

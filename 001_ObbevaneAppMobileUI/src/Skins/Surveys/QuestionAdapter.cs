@@ -28,7 +28,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         private InputMethodManager _imm;
         private FragmentActivity _activity;
         private int _selectedPosition = -1;
-        private int selectedPoz = -1;
+        private int _tappedPosition = -1;
         Dictionary<string, QuestionWebViewClient> heights = new Dictionary<string, QuestionWebViewClient>();
 
         public QuestionAdapter(Survey survey, InputMethodManager imm, FragmentActivity activity)
@@ -194,7 +194,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                     
                     // Rows other than the tapped one show links as plain underlined text; only the
                     // tapped row keeps real anchors and a colored arrow.
-                    if (selectedPoz != position)
+                    if (_tappedPosition != position)
                     {
                         webViewText = changeHTMLFormat(webViewText);
                         itemHolder.ArrowImage.SetColorFilter(Android.Graphics.Color.Gray);
@@ -375,9 +375,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                     _imm.HideSoftInputFromWindow(focusedView.WindowToken, HideSoftInputFlags.None);
                 }
             }
-            // selectedPoz is set before the first notify, so the previously selected row rebinds
+            // _tappedPosition is set before the first notify, so the previously selected row rebinds
             // with the new value and its arrow turns gray again.
-            selectedPoz = position;
+            _tappedPosition = position;
             // Notifies once for the old row and once for the new one, so both are redrawn with
             // their new highlight.
             NotifySelectedItemChanged();

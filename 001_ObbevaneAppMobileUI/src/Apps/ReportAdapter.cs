@@ -395,12 +395,12 @@ namespace Obbevan.eApp.Mobile.UI.Apps
             _cancellationTokenSource?.Cancel();
             _cancellationTokenSource = new CancellationTokenSource();
             var filters = GetFilterValues();
-            bool saveit = true;
+            bool saveReportSet = true;
             // Filtered remote results are not saved, so the offline copy keeps only unfiltered
             // pages. All-empty filter values count as no filter.
             if (HasFilters && !(string.IsNullOrEmpty(filters?.First()) && string.IsNullOrEmpty(filters?.Last())))
             {
-                saveit = false;
+                saveReportSet = false;
             _task = _appService.GetReportSetFilteredAsync(_report.Id, filters.First(), filters.Last(),
                     _cancellationTokenSource.Token);
             }
@@ -431,7 +431,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
 
             try
             {
-                if (saveit)
+                if (saveReportSet)
                     await _appProvider.SaveReportSetXMLAsync(_report.Id, reports.XML, startIndex);
             }
             catch (Exception)
@@ -500,7 +500,7 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 try
                 {
                     var list = reports.Values;
-                    List<Dictionary<string, string>> newlist = new List<Dictionary<string, string>>();
+                    List<Dictionary<string, string>> matchingRows = new List<Dictionary<string, string>>();
                     var scanSortColumn = ScanSortVals.Split(',')[0];
                     var scanSortValue = ScanSortVals.Split(',')[1];
                     foreach (var row in list)
@@ -511,18 +511,18 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                             if (strippedKey == scanSortColumn)
                             {
                                 var value = row[key];
-                                var svv = scanSortValue;
+                                var wantedValue = scanSortValue;
                                 if (scanSortValue.Contains("·"))
-                                    svv = scanSortValue.Split('·')[1];
-                                if (value == svv)
-                                    newlist.Add(row);
+                                    wantedValue = scanSortValue.Split('·')[1];
+                                if (value == wantedValue)
+                                    matchingRows.Add(row);
                             }
                         }                            
                     }
-                    reports.Values = newlist;
+                    reports.Values = matchingRows;
                     // The total is reset to the filtered count, so a filtered page reads as
                     // complete and no further pages load.
-                    reports.TotalItemCount = newlist.Count();
+                    reports.TotalItemCount = matchingRows.Count();
                 }
                 catch
                 { }
@@ -555,12 +555,12 @@ namespace Obbevan.eApp.Mobile.UI.Apps
                 case ReportColumnDataType.Date:
                     // Parsing and display use the device's current culture. The result is "--"
                     // only when the short date renders exactly as "1/1/1900".
-                    string retvals = DateTime.TryParse(value, out var result) ? result.ToShortDateString() : string.Empty;
-                    if (retvals == "1/1/1900")
+                    string text = DateTime.TryParse(value, out var result) ? result.ToShortDateString() : string.Empty;
+                    if (text == "1/1/1900")
                     {
-                        retvals = "--";
+                        text = "--";
                     }
-                    return retvals;
+                    return text;
                 case ReportColumnDataType.Number:
                     // Numbers are shown in invariant form, so the decimal separator is always '.'.
                     return float.TryParse(value, out var result2)

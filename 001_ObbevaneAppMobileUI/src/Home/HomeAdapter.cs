@@ -115,13 +115,13 @@ namespace Obbevan.eApp.Mobile.UI.Home
             // Row positions are offset by one because position 0 is the header.
             AppInfo app = _apps[position - 1];
 
-            var holder2 = holder as ItemViewHolder;
+            var itemHolder = holder as ItemViewHolder;
 
-            holder2.DescriptionText.Text = app.Description;
-            holder2.TitleButton.Text = app.Name;
+            itemHolder.DescriptionText.Text = app.Description;
+            itemHolder.TitleButton.Text = app.Name;
             // The top byte is forced to 0xFF so the app colour is always fully opaque; a value
             // stored without alpha would otherwise draw transparent.
-            holder2.TitleLayout.SetBackgroundColor(new Color(unchecked((int) 0xFF000000 | app.Color)));
+            itemHolder.TitleLayout.SetBackgroundColor(new Color(unchecked((int) 0xFF000000 | app.Color)));
 
             // Per app, the priority is: sync progress, then an unsynced record count, then the
             // "none" state. An app missing from both dictionaries shows as nothing to upload.
@@ -130,19 +130,19 @@ namespace Obbevan.eApp.Mobile.UI.Home
             if (_completedRecordsPerApp != null && _completedRecordsPerApp.ContainsKey(app.Id)) {
                 short completed = _completedRecordsPerApp[app.Id];
                 short total = _totalRecordsPerApp[app.Id];
-                holder2.DataProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardDownloadDataProgress), Math.Min(completed + 1, total), total);
-                holder2.DataProgress.Progress = (int) Math.Round((total != 0 ? (float) completed / total : 0 ) * 100);
-                SetProgressBarColor(holder2.DataProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorPrimary)));
+                itemHolder.DataProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardDownloadDataProgress), Math.Min(completed + 1, total), total);
+                itemHolder.DataProgress.Progress = (int) Math.Round((total != 0 ? (float) completed / total : 0 ) * 100);
+                SetProgressBarColor(itemHolder.DataProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorPrimary)));
             }
             else if (_unsyncedRecordCountPerApp != null && _unsyncedRecordCountPerApp.ContainsKey(app.Id)) {
-                holder2.DataProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardUploadDataRequired), _unsyncedRecordCountPerApp[app.Id], _unsyncedRecordCountPerApp[app.Id] > 1 ? "s" : string.Empty);
-                holder2.DataProgress.Progress = 100;
-                SetProgressBarColor(holder2.DataProgress, Color.Red);
+                itemHolder.DataProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardUploadDataRequired), _unsyncedRecordCountPerApp[app.Id], _unsyncedRecordCountPerApp[app.Id] > 1 ? "s" : string.Empty);
+                itemHolder.DataProgress.Progress = 100;
+                SetProgressBarColor(itemHolder.DataProgress, Color.Red);
             }
             else {
-                holder2.DataProgressText.Text = _context.Resources.GetString(Resource.String.DashboardUploadDataNone);
-                holder2.DataProgress.Progress = 100;
-                SetProgressBarColor(holder2.DataProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorOrange)));
+                itemHolder.DataProgressText.Text = _context.Resources.GetString(Resource.String.DashboardUploadDataNone);
+                itemHolder.DataProgress.Progress = 100;
+                SetProgressBarColor(itemHolder.DataProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorOrange)));
             }
 
             // The media line follows the same three-way priority as the record line above, using
@@ -150,19 +150,19 @@ namespace Obbevan.eApp.Mobile.UI.Home
             if (_completedMediaPerApp != null && _completedMediaPerApp.ContainsKey(app.Id)) {
                 short completed = _completedMediaPerApp[app.Id];
                 short total = _totalMediaPerApp[app.Id];
-                holder2.MediaProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardDownloadMediaProgress), Math.Min(completed + 1, total), total);
-                holder2.MediaProgress.Progress = (int) Math.Round((total != 0 ? (float) completed / total : 0) * 100);
-                SetProgressBarColor(holder2.MediaProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorPrimary)));
+                itemHolder.MediaProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardDownloadMediaProgress), Math.Min(completed + 1, total), total);
+                itemHolder.MediaProgress.Progress = (int) Math.Round((total != 0 ? (float) completed / total : 0) * 100);
+                SetProgressBarColor(itemHolder.MediaProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorPrimary)));
             }
             else if (_unsyncedMediaCountPerApp != null && _unsyncedMediaCountPerApp.ContainsKey(app.Id)) {
-                holder2.MediaProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardUploadMediaRequired), _unsyncedMediaCountPerApp[app.Id], _unsyncedMediaCountPerApp[app.Id] > 1 ? "s" : string.Empty);
-                holder2.MediaProgress.Progress = 100;
-                SetProgressBarColor(holder2.MediaProgress, Color.Red);
+                itemHolder.MediaProgressText.Text = string.Format(_context.Resources.GetString(Resource.String.DashboardUploadMediaRequired), _unsyncedMediaCountPerApp[app.Id], _unsyncedMediaCountPerApp[app.Id] > 1 ? "s" : string.Empty);
+                itemHolder.MediaProgress.Progress = 100;
+                SetProgressBarColor(itemHolder.MediaProgress, Color.Red);
             }
             else {
-                holder2.MediaProgressText.Text = _context.Resources.GetString(Resource.String.DashboardUploadMediaNone);
-                holder2.MediaProgress.Progress = 100;
-                SetProgressBarColor(holder2.MediaProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorOrange)));
+                itemHolder.MediaProgressText.Text = _context.Resources.GetString(Resource.String.DashboardUploadMediaNone);
+                itemHolder.MediaProgress.Progress = 100;
+                SetProgressBarColor(itemHolder.MediaProgress, new Color(ContextCompat.GetColor(_context, Resource.Color.colorOrange)));
             }
         }
 

@@ -368,7 +368,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                     break;
                 case FieldType.Timer:
                     // TimerDialogFragment works on its statics, set before it shows.
-                    TimerDialogFragment.FA = this;
+                    TimerDialogFragment.FormAdapter = this;
                     TimerDialogFragment.Position = position;
                     TimerDialogFragment.TIMERSETTINGS = TimerSettingsOf(field);
                     TimerDialogFragment.value = GetFieldValue(TimerFieldId, position);

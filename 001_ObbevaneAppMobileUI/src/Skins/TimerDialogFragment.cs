@@ -32,7 +32,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         public static TimerSettings TIMERSETTINGS = null;
         static Stopwatch stopWatch = new Stopwatch();
         static TextView TimerLabel = null;
-        public static FormAdapter FA = null;
+        public static FormAdapter FormAdapter = null;
         static bool HideTimer = false;
         public static DateTime ResumedStartTime;
         
@@ -106,7 +106,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                 hourlyView.Visibility = ViewStates.Visible;
             };
 
-            var val = FA.GetFieldValue("_timer", Position);
+            var val = FormAdapter.GetFieldValue("_timer", Position);
             if (val == null) val = "";
             // An open entry ("|||") keeps the timer page available even when timers are turned
             // off, so that the entry can still be stopped. After the stop, the dialog moves to
@@ -163,14 +163,14 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                 var start = v.FindViewById<Button>(Resource.Id.startTimer);
                 // Resetting to the default DateTime clears any start left over from a previous
                 // dialog before the Start handler sets it again.
-                FA.StartingTime = new DateTime();
+                FormAdapter.StartingTime = new DateTime();
                 var newEntry = "";
-                string value = FA.GetFieldValue("_timer", Position);
+                string value = FormAdapter.GetFieldValue("_timer", Position);
                 start.Click += (a, b) => {
                     if (start.Text == "Start")
                     {
-                        FA.TimerRunning = true;
-                        value = FA.GetFieldValue("_timer", Position);
+                        FormAdapter.TimerRunning = true;
+                        value = FormAdapter.GetFieldValue("_timer", Position);
                         if (value == null) value = "";
                         newEntry = "";
                         var update = false;
@@ -182,12 +182,12 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                             // segment: the '¬' marker is stripped and the text before the first
                             // '|' is parsed. This makes elapsed time count from the stored start
                             // rather than from when the dialog was reopened.
-                            FA.StartingTime = DateTime.Parse(all.Last().Replace("¬", "").Split('|')[0]);
-                            ResumedStartTime = FA.StartingTime;
+                            FormAdapter.StartingTime = DateTime.Parse(all.Last().Replace("¬", "").Split('|')[0]);
+                            ResumedStartTime = FormAdapter.StartingTime;
                         }
                         else {
-                            FA.StartingTime = DateTime.Now;
-                            newEntry = "·" + FA.StartingTime.ToString("yyyy-MM-dd HH:mm:ss") + "|||" + TIMERSETTINGS.DescriptionValue;
+                            FormAdapter.StartingTime = DateTime.Now;
+                            newEntry = "·" + FormAdapter.StartingTime.ToString("yyyy-MM-dd HH:mm:ss") + "|||" + TIMERSETTINGS.DescriptionValue;
                         }
                         var add = value + newEntry;
                         // A '¬' is written only when the field has none yet, so it marks the first
@@ -210,23 +210,23 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                                 add = value + "·¬" + newEntry;
                             }
                         }
-                        FA.SetFieldValue(add, Position);
+                        FormAdapter.SetFieldValue(add, Position);
                         start.Text = "Stop";
                         stopWatch.Start();
                         UpdateTimer();
                     }
                     else {
-                        FA.TimerRunning = false;
+                        FormAdapter.TimerRunning = false;
                         var stopTime = DateTime.Now;
-                        value = FA.GetFieldValue("_timer", Position);
-                        var ts = stopTime - FA.StartingTime;
+                        value = FormAdapter.GetFieldValue("_timer", Position);
+                        var ts = stopTime - FormAdapter.StartingTime;
                         // Closes the open entry by turning "|||" into "|end|seconds|", which keeps
                         // the description after it. For example, a start at 10:00:00 and a stop at
                         // 10:01:30.6 produce "|…10:01:30|90|". Every "|||" in the field is
                         // rewritten, so at most one entry should be open when Stop is pressed.
                         value = value.Replace("|||", "|" + stopTime.ToString("yyyy-MM-dd HH:mm:ss") + "|" + ts.TotalSeconds.ToString().Split('.')[0] + "|");
                         TIMERSETTINGS.DescriptionValue = "";
-                        FA.SetFieldValue(value, Position);
+                        FormAdapter.SetFieldValue(value, Position);
                         start.Text = "Start";
                         stopWatch.Stop();
                         // Once a forced-visible timer is stopped, the dialog switches to the first
@@ -355,14 +355,14 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                         // The description is consumed by this entry, so the next entry starts
                         // without one.
                         TIMERSETTINGS.DescriptionValue = "";
-                        var value = FA.GetFieldValue("_timer", Position);
+                        var value = FormAdapter.GetFieldValue("_timer", Position);
                         if (value == null) value = "";
                         string add = value + "·" + str;
                         if (value.Contains('¬') == false)
                         {
                             add = value + "·¬" + str;
                         }
-                        FA.SetFieldValue(add, Position);
+                        FormAdapter.SetFieldValue(add, Position);
                     }
                     else
                     {
@@ -427,14 +427,14 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                         int toSeconds = Convert.ToInt32(ta.TotalSeconds);
                         str = startDate.ToString("yyyy-MM-dd HH:mm:ss") + "|" + endDate.ToString("yyyy-MM-dd HH:mm:ss") + "|" + toSeconds.ToString() + "|" + TIMERSETTINGS.DescriptionValue;
                         TIMERSETTINGS.DescriptionValue = "";
-                        var value = FA.GetFieldValue("_timer", Position);
+                        var value = FormAdapter.GetFieldValue("_timer", Position);
                         if (value == null) value = "";
                         string add = value + "·" + str;
                         if (value.Contains('¬') == false)
                         {
                             add = value + "·¬" + str;
                         }
-                        FA.SetFieldValue(add, Position);
+                        FormAdapter.SetFieldValue(add, Position);
                         hour.Text = "";
                     }
                     else {
@@ -516,14 +516,14 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                         string str = "";
                         str = startDate.ToString("yyyy-MM-dd HH:mm:ss") + "|" + endDate.ToString("yyyy-MM-dd HH:mm:ss") + "|" + ta.TotalSeconds.ToString() + "|" + TIMERSETTINGS.DescriptionValue;
                         TIMERSETTINGS.DescriptionValue = "";
-                        var value = FA.GetFieldValue("_timer", Position);
+                        var value = FormAdapter.GetFieldValue("_timer", Position);
                         if (value == null) value = "";
                         string add = value + "·" + str;
                         if (value.Contains('¬') == false)
                         {
                             add = value + "·¬" + str;
                         }
-                        FA.SetFieldValue(add, Position);
+                        FormAdapter.SetFieldValue(add, Position);
                     }
                     else
                     {
@@ -578,7 +578,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
         void SetDescription(string val)
         {
             TIMERSETTINGS.DescriptionValue = val;
-            var value = FA.GetFieldValue("_timer", Position);
+            var value = FormAdapter.GetFieldValue("_timer", Position);
             if (value == null) value = "";
             if (value.Contains("|||"))
             {
@@ -586,7 +586,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins
                 string start = parts[0];
                 string end = parts[1];
                 value = start + "|||" + val;
-                FA.SetFieldValue(value, Position);
+                FormAdapter.SetFieldValue(value, Position);
             }
         }
         /// <summary>

@@ -111,7 +111,7 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
         /// is recreated.
         /// </summary>
         bool runFirstTime = true;
-        bool notrotate = true;
+        bool moduleFieldsPromptPending = true;
         /// <summary>
         /// Runs again after each configuration change. Fields kept from the retained instance
         /// decide whether data is loaded fresh (_parents null) or only rebound to the new views.
@@ -178,9 +178,9 @@ namespace Obbevan.eApp.Mobile.UI.Skins.Surveys
                 }
             }
 
-            if (_survey.Type == SkinType.Interactive && _survey.ShowModuleFieldsOnEnter == SurveyModuleFieldsShowStatus.Always && notrotate)
+            if (_survey.Type == SkinType.Interactive && _survey.ShowModuleFieldsOnEnter == SurveyModuleFieldsShowStatus.Always && moduleFieldsPromptPending)
             {
-                notrotate = false;
+                moduleFieldsPromptPending = false;
                 if (string.IsNullOrEmpty(_survey.ModuleFieldsMessageOnEnter)) {
                     ShowPrimaryModuleFields();
                 } else {

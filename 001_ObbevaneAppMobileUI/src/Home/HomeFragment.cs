@@ -83,7 +83,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
         /// </summary>
         private bool _openRecoveringRecords;
         public LinearLayout _noNetworkRedBar;
-        private NoNetworkBar NNB;
+        private NoNetworkBar _noNetworkBar;
 
         public override async void OnActivityCreated(Bundle savedInstanceState)
         {
@@ -93,8 +93,8 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             try
             {
-                var variable = await AppProvider.GetSettings();
-                SettingsManager.ProcessSettings(variable);
+                var settings = await AppProvider.GetSettings();
+                SettingsManager.ProcessSettings(settings);
             }
             catch
             {
@@ -109,7 +109,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
             {
                 // While saving is still under way, only the progress view is shown; apps are not
                 // loaded until the status changes.
-                progress_percentage.Text = Caching.PERC;
+                progress_percentage.Text = Caching.Percentage;
                 ShowProgress();
             }
             else
@@ -118,8 +118,8 @@ namespace Obbevan.eApp.Mobile.UI.Home
                 {
                     ShowProgress();
                 }
-                var offlineSatus = await AppProvider.GetOfflineStatus();
-                OfflineManager.Offline_Status = offlineSatus;
+                var offlineStatus = await AppProvider.GetOfflineStatus();
+                OfflineManager.Offline_Status = offlineStatus;
                 if (OfflineManager.Offline_Status == "offline")
                 {
                     Toast.MakeText(Activity, "You are offline", ToastLength.Long).Show();
@@ -150,11 +150,11 @@ namespace Obbevan.eApp.Mobile.UI.Home
             this.HasOptionsMenu = true;
             // Retaining the instance keeps the load tasks and lists across configuration changes.
             this.RetainInstance = true;
-            if (NNB == null)
+            if (_noNetworkBar == null)
             {
                 // The bar is created before any view exists; OnCreateView supplies its view
                 // afterwards.
-                NNB = new NoNetworkBar(_noNetworkRedBar, this.Context, AppProvider, TrySync);
+                _noNetworkBar = new NoNetworkBar(_noNetworkRedBar, this.Context, AppProvider, TrySync);
             }
         }
 
@@ -195,12 +195,12 @@ namespace Obbevan.eApp.Mobile.UI.Home
             progress_percentage = view.FindViewById<TextView>(Resource.Id.progress_percentage);
 
             _noNetworkRedBar = view.FindViewById<LinearLayout>(Resource.Id.noNetworkRedBar);
-            // This runs before the null check that follows, so NNB must already have been created
-            // in OnCreate.
-            NNB._noNetworkRedBar = _noNetworkRedBar;
-            if (NNB != null && NNB.NoConnection())
+            // This runs before the null check that follows, so _noNetworkBar must already have been
+            // created in OnCreate.
+            _noNetworkBar.BarView = _noNetworkRedBar;
+            if (_noNetworkBar != null && _noNetworkBar.NoConnection())
             {
-                NNB.ShowOfflineMessage();
+                _noNetworkBar.ShowOfflineMessage();
             }
 
             return view;
@@ -289,9 +289,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             adapter.AddButtonClick += (sender, e) =>
             {
-                if (NNB.NoConnection())
+                if (_noNetworkBar.NoConnection())
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                 }
                 else
                 {
@@ -305,7 +305,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
                     if (skin is Survey)
                     {
                         intent = new Intent(Activity, typeof(SurveyActivity))
-                            .PutExtra("action", 1)
+                            .PutExtra("action", (int)SkinAction.Create)
                             .PutExtra("selectedId", 0);
                     }
                     else
@@ -338,9 +338,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
                 // dashboard opens from local data.
                 if (OfflineManager.Offline_Status == "")
                 {
-                    if (NNB.NoConnection() || !AppProvider.GetAppOnline())
+                    if (_noNetworkBar.NoConnection() || !AppProvider.GetAppOnline())
                     {
-                        NNB.ShowOfflineMessage();
+                        _noNetworkBar.ShowOfflineMessage();
                         return;
                     }
 
@@ -366,9 +366,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             adapter.PurgeButtonClick += (sender, e) =>
             {
-                if (NNB.NoConnection())
+                if (_noNetworkBar.NoConnection())
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                     return;
                 }
 
@@ -399,9 +399,9 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             adapter.OfflineButtonClick += (sender, e) =>
             {
-                if (NNB.NoConnection())
+                if (_noNetworkBar.NoConnection())
                 {
-                    NNB.ShowOfflineMessage();
+                    _noNetworkBar.ShowOfflineMessage();
                     return;
                 }
 
@@ -427,7 +427,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         _offlineButton.Text = "Go Online";
 
 
-                        var Cache = new Caching(DrawerActivity.TUPLE, Activity, this);
+                        var caching = new Caching(DrawerActivity.AppBuilders, Activity, this);
 
 
                         // The "saving" status makes OnActivityCreated and CheckForSync hold off
@@ -436,7 +436,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
                         try
                         {
-                            await Cache.SaveEverything();
+                            await caching.SaveEverything();
                         }
                         catch (Exception e2)
                         {
@@ -593,7 +593,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
                 if (tuple != null)
                 {
-                    DrawerActivity.TUPLE = tuple;
+                    DrawerActivity.AppBuilders = tuple;
                     // The navigation and the cached quick actions are only set up when at least
                     // one quick action exists.
                     if (tuple.Item3.Count != 0)
@@ -603,8 +603,8 @@ namespace Obbevan.eApp.Mobile.UI.Home
                         if (cacheQA)
                         {
 
-                            var Cache = new Caching(DrawerActivity.TUPLE, Activity, this);
-                            Cache.CacheQA();
+                            var caching = new Caching(DrawerActivity.AppBuilders, Activity, this);
+                            caching.CacheQA();
                         }
                     }
 
@@ -664,7 +664,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             if (data != null)
             {
-                DrawerActivity.TUPLE = data;
+                DrawerActivity.AppBuilders = data;
                 if (data.Item3.Count != 0)
                 {
                     var drawerAct = Activity as DrawerActivity;
@@ -830,15 +830,15 @@ namespace Obbevan.eApp.Mobile.UI.Home
             // cancelled.
             _syncCancellationTokenSource = new CancellationTokenSource();
 
-            var _datalogInfo = new DataLogInfo(Context, AppService);
+            var dataLogInfo = new DataLogInfo(Context, AppService);
 
-            // The data log task is created before the connection check, so it is built even when
+            // The data log is built before the connection check, so it is built even when
             // the sync then stops.
-            var dataLogTask = _datalogInfo.ToXML(); ;
+            var dataLog = dataLogInfo.ToXML();
 
-            if (NNB.NoConnection() || !AppProvider.GetAppOnline())
+            if (_noNetworkBar.NoConnection() || !AppProvider.GetAppOnline())
             {
-                NNB.ShowOfflineMessage();
+                _noNetworkBar.ShowOfflineMessage();
                 return;
             }
 
@@ -847,7 +847,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
 
             try
             {
-                await SyncManager.SyncAllApps(dataLogTask, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
+                await SyncManager.SyncAllApps(dataLog, _syncCancellationTokenSource.Token, new Progress<AllAppsSyncProgressEventArgs>());
             }
             catch (Exception e)
             {
@@ -901,10 +901,10 @@ namespace Obbevan.eApp.Mobile.UI.Home
         private class OfflineConfirmDialogFragment : BaseDialogFragment
         {
             private EventHandler<DialogClickEventArgs> _positiveButtonClickHandler;
-            private string message = "";
-            public OfflineConfirmDialogFragment(string str)
+            private string _message = "";
+            public OfflineConfirmDialogFragment(string message)
             {
-                message = str;
+                _message = message;
             }
 
             public override void OnCreate(Bundle savedInstanceState)
@@ -916,7 +916,7 @@ namespace Obbevan.eApp.Mobile.UI.Home
             public override Dialog OnCreateDialog(Bundle savedInstanceState)
             {
                 return new AlertDialog.Builder(Activity)
-                    .SetMessage(message)
+                    .SetMessage(_message)
                     .SetPositiveButton(global::Android.Resource.String.Yes, _positiveButtonClickHandler)
                     .SetNegativeButton(global::Android.Resource.String.No, (EventHandler<DialogClickEventArgs>)null)
                     .Create();

@@ -16,10 +16,10 @@ namespace Obbevan.eApp.Services.Rest {
         /// definition aborts the whole parse; the optional parts are read inside try blocks
         /// instead.
         /// </summary>
-        internal static Skin ParseSkin(XContainer sureveyXml) {
+        internal static Skin ParseSkin(XContainer skinXml) {
             bool isSurvey =
                 bool.Parse(BaseService.GetElementValue(
-                    sureveyXml,
+                    skinXml,
                     "isSurvey"));
 
             // The isSurvey flag picks both the concrete type and the element names read below, so
@@ -30,7 +30,7 @@ namespace Obbevan.eApp.Services.Rest {
                 : new Skin();
 
             XElement fields =
-                sureveyXml
+                skinXml
                    .Element(
                         isSurvey
                             ? "SurveyFields"
@@ -46,26 +46,26 @@ namespace Obbevan.eApp.Services.Rest {
             }
 
             result.Id =
-                int.Parse(BaseService.GetElementValue(sureveyXml, "ID"));
+                int.Parse(BaseService.GetElementValue(skinXml, "ID"));
             result.ModuleId =
-                int.Parse(BaseService.GetElementValue(sureveyXml, "ModuleID"));
+                int.Parse(BaseService.GetElementValue(skinXml, "ModuleID"));
             result.TimerMessage =
-                bool.Parse(BaseService.GetElementValue(sureveyXml, "TimerMessage"));
+                bool.Parse(BaseService.GetElementValue(skinXml, "TimerMessage"));
             result.HideSkin =
-                bool.Parse(BaseService.GetElementValue(sureveyXml, "HideSkin"));
-            result.Name = BaseService.GetElementValue(sureveyXml, "Name");
+                bool.Parse(BaseService.GetElementValue(skinXml, "HideSkin"));
+            result.Name = BaseService.GetElementValue(skinXml, "Name");
             // An unrecognised SkinType throws RestServiceException, unlike the lenient mappings
             // for record type and field type.
             result.Type =
                 ToSkinType(
-                    BaseService.GetElementValue(sureveyXml, "SkinType"));
+                    BaseService.GetElementValue(skinXml, "SkinType"));
             result.MassCloseButtonText =
-                BaseService.GetElementValue(sureveyXml, "MassCloseButtonText");
+                BaseService.GetElementValue(skinXml, "MassCloseButtonText");
 
             if (isSurvey) {
                 var survey = (Survey)result;
-                var elementQuestionData = sureveyXml.Element("QuestionData");
-                var elementPrimaryModuleEditLayout = sureveyXml.Element("PrimaryModuleEditLayout");
+                var elementQuestionData = skinXml.Element("QuestionData");
+                var elementPrimaryModuleEditLayout = skinXml.Element("PrimaryModuleEditLayout");
 
                 // It starts empty so that the Mapping entry gets an empty string when
                 // AdditionalQuestions cannot be read.
@@ -73,7 +73,7 @@ namespace Obbevan.eApp.Services.Rest {
 
                 try
                 {
-                    additionalQuestions = BaseService.GetElementValue(sureveyXml, "AdditionalQuestions");
+                    additionalQuestions = BaseService.GetElementValue(skinXml, "AdditionalQuestions");
                     // The server sends the less-than sign as the escaped token "aellt;", and it is
                     // put back here so the text can be read as markup.
                     additionalQuestions = additionalQuestions.Replace("aellt;", "<");
@@ -87,56 +87,56 @@ namespace Obbevan.eApp.Services.Rest {
                 survey.Mapping =
                     new Dictionary<string, string>
                     {
-                        {"Category", BaseService.GetElementValue(sureveyXml, "Category") ?? "categoryx"},
-                        {"Question", BaseService.GetElementValue(sureveyXml, "Question") ?? "questionx"},
+                        {"Category", BaseService.GetElementValue(skinXml, "Category") ?? "categoryx"},
+                        {"Question", BaseService.GetElementValue(skinXml, "Question") ?? "questionx"},
                         {"AdditionalQuestions", (additionalQuestions ?? "")},
-                        {"Order", BaseService.GetElementValue(sureveyXml, "Order") ?? "orderx"},
+                        {"Order", BaseService.GetElementValue(skinXml, "Order") ?? "orderx"},
                         {
                             "Type",
-                            BaseService.GetElementValue(sureveyXml, "Type", false) ??
+                            BaseService.GetElementValue(skinXml, "Type", false) ??
                             "typex"
                         }
                             // Do not include "Answer" mapping since its the field id of the primary answer and will be saved to each question
                     };
                 
                 survey.ModuleFieldsMessageOnEnter =
-                    BaseService.GetElementValue(sureveyXml, "PMELEntryAlert");
+                    BaseService.GetElementValue(skinXml, "PMELEntryAlert");
                 survey.ModuleFieldsMessageOnExit =
-                    BaseService.GetElementValue(sureveyXml, "PMELExitAlert");
+                    BaseService.GetElementValue(skinXml, "PMELExitAlert");
                 survey.ModuleFieldsShowCondition =
                     ToSurveyModuleFieldsShowCondition(
-                        BaseService.GetElementValue(sureveyXml, "PMELExitCondition"));
+                        BaseService.GetElementValue(skinXml, "PMELExitCondition"));
                 survey.ModuleFieldsShowConditionFieldId =
-                    BaseService.GetElementValue(sureveyXml, "PMELExitField");
+                    BaseService.GetElementValue(skinXml, "PMELExitField");
                 survey.ModuleFieldsShowConditionFieldValue =
-                    BaseService.GetElementValue(sureveyXml, "PMELExitValue");
+                    BaseService.GetElementValue(skinXml, "PMELExitValue");
                 // The false argument is also passed for the optional "Type" values; the same id is
                 // used later as the element name for each question's AnswerDefault, so it must be
                 // set before the questions are parsed.
                 survey.PrimaryAnswerFieldId =
-                    BaseService.GetElementValue(sureveyXml, "PrimaryAnswerField", false);
+                    BaseService.GetElementValue(skinXml, "PrimaryAnswerField", false);
                 // Lists are sent as one string separated by '·', so "A·B" gives two categories; an
                 // empty string gives a single empty entry.
                 survey.QuestionCategoryOrder =
-                    BaseService.GetElementValue(sureveyXml, "CategoryItems")
+                    BaseService.GetElementValue(skinXml, "CategoryItems")
                                ?.Split(new [] { '·' });
                 survey.RecordType =
                     ToSurveyRecordType(
-                        BaseService.GetElementValue(sureveyXml, "ConSurveyFieldType"));
+                        BaseService.GetElementValue(skinXml, "ConSurveyFieldType"));
                 // The ?. yields null for SecondaryFields when there is no SecondaryLayout element,
                 // rather than an empty list.
                 survey.SecondaryFields =
-                    sureveyXml.Element("SecondaryLayout")
+                    skinXml.Element("SecondaryLayout")
                               ?.Elements("Field")
                               .Select(ParseField)
                               .ToList();
                 survey.SecondaryFieldsTitle =
-                    BaseService.GetElementValue(sureveyXml, "SecondaryLabel");
+                    BaseService.GetElementValue(skinXml, "SecondaryLabel");
                 // The boolean is cast to the enum's values 1 and 0, so this relies on how
                 // SurveyModuleFieldsShowStatus is numbered, not on its names.
                 survey.ShowModuleFieldsOnEnter =
                     (SurveyModuleFieldsShowStatus)
-                    (bool.Parse(BaseService.GetElementValue(sureveyXml, "ShowPMELOnEntry"))
+                    (bool.Parse(BaseService.GetElementValue(skinXml, "ShowPMELOnEntry"))
                         ? 1
                         : 0);
                 // Unlike the entry flag, the exit status arrives as a name, and an unknown name
@@ -144,37 +144,37 @@ namespace Obbevan.eApp.Services.Rest {
                 survey.ShowModuleFieldsOnExit =
                     ToSurveyModuleFieldsShowStatus(
                         BaseService.GetElementValue(
-                            sureveyXml,
+                            skinXml,
                             "ShowPMELOnExit"));
                 survey.ShowSecondaryFields =
                     bool.Parse(
                         BaseService.GetElementValue(
-                            sureveyXml,
+                            skinXml,
                             "AllowSecondaryRecords"));
                 // Only the exact text "Primary" sets this; any other value or a missing element
                 // leaves it false.
                 survey.ShowPrimaryAnswerFieldValue =
-                    BaseService.GetElementValue(sureveyXml, "CompleteIndicator") ==
+                    BaseService.GetElementValue(skinXml, "CompleteIndicator") ==
                     "Primary";
                 survey.UseExistingQuestionsOnly =
                     bool.Parse(
                         BaseService.GetElementValue(
-                            sureveyXml,
+                            skinXml,
                             "ExistingQuestionsOnly"));
                 survey.TransferAllQuestions =
                     bool.Parse(
                         BaseService.GetElementValue(
-                            sureveyXml,
+                            skinXml,
                             "TransferAllQuestions"));
                 survey.TypeToParent =
                     bool.Parse(
                         BaseService.GetElementValue(
-                            sureveyXml,
+                            skinXml,
                             "TypeToParent"));
                 survey.TypeRequired =
                     bool.Parse(
                         BaseService.GetElementValue(
-                            sureveyXml,
+                            skinXml,
                             "TypeRequired"));
                 if (elementPrimaryModuleEditLayout != null) {
                     survey.ModuleFields =
@@ -232,7 +232,7 @@ namespace Obbevan.eApp.Services.Rest {
 
                     try
                     {
-                        typeItems = BaseService.GetElementValue(sureveyXml, "TypeItems");
+                        typeItems = BaseService.GetElementValue(skinXml, "TypeItems");
                     }
                     catch
                     {
@@ -243,7 +243,7 @@ namespace Obbevan.eApp.Services.Rest {
                 // This calls Split with no null check, so unlike QuestionCategoryOrder above it
                 // needs CategoryItems to be present.
                 survey.CategorySiloItems =
-                    BaseService.GetElementValue(sureveyXml, "CategoryItems")
+                    BaseService.GetElementValue(skinXml, "CategoryItems")
                                .Split(new [] { '·' })
                                .Select(x => new SiloItem { Name = x })
                                .ToList();
@@ -251,7 +251,7 @@ namespace Obbevan.eApp.Services.Rest {
                 // is required.
                 if (survey.RecordType == SurveyRecordType.List) {
                     survey.RecordItems =
-                        BaseService.GetElementValue(sureveyXml, "ConSurveyItems")
+                        BaseService.GetElementValue(skinXml, "ConSurveyItems")
                                    .Split(new [] { '·' });
                 }
 
@@ -259,7 +259,7 @@ namespace Obbevan.eApp.Services.Rest {
                 // QuestionRelationships partly filled or null.
                 try
                 {
-                    XElement extraXml = sureveyXml.Element("RelationshipQuestionLists");
+                    XElement extraXml = skinXml.Element("RelationshipQuestionLists");
 
                     if(extraXml != null) {
 
@@ -296,7 +296,7 @@ namespace Obbevan.eApp.Services.Rest {
                 try
                 {
 
-                    XElement extraXml = sureveyXml.Element("RelationshipPrimaryLists");
+                    XElement extraXml = skinXml.Element("RelationshipPrimaryLists");
 
                     if (extraXml != null)
                     {

@@ -70,11 +70,11 @@ namespace Obbevan.eApp.Services
         /// <summary>
         /// Asynchronously saves a survey answer.
         /// </summary>
-        /// <param name="recordTuple"> Answers to be saved. </param>
+        /// <param name="surveyRecord"> Answers to be saved. </param>
         /// <param name="skinId"> Id of the skin to which this record belongs. </param>
         /// <param name="record"> Record to which the answers belong. </param>
         /// <param name="synced"> Indicates whether or not the record is synced with the server. </param>
-        Task SaveSurveyAnswersAsync(SurveyRecord recordTuple, int skinId, SurveyRecordPrimitives record, bool synced = true);
+        Task SaveSurveyAnswersAsync(SurveyRecord surveyRecord, int skinId, SurveyRecordPrimitives record, bool synced = true);
 
         /// <summary>
         /// Asynchronously saves a list of survey parents

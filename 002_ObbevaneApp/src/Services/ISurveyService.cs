@@ -48,7 +48,7 @@ namespace Obbevan.eApp.Services
         /// <param name="parentName"> Name of the parent to which the record belongs. </param>
         /// <param name="record"> Record to which this answer belongs. </param>
         /// <param name="survey"> Survey to which this answer belongs. </param>
-        /// <param name="recordTuple"> Answers to be saved. </param>
+        /// <param name="surveyRecord"> Answers to be saved. </param>
         /// <param name="logInfo"> Log information sent along with the answers. </param>
         /// <returns> 
         /// Task to be resolved to a tuple, or null when the server did not store the record:
@@ -57,7 +57,7 @@ namespace Obbevan.eApp.Services
         /// List item 3 - the server ids of the answers, comma-separated, in the order of the answers.
         /// List item 4 - the log ids "corpId,indId".
         /// </returns> 
-        Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, Survey survey, SurveyRecord recordTuple, string logInfo, CancellationToken cancellationToken);
+        Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, Survey survey, SurveyRecord surveyRecord, string logInfo, CancellationToken cancellationToken);
 
         /// <summary>
         /// Gets survey records for one report of the given skin.

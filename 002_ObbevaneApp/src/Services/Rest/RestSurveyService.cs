@@ -493,7 +493,7 @@ namespace Obbevan.eApp.Services.Rest
         /// log sids "corpId,indId"), or null when the server did not store the record.
         /// </summary>
         public async Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, 
-            Survey survey, SurveyRecord recordTuple, string logInfo, CancellationToken cancellationToken)
+            Survey survey, SurveyRecord surveyRecord, string logInfo, CancellationToken cancellationToken)
         {
             var queueXml = new XElement("RecordData",
                             new XElement("UserID", Principal.Identity.UserId),
@@ -509,7 +509,7 @@ namespace Obbevan.eApp.Services.Rest
                             new XElement("_logInfo", XElement.Parse(logInfo))
                 );
 
-            foreach (var answer in recordTuple.Answers)
+            foreach (var answer in surveyRecord.Answers)
             {
                 var question = new XElement("Question",
                                             new XElement("systemid",
@@ -543,9 +543,9 @@ namespace Obbevan.eApp.Services.Rest
             }
             var fieldValues = 
                 new XElement("ModuleFieldValues");
-            if (recordTuple.ModuleFieldValues != null)
+            if (surveyRecord.ModuleFieldValues != null)
             {
-                foreach (var kv in recordTuple.ModuleFieldValues)
+                foreach (var kv in surveyRecord.ModuleFieldValues)
                 {
                     fieldValues.Add(new XElement(kv.Key, kv.Value));
                 }

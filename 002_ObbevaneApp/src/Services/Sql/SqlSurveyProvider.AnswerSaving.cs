@@ -36,7 +36,7 @@ namespace Obbevan.eApp.Services.Sql
         /// <summary>
         /// Writes a survey record with its answers and values to the database
         /// </summary>
-        public async Task SaveSurveyAnswersAsync(SurveyRecord recordTuple, int skinId, SurveyRecordPrimitives record, bool synced)
+        public async Task SaveSurveyAnswersAsync(SurveyRecord surveyRecord, int skinId, SurveyRecordPrimitives record, bool synced)
         {
             // The write goes ahead only when the stored record is missing or has Synced equal to
             // 1. A stored record with any other Synced value is left untouched, and the method
@@ -76,8 +76,8 @@ namespace Obbevan.eApp.Services.Sql
                                     recordInDb.eguid = record.Eguid;
                                     // When there are no related documents, XMLDocRelated is
                                     // cleared rather than left with its earlier value.
-                                    if (recordTuple.RelatedDocuments != null)
-                                        recordInDb.XMLDocRelated = recordTuple.RelatedDocuments.XMLDocModules;
+                                    if (surveyRecord.RelatedDocuments != null)
+                                        recordInDb.XMLDocRelated = surveyRecord.RelatedDocuments.XMLDocModules;
                                     else
                                         recordInDb.XMLDocRelated = null;
                                     // Convert.ToByte gives 1 for true and 0 for false, which
@@ -91,7 +91,7 @@ namespace Obbevan.eApp.Services.Sql
 
                             // Answers are written with InsertOrReplace, so rewriting the same
                             // answer key replaces the earlier row.
-                            foreach (var answer in recordTuple.Answers)
+                            foreach (var answer in surveyRecord.Answers)
                             {
                                 try
                                 {
@@ -207,9 +207,9 @@ namespace Obbevan.eApp.Services.Sql
                                 }
                             }
 
-                            if (recordTuple.ModuleFieldValues != null)
+                            if (surveyRecord.ModuleFieldValues != null)
                             {
-                                foreach (var item in recordTuple.ModuleFieldValues)
+                                foreach (var item in surveyRecord.ModuleFieldValues)
                                 {
                                     // This insert has no try of its own, unlike the answer
                                     // inserts. A failure here rolls back the whole write.

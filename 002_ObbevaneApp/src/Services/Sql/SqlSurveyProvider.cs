@@ -137,7 +137,7 @@ namespace Obbevan.eApp.Services.Sql
             return await GetSurveyAnswersAsync(survey.Id, new SurveyRecordPrimitives { Id = recordId, TempId = tempId }, cancellationToken);
         }
 
-        public Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, Survey survey, SurveyRecord recordTuple, string logInfo, CancellationToken cancellationToken)
+        public Task<Tuple<int, int, string, string>> SaveSurveyAnswerAsync(string parentName, SurveyRecordPrimitives record, Survey survey, SurveyRecord surveyRecord, string logInfo, CancellationToken cancellationToken)
         {
             throw new NotSupportedException();
         }
